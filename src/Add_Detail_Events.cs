@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Runtime.CompilerServices;
+using System.Media;
+using Newtonsoft.Json;
+
+using Lorrovan.Models;
+using Lorrovan.ViewModels;
+using Lorrovan.ViewModels.EditViewModels;
+namespace Lorrovan
+{
+    /// <summary>
+    /// Interaction logic for Add_Detail_Events.xaml
+    /// </summary>
+    public partial class Add_Detail_Events : Window
+    {
+
+        /// <summary>
+        /// This class lives in the studio_customers folder but loads the Add_Detail_Events XAML,
+        /// and only that.
+        /// </summary>
+        public Add_Detail_Events()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Lorrovan.ViewModels;
+
+namespace Lorrovan
+{
+    /// <summary>
+    /// Interaction logic for Add_Detail_Table_Price.xaml
+    /// </summary>
+    public partial class Add_Detail_Table_Price : Window
+    {
+        public Add_Detail_Table_Price()
+        {
+            InitializeComponent();
+        }
+
+
+    }
+}

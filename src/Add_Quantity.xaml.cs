@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using Lorrovan.ViewModels;
+
+namespace Lorrovan
+{
+    /// <summary>
+    /// Interaction logic for Add_Quantity.xaml
+    /// </summary>
+    public partial class Add_Quantity : Window
+    {
+        public Add_Quantity()
+        {
+            InitializeComponent();
+        }
+    }
+}

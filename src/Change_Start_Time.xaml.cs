@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using Lorrovan.ViewModels;
+
+namespace Lorrovan
+{
+    /// <summary>
+    /// Interaction logic for Change_Start_Time.xaml
+    /// </summary>
+    public partial class Change_Start_Time : Window
+    {
+        public Change_Start_Time()
+        {
+            InitializeComponent();
+        }
+    }
+}

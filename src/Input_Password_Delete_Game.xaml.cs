@@ -1,0 +1,25 @@
+using Lorrovan.LorrovanGame2026.Helper;
+using Lorrovan.LorrovanGame2026.ViewModel;
+using Lorrovan.FileServices;
+using Lorrovan.Models;
+using Lorrovan.Properties;
+using System.Windows;
+
+namespace Lorrovan
+{
+    /// <summary>
+    /// Interaction logic for Input_Password_Delete_Game.xaml
+    /// </summary>
+    public partial class Input_Password_Delete_Game : Window
+    {
+
+        /// <summary>
+        /// Window with no code-behind logic; any password handling lives in the XAML and its
+        /// bindings.
+        /// </summary>
+        public Input_Password_Delete_Game()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Lorrovan.Properties;
+using Lorrovan.ViewModels;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Lorrovan
+{
+    /// <summary>
+    /// Interaction logic for OpenKPI.xaml
+    /// </summary>
+    public partial class OpenKPI : Window
+    {
+        /// <summary>
+        /// Window with no code-behind logic; its behaviour comes from the XAML.
+        /// </summary>
+        public OpenKPI()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using Lorrovan.CustomMessageBox_UC;
+using Lorrovan.DeviceIntegrator_Class;
+using Lorrovan.Functions;
+using Lorrovan.Helpers;
+using Lorrovan.Models;
+using Lorrovan.Proccessors;
+using Lorrovan.State;
+using Lorrovan.UserControlBilliards.SettingChilds;
+using Lorrovan.ViewModels;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+
+namespace Lorrovan.UserControlBilliards
+{
+    /// <summary>
+    /// Interaction logic for ManagerUC.xaml
+    /// </summary>
+    public partial class ManagerUC : UserControl
+    {
+        /// <summary>
+        /// DataContext is not set here, so it comes from whatever hosts this control.
+        /// </summary>
+        public ManagerUC()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Runs when the loading animation ends: the progress circle is hidden but keeps its layout
+        /// space, then the real content is shown.
+        /// </summary>
+        private void Storyboard_Completed(object sender, EventArgs e)
+        {
+            DeterminateCircularProgress.Visibility = Visibility.Hidden;
+            Grid_Content.Visibility = Visibility.Visible;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using Lorrovan.CustomMessageBox_UC;
+using Lorrovan.DeviceIntegrator_Class;
+using Lorrovan.Functions;
+using Lorrovan.Helpers;
+using Lorrovan.Models;
+using Lorrovan.Proccessors;
+using Lorrovan.State;
+using Lorrovan.UserControlBilliards.SettingChilds;
+using Lorrovan.Utilities;
+using Lorrovan.ViewModels.SettingChildViewModels;
+using Newtonsoft.Json.Linq;
+using SocketIOClient.V3;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+
+namespace Lorrovan.UserControlBilliards
+{
+    /// <summary>
+    /// Interaction logic for MenuUC.xaml
+    /// </summary>
+    public partial class MenuUC : UserControl
+    {
+        public MenuUC()
+        {
+            InitializeComponent();
+        }
+
+        private void Storyboard_Completed(object sender, EventArgs e)
+        {
+            DeterminateCircularProgress.Visibility = Visibility.Hidden;
+            Grid_Content.Visibility = Visibility.Visible;
+        }
+
+    }
+
+    /// <summary>
+    /// Carries the next page number and the requesting order list to the load-more command.
+    /// </summary>
+    public class Passing_Scroll_2
+    {
+        public int Page { get; set; }
+        public OrderUC OrderUC_Control { get; set; }
+    }
+
+    public static class UIHelper_2
+    {
+        /// <summary>
+        /// Walks up the visual tree and returns the nearest ancestor of type T, or null once the
+        /// root is passed without a match.
+        /// </summary>
+        public static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = VisualTreeHelper.GetParent(child);
+
+            if (parent == null) return null;
+            if (parent is T typedParent)
+                return typedParent;
+
+            // Recursion depth equals the number of ancestors between child and the match.
+            return FindVisualParent<T>(parent); // Recursive search
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using Lorrovan.DeviceIntegrator_Class;
+using Lorrovan.Models;
+using Lorrovan.NewUI.CustomMessageBox;
+using Lorrovan.Proccessors;
+using Lorrovan.ViewModels.SettingChildViewModels;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Lorrovan.UserControlBilliards.SettingChilds
+{
+    /// <summary>
+    /// Interaction logic for AddComboUC.xaml
+    /// </summary>
+    public partial class AddComboUC : UserControl
+    {
+        public AddComboUC()
+        {
+            InitializeComponent();
+            // Each AddComboUC gets a fresh view model, so form state does not carry over between
+            // instances.
+            this.DataContext = new AddComboViewModels();
+        }
+    }
+}

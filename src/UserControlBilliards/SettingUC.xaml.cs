@@ -1,0 +1,38 @@
+using Lorrovan.CustomMessageBox_UC;
+using Lorrovan.DeviceIntegrator_Class;
+using Lorrovan.Functions;
+using Lorrovan.Helpers;
+using Lorrovan.Models;
+using Lorrovan.Proccessors;
+using Lorrovan.State;
+using Lorrovan.UserControlBilliards.SettingChilds;
+using Lorrovan.Utilities;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace Lorrovan.UserControlBilliards
+{
+    /// <summary>
+    /// Interaction logic for SettingUC.xaml
+    /// </summary>
+    public partial class SettingUC : UserControl
+    {
+        public SettingUC()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// At the end of the loading animation the progress circle is hidden without collapsing and
+        /// the settings content is shown.
+        /// </summary>
+        private void Storyboard_Completed(object sender, EventArgs e)
+        {
+            DeterminateCircularProgress.Visibility = Visibility.Hidden;
+            Grid_Content.Visibility = Visibility.Visible;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using Lorrovan.CustomMessageBox_UC;
+using Lorrovan.DeviceIntegrator_Class;
+using Lorrovan.Functions;
+using Lorrovan.Helpers;
+using Lorrovan.Models;
+using Lorrovan.Proccessors;
+using Lorrovan.State;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Lorrovan.UserControlBilliards
+{
+    /// <summary>
+    /// Interaction logic for TopBarUC.xaml
+    /// </summary>
+    public partial class TopBarUC : UserControl
+    {
+        /// <summary>
+        /// DataContext is left to be inherited from the containing element.
+        /// </summary>
+        public TopBarUC()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using System.Data.SqlTypes;
 using System.Text.Json.Nodes;
 using System.Windows;

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 
 using Lorrovan.Models;
 using Lorrovan.ViewModels;
-using Lorrovan.ViewModels.EditViewModels;
 namespace Lorrovan
 {
     /// <summary>

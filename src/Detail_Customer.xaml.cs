@@ -1,8 +1,6 @@
 using Lorrovan.Models;
 using Lorrovan.Services;
 using Lorrovan.ViewModels;
-using Enums.Service;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using System.Net.Http;
 using System.Text.Json;

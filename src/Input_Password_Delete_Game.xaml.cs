@@ -1,8 +1,4 @@
-using Lorrovan.LorrovanGame2026.Helper;
-using Lorrovan.LorrovanGame2026.ViewModel;
-using Lorrovan.FileServices;
 using Lorrovan.Models;
-using Lorrovan.Properties;
 using System.Windows;
 
 namespace Lorrovan

@@ -1,4 +1,3 @@
-using Lorrovan.Properties;
 using Lorrovan.ViewModels;
 using System.Windows;
 

@@ -1,7 +1,5 @@
 using Lorrovan.Helpers;
-using Lorrovan.Helpers.Telegram;
 using Lorrovan.Models;
-using Lorrovan.Properties;
 using Lorrovan.ViewModels;
 using Google.Apis.Auth.OAuth2;
 using System.Windows;

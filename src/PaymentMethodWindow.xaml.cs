@@ -1,5 +1,3 @@
-using Lorrovan.Helpers.Telegram;
-using Lorrovan.Properties;
 using Lorrovan.ViewModels;
 using System;
 using System.Globalization;

@@ -1,6 +1,4 @@
-using Lorrovan.Helpers.Telegram;
 using Lorrovan.Models;
-using Lorrovan.Properties;
 using Lorrovan.ViewModels;
 using System.Data.SqlClient;
 using System.Management;

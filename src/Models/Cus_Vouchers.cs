@@ -1,5 +1,5 @@
 using Lorrovan.ViewModels;
-using static Lorrovan.ViewModels.CustomerChildViewModels;
+using Lorrovan.ViewModels.CustomerChildViewModels;
 
 namespace Lorrovan.Models
 {

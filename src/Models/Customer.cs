@@ -5,7 +5,7 @@ using System.Data.Entity.Spatial;
 using System.Windows;
 using System.Windows.Controls;
 using Lorrovan.ViewModels;
-using static Lorrovan.ViewModels.CustomerChildViewModels;
+using Lorrovan.ViewModels.CustomerChildViewModels;
 
 namespace Lorrovan.Models
 {

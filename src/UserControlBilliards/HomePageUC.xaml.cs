@@ -1,4 +1,3 @@
-using Lorrovan.CustomMessageBox_UC;
 using Lorrovan.Models;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,15 +1,8 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Proccessors;
-using Lorrovan.State;
 using Lorrovan.UserControlBilliards.SettingChilds;
-using Lorrovan.Utilities;
 using Lorrovan.ViewModels.SettingChildViewModels;
 using Newtonsoft.Json.Linq;
-using SocketIOClient.V3;
 using System;
 using System.Windows;
 using System.Windows.Controls;

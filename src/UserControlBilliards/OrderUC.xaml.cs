@@ -1,12 +1,5 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.NewUI.CustomMessageBox;
-using Lorrovan.Proccessors;
-using Lorrovan.State;
-using Lorrovan.Utilities;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Windows;

@@ -1,10 +1,5 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Proccessors;
-using Lorrovan.State;
 using Lorrovan.UserControlBilliards.SettingChilds;
 using Lorrovan.ViewModels;
 using Newtonsoft.Json;

@@ -1,11 +1,4 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
-using Lorrovan.Helpers.API;
-using Lorrovan.Proccessors.FrontendProcessors;
-using Lorrovan.State;
-using Lorrovan.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;

@@ -1,12 +1,6 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Proccessors;
-using Lorrovan.State;
 using Lorrovan.UserControlBilliards.SettingChilds;
-using Lorrovan.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

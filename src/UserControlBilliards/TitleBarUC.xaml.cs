@@ -1,9 +1,5 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Proccessors;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,10 +1,5 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
-using Lorrovan.Functions;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Proccessors;
-using Lorrovan.State;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;

@@ -1,7 +1,6 @@
 namespace Lorrovan.ViewModels
 {
     using Lorrovan.Models;
-    using MaterialDesignThemes.Wpf;
     using System;
     using System.Collections.ObjectModel;
     using System.Data.Entity;

@@ -1,6 +1,5 @@
 #pragma warning disable CS0169 // Trường hoặc sự kiện chưa được sử dụng
 using Lorrovan.Models;
-using LiveCharts;
 using Microsoft.Win32;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
@@ -22,6 +21,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Media.Animation;
 
+using Table = Lorrovan.Models.Table;
 namespace Lorrovan.ViewModels
 {
     internal class CheckListOrdersViewModels : BaseViewModels

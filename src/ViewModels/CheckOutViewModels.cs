@@ -18,7 +18,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Linq;
-using Lorrovan.Properties;
 using System.Management;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Lorrovan.NewWindow;
 using Microsoft.Win32;
 
 namespace Lorrovan.ViewModels

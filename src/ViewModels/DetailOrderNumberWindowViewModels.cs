@@ -1,10 +1,8 @@
-using AutoUpdaterDotNET;
 using Lorrovan.Models;
 using SocketIOClient;
 using System;
 using System.Collections.ObjectModel;
 using System.Data.Entity.Migrations;
-using System.Data.SqlServerCe;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Printing;

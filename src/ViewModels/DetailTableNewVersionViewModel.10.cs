@@ -1,6 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.UserControlBilliards;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using OfficeOpenXml;

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.ObjectModel;
 using System.Data.Entity;

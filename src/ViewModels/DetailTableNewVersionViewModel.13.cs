@@ -1,8 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.Services;
-using Billbos.Helpper;
-using Billbos.ViewModels.BaseViewModels;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Input;
 using Lorrovan.Models;
-using MaterialDesignThemes.Wpf;
 
 namespace Lorrovan.ViewModels
 {

@@ -1,10 +1,5 @@
-using Lorrovan.Commands;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Properties;
-using Lorrovan.zkemkeeper;
-using MaterialDesignThemes.Wpf;
-using MaterialDesignThemes.Wpf.Transitions;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

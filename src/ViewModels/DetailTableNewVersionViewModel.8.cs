@@ -1,4 +1,3 @@
-using Lorrovan.Factories;
 using Lorrovan.Models;
 using Lorrovan.UserControlBilliards;
 using System;
@@ -16,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 
+using Table = Lorrovan.Models.Table;
 namespace Lorrovan.ViewModels
 {
     public partial class DetailTableNewVersionViewModel : BaseViewModels

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;

@@ -5,10 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Lorrovan.Constant;
 using Lorrovan.Models;
-using Lorrovan.Views.UserControls;
-using MaterialDesignThemes.Wpf;
 
 namespace Lorrovan.ViewModels
 {

@@ -1,16 +1,11 @@
-using AutoUpdaterDotNET;
 using Lorrovan.Models;
-using GuerrillaNtp;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AspNet.SignalR.Client;
-using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
 using SocketIOClient;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.SqlClient;
-using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;

@@ -168,6 +168,7 @@ namespace Lorrovan.ViewModels
             Current_Table.Is_Working = false;
 
         }
+#if DUPLICATE_MEMBER
         /// <summary>
         /// Puts a table back to idle with zero money and 00:00 times. Nothing awaits inside, so it
         /// completes synchronously.
@@ -184,6 +185,7 @@ namespace Lorrovan.ViewModels
             Current_Table.Is_Working = false;
 
         }
+#endif
         /// <summary>
         /// Opens the product window for the table's newest game that is open or unpaid, or with no
         /// game when there is none. Errors appear as a message box.

@@ -1,13 +1,9 @@
-using Lorrovan.Helper;
 using Lorrovan.Models;
-using Lorrovan.Views;
-using Escr241mCommand;
 using Microsoft.AspNet.SignalR.Client;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.SqlClient;
-using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
@@ -20,7 +16,6 @@ using System.Security.Policy;
 using System.Threading.Tasks;
 using System.Windows;
 using static System.Net.Mime.MediaTypeNames;
-using ProjizSeries;
 using System.Timers;
 
 namespace Lorrovan.ViewModels

@@ -1,7 +1,5 @@
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.Repository;
-using GuerrillaNtp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

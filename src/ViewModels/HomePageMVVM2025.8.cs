@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using LiveCharts;
 using Microsoft.AspNet.SignalR.Client;
 using System;
 using System.Linq;

@@ -1,8 +1,6 @@
 using AutoUpdaterDotNET;
 using Lorrovan.Models;
-using Lorrovan.Utilities;
 using Lorrovan.Webs;
-using FirebaseAdmin.Auth;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;
@@ -28,6 +26,7 @@ using System.Windows.Threading;
 
 using Timer = System.Timers.Timer;
 
+using Table = Lorrovan.Models.Table;
 namespace Lorrovan.ViewModels
 {
     internal partial class HomePageMVVM2025 : BaseViewModels

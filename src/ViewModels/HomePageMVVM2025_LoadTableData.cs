@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,7 +1,5 @@
 using Lorrovan.Models;
-using Lorrovan.Models.Function;
 using Lorrovan.Services;
-using Lorrovan.Views.LoginWindows;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

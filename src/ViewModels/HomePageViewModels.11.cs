@@ -1,4 +1,3 @@
-using Lorrovan.Classes;
 using Lorrovan.Models;
 using Lorrovan.ViewModels;
 using Newtonsoft.Json;

@@ -16,15 +16,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using SocketIOClient;
-using Lorrovan.Commons;
-using Lorrovan.Component;
-using Lorrovan.Component.Permissions;
 using Lorrovan.Models;
 using Lorrovan.ViewModels.SettingChildViewModels;
-using EmbedIO;
 using Google.Apis.Auth.OAuth2;
 using Window = System.Windows.Window;
 

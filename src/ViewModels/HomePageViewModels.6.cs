@@ -1,10 +1,6 @@
-using AutoUpdaterDotNET;
-using Lorrovan.Commands;
 using Lorrovan.Models;
 using Lorrovan.Services;
-using Lorrovan.Views;
 using FirebaseAdmin.Messaging;
-using MaterialDesignThemes.Wpf;
 using QRCoder;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,6 @@
 using Lorrovan.Helpers;
 using Lorrovan.Models;
 using Lorrovan.Services;
-using LiveCharts;
-using LiveCharts.Wpf;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using System.Threading;
 using System.IO.Ports;
 using System.Web;
 using Newtonsoft.Json;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using System.Data.Entity;
 using System.Data;

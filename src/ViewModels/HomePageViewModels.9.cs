@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Windows;
@@ -6,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Binding = System.Windows.Data.Binding;
 using System.Windows.Threading;
-using Windows;
 using System.CodeDom.Compiler;
 using Lorrovan.Models;
 using System.Collections.ObjectModel;

@@ -1,13 +1,11 @@
 using Lorrovan.Models;
 using Lorrovan.UserControlBilliards;
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.Entity;
-using System.Data.SqlServerCe;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Lorrovan.UserControlBilliards.ManagerChilds;
 using System.Windows;
 using System.Windows.Input;
 

@@ -1,5 +1,4 @@
 using Lorrovan.UserControlBilliards;
-using Lorrovan.UserControlBilliards.MenuChilds;
 using System.Windows;
 using System.Windows.Input;
 

@@ -1,7 +1,6 @@
 using Lorrovan.Models;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Client;
-using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Owin.Cors;
 using Owin;

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Lorrovan.Interaction;
 using Lorrovan.Models;
 using Lorrovan.Services;
 using System.Collections.Generic;
@@ -12,19 +11,18 @@ using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows;
-using Lorrovan.Stores;
 using OfficeOpenXml;
 using System.Diagnostics;
 
 
 namespace Lorrovan.ViewModels
 {
-    internal class NewOrderViewModels: BaseViewModels
+    internal partial class NewOrderViewModels: BaseViewModels
     {
         /// <summary>
         /// 🔥 HÀM XÓA HÓA ĐƠN THEO BỘ LỌC
         /// </summary>
-        private void Delete_Bill_By_Filter(
+        private void Delete_Bill_By_Filter_With_Progress(
         DateTime startDate,
         DateTime endDate,
         int tableId,

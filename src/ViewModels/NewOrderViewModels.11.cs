@@ -1,11 +1,6 @@
-using Lorrovan.Controls.OrderUC;
-using Lorrovan.Commons;
-using LiveCharts;
-using LiveCharts.Wpf;
 using System;
 using System.Collections.Generic;
 using Lorrovan.Models;
-using Lorrovan.Models.View;
 using System.Windows.Threading;
 using System.Windows;
 using System.Linq;
@@ -17,8 +12,6 @@ using System.Data.SqlClient;
 using Newtonsoft.Json;
 using Microsoft.Win32;
 using System.Data.Entity;
-using Lorrovan.Controls;
-using Lorrovan.Commons.ExportExcels;
 using System.Media;
 using Google.Apis.Auth;
 
@@ -34,7 +27,7 @@ namespace Lorrovan.ViewModels
         /// - Optimized DB context
         /// - Progress tracking
         /// </summary>
-        private async void Delete_Bill_By_Filter()
+        private async void Delete_Filtered_Bills(object p)
         {
             // progressWindow is declared outside the try so the catch block can close it when the
             // failure happens after the window has been shown. It stays null if the failure comes

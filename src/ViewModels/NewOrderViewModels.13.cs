@@ -13,12 +13,8 @@ using OfficeOpenXml.Style;
 using Newtonsoft.Json.Linq;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using MaterialDesignThemes.Wpf;
-using Lorrovan.Views;
 using Lorrovan.Models;
 using Lorrovan.Helpers;
-using Lorrovan.Data;
-using Lorrovan.ViewModels.Command;
 
 namespace Lorrovan.ViewModels
 {

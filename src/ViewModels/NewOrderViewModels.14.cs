@@ -1,7 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.Services;
-using Lorrovan.Utils;
-using Lorrovan.Views;
 
 namespace Lorrovan.ViewModels
 {

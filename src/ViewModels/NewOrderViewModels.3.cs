@@ -1,6 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.UserControlBilliards;
-using Lorrovan.Views;
 using Newtonsoft.Json;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;

@@ -7,17 +7,8 @@ using System.Linq;
 
 namespace Lorrovan.ViewModels
 {
-    internal class NewOrderViewModels : BaseViewModels
+    internal partial class NewOrderViewModels : BaseViewModels
     {
-        public long Total_Count_Minutes { get; set; }
-        public long Total_Game_Money { get; set; }
-        public long Total_Product_Money { get; set; }
-        public long Total_Discount_Games { get; set; }
-        public long Total_Money { get; set; }
-
-        public DateTime Start_Date { get; set; }
-        public DateTime End_Date { get; set; }
-
         // Process a single accumulate record
         private CheckoutOrderNumbers ProcessAccumulate(Lorrovan.Models.Accumulate item, int stt,
             Dictionary<int, Lorrovan.Models.Game_Orders> games,

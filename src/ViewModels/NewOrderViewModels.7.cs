@@ -1,8 +1,4 @@
-using Lorrovan.Check_Print;
-using Lorrovan.Dialog;
-using Lorrovan.Method;
 using Lorrovan.Models;
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

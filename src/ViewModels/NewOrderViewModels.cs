@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using Lorrovan.Stores;
 using Lorrovan.UserControlBilliards;
 using Lorrovan.Services;
 using LiveCharts;

@@ -1,4 +1,3 @@
-using Lorrovan.Helpers.PrintHelpers;
 using Lorrovan.Models;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LiveCharts;
 using Lorrovan.Models;
 using System.Diagnostics;
 using System.Windows;

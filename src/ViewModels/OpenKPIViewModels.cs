@@ -1,11 +1,9 @@
 using Lorrovan.Models;
-using Core.Abstractions;
 using Microsoft.Win32;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using System;
 using System.Collections.ObjectModel;
-using System.Data.SqlServerCe;
 using System.Windows.Input;
 
 namespace Lorrovan.ViewModels

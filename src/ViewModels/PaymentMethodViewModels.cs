@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using Lorrovan.Views.EmployeeWindow;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Win32;
 using Newtonsoft.Json;

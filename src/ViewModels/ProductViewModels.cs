@@ -1,6 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.UserControlBilliards;
-using Lorrovan.UserControlBilliards.ProductChilds;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

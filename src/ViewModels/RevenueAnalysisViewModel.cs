@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Lorrovan.Models;
 using System.Windows;
-using Lorrovan.Views.Dialogs;
 using Microsoft.AspNet.SignalR.Client;
 using System.Text.Json;
 

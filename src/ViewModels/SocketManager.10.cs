@@ -1,12 +1,10 @@
 using Lorrovan.Models;
-using Lorrovan.Views;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
-using WebSocketSharp.CustomHeaders.CustomHttpServer;
 
 namespace Lorrovan.ViewModels
 {

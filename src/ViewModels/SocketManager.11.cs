@@ -1,7 +1,5 @@
 using Lorrovan.Models;
-using MaterialDesignThemes.Wpf;
 using Microsoft.CSharp.RuntimeBinder;
-using SocketIO.Core;
 using SocketIOClient;
 using System;
 using System.Collections.ObjectModel;

@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Text.Json;
-using SocketIO.Core;
 
 namespace Lorrovan.ViewModels
 {

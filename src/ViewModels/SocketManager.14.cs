@@ -1,4 +1,3 @@
-using Lorrovan.Helper;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
@@ -18,7 +17,6 @@ using SocketIOClient;
 using Socket = SocketIOClient.SocketIO;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using Lorrovan.Sources;
 
 namespace Lorrovan.ViewModels
 {

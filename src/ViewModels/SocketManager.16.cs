@@ -1,7 +1,5 @@
-using AutoUpdaterDotNET;
 using Lorrovan.Models;
 using Lorrovan.Services;
-using Lorrovan.Views;
 using Google.Apis.Logging;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
@@ -28,6 +26,7 @@ namespace Lorrovan.ViewModels
 {
     public partial class SocketManager : BaseViewModels
     {
+#if DUPLICATE_MEMBER
         async Task HandleAddProduct(Received_Data rs)
         {
             // ✅ STEP 1: SAVE TO DATABASE FIRST, BEFORE ANY NOTIFICATION
@@ -176,7 +175,9 @@ namespace Lorrovan.ViewModels
                 }
             }
         }
+#endif
 
+#if DUPLICATE_MEMBER
         private void PrintProductReceipts(BilliardsDatabaseEntities db, List<Ouput_Orders> listProductBar, List<Ouput_Orders> listProductKitchen, List<Ouput_Orders> listProductAll, List<Ouput_Orders> listProductBarAndCash, List<Ouput_Orders> listProductKitchenAndCash, List<Ouput_Orders> listProductCall, int idTable, string tableName, string printerName)
         {
             var printerBar = db.Printer_Reason.FirstOrDefault(c => c.Id == 3);
@@ -375,6 +376,7 @@ namespace Lorrovan.ViewModels
                 });
             }
         }
+#endif
 
     }
 }

@@ -1,15 +1,6 @@
 using Lorrovan.Models;
-using Lorrovan.Utils;
-using Lorrovan.Utils.Util;
-using Lorrovan.Utils.Util.DAO;
-using Lorrovan.Utils.Util.DTO;
-using Lorrovan.Utils.Util.DTO.website;
-using Lorrovan.ViewModel;
 using Lorrovan.ViewModels;
 using Lorrovan.ViewModels.Helpers; // ← MỚI: Import TaxAndFeeConfig, TaxAndFeeResult
-using Lorrovan.ViewModels.Managers;
-using EmbedIO;
-using GuerrillaNtp;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;

@@ -1,11 +1,9 @@
 using Lorrovan.ViewModels;
 using Lorrovan.Models;
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.Entity;
-using System.Data.SqlServerCe;
 using System.Data.SqlTypes;
 using System.Linq;
 using System.Net.Http;

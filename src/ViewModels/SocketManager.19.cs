@@ -1,8 +1,6 @@
-using AutoUpdaterDotNET;
 using Lorrovan.Models;
 using Newtonsoft.Json;
 using QRCoder;
-using SocketIO.Core;
 using SocketIOClient;
 using System;
 using System.Collections.Generic;

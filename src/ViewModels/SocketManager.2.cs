@@ -69,7 +69,7 @@ namespace Lorrovan.ViewModels
                     client = new SocketIOClient.SocketIO(ServerEndpoints.SocketUrl, new SocketIOOptions
                     {
                         AutoUpgrade = true,
-                        EIO = SocketIO.Core.EngineIO.V4,
+                        EIO = 4,
                         Path = null,
                         Reconnection = false,
                         ConnectionTimeout = TimeSpan.FromSeconds(10),

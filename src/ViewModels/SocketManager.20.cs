@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using Lorrovan.Pages;
 using Microsoft.AspNet.SignalR.Client;
 using System;
 using System.Windows;
@@ -10,14 +9,11 @@ using SocketIOClient.Transport;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Documents;
-using MaterialDesignThemes.Wpf;
 using System.Drawing.Printing;
 using System.Drawing.Drawing2D;
-using Owin;
 using System.Net.Http;
 using System.Text.Json;
 using QRCoder;
-using SocketIO.Core;
 namespace Lorrovan.ViewModels
 {
     public partial class SocketManager : BaseViewModels

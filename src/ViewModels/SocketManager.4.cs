@@ -2,7 +2,6 @@ using Lorrovan;
 using Lorrovan.Models;
 using Lorrovan.ViewModels.EventDiscountStrategies;
 using Lorrovan.ViewModels.Helpers;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Hubs;
 using System;

@@ -1,9 +1,5 @@
-using AutoUpdaterDotNET;
-using Lorrovan.Classes;
 using Lorrovan.Services;
-using Lorrovan.Commands;
 using Lorrovan.Models;
-using Lorrovan.Services.MemberCard;
 using Lorrovan.ViewModels.Helpers;
 
 using System;
@@ -22,11 +18,7 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Drawing.Printing;
 using System.Runtime.Remoting.Contexts;
-using Microsoft.Owin.Hosting;
-using Owin;
 using Microsoft.AspNet.SignalR;
-using Microsoft.AspNet.SignalR.Hubs;
-using Microsoft.Owin.Cors;
 using Newtonsoft.Json;
 
 

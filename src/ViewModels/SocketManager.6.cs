@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Board;
 using Newtonsoft.Json;
 
 using System.Windows;
@@ -98,6 +97,7 @@ namespace Lorrovan.ViewModels
             events = eventsLoaded;
         }
 
+#if DUPLICATE_MEMBER
         /// <summary>
         /// Table detail screen: builds the bill summary and order lines of one table off the
         /// socket-event thread and sends them.
@@ -405,6 +405,7 @@ namespace Lorrovan.ViewModels
                 Console.WriteLine($"[HandleDetailTable] Error: {ex.Message}");
             }
         }
+#endif
 
         /// <summary>
         /// Order detail: sends the game and product lines of one accumulate order together with

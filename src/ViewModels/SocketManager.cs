@@ -19,7 +19,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SocketIOClient;
 using SocketIOClient.Transport;
-using SocketIO.Core;
 using System.Net.Http;
 using System.Linq.Expressions;
 using System.Diagnostics;
@@ -737,7 +736,7 @@ namespace Lorrovan.ViewModels
                 client = new SocketIOClient.SocketIO(ServerEndpoints.SocketUrl, new SocketIOOptions
                 {
                     AutoUpgrade = true,
-                    EIO = EngineIO.V4,
+                    EIO = 4,
                     Path = null,
                     Reconnection = false,
                     ConnectionTimeout = TimeSpan.FromSeconds(10),

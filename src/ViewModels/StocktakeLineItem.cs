@@ -1,5 +1,3 @@
-using Lorrovan.Commands;
-using Lorrovan.Models.Other;
 using System;
 using System.Data.Entity;
 using System.Security.Cryptography;

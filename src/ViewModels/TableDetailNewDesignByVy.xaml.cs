@@ -1,6 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.Services;
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;

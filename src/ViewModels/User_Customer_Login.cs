@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using Lorrovan.Properties;
 using Newtonsoft.Json;
 
 using System.Windows.Threading;

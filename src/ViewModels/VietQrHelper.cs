@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 
 using Microsoft.Win32;
-using MaterialDesignThemes.Wpf;
 using System.Windows;
 using Lorrovan;
 using Lorrovan.Models;

@@ -1,4 +1,3 @@
-using Lorrovan.Views;
 using System.Windows;
 using System.Windows.Input;
 

@@ -1,10 +1,5 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
-using Lorrovan.NewUI.CustomMessageBox;
-using Lorrovan.Proccessors;
-using LiveCharts.Defaults;
 using System.Windows;
 using System.Windows.Controls;
 

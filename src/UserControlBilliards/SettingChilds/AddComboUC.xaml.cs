@@ -1,7 +1,4 @@
-using Lorrovan.DeviceIntegrator_Class;
 using Lorrovan.Models;
-using Lorrovan.NewUI.CustomMessageBox;
-using Lorrovan.Proccessors;
 using Lorrovan.ViewModels.SettingChildViewModels;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,3 @@
-using Lorrovan.NewUI.CustomMessageBox;
-using Lorrovan.Proccessors;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,8 +1,4 @@
-using Lorrovan.CustomMessageBox_UC;
-using Lorrovan.DeviceIntegrator_Class;
 using Lorrovan.Helpers;
-using Lorrovan.NewUI.CustomMessageBox;
-using Lorrovan.Proccessors;
 using System.Windows.Controls;
 
 namespace Lorrovan.UserControlBilliards.SettingChilds

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.Data.SqlServerCe;
 using System.Drawing;
 using System.IO;
 using System.Linq;

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
-using Lorrovan.ViewModels.StandardViewModels;
 using Lorrovan.ViewModels.CustomerChildViewModels;
 namespace Lorrovan.ViewModels.CustomerChildViewModels
 {

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using Brushes = System.Windows.Media.Brushes;
-using MaterialDesignThemes.Wpf;
 using System.Collections.ObjectModel;
 
 namespace Lorrovan.ViewModels.ManagerChildViewModels

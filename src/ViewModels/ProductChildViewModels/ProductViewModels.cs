@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using OfficeOpenXml;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Data.SqlServerCe;
 using System.Runtime.ConstrainedExecution;
 using System.Windows;
 

@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using Lorrovan.Views.Setting.SettingChildView;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

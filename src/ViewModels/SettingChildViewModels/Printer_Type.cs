@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Data.Common;
 using System.Net.NetworkInformation;

@@ -3,19 +3,6 @@
 // This file must be empty (and deleted) before the work is finished.
 namespace Lorrovan.Models
 {
-    public class Table_Detail_Prices { }
-    public class User { }
-    public class Unit_Product { }
-    public class Training_Cards { }
-    public class UserRole { }
-    public class User_Check_Errors { }
-    public class Training_Card_Times { }
-    public class Voucher { }
-    public class User_Check_Times { }
-    public class Table_Transfer_History { }
-    public class Game_Transfer_History { }
-    public class Zone { }
-    public class Transform_Shifts { }
     public static class SerialWireless { }
 }
 namespace Lorrovan

@@ -75,5 +75,18 @@ namespace Lorrovan.Models
         public virtual DbSet<User> Users { get; set; }
         public virtual DbSet<Voucher> Vouchers { get; set; }
         public virtual DbSet<Zone> Zones { get; set; }
+        public virtual DbSet<Invoice> Invoices { get; set; }
+        public virtual DbSet<Invoices_Details> Invoices_Details { get; set; }
+        public virtual DbSet<Discount_Historys> Discount_Historys { get; set; }
+        public virtual DbSet<Exchange_Histories> Exchange_Histories { get; set; }
+        public virtual DbSet<Game_Transfer_History> Game_Transfer_History { get; set; }
+        public virtual DbSet<Product_Orders> Product_Orders { get; set; }
+        public virtual DbSet<Product> Products { get; set; }
+        public virtual DbSet<Stock_Orders> Stock_Orders { get; set; }
+        public virtual DbSet<Usage_Stock_Orders> Usage_Stock_Orders { get; set; }
+        public virtual DbSet<Informations_Accumulate> Informations_Accumulate { get; set; }
+        public virtual DbSet<Informations_Games> Informations_Games { get; set; }
+        public virtual DbSet<Informations_Products> Informations_Products { get; set; }
+        public virtual DbSet<Price_Management> Price_Management { get; set; }
     }
 }

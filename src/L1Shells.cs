@@ -36,8 +36,6 @@ namespace Lorrovan.Webs
 }
 namespace Lorrovan.ViewModels
 {
-    public class ExportResult { }
-    public enum StockPermission { }
     public interface IEventDiscountStrategy { }
     public class InvoiceItem { }
     public enum NotificationType { }

@@ -26,9 +26,6 @@ namespace Lorrovan.Helpers
                                   string filePath,
                                   Club_Info clubInfo = null)
         {
-            // EPPlus refuses to create a package until a license context is set, so this must run
-            // before the ExcelPackage is constructed.
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
 
             using (var package = new ExcelPackage())
             {

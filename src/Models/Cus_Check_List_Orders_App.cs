@@ -18,5 +18,10 @@ namespace Lorrovan.Models
         public int Category_Id { get; set; }
         public string Category_Name { get; set; }
         public int Area { get; set; }
+        public int Id { get; set; }
+        public int Id_Export { get; set; }
+        public string Ingredient_Name { get; set; }
+        public double Warehouse { get; set; }
+        public string import_from { get; set; }
     }
 }

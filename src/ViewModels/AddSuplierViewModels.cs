@@ -85,7 +85,7 @@ namespace Lorrovan.ViewModels
                     Supplier_Address = Supplier_Address,
                     Suppiler_Note = Supplier_Note,
                     Active = 1,
-                    Created_Date = Clock_Service.PreciseClockService.Instance.CurrentTime.DateTime
+                    Created_Date = PreciseClockService.Instance.CurrentTime.DateTime
                 };
                 DataProvider.Ins.Data.Suppliers.Add(suppiler);
                 DataProvider.Ins.Data.SaveChanges();

@@ -361,9 +361,6 @@ namespace Lorrovan.ViewModels
 
                     string fileName = sfd.FileName;
 
-                    // EPPlus requires the license context to be set before any ExcelPackage is
-                    // constructed, otherwise the constructor throws.
-                    OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
 
                     using (var excelPackage = new OfficeOpenXml.ExcelPackage())
                     {

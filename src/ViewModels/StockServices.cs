@@ -19,6 +19,14 @@ namespace Lorrovan.ViewModels
         public object Data { get; set; }
     }
 
+    /// <summary>Quyền kho của tài khoản web, đọc từ tên quyền (Giám Đốc / Kế Toán).</summary>
+    public enum StockPermission
+    {
+        None,
+        Director,
+        Accountant
+    }
+
     /// <summary>
     /// Pure math for quantity conversion and permission detection. No database reads.
     /// </summary>

@@ -39,10 +39,17 @@ namespace Lorrovan.ViewModels
         public int Total_Over { get; set; }
     }
 
+    /// <summary>Loại dòng kiểm kho (Stocktake_Details.Item_Type).</summary>
+    public static class StockItemType
+    {
+        public const byte Product = 1;
+        public const byte Ingredient = 2;
+    }
+
     public class StocktakeLineDto
     {
         public int Id { get; set; }
-        public int Item_Type { get; set; }            // 0 = Hàng bán, 1 = Nguyên liệu
+        public int Item_Type { get; set; }            // 1 = Hàng bán, 2 = Nguyên liệu (StockItemType)
         public int? Id_Product { get; set; }
         public int? Id_Ingredient { get; set; }
         public string Item_Name { get; set; }

@@ -1526,8 +1526,6 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
         {
             ImportResult result = new ImportResult();
 
-            // EPPlus requires a license context to be set before a package is opened.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             try
             {
@@ -1796,8 +1794,6 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
         /// </summary>
         private void CreateImportTemplate(string filePath)
         {
-            // ✅ SET LICENSE TYPE FIRST
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using (var package = new ExcelPackage())
             {

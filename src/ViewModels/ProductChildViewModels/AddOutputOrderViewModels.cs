@@ -1138,11 +1138,10 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
         /// nothing reaches the database unless at least one row succeeded. Row problems become
         /// warnings or errors in the result instead of exceptions.
         /// </summary>
-        private ExportResult ImportFromExcel(string filePath, int? idStaff, string staffName)
+        private ImportResult ImportFromExcel(string filePath, int? idStaff, string staffName)
         {
-            var result = new ExportResult();
+            var result = new ImportResult();
 
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             try
             {
@@ -1391,7 +1390,6 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
         /// </summary>
         private void CreateExportTemplate(string filePath)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             using (var package = new ExcelPackage())
             {
@@ -1680,7 +1678,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
         /// <summary>
         /// Reason and Inventory are optional, and the other four columns must all be present.
         /// </summary>
-        private bool ValidateColumns(Dictionary<string, int> indexes, ExportResult result)
+        private bool ValidateColumns(Dictionary<string, int> indexes, ImportResult result)
         {
             var requiredCols = new[] { "Product", "Type", "Unit", "Quantity" };
             var missingCols = requiredCols.Where(c => !indexes.ContainsKey(c)).ToList();
@@ -1698,7 +1696,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
         /// when there are errors, information when something was imported, and an error when
         /// nothing was imported.
         /// </summary>
-        private void ShowExportResult(ExportResult result)
+        private void ShowExportResult(ImportResult result)
         {
             var message = new System.Text.StringBuilder();
             message.AppendLine("📊 KẾT QUẢ IMPORT XUẤT KHO");

@@ -10,11 +10,18 @@ namespace Lorrovan
     public partial class AddIngredients : Window
     {
         /// <summary>
-        /// Only the XAML is loaded here. Any data or DataContext has to come from elsewhere.
+        /// The caller sets Id_Product on the view model before ShowDialog; the recipe is loaded
+        /// when the window has loaded.
         /// </summary>
         public AddIngredients()
         {
             InitializeComponent();
+            this.DataContext = new ViewModels.AddIngredientsViewModels();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.AddIngredientsViewModels)?.WindowLoaded?.Execute(this);
         }
     }
 

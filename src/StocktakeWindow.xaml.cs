@@ -9,6 +9,12 @@ namespace Lorrovan
         public StocktakeWindow()
         {
             InitializeComponent();
+            this.DataContext = new StocktakeViewModels();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as StocktakeViewModels)?.WindowLoaded?.Execute(this);
         }
     }
 }

@@ -19,6 +19,12 @@ namespace Lorrovan.UserControlBilliards
         public MenuUC()
         {
             InitializeComponent();
+            this.DataContext = new ViewModels.MenuViewModels();
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.MenuViewModels)?.WindowLoaded?.Execute(this);
         }
 
         private void Storyboard_Completed(object sender, EventArgs e)

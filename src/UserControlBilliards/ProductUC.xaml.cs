@@ -25,6 +25,11 @@ namespace Lorrovan.UserControlBilliards
             this.DataContext = new ViewModels.ProductViewModels();
         }
 
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.ProductViewModels)?.WindowLoaded?.Execute(this);
+        }
+
         /// <summary>
         /// Shows the content once the loading animation ends; the progress circle stays Hidden,
         /// keeping its space.

@@ -1,0 +1,172 @@
+using System;
+using System.Linq;
+using Lorrovan.Models;
+using Lorrovan.ViewModels;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Lorrovan.Tests
+{
+    /// <summary>
+    /// Menu and stock rules through the socket handlers (MenuManageService, SupplierInputService,
+    /// StocktakeService), which the WPF pages and the phone side share. Each test uses its own
+    /// names so they can share one database file.
+    /// </summary>
+    public class MenuTests
+    {
+        private const string Director = "Giám Đốc";
+
+        private static string J(object o) => JsonConvert.SerializeObject(o);
+
+        private static Product_Categorys NewProduct(BilliardsDatabaseEntities db, string name, int quantity)
+        {
+            var p = new Product_Categorys { Vn_Product_Name = name, Kr_Product_Name = name, Quantity = quantity, Created_Date = DateTime.Now };
+            db.Product_Categorys.Add(p);
+            db.SaveChanges();
+            return p;
+        }
+
+        [Fact]
+        public void Input_order_raises_product_stock()
+        {
+            int id;
+            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, "Nuoc Suoi Test In", 3).Id;
+
+            SupplierInputService.Execute("input_order_add", J(new InputOrderRequest
+            {
+                Suppier_Name = "NCC Test", Product_Name = "Nuoc Suoi Test In", Unit_Product = "Chai",
+                Product_Quantity = 12, Price_Unit = 5000, Price_Order = 60000
+            }), "admin", Director);
+
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                Assert.Equal(15, db.Product_Categorys.Single(p => p.Id == id).Quantity);
+                Assert.Equal(1, db.Input_Orders.Count(o => o.Id_Product == id && o.Product_Quantity == 12));
+            }
+        }
+
+        [Fact]
+        public void Stock_handlers_refuse_accounts_without_stock_permission()
+        {
+            var r = SupplierInputService.Execute("input_order_add", J(new InputOrderRequest
+            {
+                Suppier_Name = "NCC", Product_Name = "X", Unit_Product = "Chai", Product_Quantity = 1
+            }), "staff", "Thu Ngân");
+            Assert.False(r.Status);
+            Assert.False(MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "Lon" }), "Phó Giám Đốc").Status);
+        }
+
+        [Fact]
+        public void Menu_handlers_add_edit_delete_unit_category_product_ingredient()
+        {
+            MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "ThungTest" }), Director);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var unit = db.Unit_Product.Single(u => u.Unit_Name == "ThungTest");
+                MenuManageService.Execute("unit_edit", J(new UnitRequest { Id = unit.Id, Unit_Name = "ThungTest2" }), Director);
+            }
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var unit = db.Unit_Product.Single(u => u.Unit_Name == "ThungTest2");
+                MenuManageService.Execute("unit_delete", J(new UnitRequest { Id = unit.Id }), Director);
+                Assert.False(new BilliardsDatabaseEntities().Unit_Product.Any(u => u.Unit_Name.StartsWith("ThungTest")));
+            }
+
+            MenuManageService.Execute("category_add", J(new CategoryRequest { Vn_Category_Name = "DM Test", Kr_Category_Name = "DM Test" }), Director);
+            int catId = new BilliardsDatabaseEntities().Menu_Categorys.Single(c => c.Vn_Category_Name == "DM Test").Id;
+            MenuManageService.Execute("category_edit", J(new CategoryRequest { Id = catId, Vn_Category_Name = "DM Test 2", Kr_Category_Name = "DM Test 2" }), Director);
+            Assert.Equal("DM Test 2", new BilliardsDatabaseEntities().Menu_Categorys.Single(c => c.Id == catId).Vn_Category_Name);
+
+            MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "LyTest" }), Director);
+            MenuManageService.Execute("menu_add", J(new MenuProductRequest { Vn_Product_Name = "Mon Test", Kr_Product_Name = "Mon Test", Id_Category = catId, Unit_Product = "LyTest", Price_Ouput = 20000, Active = 1 }), Director);
+            int prodId = new BilliardsDatabaseEntities().Product_Categorys.Single(p => p.Vn_Product_Name == "Mon Test").Id;
+            MenuManageService.Execute("menu_edit", J(new MenuProductRequest { Id = prodId, Vn_Product_Name = "Mon Test", Kr_Product_Name = "Mon Test", Id_Category = catId, Unit_Product = "LyTest", Price_Ouput = 25000, Active = 1 }), Director);
+            Assert.Equal(25000, new BilliardsDatabaseEntities().Product_Categorys.Single(p => p.Id == prodId).Price_Ouput);
+            MenuManageService.Execute("menu_delete", J(new MenuProductRequest { Id = prodId }), Director);
+            Assert.False(new BilliardsDatabaseEntities().Product_Categorys.Any(p => p.Id == prodId));
+
+            int unitId = new BilliardsDatabaseEntities().Unit_Product.Single(u => u.Unit_Name == "LyTest").Id;
+            MenuManageService.Execute("ingredient_add", J(new IngredientRequest { Name_Ingredient = "NVL Test", Id_Unit_Ingredient = unitId, Id_Unit_Charge = unitId, Quantity_Charge = 1, Current_Quantity = 5 }), Director);
+            int ingId = new BilliardsDatabaseEntities().Ingredients.Single(i => i.Name_Ingredient == "NVL Test").Id;
+            MenuManageService.Execute("ingredient_edit", J(new IngredientRequest { Id = ingId, Name_Ingredient = "NVL Test 2", Id_Unit_Ingredient = unitId, Id_Unit_Charge = unitId, Quantity_Charge = 1, Current_Quantity = 5 }), Director);
+            Assert.Equal("NVL Test 2", new BilliardsDatabaseEntities().Ingredients.Single(i => i.Id == ingId).Name_Ingredient);
+            MenuManageService.Execute("ingredient_delete", J(new IngredientRequest { Id = ingId }), Director);
+            Assert.False(new BilliardsDatabaseEntities().Ingredients.Any(i => i.Id == ingId));
+
+            MenuManageService.Execute("category_delete", J(new CategoryRequest { Id = catId }), Director);
+            Assert.False(new BilliardsDatabaseEntities().Menu_Categorys.Any(c => c.Id == catId));
+        }
+
+        [Fact]
+        public void Stocktake_uses_recipe_for_sales_and_apply_sets_counted_quantities()
+        {
+            int prodId, ingId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                prodId = NewProduct(db, "Ca Phe Test Kho", 10).Id;
+                var ing = new Ingredient { Name_Ingredient = "Hat Ca Phe Test", Current_Quantity = 500 };
+                db.Ingredients.Add(ing);
+                db.SaveChanges();
+                ingId = ing.Id;
+                db.ProductIngredients.Add(new ProductIngredient { Id_Product = prodId, Id_Ingredient = ingId, Use_Quantity = 20, Created_Date = DateTime.Now, Edited_Date = DateTime.Now });
+                // Sold yesterday, inside the sheet's period.
+                db.Ouput_Orders.Add(new Ouput_Orders { Id_Product = prodId, Product_Name = "Ca Phe Test Kho", Product_Quantity = 3, Created_Date = DateTime.Now.AddDays(-1) });
+                db.SaveChanges();
+            }
+
+            var created = StocktakeService.Execute("stocktake_create", J(new StocktakeRequest { Start_Date = DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd") }), "admin", Director);
+            Assert.True(created.Status, created.Err_Content);
+            var sheet = (StocktakeSheetDetailDto)created.Data;
+            var ingLine = sheet.Lines.Single(l => l.Id_Ingredient == ingId);
+            Assert.Equal(60, ingLine.Sold, 3);   // 3 sold × 20 per cup
+            var prodLine = sheet.Lines.Single(l => l.Id_Product == prodId);
+
+            StocktakeService.Execute("stocktake_save", J(new StocktakeRequest
+            {
+                Id = sheet.Sheet.Id,
+                Lines = new System.Collections.Generic.List<StocktakeLineInput>
+                {
+                    new StocktakeLineInput { Id = prodLine.Id, Actual = 7 },
+                    new StocktakeLineInput { Id = ingLine.Id, Actual = 420.5 }
+                }
+            }), "admin", Director);
+            var applied = StocktakeService.Execute("stocktake_apply", J(new StocktakeRequest { Id = sheet.Sheet.Id, Confirm = true }), "admin", Director);
+            Assert.True(applied.Status, applied.Err_Content);
+
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                Assert.Equal(7, db.Product_Categorys.Single(p => p.Id == prodId).Quantity);
+                Assert.Equal(420.5, db.Ingredients.Single(i => i.Id == ingId).Current_Quantity);
+            }
+        }
+
+        [Fact]
+        public void Input_order_excel_export_reads_back_through_the_import()
+        {
+            int id;
+            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, "Bia Test Excel", 0).Id;
+            var orders = new System.Collections.ObjectModel.ObservableCollection<Input_Orders>
+            {
+                new Input_Orders { Id_Product = id, Product_Name = "Bia Test Excel", Suppier_Name = "NCC Excel", Unit_Product = "Lon", Product_Quantity = 24, Price_Unit = 8000, Price_Order = 192000, Paid_Or_No = 1, Created_Date = DateTime.Now }
+            };
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "menu-input-" + Guid.NewGuid() + ".xlsx");
+            Lorrovan.ViewModels.Helpers.InputOrderExcelExporter.ExportToExcel(orders, DateTime.Today, DateTime.Today.AddDays(1), file, new Club_Info { Club_Name = "CLB" }, null);
+
+            // The import is the input-order page's own (private) reader.
+            var vmType = typeof(StockResult).Assembly
+                .GetType("Lorrovan.ViewModels.ProductChildViewModels.AddInputOrderViewModels");
+            var vm = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(vmType);
+            object result = vmType.GetMethod("ImportFromExcel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(vm, new object[] { file, null, "Test" });
+
+            Assert.Equal(1, (int)result.GetType().GetProperty("SuccessCount").GetValue(result));
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                Assert.Equal(24, db.Product_Categorys.Single(p => p.Id == id).Quantity);
+                var read = db.Input_Orders.Single(o => o.Id_Product == id);
+                Assert.Equal(8000, read.Price_Unit);
+                Assert.Equal((byte)1, read.Paid_Or_No);
+            }
+        }
+    }
+}

@@ -14,5 +14,9 @@ namespace Lorrovan
             // state.
             this.DataContext = new AddDetailComboViewModels();
         }
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddDetailComboViewModels)DataContext).WindowLoaded.Execute(this);
+        }
     }
 }

@@ -14,5 +14,9 @@ namespace Lorrovan
             // Each window gets a new view model, and nothing is shared with other open windows.
             this.DataContext = new AddDetailTimeTrainingCardViewModels();
         }
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddDetailTimeTrainingCardViewModels)DataContext).WindowLoaded.Execute(this);
+        }
     }
 }

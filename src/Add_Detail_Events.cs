@@ -21,5 +21,9 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddDetailEventViewModles)DataContext).WindowLoaded.Execute(this);
+        }
     }
 }

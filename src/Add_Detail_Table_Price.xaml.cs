@@ -14,6 +14,10 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddDetailTablePriceWinDowViewModels)DataContext).WindowLoaded.Execute(this);
+        }
 
 
     }

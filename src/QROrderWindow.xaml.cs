@@ -24,5 +24,9 @@ namespace Lorrovan
             // over between windows.
             this.DataContext = new Lorrovan.ViewModels.QROrderViewModels(); // gán ViewModel
         }
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((QROrderViewModels)DataContext).WindowLoaded.Execute(this);
+        }
     }
 }

@@ -19,6 +19,10 @@ namespace Lorrovan.UserControlBilliards
         {
             InitializeComponent();
         }
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((Lorrovan.ViewModels.SettingViewModels)DataContext).WindowLoaded.Execute(this);
+        }
         /// <summary>
         /// At the end of the loading animation the progress circle is hidden without collapsing and
         /// the settings content is shown.

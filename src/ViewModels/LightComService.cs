@@ -121,7 +121,7 @@ namespace Lorrovan.ViewModels
             {
                 Status = true,
                 Err_Content = "",
-                Data = new bx<List<LightComDto>, List<string>>(devices, ports)
+                Data = new { Devices = devices, Ports = ports }
             };
         }
 

@@ -1,3 +1,4 @@
+using Lorrovan.ViewModels.SettingChildViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -10,11 +11,15 @@ namespace Lorrovan.UserControlBilliards.SettingChilds
     public partial class AddCardsUC : UserControl
     {
         /// <summary>
-        /// No DataContext is set here; bindings rely on the parent's DataContext.
+        /// The DataContext is set in the XAML.
         /// </summary>
         public AddCardsUC()
         {
             InitializeComponent();
+        }
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddCardViewModels)DataContext).WindowLoaded.Execute(this);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Lorrovan.ViewModels.SettingChildViewModels;
 using Lorrovan.Helpers;
 using Lorrovan.Models;
 using System.Windows;
@@ -8,11 +9,15 @@ namespace Lorrovan.UserControlBilliards.SettingChilds
     public partial class AddCom : UserControl
     {
         /// <summary>
-        /// No DataContext is set here; bindings rely on the parent's DataContext.
+        /// The DataContext is set in the XAML.
         /// </summary>
         public AddCom()
         {
             InitializeComponent();
+        }
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddComViewModels)DataContext).WindowLoaded.Execute(this);
         }
     }
 }

@@ -17,5 +17,9 @@ namespace Lorrovan.UserControlBilliards.SettingChilds
             // instances.
             this.DataContext = new AddComboViewModels();
         }
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddComboViewModels)DataContext).WindowLoaded.Execute(this);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Lorrovan.ViewModels.SettingChildViewModels;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -10,11 +11,15 @@ namespace Lorrovan.UserControlBilliards.SettingChilds
     {
 
         /// <summary>
-        /// DataContext comes from the host because none is set here.
+        /// The DataContext is set in the XAML.
         /// </summary>
         public AddEventUC()
         {
             InitializeComponent();
+        }
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddEventViewModels)DataContext).WindowLoaded.Execute(this);
         }
     }
 }

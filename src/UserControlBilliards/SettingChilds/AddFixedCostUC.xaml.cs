@@ -1,3 +1,5 @@
+using Lorrovan.ViewModels.SettingChildViewModels;
+using System.Windows;
 using Lorrovan.Helpers;
 using System.Windows.Controls;
 
@@ -9,11 +11,15 @@ namespace Lorrovan.UserControlBilliards.SettingChilds
     public partial class AddFixedCostUC : UserControl
     {
         /// <summary>
-        /// No DataContext is set here; it is inherited from the settings screen that hosts it.
+        /// The DataContext is set in the XAML.
         /// </summary>
         public AddFixedCostUC()
         {
             InitializeComponent();
+        }
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((AddFixedCostViewModels)DataContext).WindowLoaded.Execute(this);
         }
     }
 }

@@ -14,5 +14,10 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CheckOutViewModels).WindowLoaded.Execute(this);
+        }
     }
 }

@@ -15,5 +15,10 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as DetailOrderWindowViewModels).WindowLoaded.Execute(this);
+        }
     }
 }

@@ -25,7 +25,6 @@ namespace Lorrovan
 namespace Lorrovan.CustomControls { public class Tables { } }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
-namespace Lorrovan.UserControlBilliards { public partial class NewOrderUC : System.Windows.Controls.UserControl { } }
 namespace Lorrovan.Webs
 {
     public class CategoryResponse { }

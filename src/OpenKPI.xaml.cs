@@ -16,5 +16,10 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as OpenKPIViewModels).WindowLoaded.Execute(this);
+        }
     }
 }

@@ -67,6 +67,11 @@ namespace Lorrovan.UserControlBilliards
 
         }
 
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.OrderViewModels).WindowLoaded.Execute(this);
+        }
+
         private void Storyboard_Completed(object sender, EventArgs e)
         {
             DeterminateCircularProgress.Visibility = Visibility.Hidden;

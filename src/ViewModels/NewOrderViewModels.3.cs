@@ -425,7 +425,7 @@ namespace Lorrovan.ViewModels
                 filePath = dialog.FileName;
                 // EPPlus needs a license context set before any package is created. Otherwise the
                 // first ExcelPackage constructor throws.
-                ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
+                // ExcelPackage.LicenseContext = LicenseContext.NonCommercial; (EPPlus 4.5 has no licence context)
 
                 // Progress Window đơn giản
                 var progressWindow = new Window
@@ -539,7 +539,7 @@ namespace Lorrovan.ViewModels
                     return;
                 }
 
-                ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
+                // ExcelPackage.LicenseContext = LicenseContext.NonCommercial; (EPPlus 4.5 has no licence context)
 
                 // ✅ Progress Window với Progress Bar
                 var progressWindow = new Window
@@ -686,7 +686,7 @@ namespace Lorrovan.ViewModels
                 }
                 else
                 {
-                    OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.NonCommercial;
+                    // OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.NonCommercial; (EPPlus 4.5 has no licence context)
                     try
                     {
                         using (OfficeOpenXml.ExcelPackage package = new OfficeOpenXml.ExcelPackage())

@@ -174,7 +174,7 @@ namespace Lorrovan.ViewModels
                 {
                     // EPPlus requires a license context to be set before any ExcelPackage is
                     // created.
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
+                    // ExcelPackage.LicenseContext = LicenseContext.Commercial; (EPPlus 4.5 has no licence context)
                     // The workbook is built on a separate thread. Start_Date, End_Date and the
                     // Selected_* properties are read from that thread while it runs.
                     Thread t1 = new Thread((ThreadStart)(() =>
@@ -1101,7 +1101,7 @@ namespace Lorrovan.ViewModels
 
                 else
                 {
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
+                    // ExcelPackage.LicenseContext = LicenseContext.Commercial; (EPPlus 4.5 has no licence context)
                     Thread t1 = new Thread((ThreadStart)(() =>
                     {
                         // The whole export is marshalled back to the UI thread, so reading
@@ -1466,7 +1466,7 @@ namespace Lorrovan.ViewModels
                 }
                 else
                 {
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
+                    // ExcelPackage.LicenseContext = LicenseContext.Commercial; (EPPlus 4.5 has no licence context)
                     // The workbook is built on a separate thread. Start_Date, End_Date and the
                     // Selected_* properties are read from that thread while it runs.
                     Thread t1 = new Thread((ThreadStart)(() =>

@@ -219,7 +219,7 @@ namespace Lorrovan.ViewModels
             string pattern = "", // Có thể bỏ trống, Nếu có sử dụng nhiều mẫu số hóa đơn
             string serial = "", // Có thể bỏ trống, Ký hiệu hóa đơn
             string paymentMethod = "TM",
-            int totalDiscountAmount = 0)
+            int totalDiscountAmount = 0, int promotion = 0)
         {
             try
             {
@@ -370,7 +370,7 @@ namespace Lorrovan.ViewModels
             string pattern = "",
             string serial = "",
             string paymentMethod = "TM",
-            int totalDiscountAmount = 0)
+            int totalDiscountAmount = 0, int promotion = 0)
         {
             try
             {

@@ -253,7 +253,7 @@ namespace Lorrovan.ViewModels
                     pattern: config.Pattern,
                     pageSize: 50,
                     page: 1,
-                    source: 0
+                    option: 0
                 );
 
                 // An empty but non-null list still counts as success and shows "0" invoices.

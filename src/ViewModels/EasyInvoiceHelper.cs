@@ -352,14 +352,13 @@ namespace Lorrovan.ViewModels
                         customerEmail: "",
                         customerAddress: customerAddress,
                         customerPhone: customerPhone,
-                        customerCode: "",
+                        customerTaxCode: "",
                         items: items,
-                        totalBeforeTax: invoiceTotalBeforeTax,
-                        totalTax: invoiceTotalTax,
+                        totalAmount: invoiceTotalBeforeTax,
+                        taxAmount: invoiceTotalTax,
                         pattern: _config.Pattern ?? "", // Lấy từ config
                         serial: _config.Serial ?? "", // Lấy từ config
-                        paymentMethod: "TM", // Tiền mặt
-                        exchangeRate: 0
+                        paymentMethod: "TM" // Tiền mặt
                     );
 
                     if (response.Success)
@@ -712,9 +711,9 @@ namespace Lorrovan.ViewModels
                     fromDate: fromDate,
                     toDate: toDate,
                     pattern: _config.Pattern ?? "",
-                    pageIndex: 1,
+                    page: 1,
                     pageSize: 100,
-                    status: 0 // Hóa đơn gốc
+                    option: 0
                 );
 
                 // A failed call or a missing list returns an empty list, so callers cannot tell an
@@ -758,9 +757,9 @@ namespace Lorrovan.ViewModels
                     fromDate: fromDate,
                     toDate: toDate,
                     pattern: _config.Pattern ?? "",
-                    pageIndex: 1,
+                    page: 1,
                     pageSize: 10,
-                    status: 0
+                    option: 0
                 );
 
                 if (response.Success)

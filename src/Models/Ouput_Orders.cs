@@ -148,6 +148,19 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Product_Price");
             }
         }
+        private int? _Payment_Money;
+        public int? Payment_Money
+        {
+            get
+            {
+                return _Payment_Money;
+            }
+            set
+            {
+                _Payment_Money = value;
+                OnPropertyChanged("Payment_Money");
+            }
+        }
         public DateTime? Paid_Date
         {
             get

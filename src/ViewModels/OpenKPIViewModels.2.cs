@@ -338,7 +338,7 @@ namespace Lorrovan.ViewModels
                                 long totalProductQty = 0;
 
                                 // Preload maps
-                                var returnProducts2 = Get_Return_Products_By_Date(Start_Date, End_Date);
+                                Get_Return_Products_By_Date(Start_Date, End_Date); var returnProducts2 = List_Cus_Return_Product.Select(c => c.ReturnProduct).ToList();
                                 var returnTableIds2 = returnProducts2.Where(o => o.Id_Table != null).Select(o => (int)o.Id_Table).Distinct().ToList();
                                 var tableMap2 = returnTableIds2.Any() ? db.Tables.Where(t => returnTableIds2.Contains(t.Id)).ToDictionary(t => t.Id) : new Dictionary<int, Models.Table>();
 
@@ -1626,7 +1626,7 @@ namespace Lorrovan.ViewModels
                                 }
 
                                 // Returns
-                                var returnProducts2 = Get_Return_Products_By_Date(Start_Date, End_Date);
+                                Get_Return_Products_By_Date(Start_Date, End_Date); var returnProducts2 = List_Cus_Return_Product.Select(c => c.ReturnProduct).ToList();
 
                                 // Preload maps
                                 var returnTableIds2 = returnProducts2.Where(o => o.Id_Table != null).Select(o => (int)o.Id_Table).Distinct().ToList();

@@ -29,7 +29,7 @@ namespace Lorrovan.ViewModels
     internal partial class OpenKPIViewModels: BaseViewModels
     {
         #region ExportExcel
-        public void ExportExcel()
+        public void ExportExcel(string filePath)
         {
             try
             {

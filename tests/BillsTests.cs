@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using EasyInvoiceService;
+using Lorrovan.Models;
+using Lorrovan.ViewModels;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Lorrovan.Tests
+{
+    // Bills, shift checkout, revenue and e-invoice (issue 5). Each test runs through the
+    // program's own code on the program's own database context.
+    public class BillsTests
+    {
+        private static readonly DateTime Day = new DateTime(2031, 3, 14);
+
+        [Fact]
+        public void Revenue_summary_adds_up_the_paid_bills_of_the_range_less_input_orders()
+        {
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Accumulates.Add(new Accumulate { Created_Date = Day.AddHours(10), Id_Game = "/:120000", Total_Price = 120000, Total_Game = 100000, Total_Product = 20000, Discount = 5000 });
+                db.Accumulates.Add(new Accumulate { Created_Date = Day.AddHours(15), Id_Game = "/:80000", Total_Price = 80000, Total_Game = 80000, A_Minus = 3000 });
+                db.Accumulates.Add(new Accumulate { Created_Date = Day.AddDays(3), Id_Game = "/:999", Total_Price = 999 });
+                db.Input_Orders.Add(new Input_Orders { Created_Date = Day.AddHours(11), Price_Order = 30000 });
+                db.SaveChanges();
+
+                var s = RevenueInsights.Summary(db, Day, Day.AddDays(1));
+
+                Assert.Equal(2, s.TotalInvoices);
+                Assert.Equal(200000 - 30000, s.TotalReceived);
+                Assert.Equal(180000, s.TotalGameMoney);
+                Assert.Equal(20000, s.TotalProductMoney);
+                Assert.Equal(5000 + 3000, s.TotalDiscountGames);
+            }
+        }
+
+        [Fact]
+        public void Shift_list_gives_each_handover_of_the_range_with_its_money_and_refuses_other_roles()
+        {
+            var shiftDay = Day.AddDays(10);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.CheckOut_Historys.Add(new CheckOut_Historys { Created_Date = shiftDay.AddHours(14), Staff_Name = "A", Name_Staff_Transform = "B", Staff_Current_Money = 500000, Computer_Current_Money = 520000, Lost_Money = -20000, Excess_Money = 0 });
+                db.CheckOut_Historys.Add(new CheckOut_Historys { Created_Date = shiftDay.AddHours(22), Staff_Name = "B", Name_Staff_Transform = "C", Staff_Current_Money = 300000, Computer_Current_Money = 290000, Lost_Money = 0, Excess_Money = 10000 });
+                db.CheckOut_Historys.Add(new CheckOut_Historys { Created_Date = shiftDay.AddDays(5), Staff_Name = "X" });
+                db.SaveChanges();
+            }
+            string range = "{\"Start_Date\":\"" + shiftDay.ToString("yyyy-MM-dd") + "\",\"End_Date\":\"" + shiftDay.ToString("yyyy-MM-dd") + "\"}";
+
+            var ok = RevenueListService.Execute("revenue_shift_list", range, "Giám Đốc");
+            var refused = RevenueListService.Execute("revenue_shift_list", range, "Thu Ngân");
+
+            Assert.True(ok.Status, ok.Err_Content);
+            var data = JObject.FromObject(ok.Data);
+            Assert.Equal(2, (int)data["Total"]);
+            var items = data["Items"].ToList();
+            Assert.Equal("B", (string)items[0]["Staff_Name"]);      // newest first
+            Assert.Equal(10000, (int)items[0]["Excess_Money"]);
+            Assert.Equal(-20000, (int)items[1]["Lost_Money"]);
+            Assert.False(refused.Status);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task E_invoice_for_a_paid_bill_is_issued_and_found_by_its_key()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            using (var server = new EasyInvoiceServer(port, "shop", "secret", "0101234567"))
+            {
+                server.Start();
+                var game = new InvoiceGameInput { Ids = new List<int> { 1 }, TotalMinutes = 120, Gross = 100000, Vat = 8000, VatRate = 8 };
+                var items = InvoiceItemBuilder.Build(game, new List<InvoiceProductInput>(), 108000);
+                decimal total = items.Sum(i => (decimal)i.Total), tax = items.Sum(i => (decimal)i.VATAmount);
+                string ikey = "ACC00000001";
+
+                var client = new EasyInvoice(server.Url, "shop", "secret", "0101234567");
+                var issued = await client.CreateInvoiceFromOrderAsync(ikey, "Khách lẻ", "", "", "", "", items, total, tax);
+                var found = await client.GetInvoicesByIkeysAsync(new List<string> { ikey });
+                var wrongAccount = await new EasyInvoice(server.Url, "shop", "wrong", "0101234567").GetInvoicesByIkeysAsync(new List<string> { ikey });
+
+                Assert.True(issued.Success, issued.Message);
+                Assert.False(string.IsNullOrEmpty(issued.Data.KeyInvoiceNo[ikey]));
+                var invoice = Assert.Single(found.Data.Invoices);
+                Assert.Equal(2, invoice.InvoiceStatus);
+                Assert.Equal(total + tax, invoice.Amount);
+                Assert.False(wrongAccount.Success);
+            }
+        }
+    }
+}

@@ -38,11 +38,8 @@ namespace Lorrovan.ViewModels
 {
     public class ExportResult { }
     public enum StockPermission { }
-    public interface IEventDiscountStrategy { }
-    public class InvoiceItem { }
     public enum NotificationType { }
     public enum PageType { }
-    public enum PaymentType { }
     public class Type_Error_Bonus { }
     public class Type_Salary { }
     public class WebServerService { }

@@ -64,6 +64,8 @@ namespace Lorrovan
             InitializeComponent();
             // Each window gets a new view model, so the selection is not shared between windows.
             this.DataContext = new Lorrovan.ViewModels.PaymentMethodViewModels(); // gán ViewModel
+            // WindowLoaded đọc Id_Table và Total_Balance mà người gọi gán sau khi tạo cửa sổ
+            Loaded += (s, e) => (DataContext as Lorrovan.ViewModels.PaymentMethodViewModels).WindowLoaded.Execute(null);
         }
     }
 }

@@ -74,13 +74,13 @@ namespace Lorrovan.ViewModels
         }
 
         // ── TaxService: Tax & Fee sub-flow (helpers + apply) ──
-        private TaxAndFeeConfig GetTaxAndFeeConfig()
+        private Helpers.TaxAndFeeConfig GetTaxAndFeeConfig()
         {
             // SingleOrDefault throws if more than one Club_Info row exists. A missing row or
             // config gives zero rates.
             var clubInfo = Models.DataProvider.Ins.Data.Club_Info.SingleOrDefault();
             var config = ConfigManager.LoadConfig();
-            return new TaxAndFeeConfig
+            return new Helpers.TaxAndFeeConfig
             {
                 TaxGamePercent      = (int?)clubInfo?.Tax_Game ?? 0,
                 TaxProductPercent   = (int?)clubInfo?.Tax_Product ?? 0,
@@ -89,7 +89,7 @@ namespace Lorrovan.ViewModels
             };
         }
 
-        private void ApplyTaxAndFeeResult(TaxAndFeeResult result)
+        private void ApplyTaxAndFeeResult(Helpers.TaxAndFeeResult result)
         {
             Tax_Game = result.TaxGame;
             Tax_Product = result.TaxProduct;

@@ -93,7 +93,7 @@ namespace Lorrovan.ViewModels
                 // ═══════════════════════════════════════════════════════════════════
                 // B2: THUẾ & PHÍ
                 // ═══════════════════════════════════════════════════════════════════
-                TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
+                Helpers.TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
 
                 // ═══════════════════════════════════════════════════════════════════
                 // B3: ĐỊNH TUYẾN GIẢM GIÁ CẤP DÒNG
@@ -307,7 +307,7 @@ namespace Lorrovan.ViewModels
                     }
 
                     // ========== BƯỚC 2: ĐỊNH TUYẾN LẠI TỪ SỔ THẬT ==========
-                    TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
+                    Helpers.TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
 
                     // Missing amounts on the saved record count as 0.
                     int discountGame = accumulate.Discount ?? 0;

@@ -199,7 +199,7 @@ namespace Lorrovan.ViewModels
             {
                 IsImageLoaded = false;
                 string qrLink = "";
-                int Total_Money = 0;
+                int Total_Money = Total_Balance;
                 if (string.IsNullOrEmpty(Link_Image))
                 {
 
@@ -248,5 +248,15 @@ namespace Lorrovan.ViewModels
             }
         }
 
+    }
+
+    /// <summary>
+    /// Hình thức thanh toán chọn trong cửa sổ PaymentMethodWindow
+    /// </summary>
+    public enum PaymentType
+    {
+        TienMat,
+        MaQRTinh,
+        MaQRDong
     }
 }

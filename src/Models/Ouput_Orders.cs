@@ -240,6 +240,8 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Status");
             }
         }
+        private int? _Output_Status;
+        public int? Output_Status { get { return _Output_Status; } set { _Output_Status = value; OnPropertyChanged("Output_Status"); } }
         public string Note
         {
             get

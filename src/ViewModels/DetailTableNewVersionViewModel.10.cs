@@ -350,7 +350,7 @@ namespace Lorrovan.ViewModels
                         config = ConfigManager.LoadConfig();
                         var now = PreciseClockService.Instance.CurrentTime.DateTime;
                         var eventForEmp = (config.eventForEmp ?? new List<EventForEmp>())
-                            .Where(e => e.startDate <= now && now <= e.endDate)
+                            .Where(e => e.eventStartDate <= now && now <= e.eventEndDate)
                             .OrderByDescending(e => e.eventCreatedDate)
                             .FirstOrDefault();
 
@@ -553,20 +553,16 @@ namespace Lorrovan.ViewModels
                                 string paymentMethod = (typePay == "Tiền Mặt") ? "TM/CK" : "TM/CK";
                                 // Tạo hóa đơn GỐP có ký
                                 await EasyInvoiceExample.ComprehensiveInvoiceCreation(
-                                    items: invoiceItemsTaskSign,
-                                    companyName: companyName,
-                                    taxCode: taxCode,
-                                    address: address,
-                                    phone: phone,
-                                    email: email,
-                                    withSign: false,
-                                    isNoIssue: false,
-                                    isDrafAndNoSign: false,
-                                    tax: 0,
-                                    service_Fee: 0,
+                                    listInvoice: invoiceItemsTaskSign,
+                                    customerName: companyName,
+                                    customerTaxCode: taxCode,
+                                    customerAddress: address,
+                                    customerPhone: phone,
+                                    customerEmail: email,
+                                    isDraft: false,
                                     paymentMethod: paymentMethod,
-                                    discountPercent: discount_All,
-                                    accumulate: Items_Save
+                                    totalDiscountAmount: discount_All,
+                                    Acc_Item: Items_Save
                                 );
                             }
                         }
@@ -632,20 +628,16 @@ namespace Lorrovan.ViewModels
                                 }
                                 // Tạo hóa đơn GỐP nháp no sign
                                 await EasyInvoiceExample.ComprehensiveInvoiceCreation(
-                                    items: invoiceItemsTaskNoSign,
-                                    companyName: companyName,
-                                    taxCode: taxCode,
-                                    address: address,
-                                    phone: phone,
-                                    email: email,
-                                    withSign: true,
-                                    isNoIssue: false,
-                                    isDrafAndNoSign: false,
-                                    tax: 0,
-                                    service_Fee: 0,
+                                    listInvoice: invoiceItemsTaskNoSign,
+                                    customerName: companyName,
+                                    customerTaxCode: taxCode,
+                                    customerAddress: address,
+                                    customerPhone: phone,
+                                    customerEmail: email,
+                                    isDraft: true,
                                     paymentMethod: "TM/CK",
-                                    discountPercent: discount_All,
-                                    accumulate: Items_Save
+                                    totalDiscountAmount: discount_All,
+                                    Acc_Item: Items_Save
                                 );
                             }
                         }

@@ -11,7 +11,7 @@ namespace Lorrovan.ViewModels
 {
     public partial class DetailTableNewVersionViewModel : BaseViewModels
     {
-        public async Task<FlowDocument> CreateInvoiceDocumentAsync()
+        public async Task<FlowDocument> CreateBillDocumentAsync(string Printer_Name, string Id_No, string Type_Paid, string Note, int? Current_Point = null, int? Use_Point = null, int? Remaining_Point = null)
         {
             try
             {
@@ -133,8 +133,8 @@ namespace Lorrovan.ViewModels
                             config = ConfigManager.LoadConfig();
                             DateTime now = PreciseClockService.Instance.CurrentTime.DateTime;
                             // The staff offer is the most recently created one that is active now
-                            // and whose nameCustomer contains the staff member's real name.
-                            var checkEventName = (config.eventForEmp ?? new List<EventForEmp>()).Where(e => e.nameCustomer.Contains(Selected_Staff_Item.Real_Name) && e.eventStartDate <= now && e.eventEndDate >= now).OrderByDescending(e => e.eventCreatedDate).FirstOrDefault();
+                            // (one offer for every staff member, as at checkout).
+                            var checkEventName = (config.eventForEmp ?? new List<EventForEmp>()).Where(e => e.eventStartDate <= now && e.eventEndDate >= now).OrderByDescending(e => e.eventCreatedDate).FirstOrDefault();
                             // The fixed " - NV : " part means this text is never empty, even when
                             // no offer is found.
                             var staffEventDisplay = checkEventName?.eventName + " - NV : " + Selected_Staff_Item.Real_Name;
@@ -698,7 +698,7 @@ namespace Lorrovan.ViewModels
                         var Amount_Money = this.Total_Money; var BankingAccount_Id = listBankingAccount[0].accId;
                         var BankingAccount_AccountNum = listBankingAccount[0].accountNum;
                         // The transfer note combines the bill number with the trimmed table name.
-                        var BankingAccount_Describe = $"CK LORROVAN{this.Id_No} {tableDisplay}";
+                        var BankingAccount_Describe = $"CK LORROVAN{Id_No} {tableDisplay}";
                         var BankingAccount_AccountName = listBankingAccount[0].accountName;
                         
                         try

@@ -891,7 +891,6 @@ namespace Lorrovan.ViewModels
                     // The checkout window opens only from the success callback, so it never opens
                     // without a login. This path asks for module 6 and the path without printing
                     // asks for module 11.
-                    LoginWindowVM.Open_Element_Affter_Login_Success = () =>
                     {
                         CheckOut checkOut = new CheckOut();
                         CheckOutViewModels CheckOutVM = checkOut.DataContext as CheckOutViewModels;
@@ -900,18 +899,20 @@ namespace Lorrovan.ViewModels
                         CheckOutVM.Game_Money = Game_Money;
                         CheckOutVM.Product_Money = Product_Money;
                         CheckOutVM.User_Introduce = User_Introduce;
-                        CheckOutVM.Selected_Staff = Selected_Staff_Suggestions;
+                        CheckOutVM.Selected_Staff = Selected_Staff_Item;
                         CheckOutVM.Discount = Discount;
                         CheckOutVM.Voucher_Selected = Selected_Voucher;
                         CheckOutVM.User_Selected_Item = Selected_User_Item;
                         CheckOutVM.Event_Discount_Selected_Item = Selected_Event_Discount_Item;
                         CheckOutVM.Total_Money = Total_Money;
-                        checkOut.ShowDialog();
-                        // Clears the selection after checkout so stale rows are not acted on
-                        // again.
-                        Selected_Game_Order_Item = null;
-                    };
+                        // The login window shows the checkout window itself after a successful
+                        // login (isWindow).
+                        LoginWindowVM.isWindow = true;
+                        LoginWindowVM.Open_Element_Affter_Login_Success = checkOut;
+                    }
                     UserLoginWindow.ShowDialog();
+                    // Clears the selection after checkout so stale rows are not acted on again.
+                    Selected_Game_Order_Item = null;
                     {
                         // Logic trả sản phẩm
                         string Ouput_List = "";
@@ -933,7 +934,7 @@ namespace Lorrovan.ViewModels
                                 }
                                 if (OutputOrder != null)
                                 {
-                                    Ouput_List += $"+ {Item.Product_Name}\n";
+                                    Ouput_List += $"+ {Item.Item_Name}\n";
                                 }
 
                             }
@@ -958,7 +959,7 @@ namespace Lorrovan.ViewModels
                                 }
 
                                 //============================================================//
-                                string Table_Name = DetailTableVM.DataGame.Table_Name;
+                                string Table_Name = DataProvider.Ins.Data.Tables.Where(c => c.Id == Id_Table).Select(c => c.Vn_Table_Name).FirstOrDefault();
                             }
                         }
                     }
@@ -994,7 +995,6 @@ namespace Lorrovan.ViewModels
                     LoginWindowViewModels LoginWindowVM = User_Login_Window.DataContext as LoginWindowViewModels;
                     LoginWindowVM.Module_Access = 11;
                     LoginWindowVM.isPrint = false;
-                    LoginWindowVM.Open_Element_Affter_Login_Success = () =>
                     {
                         CheckOut Check_Out_Window = new CheckOut();
                         CheckOutViewModels CheckOutVM = Check_Out_Window.DataContext as CheckOutViewModels;
@@ -1003,16 +1003,17 @@ namespace Lorrovan.ViewModels
                         CheckOutVM.Game_Money = Game_Money;
                         CheckOutVM.Product_Money = Product_Money;
                         CheckOutVM.User_Introduce = User_Introduce;
-                        CheckOutVM.Selected_Staff = Selected_Staff_Suggestions;
+                        CheckOutVM.Selected_Staff = Selected_Staff_Item;
                         CheckOutVM.Discount = Discount;
                         CheckOutVM.Voucher_Selected = Selected_Voucher;
                         CheckOutVM.User_Selected_Item = Selected_User_Item;
                         CheckOutVM.Event_Discount_Selected_Item = Selected_Event_Discount_Item;
                         CheckOutVM.Total_Money = Total_Money;
-                        Check_Out_Window.ShowDialog();
-                        Selected_Game_Order_Item = null;
-                    };
+                        LoginWindowVM.isWindow = true;
+                        LoginWindowVM.Open_Element_Affter_Login_Success = Check_Out_Window;
+                    }
                     User_Login_Window.ShowDialog();
+                    Selected_Game_Order_Item = null;
                     {
                         // Logic trả sản phẩm
                         string Ouput_List = "";
@@ -1032,12 +1033,12 @@ namespace Lorrovan.ViewModels
                                 {
                                     // Marks every selected product row as status 2, whatever its
                                     // previous status was.
-                                    entities.Ouput_Orders.Where(c => c.Id == Item.Id).Set(c => c.Output_Status = 2);
+                                    foreach (var Row in entities.Ouput_Orders.Where(c => c.Id == Item.Id)) Row.Output_Status = 2;
                                     entities.SaveChanges();
                                 }
                                 if (Output_Order != null)
                                 {
-                                    Ouput_List += $"+ {Item.Product_Name}\n";
+                                    Ouput_List += $"+ {Item.Item_Name}\n";
                                 }
 
                             }
@@ -1059,16 +1060,15 @@ namespace Lorrovan.ViewModels
                                     else Shop_Name_Get = "Billbbo - Quản lý Bida";
                                 }
                                 //============================================================//
-                                string Table_Name = DetailTableVM.DataGame.Table_Name;
+                                string Table_Name = DataProvider.Ins.Data.Tables.Where(c => c.Id == Id_Table).Select(c => c.Vn_Table_Name).FirstOrDefault();
                                 // A receipt is sent to every configured row that has a printer
                                 // name, whatever its role.
                                 var Printer_Name = Item.Reason_Name;
                                 if (!string.IsNullOrWhiteSpace(Printer_Name))
                                 {
                                     DateTime Current = PreciseClockService.Instance.CurrentTime.DateTime;
-                                    // Needs a logged-in user on the application; if there is none,
-                                    // this throws and the catch shows the error.
-                                    var staff = ((App)App.Current).LoginUser.Real_Name;
+                                    // The staff name is the one who logged in for this checkout.
+                                    var staff = LoginWindowVM.Id_Sale == null ? LoginWindowVM.Name_Login : LoginWindowVM.Name_Sale;
                                     var printDoc = CreateProductReceipt(Shop_Name_Get, Table_Name, Ouput_List, Current, staff);
                                     await SilentPrintHelper.PrintDocumentDirectlyAsync(printDoc, Printer_Name);
                                 }

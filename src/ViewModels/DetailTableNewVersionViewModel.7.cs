@@ -487,13 +487,9 @@ namespace Lorrovan.ViewModels
                         customerPhone,
                         customerEmail,
                         isDraft: isDraft,                     // false = ký bill (không phải draft)
-                        autoPublish: false,
-                        createInvoicePDF: false,
-                        paymentAmount: 0,             // paymentAmount = 0, để API tính từ sum items
-                        prepaidAmount: 0,             // prepaidAmount = 0, để API tính từ sum items
                         paymentMethod: paymentMethod,  // truyền phương thức thanh toán
-                        discountAmount: totalDiscountAmount,  // Tổng giảm giá = discount + discount_product
-                        accumulate: accumulate
+                        totalDiscountAmount: totalDiscountAmount,  // Tổng giảm giá = discount + discount_product
+                        Acc_Item: accumulate
                     );
 
                     // ========== BƯỚC 6: ĐẶT LẠI CUSTOMER_STATUS = 0 ==========

@@ -543,7 +543,7 @@ namespace Lorrovan.ViewModels
 
                     // Invoke returns the Task of the async lambda. Awaiting it waits until
                     // printing has finished on the UI thread.
-                    await Application.Current.Dispatcher.Invoke(async () => await Print_Image_Bill(Check_List_Printer, Printer_Cash, Printer_T3, Printer_T4, Copy_Number, Accmulate_Item, Type_Payment, Current_Point, Use_Point, Remaining_Point));
+                    await Application.Current.Dispatcher.Invoke(async () => await PrintAccumulateBillAsync(Accmulate_Item, Check_List_Printer, Type_Payment, Printer_Cash, Copy_Number, Printer_T3, Printer_T4, Current_Point, Use_Point, Remaining_Point));
 
                     decimal forDiscountTotal = Discount + Discount_Product;
                     skipSign = false;
@@ -613,20 +613,16 @@ namespace Lorrovan.ViewModels
                                 string forMethod = Type_Payment == "Tiền Mặt" ? "TM/CK" : "TM/CK";
 
                                 await EasyInvoiceExample.ComprehensiveInvoiceCreation(
-                                    invoiceDetails: invoiceItems,
-                                    buyerDisplayName: buyerName,
-                                    buyerTaxCode: buyerTaxCode,
-                                    buyerAddress: buyerAddress,
-                                    buyerPhoneNumber: buyerPhone,
-                                    buyerEmail: buyerEmail,
+                                    listInvoice: invoiceItems,
+                                    customerName: buyerName,
+                                    customerTaxCode: buyerTaxCode,
+                                    customerAddress: buyerAddress,
+                                    customerPhone: buyerPhone,
+                                    customerEmail: buyerEmail,
                                     isDraft: false,
-                                    isKeepTotal: false,
-                                    isPointPurchase: false,
-                                    usedPointsValue: 0m,
-                                    reducedCost: 0m,
-                                    forMethod: forMethod,
-                                    forDiscountTotal: forDiscountTotal,
-                                    accumulate: Accmulate_Item
+                                    paymentMethod: forMethod,
+                                    totalDiscountAmount: (int)forDiscountTotal,
+                                    Acc_Item: Accmulate_Item
                                 );
                             }
                         }
@@ -698,20 +694,16 @@ namespace Lorrovan.ViewModels
                                 }
 
                                 await EasyInvoiceExample.ComprehensiveInvoiceCreation(
-                                    invoiceDetails: drafInvoiceItems,
-                                    buyerDisplayName: buyerName,
-                                    buyerTaxCode: buyerTaxCode,
-                                    buyerAddress: buyerAddress,
-                                    buyerPhoneNumber: buyerPhone,
-                                    buyerEmail: buyerEmail,
+                                    listInvoice: drafInvoiceItems,
+                                    customerName: buyerName,
+                                    customerTaxCode: buyerTaxCode,
+                                    customerAddress: buyerAddress,
+                                    customerPhone: buyerPhone,
+                                    customerEmail: buyerEmail,
                                     isDraft: true,
-                                    isKeepTotal: false,
-                                    isPointPurchase: false,
-                                    usedPointsValue: 0m,
-                                    reducedCost: 0m,
-                                    forMethod: "TM/CK",
-                                    forDiscountTotal: forDiscountTotal,
-                                    accumulate: Accmulate_Item
+                                    paymentMethod: "TM/CK",
+                                    totalDiscountAmount: (int)forDiscountTotal,
+                                    Acc_Item: Accmulate_Item
                                 );
                             }
                         }

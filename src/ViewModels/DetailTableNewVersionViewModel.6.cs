@@ -669,6 +669,21 @@ namespace Lorrovan.ViewModels
                 }
             });
 
+            // Đổi giờ bắt đầu của game đang chọn (như ở chi tiết bàn cũ), rồi nạp lại bàn
+            Change_Start_Time_Command = new RelayCommand<object>((p) =>
+            {
+                if (Selected_Game_Order_Item == null || Selected_Game_Order_Item.Game_Order_Item == null)
+                    return false;
+                return true;
+            }, (p) =>
+            {
+                Change_Start_Time CST = new Change_Start_Time();
+                ChangeStartTimeViewModels CSVM = CST.DataContext as ChangeStartTimeViewModels;
+                CSVM.Id_Game = Selected_Game_Order_Item.Game_Order_Item.Id;
+                CST.ShowDialog();
+                Load_All_Record();
+            });
+
             WindowLoaded = new RelayCommand<object>(p =>
             {
                 // Captures the output list view only the first time; later loads keep the first

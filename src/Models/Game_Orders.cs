@@ -171,6 +171,10 @@ namespace Lorrovan.Models
                 OnPropertyChanged("IsFree");
             }
         }
+        private int _Step_Game;
+        public int Step_Game { get { return _Step_Game; } set { _Step_Game = value; OnPropertyChanged("Step_Game"); } }
+        private int? _Table_Last_Price;
+        public int? Table_Last_Price { get { return _Table_Last_Price; } set { _Table_Last_Price = value; OnPropertyChanged("Table_Last_Price"); } }
         public byte? Type_Paid
         {
             get { return _Type_Paid; }

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Lorrovan.Models;
+using Lorrovan.ViewModels;
+using Xunit;
+
+namespace Lorrovan.Tests
+{
+    public class PriceTests
+    {
+        // Band 18:00-22:00 at 2,000/min every day (2..8); 1,000/min outside it.
+        static List<Table_Detail_Prices> Evening() => new List<Table_Detail_Prices>
+        {
+            new Table_Detail_Prices { Id_Table = 1, Apply_Days = "2345678", Price = 2000,
+                Start_Time = new DateTime(2024, 1, 1, 18, 0, 0), End_Time = new DateTime(2024, 1, 1, 22, 0, 0) }
+        };
+
+        [Fact]
+        public void Game_price_splits_at_the_price_band()
+        {
+            var start = new DateTime(2024, 5, 6, 17, 30, 0);
+            int price = PriceCalculator.CalculateFinalPriceOptimized(start, start.AddHours(1), 0, 1, 1000, Evening());
+            Assert.Equal(30 * 1000 + 30 * 2000, price);
+        }
+
+        [Fact]
+        public void Paused_minutes_move_the_start_later()
+        {
+            var start = new DateTime(2024, 5, 6, 17, 30, 0);
+            int price = PriceCalculator.CalculateFinalPriceOptimized(start, start.AddHours(1), 10, 1, 1000, Evening());
+            Assert.Equal(20 * 1000 + 30 * 2000, price);
+        }
+
+        [Fact]
+        public void Transferred_game_prices_each_table_at_its_own_rate()
+        {
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var from = new Table { Vn_Table_Name = "A", Id_Table_Type = 901, Table_Price = 1000 };
+                var to = new Table { Vn_Table_Name = "B", Id_Table_Type = 902, Table_Price = 2000 };
+                db.Tables.Add(from); db.Tables.Add(to); db.SaveChanges();
+                var start = new DateTime(2024, 5, 6, 10, 0, 0);
+                var game = new Game_Orders { Id_Table = to.Id, Start_Time = start };
+                db.Game_Orders.Add(game); db.SaveChanges();
+
+                GamePriceCalculatorWithTransferHistory.SaveTransferHistory(game.Id, from.Id, to.Id, start.AddMinutes(30), 30, 30000);
+                int price = GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(game.Id, start.AddHours(1), 0, 902, 2000);
+
+                Assert.Equal(30 * 1000 + 30 * 2000, price);
+            }
+        }
+    }
+}

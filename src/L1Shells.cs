@@ -22,11 +22,8 @@ namespace Lorrovan.Webs
 }
 namespace Lorrovan.ViewModels
 {
-    public interface IEventDiscountStrategy { }
-    public class InvoiceItem { }
     public enum NotificationType { }
     public enum PageType { }
-    public enum PaymentType { }
     public class Type_Error_Bonus { }
     public class Type_Salary { }
     public class WebServerService { }

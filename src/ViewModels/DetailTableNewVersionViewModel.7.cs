@@ -93,7 +93,7 @@ namespace Lorrovan.ViewModels
                 // ═══════════════════════════════════════════════════════════════════
                 // B2: THUẾ & PHÍ
                 // ═══════════════════════════════════════════════════════════════════
-                TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
+                Helpers.TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
 
                 // ═══════════════════════════════════════════════════════════════════
                 // B3: ĐỊNH TUYẾN GIẢM GIÁ CẤP DÒNG
@@ -307,7 +307,7 @@ namespace Lorrovan.ViewModels
                     }
 
                     // ========== BƯỚC 2: ĐỊNH TUYẾN LẠI TỪ SỔ THẬT ==========
-                    TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
+                    Helpers.TaxAndFeeConfig taxConfig = GetTaxAndFeeConfig();
 
                     // Missing amounts on the saved record count as 0.
                     int discountGame = accumulate.Discount ?? 0;
@@ -487,13 +487,9 @@ namespace Lorrovan.ViewModels
                         customerPhone,
                         customerEmail,
                         isDraft: isDraft,                     // false = ký bill (không phải draft)
-                        autoPublish: false,
-                        createInvoicePDF: false,
-                        paymentAmount: 0,             // paymentAmount = 0, để API tính từ sum items
-                        prepaidAmount: 0,             // prepaidAmount = 0, để API tính từ sum items
                         paymentMethod: paymentMethod,  // truyền phương thức thanh toán
-                        discountAmount: totalDiscountAmount,  // Tổng giảm giá = discount + discount_product
-                        accumulate: accumulate
+                        totalDiscountAmount: totalDiscountAmount,  // Tổng giảm giá = discount + discount_product
+                        Acc_Item: accumulate
                     );
 
                     // ========== BƯỚC 6: ĐẶT LẠI CUSTOMER_STATUS = 0 ==========

@@ -69,5 +69,10 @@ namespace Lorrovan
 
         }
 
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as AddProductToGameViewModels)?.Windowloaded.Execute(this);
+        }
     }
 }

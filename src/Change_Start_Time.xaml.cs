@@ -13,5 +13,10 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.ChangeStartTimeViewModels)?.WindowLoaded.Execute(this);
+        }
     }
 }

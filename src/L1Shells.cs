@@ -16,7 +16,6 @@ namespace Lorrovan.Models
     public class Game_Transfer_History { }
     public class Zone { }
     public class Transform_Shifts { }
-    public static class SerialWireless { }
 }
 namespace Lorrovan
 {

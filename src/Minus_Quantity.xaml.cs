@@ -21,5 +21,10 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.MinusQuantityViewModels)?.WindowLoaded.Execute(this);
+        }
     }
 }

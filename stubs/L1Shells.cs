@@ -1,6 +1,5 @@
 // TEMPORARY: empty declarations of unserved packages' types that clear the declaration-level
 // build errors. Each owner moves a type into its own stand-in folder; this file goes at the end.
-namespace AutoUpdaterDotNET { public static class AutoUpdater { } public class UpdateInfoEventArgs { } }
 namespace LiveCharts { public class SeriesCollection { } public class ChartValues<T> { } }
 namespace LiveCharts.Defaults { public class DateTimePoint { } }
 namespace EmbedIO { public enum HttpVerbs { Get, Post } }

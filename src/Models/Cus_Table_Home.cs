@@ -1,3 +1,4 @@
+using System;
 using Lorrovan.ViewModels;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -293,6 +294,106 @@ namespace Lorrovan.Models
             {
                 _Current_Table = value;
                 OnPropertyChanged("Current_Table");
+            }
+        }
+        private string _Status;
+        public string Status
+        {
+            get => _Status;
+            set
+            {
+                _Status = value;
+                OnPropertyChanged("Status");
+            }
+        }
+        private string _Time_Start;
+        public string Time_Start
+        {
+            get => _Time_Start;
+            set
+            {
+                _Time_Start = value;
+                OnPropertyChanged("Time_Start");
+            }
+        }
+        private string _Time_End;
+        public string Time_End
+        {
+            get => _Time_End;
+            set
+            {
+                _Time_End = value;
+                OnPropertyChanged("Time_End");
+            }
+        }
+        private bool _IsCheckin;
+        public bool IsCheckin
+        {
+            get => _IsCheckin;
+            set
+            {
+                _IsCheckin = value;
+                OnPropertyChanged("IsCheckin");
+            }
+        }
+        private bool _Is_Working;
+        public bool Is_Working
+        {
+            get => _Is_Working;
+            set
+            {
+                _Is_Working = value;
+                OnPropertyChanged("Is_Working");
+            }
+        }
+        private DateTime? _Start_Time;
+        public DateTime? Start_Time
+        {
+            get => _Start_Time;
+            set
+            {
+                _Start_Time = value;
+                OnPropertyChanged("Start_Time");
+            }
+        }
+        private int _Order_Id;
+        public int Order_Id
+        {
+            get => _Order_Id;
+            set
+            {
+                _Order_Id = value;
+                OnPropertyChanged("Order_Id");
+            }
+        }
+        private bool _Order_Success;
+        public bool Order_Success
+        {
+            get => _Order_Success;
+            set
+            {
+                _Order_Success = value;
+                OnPropertyChanged("Order_Success");
+            }
+        }
+        private bool _isOpenDong;
+        public bool isOpenDong
+        {
+            get => _isOpenDong;
+            set
+            {
+                _isOpenDong = value;
+                OnPropertyChanged("isOpenDong");
+            }
+        }
+        private int _order_Success_Request;
+        public int order_Success_Request
+        {
+            get => _order_Success_Request;
+            set
+            {
+                _order_Success_Request = value;
+                OnPropertyChanged("order_Success_Request");
             }
         }
     }

@@ -180,5 +180,45 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Type_Paid");
             }
         }
+        private int? _isMC;
+        public int? isMC
+        {
+            get { return _isMC; }
+            set
+            {
+                _isMC = value;
+                OnPropertyChanged("isMC");
+            }
+        }
+        private string _Name;
+        public string Name
+        {
+            get { return _Name; }
+            set
+            {
+                _Name = value;
+                OnPropertyChanged("Name");
+            }
+        }
+        private int? _Staff_Id;
+        public int? Staff_Id
+        {
+            get { return _Staff_Id; }
+            set
+            {
+                _Staff_Id = value;
+                OnPropertyChanged("Staff_Id");
+            }
+        }
+        private bool? _Type_Order_Success;
+        public bool? Type_Order_Success
+        {
+            get { return _Type_Order_Success; }
+            set
+            {
+                _Type_Order_Success = value;
+                OnPropertyChanged("Type_Order_Success");
+            }
+        }
     }
 }

@@ -38,5 +38,10 @@ namespace Lorrovan.UserControlBilliards
             InitializeComponent();
             this.DataContext = ViewModels.HomePageMVVM2025.Instance;
         }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            ViewModels.HomePageMVVM2025.Instance.WindowLoaded.Execute(this);
+        }
     }
 }

@@ -33,7 +33,7 @@ namespace Lorrovan.ViewModels
                  var data = DataProvider.Ins.Data.Game_Orders.Where(c => c.Id == Id_Game).SingleOrDefault();
                  if (data != null && data.End_Time == null)
                  {
-
+                     Start_Time_Changed = data.Start_Time.Value.TimeOfDay;
                  }
              });
             Change_Start_Time_Command = new RelayCommand<object>((p) => { return true; }, (p) =>
@@ -43,7 +43,9 @@ namespace Lorrovan.ViewModels
                  // a finished or missing game is left as it is.
                  if (data != null && data.End_Time == null)
                  {
+                     data.Start_Time = data.Start_Time.Value.Date + Start_Time_Changed;
                      DataProvider.Ins.Data.SaveChanges();
+                     ChangeStartTimeWindow?.Close();
                  }
              });
         }

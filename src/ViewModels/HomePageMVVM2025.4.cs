@@ -487,7 +487,7 @@ namespace Lorrovan.ViewModels
             // The card is set to stopped before Stop_GameAsync runs, and it is reset to default
             // only after that, when the game was deleted.
             TableIsStop(p);
-            await Stop_GameAsync(p);
+            await Stop_GameAsync(p, null);
 
             if (Check_Delete)
             {

@@ -28,13 +28,13 @@ namespace Lorrovan.ViewModels
         private void ConfigureBilliardTables()
         {
             // Wires a TableTimer to every table that exists both in the database and in
-            // Properties.Table_Path; tables missing from either side get no timer. Each tick
+            // List_Table_Item; tables missing from either side get no timer. Each tick
             // prices the open session from its start time to the clock's current time.
             using (var db = new BilliardsDatabaseEntities())
             {
                 foreach (var dbTable in db.Tables)
                 {
-                    var tableItem = Properties.Table_Path.FirstOrDefault(t => t.Id == dbTable.Id);
+                    var tableItem = List_Table_Item.FirstOrDefault(t => t.Id == dbTable.Id);
                     if (tableItem != null)
                     {
                         tableItem.Current_Table = dbTable;
@@ -47,7 +47,7 @@ namespace Lorrovan.ViewModels
                         // Each tick opens its own context rather than reusing the outer one, which
                         // is disposed once configuration ends. A failure is only written to the
                         // console, so a single bad tick never stops later ticks.
-                        tableTimer.OnTick += elapsed =>
+                        tableTimer.ElapsedTimeUpdated += elapsed =>
                         {
                             try
                             {
@@ -134,11 +134,11 @@ namespace Lorrovan.ViewModels
                             if (eventRegister != null) staffId = eventRegister.Id_Staff ?? 0;
                             var sw = Stopwatch.StartNew();
                             int finalPrice = GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(
-                                  gameOrderId: gameOrder.Id,
-                                  gameEndTime: now,
-                                  technicianId: staffId,
-                                  tableTypeId: tableItem.Current_Table.Id_Table_Type.Value,
-                                  pricePerHour: tableItem.Current_Table.Table_Price.Value);
+                                  gameId: gameOrder.Id,
+                                  endTime: now,
+                                  totalPausedMinutes: staffId,
+                                  currentTableType: tableItem.Current_Table.Id_Table_Type.Value,
+                                  currentTablePrice: tableItem.Current_Table.Table_Price.Value);
                             sw.Stop();
                             // The counted minutes start from Start_Time shifted by staffId
                             // minutes. For example, a start at 10:00 with staffId 5 and an end at
@@ -197,7 +197,7 @@ namespace Lorrovan.ViewModels
                     // The UI stop steps run even when no open session was found, so the table
                     // always ends up switched off.
                     TableIsStop(tableItem);
-                    await Stop_GameAsync(tableItem);
+                    await Stop_GameAsync(tableItem, null);
                     if (isDelete)
                         await TableDefaultAsync(tableItem);
                 }

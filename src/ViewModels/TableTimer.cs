@@ -22,6 +22,7 @@ namespace Lorrovan.ViewModels
         private DateTime _lastTickTime;
         private TimeSpan _totalPausedDuration = TimeSpan.Zero;
         public int Id_Table { get; set; }
+        public int MinuteThreshold { get; set; }
         public bool IsRunning { get; set; } = false;
         public bool IsPaused { get; set; } = false;
         public DateTime? _pauseStartTime { get; set; }

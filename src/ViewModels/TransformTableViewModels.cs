@@ -299,12 +299,12 @@ namespace Lorrovan.ViewModels
                                         // not take this context or transaction. Whether it joins
                                         // this rollback cannot be seen here.
                                         GamePriceCalculatorWithTransferHistory.SaveTransferHistory(
-                                            idGame: gameInDb.Id,
-                                            idTableFrom: Id_Table,
-                                            idTableTo: Selected_Table_Item.Id,
+                                            gameId: gameInDb.Id,
+                                            fromTableId: Id_Table,
+                                            toTableId: Selected_Table_Item.Id,
                                             transferTime: thoi_gian_chuyen,
-                                            minutesPlayed: so_Phut_Choi,
-                                            transferPrice: so_Tien_Chuyen_Bang
+                                            minutesAtTransfer: so_Phut_Choi,
+                                            priceAtTransfer: so_Tien_Chuyen_Bang
                                         );
 
                                         Debug.WriteLine($"  ✅ Saved transfer history: Game #{gameInDb.Id}");

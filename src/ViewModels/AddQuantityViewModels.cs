@@ -111,7 +111,7 @@ namespace Lorrovan.ViewModels
                         Price_Unit = Selected_Product_Category_Item.Price_Ouput,
                         Product_Price = Selected_Product_Category_Item.Price_Ouput * add_quantity,
                         Product_Quantity = add_quantity,
-                        Created_Date = Clock_Service.PreciseClockService.Instance.CurrentTime.DateTime,
+                        Created_Date = PreciseClockService.Instance.CurrentTime.DateTime,
                         Staff_Name = Staff_Name
                     };
                     Billing_Item.Output_Order = Output_Orders_item;
@@ -142,7 +142,7 @@ namespace Lorrovan.ViewModels
                         Price_Unit = Selected_Product_Category_Item.Price_Ouput,
                         Product_Price = Selected_Product_Category_Item.Price_Ouput * add_quantity,
                         Product_Quantity = add_quantity,
-                        Created_Date = Clock_Service.PreciseClockService.Instance.CurrentTime.DateTime,
+                        Created_Date = PreciseClockService.Instance.CurrentTime.DateTime,
                         Staff_Name = Staff_Name,
                         Id_Game = Id_Game
                     };
@@ -221,7 +221,7 @@ namespace Lorrovan.ViewModels
                             Price_Unit = Selected_Product_Category_Item.Price_Ouput,
                             Product_Price = Selected_Product_Category_Item.Price_Ouput * Cus_Product_Quantity,
                             Product_Quantity = Cus_Product_Quantity,
-                            Created_Date = Clock_Service.PreciseClockService.Instance.CurrentTime.DateTime,
+                            Created_Date = PreciseClockService.Instance.CurrentTime.DateTime,
                             Staff_Name = Staff_Name
                         };
                         Billing_Item.Output_Order = Output_Orders_item;
@@ -251,7 +251,7 @@ namespace Lorrovan.ViewModels
                             Price_Unit = Selected_Product_Category_Item.Price_Ouput,
                             Product_Price = Selected_Product_Category_Item.Price_Ouput * Cus_Product_Quantity,
                             Product_Quantity = Cus_Product_Quantity,
-                            Created_Date = Clock_Service.PreciseClockService.Instance.CurrentTime.DateTime,
+                            Created_Date = PreciseClockService.Instance.CurrentTime.DateTime,
                             Staff_Name = Staff_Name,
                             Id_Game = Id_Game
                         };

@@ -600,3 +600,15 @@ namespace Lorrovan.ViewModels
         }
     }
 }
+
+namespace Lorrovan.ViewModels
+{
+    internal static class SerialPortExtensions
+    {
+        /// <summary>
+        /// SerialPort keeps no disposed flag: disposing closes and drops its stream, so a port
+        /// with no open stream counts as disposed.
+        /// </summary>
+        public static bool IsDisposed(this SerialPort port) => !port.IsOpen;
+    }
+}

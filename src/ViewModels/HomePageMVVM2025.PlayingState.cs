@@ -59,7 +59,7 @@ namespace Lorrovan.ViewModels
                         Current_Table.Show_Combo = false;
                         Current_Table.IsCheckin = true;
                         Current_Table.Status = "Playing";
-                        MaterialDesignThemes.Wpf.DialogHost.CloseDialogCommand.Execute(null, null);
+                        ((System.Windows.Input.RoutedCommand)MaterialDesignThemes.Wpf.DialogHost.CloseDialogCommand).Execute(null, null);
                         return;
                     }
                     // Other open games on the table that share a start time with either game count
@@ -89,7 +89,7 @@ namespace Lorrovan.ViewModels
                 }
             }
             // Reached when no latest game is found or it is not marked false.
-            MaterialDesignThemes.Wpf.DialogHost.CloseDialogCommand.Execute(null, null);
+            ((System.Windows.Input.RoutedCommand)MaterialDesignThemes.Wpf.DialogHost.CloseDialogCommand).Execute(null, null);
 
         }
     }

@@ -3,7 +3,6 @@
 // This file must be empty (and deleted) before the work is finished.
 namespace Lorrovan.Models
 {
-    public static class SerialWireless { }
 }
 namespace Lorrovan
 {

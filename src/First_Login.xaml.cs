@@ -14,6 +14,9 @@ namespace Lorrovan
         public First_Login()
         {
             InitializeComponent();
+            passwordBox.PasswordChanged += (s, e) => (DataContext as ViewModels.FirstLoginViewModels).PasswordBox_Changed.Execute(passwordBox);
+            regPasswordBox.PasswordChanged += (s, e) => (DataContext as ViewModels.FirstLoginViewModels).Reg_PasswordBox_Changed.Execute(regPasswordBox);
+            reRegPasswordBox.PasswordChanged += (s, e) => (DataContext as ViewModels.FirstLoginViewModels).Re_Reg_PasswordBox_Changed.Execute(reRegPasswordBox);
         }
     }
 }

@@ -16,6 +16,7 @@ namespace Lorrovan
         public Input_Password_Delete_Game()
         {
             InitializeComponent();
+            passwordBox.PasswordChanged += (s, e) => (DataContext as ViewModels.InputPasswordWindowVM).PasswordBox_Changed.Execute(passwordBox);
         }
     }
 }

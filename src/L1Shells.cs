@@ -18,10 +18,6 @@ namespace Lorrovan.Models
     public class Transform_Shifts { }
     public static class SerialWireless { }
 }
-namespace Lorrovan
-{
-    public enum EXECUTION_STATE : uint { }
-}
 namespace Lorrovan.CustomControls { public class Tables { } }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
@@ -41,7 +37,6 @@ namespace Lorrovan.ViewModels
     public interface IEventDiscountStrategy { }
     public class InvoiceItem { }
     public enum NotificationType { }
-    public enum PageType { }
     public enum PaymentType { }
     public class Type_Error_Bonus { }
     public class Type_Salary { }

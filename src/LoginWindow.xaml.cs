@@ -16,6 +16,8 @@ namespace Lorrovan
         public LoginWindow()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as ViewModels.LoginWindowViewModels).WindowLoaded.Execute(null);
+            passwordBox.PasswordChanged += (s, e) => (DataContext as ViewModels.LoginWindowViewModels).PasswordBox_Changed.Execute(passwordBox);
         }
     }
 }

@@ -1655,6 +1655,8 @@ namespace Lorrovan
             // InitializeComponent creates GlobalSnackbar, so the queue can only be attached after
             // it.
             InitializeComponent();
+            DataContext = new ViewModels.MainViewModels();
+            Loaded += (s, e) => (DataContext as ViewModels.MainViewModels).WindowLoaded.Execute(this);
             // The static queue is replaced each time a MainWindow is built. Callers anywhere use
             // whichever window was created last. Messages stay up for 3 seconds.
             GlobalMessageQueue = new SnackbarMessageQueue(TimeSpan.FromSeconds(3));

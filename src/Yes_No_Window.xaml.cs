@@ -11,6 +11,7 @@ namespace Lorrovan
         public Yes_No_Window()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as ViewModels.YesNoWindowViewModels).WindowLoaded.Execute(null);
         }
     }
 }

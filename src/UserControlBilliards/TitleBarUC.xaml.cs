@@ -20,6 +20,7 @@ namespace Lorrovan.UserControlBilliards
             InitializeComponent();
             // Each TitleBarUC gets its own new view model rather than a shared one.
             this.DataContext = Title_Bar_VM = new ViewModels.TitleBarViewModels();
+            Loaded += (s, e) => Title_Bar_VM.WinndowLoaded.Execute(this);
         }
     }
 }

@@ -18,6 +18,7 @@ namespace Lorrovan.UserControlBilliards
         public TopBarUC()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as ViewModels.ControlBarViewModels)?.WindowLoaded.Execute(null);
         }
     }
 }

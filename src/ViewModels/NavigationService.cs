@@ -5,6 +5,8 @@ using Lorrovan.UserControlBilliards.CustomerChilds;
 
 namespace Lorrovan.ViewModels
 {
+    public enum PageType { AddCustomer, AddCampaign, AddVoucher, HomePage }
+
     public class NavigationService
     {
         private readonly Action<FrameworkElement> _setView;

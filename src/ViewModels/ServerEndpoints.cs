@@ -5,15 +5,15 @@ namespace Lorrovan.ViewModels
     // =============================================================
     // SERVER ENDPOINTS — nguồn DUY NHẤT của mọi URL server trong app.
     // =============================================================
-    // KHÔNG hardcode IP/domain ở bất kỳ đâu khác. Đổi server chỉ sửa BaseUrl ở đây
+    // KHÔNG hardcode IP/domain ở bất kỳ đâu khác. Đổi server chỉ sửa VendorServerUrl (App.config)
     // (1 điểm) thay vì tìm thả ga trong hàng chục file.
     //
     // Socket.IO + REST API: socket.cuehall.example
     // =============================================================
     public static class ServerEndpoints
     {
-        // BASE_URL cho Socket.IO + REST API
-        public const string BaseUrl = "https://socket.cuehall.example";
+        // BASE_URL cho Socket.IO + REST API (appSettings "VendorServerUrl" trong App.config; mặc định địa chỉ thật)
+        public static readonly string BaseUrl = System.Configuration.ConfigurationManager.AppSettings["VendorServerUrl"] ?? "https://socket.cuehall.example";
 
         /// <summary>
         /// Runs once, before the first member of this class is used, so TLS 1.2 is only switched on

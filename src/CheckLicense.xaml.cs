@@ -47,7 +47,13 @@ namespace Lorrovan
             string sigFile = System.IO.Path.Combine(licenseFolder, "license.sig");
             string pubKeyFile = System.IO.Path.Combine(licenseFolder, "public_key.xml");
 
-            if (!System.IO.File.Exists(licFile) || !System.IO.File.Exists(sigFile))
+            // Các file đã chọn bằng nút Chọn file thay cho file đang có trong thư mục License
+            if (licPath != null && sigPath != null)
+            {
+                System.IO.File.Copy(licPath, licFile, true);
+                System.IO.File.Copy(sigPath, sigFile, true);
+            }
+            else if (!System.IO.File.Exists(licFile) || !System.IO.File.Exists(sigFile))
             {
                 // Chỉ cho chọn file nếu chưa có sẵn trong thư mục License
                 OpenFileDialog ofdLic = new OpenFileDialog()

@@ -12,6 +12,8 @@ namespace Lorrovan
     public partial class MainWindow : Window
     {
         public static SnackbarMessageQueue GlobalMessageQueue { get; private set; }
+        // "<gameId>_<tableName>" of the last game started (HomePageMVVM2025).
+        public static string GlobalNameTable { get; set; }
 
 
 

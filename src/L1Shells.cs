@@ -4,10 +4,6 @@
 namespace Lorrovan.Models
 {
 }
-namespace Lorrovan
-{
-    public enum EXECUTION_STATE : uint { }
-}
 namespace Lorrovan.CustomControls { public class Tables { } }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
@@ -22,7 +18,6 @@ namespace Lorrovan.Webs
 namespace Lorrovan.ViewModels
 {
     public enum NotificationType { }
-    public enum PageType { }
     public class Type_Error_Bonus { }
     public class Type_Salary { }
     public class WebServerService { }

@@ -12,6 +12,8 @@ namespace Lorrovan
     public partial class MainWindow : Window
     {
         public static SnackbarMessageQueue GlobalMessageQueue { get; private set; }
+        // "<gameId>_<tableName>" of the last game started (HomePageMVVM2025).
+        public static string GlobalNameTable { get; set; }
 
 
 
@@ -1655,6 +1657,8 @@ namespace Lorrovan
             // InitializeComponent creates GlobalSnackbar, so the queue can only be attached after
             // it.
             InitializeComponent();
+            DataContext = new ViewModels.MainViewModels();
+            Loaded += (s, e) => (DataContext as ViewModels.MainViewModels).WindowLoaded.Execute(this);
             // The static queue is replaced each time a MainWindow is built. Callers anywhere use
             // whichever window was created last. Messages stay up for 3 seconds.
             GlobalMessageQueue = new SnackbarMessageQueue(TimeSpan.FromSeconds(3));

@@ -1,6 +1,5 @@
 // TEMPORARY: empty declarations of unserved packages' types that clear the declaration-level
 // build errors. Each owner moves a type into its own stand-in folder; this file goes at the end.
-namespace AutoUpdaterDotNET { public static class AutoUpdater { } public class UpdateInfoEventArgs { } }
 namespace LiveCharts { public class SeriesCollection { } public class ChartValues<T> { } }
 namespace LiveCharts.Defaults { public class DateTimePoint { } }
 namespace EmbedIO { public enum HttpVerbs { Get, Post } }
@@ -10,12 +9,6 @@ namespace EmbedIO.WebApi
     public abstract class WebApiController { }
     public class QueryFieldAttribute : System.Attribute { }
 }
-namespace FirebaseAdmin { public class FirebaseApp { } public class AppOptions { } }
-namespace FirebaseAdmin.Messaging { public class Message { } }
 namespace GuerrillaNtp { public class NtpClient { } }
-namespace Owin { public interface IAppBuilder { } }
-namespace Microsoft.Owin.Hosting { public static class WebApp { } }
-namespace Microsoft.Owin.Cors { public class CorsOptions { } }
-namespace Microsoft.AspNet.SignalR { public class Hub { public virtual System.Threading.Tasks.Task OnConnected() => System.Threading.Tasks.Task.CompletedTask; } }
 namespace System.Data.SqlServerCe { public class SqlCeEngine { } public class SqlCeException : System.Exception { } }
 namespace libzkfpcsharp { public class zkfp { } public class zkfp2 { } }

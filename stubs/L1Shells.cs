@@ -2,13 +2,6 @@
 // build errors. Each owner moves a type into its own stand-in folder; this file goes at the end.
 namespace LiveCharts { public class SeriesCollection { } public class ChartValues<T> { } }
 namespace LiveCharts.Defaults { public class DateTimePoint { } }
-namespace EmbedIO { public enum HttpVerbs { Get, Post } }
-namespace EmbedIO.Routing { public class RouteAttribute : System.Attribute { public RouteAttribute(EmbedIO.HttpVerbs verb, string route) { } } }
-namespace EmbedIO.WebApi
-{
-    public abstract class WebApiController { }
-    public class QueryFieldAttribute : System.Attribute { }
-}
 namespace GuerrillaNtp { public class NtpClient { } }
 namespace System.Data.SqlServerCe { public class SqlCeEngine { } public class SqlCeException : System.Exception { } }
 namespace libzkfpcsharp { public class zkfp { } public class zkfp2 { } }

@@ -26,14 +26,6 @@ namespace Lorrovan.CustomControls { public class Tables { } }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
 namespace Lorrovan.UserControlBilliards { public partial class NewOrderUC : System.Windows.Controls.UserControl { } }
-namespace Lorrovan.Webs
-{
-    public class CategoryResponse { }
-    public class ClubInfoResponse { }
-    public class OrderHistoryResponse { }
-    public class ProductResponse { }
-    public class TableGameStatusResponse { }
-}
 namespace Lorrovan.ViewModels
 {
     public class ExportResult { }
@@ -45,5 +37,4 @@ namespace Lorrovan.ViewModels
     public enum PaymentType { }
     public class Type_Error_Bonus { }
     public class Type_Salary { }
-    public class WebServerService { }
 }

@@ -22,7 +22,6 @@ namespace Lorrovan
 {
     public enum EXECUTION_STATE : uint { }
 }
-namespace Lorrovan.CustomControls { public class Tables { } }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
 namespace Lorrovan.UserControlBilliards { public partial class NewOrderUC : System.Windows.Controls.UserControl { } }
@@ -32,7 +31,6 @@ namespace Lorrovan.ViewModels
     public enum StockPermission { }
     public interface IEventDiscountStrategy { }
     public class InvoiceItem { }
-    public enum NotificationType { }
     public enum PageType { }
     public enum PaymentType { }
     public class Type_Error_Bonus { }

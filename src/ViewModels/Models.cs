@@ -283,6 +283,27 @@ namespace Lorrovan.ViewModels
     }
     #endregion
 
+    #region ev
+    /// <summary>
+    /// The "wpf-send-data" envelope built from positional values: sender nick, target nick, room,
+    /// prop, status and data, under the names the other envelopes use.
+    /// </summary>
+    public class ev<T1, T2, T3, T4, T5, T6>
+    {
+        public ev(T1 my_NickName, T2 target_NickName, T3 room, T4 prop, T5 status, T6 data)
+        {
+            My_NickName = my_NickName; Target_NickName = target_NickName; Room = room;
+            Prop = prop; Status = status; Data = data;
+        }
+        public T1 My_NickName { get; set; }
+        public T2 Target_NickName { get; set; }
+        public T3 Room { get; set; }
+        public T4 Prop { get; set; }
+        public T5 Status { get; set; }
+        public T6 Data { get; set; }
+    }
+    #endregion
+
     #region Menu_Data
     public class Menu_Data
     {

@@ -26,7 +26,6 @@ namespace Lorrovan.ViewModels
 {
     public partial class SocketManager : BaseViewModels
     {
-#if DUPLICATE_MEMBER
         async Task HandleAddProduct(Received_Data rs)
         {
             // ✅ STEP 1: SAVE TO DATABASE FIRST, BEFORE ANY NOTIFICATION
@@ -154,7 +153,7 @@ namespace Lorrovan.ViewModels
 
 
                     // ✅ STEP 3: PRINTING LAST
-                    PrintProductReceipts(db, listProductBar, listProductKitchen, listProductAll, listProductBarAndCash, listProductKitchenAndCash, listProductCall, idTable, tableName, rs.NickName);
+                    PrintProductReceipts(db, listProductBar, listProductKitchen, listProductCall, listProductBarAndCash, listProductKitchenAndCash, idTable, tableName, rs.NickName);
                 }
             }
             catch (Exception ex)
@@ -175,7 +174,6 @@ namespace Lorrovan.ViewModels
                 }
             }
         }
-#endif
 
 #if DUPLICATE_MEMBER
         private void PrintProductReceipts(BilliardsDatabaseEntities db, List<Ouput_Orders> listProductBar, List<Ouput_Orders> listProductKitchen, List<Ouput_Orders> listProductAll, List<Ouput_Orders> listProductBarAndCash, List<Ouput_Orders> listProductKitchenAndCash, List<Ouput_Orders> listProductCall, int idTable, string tableName, string printerName)

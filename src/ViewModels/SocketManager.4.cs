@@ -247,6 +247,7 @@ namespace Lorrovan.ViewModels
             await EmitWpfAsync(response);
         }
 
+#if DUPLICATE_MEMBER
         private async Task HandleAddProduct(Received_Data rs)
         {
             try
@@ -462,6 +463,7 @@ namespace Lorrovan.ViewModels
                 }
             });
         }
+#endif
 
         private async Task HandlePaymentTable(Received_Data rs)
         {

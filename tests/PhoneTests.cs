@@ -1,0 +1,115 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using Lorrovan.Models;
+using Lorrovan.ViewModels;
+using Newtonsoft.Json.Linq;
+using SocketIOClient;
+using VendorServer;
+using Xunit;
+
+namespace Lorrovan.Tests
+{
+    // The phone side: QR-ordering web server, socket router, notification queue.
+    // OrderController's route bodies run on Application.Current.Dispatcher (WPF), which does not
+    // exist under Mono, so its routes are not called here; the server that serves them is.
+    public class PhoneTests
+    {
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void WebServer_ServesTheOrderPageTheQrCodesPointAt()
+        {
+            int port = FreePort();
+            var server = new WebServerService();
+            server.Start(port);
+            try
+            {
+                string page = new WebClient { Encoding = System.Text.Encoding.UTF8 }
+                    .DownloadString($"http://127.0.0.1:{port}/order.html?table_id=1");
+                Assert.Contains("api' + path", page);
+                Assert.EndsWith(":" + port + "/", server.BaseUrl);
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public async Task SocketRouter_LoginRequest_RepliesToThePhoneThroughTheRelay()
+        {
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Server_Accounts.RemoveRange(db.Server_Accounts);
+                db.Server_Accounts.Add(new Server_Accounts { Account_Name = "club1", Account_Password = "pw" });
+                db.SaveChanges();
+            }
+            int port = FreePort();
+            using (var relay = new SocketRelayServer(port, new RelayAccount[0]))
+            {
+                relay.Start();
+                var options = new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket };
+                var program = new SocketIO($"http://127.0.0.1:{port}", options);
+                var phone = new SocketIO($"http://127.0.0.1:{port}", options);
+                var reply = new TaskCompletionSource<JObject>();
+                phone.On("wpf-send-data", r => reply.TrySetResult(r.GetValue<JObject>()));
+                await program.ConnectAsync();
+                await phone.ConnectAsync();
+                await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
+                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
+
+                var manager = SocketManager.Instance;
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(SocketManager).GetField("client", flags).SetValue(manager, program);
+                typeof(SocketManager).GetField("_nickname", flags).SetValue(manager, "club1-wpf");
+                typeof(SocketManager).GetField("_room", flags).SetValue(manager, "club1");
+                var route = typeof(SocketManager).GetMethod("HandleReceivedData", flags);
+                await (Task)route.Invoke(manager, new object[] { new Received_Data
+                {
+                    Prop = "login", NickName = "club1-app-flutter", Room = "club1",
+                    Data = "{\"User_Name\":\"club1\",\"User_Password\":\"pw\",\"User_Permission\":\"1\"}"
+                } });
+
+                var answer = await Task.WhenAny(reply.Task, Task.Delay(5000)) == reply.Task ? reply.Task.Result : null;
+                Assert.NotNull(answer);
+                Assert.Equal("login", (string)answer["Prop"]);
+                Assert.True((bool)answer["Status"]);
+                await program.DisconnectAsync();
+                await phone.DisconnectAsync();
+            }
+        }
+
+        [Fact]
+        public async Task NotificationQueue_LogsEachItemAndPurgesOldLogs()
+        {
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Notification_Logs.Add(new Notification_Logs { Category = "old", Title = "old", Created_Date = DateTime.Now.AddDays(-200) });
+                db.SaveChanges();
+            }
+            NotificationService.Start();
+            string title = "test-" + Guid.NewGuid().ToString("N");
+            NotificationService.Publish(new NotificationItem { Category = "table_started", Level = NotificationLevel.Info, Title = title, Body = "b" });
+
+            Notification_Logs logged = null;
+            for (int i = 0; i < 50 && logged == null; i++)
+            {
+                await Task.Delay(200);
+                using (var db = new BilliardsDatabaseEntities())
+                    logged = db.Notification_Logs.FirstOrDefault(n => n.Title == title);
+            }
+            Assert.NotNull(logged);
+            Assert.Equal("table_started", logged.Category);
+            using (var db = new BilliardsDatabaseEntities())
+                Assert.False(db.Notification_Logs.Any(n => n.Title == "old"));
+        }
+    }
+}

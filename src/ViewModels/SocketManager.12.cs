@@ -347,7 +347,7 @@ namespace Lorrovan.ViewModels
         /// locking.
         /// </summary>
         private static readonly ConcurrentDictionary<string, DateTime> _userOkCache = new ConcurrentDictionary<string, DateTime>();
-        private static readonly ConcurrentDictionary<string, (DateTime s, DateTime e)> _dateRangeCache
+        private static readonly ConcurrentDictionary<string, (DateTime StartDate, DateTime EndDate)> _dateRangeCache
             = new ConcurrentDictionary<string, (DateTime, DateTime)>();
         /// <summary>
         /// AsyncLocal gives each async call chain its own RequestContext value, which flows across

@@ -183,7 +183,7 @@ namespace Lorrovan.ViewModels
                 logId = log.Id;
                 // Chẩn đoán: tách riêng "token đang bật" / "đủ quyền" / "đủ mức" để biết rớt ở đâu.
                 var active     = db.Device_Tokens.Where(d => d.Is_Active == true).ToList();
-                var privileged = active.Where(d => StockMath.PermissionFromName(d.Permission) != Lorrovan.Menu.UserControl.UserPermission.None).ToList();
+                var privileged = active.Where(d => StockMath.PermissionFromName(d.Permission) != default(StockPermission)).ToList();
                 // Target chỉ theo mức thông báo so với Min_Level của thiết bị (mặc định 1).
                 targets = privileged.Where(d => item.Level >= (d.Min_Level ?? 1)).ToList();
                 if (targets.Count == 0)

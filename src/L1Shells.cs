@@ -4,21 +4,11 @@
 namespace Lorrovan.Models
 {
 }
-namespace Lorrovan.CustomControls { public class Tables { } }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
-namespace Lorrovan.Webs
 {
-    public class CategoryResponse { }
-    public class ClubInfoResponse { }
-    public class OrderHistoryResponse { }
-    public class ProductResponse { }
-    public class TableGameStatusResponse { }
-}
 namespace Lorrovan.ViewModels
 {
-    public enum NotificationType { }
     public class Type_Error_Bonus { }
     public class Type_Salary { }
-    public class WebServerService { }
 }

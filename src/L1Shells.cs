@@ -6,7 +6,6 @@ namespace Lorrovan.Models
 }
 namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
-{
 namespace Lorrovan.ViewModels
 {
     public class Type_Error_Bonus { }

@@ -3,15 +3,17 @@ using System.Data.Entity.Infrastructure;
 
 namespace Lorrovan.Models
 {
+    [DbConfigurationType(typeof(BilliardsDbConfiguration))]
     public partial class BilliardsDatabaseEntities : DbContext
     {
         /// <summary>
         /// Reads the connection string named BilliardsDatabaseEntities from the application config
-        /// file.
+        /// file (a SQLite file, see SqliteStore).
         /// </summary>
         public BilliardsDatabaseEntities()
             : base("name=BilliardsDatabaseEntities")
         {
+            SqliteStore.Hook(Database.Connection);
         }
 
         /// <summary>

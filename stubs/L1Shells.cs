@@ -12,10 +12,8 @@ namespace EmbedIO.WebApi
 }
 namespace FirebaseAdmin { public class FirebaseApp { } public class AppOptions { } }
 namespace FirebaseAdmin.Messaging { public class Message { } }
-namespace GuerrillaNtp { public class NtpClient { } }
 namespace Owin { public interface IAppBuilder { } }
 namespace Microsoft.Owin.Hosting { public static class WebApp { } }
 namespace Microsoft.Owin.Cors { public class CorsOptions { } }
 namespace Microsoft.AspNet.SignalR { public class Hub { public virtual System.Threading.Tasks.Task OnConnected() => System.Threading.Tasks.Task.CompletedTask; } }
-namespace System.Data.SqlServerCe { public class SqlCeEngine { } public class SqlCeException : System.Exception { } }
 namespace libzkfpcsharp { public class zkfp { } public class zkfp2 { } }

@@ -19,6 +19,7 @@ namespace Lorrovan
         public Detail_Customer()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as ViewModels.CustomerChildViewModels.DetailCustomerViewModels)?.WindowLoaded.Execute(null);
         }
     }
 }

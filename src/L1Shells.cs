@@ -43,7 +43,5 @@ namespace Lorrovan.ViewModels
     public enum NotificationType { }
     public enum PageType { }
     public enum PaymentType { }
-    public class Type_Error_Bonus { }
-    public class Type_Salary { }
     public class WebServerService { }
 }

@@ -18,6 +18,7 @@ namespace Lorrovan
         public SettingCustomer()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as SettingCustomerViewModels)?.WindowLoaded.Execute(null);
         }
     }
 }

@@ -18,11 +18,12 @@ namespace Lorrovan.UserControlBilliards
     public partial class ManagerUC : UserControl
     {
         /// <summary>
-        /// DataContext is not set here, so it comes from whatever hosts this control.
+        /// DataContext (ManagerViewModels) is set in the XAML.
         /// </summary>
         public ManagerUC()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as ManagerViewModels)?.WindowLoaded.Execute(null);
         }
 
         /// <summary>

@@ -580,7 +580,6 @@ namespace Lorrovan.ViewModels
                         return;
                     }
 
-                    ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
 
                     using (var package = new ExcelPackage())
                     {

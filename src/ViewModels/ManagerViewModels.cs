@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using Lorrovan.UserControlBilliards.ManagerChilds;
 
 namespace Lorrovan.ViewModels
 {

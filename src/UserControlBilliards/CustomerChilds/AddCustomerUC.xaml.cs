@@ -73,6 +73,7 @@ namespace Lorrovan.UserControlBilliards.CustomerChilds
             this.InitializeComponent();
             Page = 1;
             this.DataContext = new AddCustomerVM();
+            Loaded += (s, e) => ((AddCustomerVM)this.DataContext).Windowloaded.Execute(null);
         }
         #endregion
 

@@ -13,12 +13,13 @@ namespace Lorrovan.UserControlBilliards.CustomerChilds
     {
         #region Constructor
         /// <summary>
-        /// Unlike AddCustomerUC, this control sets no DataContext and wires no animation handler
-        /// here.
+        /// Its DataContext (CampaignViewModels) is set in the XAML; unlike AddCustomerUC it wires no
+        /// animation handler.
         /// </summary>
         public CampaignsUC()
         {
             this.InitializeComponent();
+            Loaded += (s, e) => (DataContext as CampaignViewModels)?.WindowLoaded.Execute(null);
         }
         #endregion
     }

@@ -334,9 +334,6 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                     {
                         Application.Current.Dispatcher.Invoke(async delegate
                         {
-                            // EPPlus refuses to create a package until a LicenseContext has been
-                            // set, so this has to come before the ExcelPackage constructor.
-                            ExcelPackage.LicenseContext = LicenseContext.Commercial;
                             try
                             {
                                 using (ExcelPackage xlsx = new ExcelPackage())
@@ -565,7 +562,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
             {
                 // The button's Tag carries the customer id; a non-numeric Tag throws here.
                 int Id_Cus = Convert.ToInt32(p.Tag);
-                Navigation.Detail_Customer detail_Customer = new Navigation.Detail_Customer();
+                Lorrovan.Detail_Customer detail_Customer = new Lorrovan.Detail_Customer();
                 ViewModels.CustomerChildViewModels.DetailCustomerViewModels detailCustomerViewMol = detail_Customer.DataContext as ViewModels.CustomerChildViewModels.DetailCustomerViewModels;
                 detailCustomerViewMol.Id_Customer = Id_Cus;
                 detail_Customer.ShowDialog();
@@ -745,6 +742,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                 return true;
             }, p =>
             {
+                new SettingCustomer().ShowDialog();
             });
 
 
@@ -967,7 +965,6 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                         try
                         {
                             FileInfo existingFile = new FileInfo(dialog.FileName);
-                            ExcelPackage.LicenseContext = LicenseContext.Commercial;
                             using (ExcelPackage package = new ExcelPackage(existingFile))
                             {
                                 ExcelWorksheet workSheet = package.Workbook.Worksheets[0];

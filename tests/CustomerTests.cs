@@ -136,6 +136,7 @@ namespace Lorrovan.Tests
             int roleId;
             using (var db = new BilliardsDatabaseEntities())
             {
+                db.UserRoles.Add(new UserRole { Role_Name = "Giám Đốc", Module_Access = "0,1,2,3,4,5,6,7" });
                 var role = new UserRole { Role_Name = "Kế Toán", Module_Access = "3" };
                 db.UserRoles.Add(role);
                 db.SaveChanges();

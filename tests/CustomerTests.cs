@@ -137,6 +137,7 @@ namespace Lorrovan.Tests
             using (var db = new BilliardsDatabaseEntities())
             {
                 db.UserRoles.Add(new UserRole { Role_Name = "Giám Đốc", Module_Access = "0,1,2,3,4,5,6,7" });
+                db.SaveChanges();
                 var role = new UserRole { Role_Name = "Kế Toán", Module_Access = "3" };
                 db.UserRoles.Add(role);
                 db.SaveChanges();

@@ -8,6 +8,4 @@ namespace Lorrovan.Helper { public class ReportHelper { } }
 namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
 namespace Lorrovan.ViewModels
 {
-    public class Type_Error_Bonus { }
-    public class Type_Salary { }
 }

@@ -10,8 +10,6 @@ namespace Lorrovan
     public enum EXECUTION_STATE : uint { }
 }
 namespace Lorrovan.CustomControls { public class Tables { } }
-namespace Lorrovan.Helper { public class ReportHelper { } }
-namespace Lorrovan.XC80ePOS { public class EposPrinter { } }
 namespace Lorrovan.Webs
 {
     public class CategoryResponse { }
@@ -23,7 +21,6 @@ namespace Lorrovan.Webs
 namespace Lorrovan.ViewModels
 {
     public interface IEventDiscountStrategy { }
-    public class InvoiceItem { }
     public enum NotificationType { }
     public enum PageType { }
     public enum PaymentType { }

@@ -41,6 +41,10 @@ namespace Lorrovan.Models
         public string Id_Game { get; set; }
         public string Id_Product { get; set; }
         public Nullable<int> Id_Customer { get; set; }
+        public string Checkout_String { get; set; }
+        public string Game_Ids { get; set; }
+        public string Ouput_String { get; set; }
+        public string Output_Ids { get; set; }
         public Nullable<int> Id_Emp_Discount { get; set; }
         public Nullable<System.DateTime> Play_Date { get; set; }
         public Nullable<System.DateTime> Play_Paid { get; set; }

@@ -9,6 +9,7 @@ namespace Lorrovan.Models
         /// Cash handover record between staff members; money fields are nullable ints.
         /// </summary>
         public int Id { get; set; }
+        public string Checkout_String { get; set; }
         private string _Staff_Name;
         private string _Checkout_Note;
         private string _Name_Staff_Transform;

@@ -73,6 +73,9 @@ namespace Lorrovan.Models
             }
         }
         public int Id { get; set; }
+        public int? Total_Point { get; set; }
+        public int? Used_Point { get; set; }
+        public int? Pure_Point { get; set; }
         public string Accounnt 
         { 
             get => _Account;

@@ -40,6 +40,11 @@ namespace Lorrovan.Models
 
 
         public int Id { get; set; }
+        public string Checkout_String { get; set; }
+        public int? Discount_Point { get; set; }
+        public int? Discount_Remaining { get; set; }
+        public int? Total_Point { get; set; }
+        public int? Remaining { get; set; }
         public int? Id_Table
         {
             get { return _Id_Table; }

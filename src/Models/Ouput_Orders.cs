@@ -40,6 +40,7 @@ namespace Lorrovan.Models
         private DateTime? _Paid_Date;
 
         public int Id { get; set; }
+        public string Ouput_String { get; set; }
         public int? Id_Product
         {
             get

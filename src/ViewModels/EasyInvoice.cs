@@ -563,7 +563,7 @@ namespace Lorrovan.ViewModels
             // OrderByDescending is stable, so a tie goes to the rate whose group appears first in
             // the list.
             var vatGroups = items.GroupBy(i => i.VATRate).OrderByDescending(g => g.Count());
-            return vatGroups.First().Key;
+            return (int)vatGroups.First().Key;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Lorrovan.ViewModels
 {
     internal partial class NewOrderViewModels : BaseViewModels
     {
-        private async void Export_Excel_Click(string filePath)
+        private async System.Threading.Tasks.Task Export_Excel_Click(string filePath)
         {
             // Hiện Progress Window
             var progressWindow = new Window
@@ -579,6 +579,7 @@ namespace Lorrovan.ViewModels
                     }
                 }
             });
+            progressWindow.Close();
         }
     }
 }

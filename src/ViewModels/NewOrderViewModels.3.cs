@@ -398,9 +398,9 @@ namespace Lorrovan.ViewModels
                 }
             });
 
-            // Filtered deletion is handled by Delete_Filtered_Bills; this command only wires it to
+            // Filtered deletion is handled by Delete_Bill_By_Filter_Click; this command only wires it to
             // the view.
-            Delete_Bill_By_Filter = new RelayCommand<object>((p) => { return true; }, Delete_Filtered_Bills);
+            Delete_Bill_By_Filter = new RelayCommand<object>((p) => { return true; }, Delete_Bill_By_Filter_Click);
 
             // Flat detailed export. The save dialog runs on the UI thread and the workbook is
             // built on a worker thread by ExportDataToExcelFlat.
@@ -492,12 +492,10 @@ namespace Lorrovan.ViewModels
                     });
 
                     // Xuất Excel ở background thread
-                    await Task.Run(() =>
-                    {
-                        // The range is copied into locals first, so the worker thread never reads
-                        // the view model's properties.
-                        ExportDataToExcelFlat(Temp_Start_Date, Temp_End_Date, filePath);
-                    });
+                    // The range is copied into the fields that Export_Excel_Click reads; it builds the
+                    // workbook on a worker thread.
+                    this.Temp_Start_Date = Temp_Start_Date; this.Temp_End_Date = Temp_End_Date;
+                    await Export_Excel_Click(filePath);
 
                     // The window is closed on every path, including in the catch, because it is
                     // Topmost and has no title bar to close it.

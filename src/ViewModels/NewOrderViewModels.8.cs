@@ -524,9 +524,9 @@ namespace Lorrovan.ViewModels
                 // Thu thập Customer affected để tính toán điểm sạch sẽ sau
                 foreach (var go in gameOrdersToDelete)
                 {
-                  if (go.Id_Customer.HasValue)
+                  if (int.TryParse(go.Id_Customer, out int idCustomer))
                   {
-                    customerIdsAffected.Add(go.Id_Customer.Value);
+                    customerIdsAffected.Add(idCustomer);
                   }
                 }
 
@@ -550,25 +550,26 @@ namespace Lorrovan.ViewModels
                 if (customerIdsAffected.Count > 0)
                 {
                   // 5.1. Tính Total_Used từ Game_Orders còn lại
+                  var customerIdStrings = customerIdsAffected.Select(i => i.ToString()).ToList(); // Game_Orders.Id_Customer là chuỗi
                   // Phân biệt: Discount_Point dùng Discount_Remaining, Accumulate_Point dùng Remaining
                   var usedByDiscountPoint = context.Game_Orders
-                      .Where(go => go.Id_Customer.HasValue && customerIdsAffected.Contains(go.Id_Customer.Value))
+                      .Where(go => go.Id_Customer != null && customerIdStrings.Contains(go.Id_Customer))
                       .Where(go => go.Discount_Point > 0 && go.Discount_Remaining.HasValue)
                       .Where(go => (go.Discount_Point - go.Discount_Remaining) > 0)
                       .Select(go => new
                       {
-                        Id_Customer = go.Id_Customer.Value,
+                        Id_Customer = go.Id_Customer,
                         Used = (go.Discount_Point - go.Discount_Remaining).Value
                       })
                       .ToList();
 
                   var usedByAccumulatePoint = context.Game_Orders
-                      .Where(go => go.Id_Customer.HasValue && customerIdsAffected.Contains(go.Id_Customer.Value))
+                      .Where(go => go.Id_Customer != null && customerIdStrings.Contains(go.Id_Customer))
                       .Where(go => (go.Discount_Point == null || go.Discount_Point == 0) && go.Total_Point > 0 && go.Remaining.HasValue)
                       .Where(go => (go.Total_Point - go.Remaining) > 0)
                       .Select(go => new
                       {
-                        Id_Customer = go.Id_Customer.Value,
+                        Id_Customer = go.Id_Customer,
                         Used = (go.Total_Point - go.Remaining).Value
                       })
                       .ToList();
@@ -593,7 +594,7 @@ namespace Lorrovan.ViewModels
                   {
                     // Find may return null for a customer that no longer exists, and that customer
                     // is skipped.
-                    var customer = context.Customers.Find(usedItem.Id_Customer);
+                    var customer = context.Customers.Find(int.Parse(usedItem.Id_Customer));
                     if (customer != null)
                     {
                       // Tính sạch sẽ: (Tổng phát sinh + 0) - Đã sử dụng (tính ngược lại từ hệ quả thực tế)
@@ -605,7 +606,7 @@ namespace Lorrovan.ViewModels
                   // Reset TẤT CẢ khách hàng còn lại (không liên quan đến checkout bị xóa)
                   // Để đảm bảo đồng bộ triệt để không bị lệch số dư điểm
                   var allOtherCustomers = context.Customers
-                      .Where(c => !usedList.Select(u => u.Id_Customer).Contains(c.Id))
+                      .Where(c => !usedList.Select(u => u.Id_Customer).Contains(c.Id.ToString()))
                       .ToList();
 
                   foreach (var customer in allOtherCustomers)
@@ -672,7 +673,7 @@ namespace Lorrovan.ViewModels
                   MessageBoxImage.Information);
 
               // Reload lại dữ liệu
-              Get_Orders_By_Date();
+              Order_Filter.Execute(null);
             }
             else
             {

@@ -20,6 +20,7 @@ namespace Lorrovan.ViewModels
         /// keeps whatever rows were added before the stop.
         /// </summary>
         public void Get_Game_Orders_By_Date_SQLCE_Ultimate(
+            DateTime Start_Date, DateTime End_Date, int Id_Table, System.Collections.ObjectModel.ObservableCollection<Models.CheckoutOrderNumbers> result,
             IProgress<(double percent, string message)> progress = null,
             CancellationToken cancellationToken = default)
         {

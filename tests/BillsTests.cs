@@ -90,5 +90,32 @@ namespace Lorrovan.Tests
                 Assert.False(wrongAccount.Success);
             }
         }
+
+        [Fact]
+        public void Detailed_excel_export_writes_one_row_per_bill_and_the_totals_row()
+        {
+            var vm = (NewOrderViewModels)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(NewOrderViewModels));
+            var data = new System.Collections.ObjectModel.ObservableCollection<CheckoutOrderNumbers>
+            {
+                new CheckoutOrderNumbers { Id_No = 7, Table_Name = "Bàn 1", Game_Money = 100000, Product_Money = 20000, Discount_Game = 5000, Total_Money = 115000, Type_Paid = true, Staff_Name = "A" },
+                new CheckoutOrderNumbers { Id_No = 8, Table_Name = "Bàn 2", Game_Money = 50000, Total_Money = 50000, Staff_Name = "B" },
+            };
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bills-export-" + Guid.NewGuid() + ".xlsx");
+            double last = 0;
+
+            vm.ExportDataToExcelFlat_WithProgress(data, path, (percent, message) => last = percent);
+
+            using (var package = new OfficeOpenXml.ExcelPackage(new System.IO.FileInfo(path)))
+            {
+                var ws = package.Workbook.Worksheets[0];   // first sheet (EPPlus 4.5 set to count from 0 in App.config)
+                Assert.Equal("Số HĐ", ws.Cells[3, 2].Text);
+                Assert.Equal(7, Convert.ToInt32(ws.Cells[4, 2].Value));
+                Assert.Equal("Chuyển Khoản", ws.Cells[4, 11].Text);
+                Assert.Equal("Tiền Mặt", ws.Cells[5, 11].Text);
+                Assert.Equal("TỔNG CỘNG", ws.Cells[6, 1].Text);
+                Assert.Equal(165000, Convert.ToInt64(ws.Cells[6, 10].Value));
+            }
+            Assert.Equal(100, last);
+        }
     }
 }

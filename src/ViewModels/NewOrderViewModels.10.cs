@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Lorrovan.Models;
-using Lorrovan.Services;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;

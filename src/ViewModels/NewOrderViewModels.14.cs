@@ -1,5 +1,4 @@
 using Lorrovan.Models;
-using Lorrovan.Services;
 
 namespace Lorrovan.ViewModels
 {

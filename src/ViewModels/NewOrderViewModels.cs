@@ -1,6 +1,5 @@
 using Lorrovan.Models;
 using Lorrovan.UserControlBilliards;
-using Lorrovan.Services;
 using LiveCharts;
 using System;
 using System.Collections.ObjectModel;

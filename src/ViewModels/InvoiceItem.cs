@@ -1,7 +1,7 @@
 namespace Lorrovan.ViewModels
 {
     /// <summary>
-    /// Một dòng hàng hóa/dịch vụ của hóa đơn điện tử (thẻ Product trong XML EasyInvoice)
+    /// Một dòng hàng hóa/dịch vụ của hóa đơn điện tử (thẻ Product trong XML gửi EasyInvoice).
     /// </summary>
     public class InvoiceItem
     {
@@ -14,7 +14,7 @@ namespace Lorrovan.ViewModels
         public decimal Discount { get; set; }
         public decimal DiscountAmount { get; set; }
         public decimal Total { get; set; }
-        public int VATRate { get; set; }
+        public decimal VATRate { get; set; }
         public decimal VATAmount { get; set; }
         public decimal Amount { get; set; }
         public string Extra { get; set; }

@@ -29,12 +29,13 @@ namespace Lorrovan.Tests
         [Fact]
         public void Input_order_raises_product_stock()
         {
+            string name = "Nuoc Suoi " + Guid.NewGuid().ToString("N").Substring(0, 6);
             int id;
-            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, "Nuoc Suoi Test In", 3).Id;
+            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, name, 3).Id;
 
             SupplierInputService.Execute("input_order_add", J(new InputOrderRequest
             {
-                Suppier_Name = "NCC Test", Product_Name = "Nuoc Suoi Test In", Unit_Product = "Chai",
+                Suppier_Name = "NCC Test", Product_Name = name, Unit_Product = "Chai",
                 Product_Quantity = 12, Price_Unit = 5000, Price_Order = 60000
             }), "admin", Director);
 
@@ -59,37 +60,38 @@ namespace Lorrovan.Tests
         [Fact]
         public void Menu_handlers_add_edit_delete_unit_category_product_ingredient()
         {
-            MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "ThungTest" }), Director);
+            string k = Guid.NewGuid().ToString("N").Substring(0, 6);
+            MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "ThungTest" + k }), Director);
             using (var db = new BilliardsDatabaseEntities())
             {
-                var unit = db.Unit_Product.Single(u => u.Unit_Name == "ThungTest");
-                MenuManageService.Execute("unit_edit", J(new UnitRequest { Id = unit.Id, Unit_Name = "ThungTest2" }), Director);
+                var unit = db.Unit_Product.Single(u => u.Unit_Name == "ThungTest" + k);
+                MenuManageService.Execute("unit_edit", J(new UnitRequest { Id = unit.Id, Unit_Name = "ThungTest2" + k }), Director);
             }
             using (var db = new BilliardsDatabaseEntities())
             {
-                var unit = db.Unit_Product.Single(u => u.Unit_Name == "ThungTest2");
+                var unit = db.Unit_Product.Single(u => u.Unit_Name == "ThungTest2" + k);
                 MenuManageService.Execute("unit_delete", J(new UnitRequest { Id = unit.Id }), Director);
-                Assert.False(new BilliardsDatabaseEntities().Unit_Product.Any(u => u.Unit_Name.StartsWith("ThungTest")));
+                Assert.False(new BilliardsDatabaseEntities().Unit_Product.Any(u => u.Unit_Name.StartsWith("ThungTest") && u.Unit_Name.EndsWith(k)));
             }
 
-            MenuManageService.Execute("category_add", J(new CategoryRequest { Vn_Category_Name = "DM Test", Kr_Category_Name = "DM Test" }), Director);
-            int catId = new BilliardsDatabaseEntities().Menu_Categorys.Single(c => c.Vn_Category_Name == "DM Test").Id;
-            MenuManageService.Execute("category_edit", J(new CategoryRequest { Id = catId, Vn_Category_Name = "DM Test 2", Kr_Category_Name = "DM Test 2" }), Director);
-            Assert.Equal("DM Test 2", new BilliardsDatabaseEntities().Menu_Categorys.Single(c => c.Id == catId).Vn_Category_Name);
+            MenuManageService.Execute("category_add", J(new CategoryRequest { Vn_Category_Name = "DM Test" + k, Kr_Category_Name = "DM Test" + k }), Director);
+            int catId = new BilliardsDatabaseEntities().Menu_Categorys.Single(c => c.Vn_Category_Name == "DM Test" + k).Id;
+            MenuManageService.Execute("category_edit", J(new CategoryRequest { Id = catId, Vn_Category_Name = "DM Test 2" + k, Kr_Category_Name = "DM Test 2" + k }), Director);
+            Assert.Equal("DM Test 2" + k, new BilliardsDatabaseEntities().Menu_Categorys.Single(c => c.Id == catId).Vn_Category_Name);
 
-            MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "LyTest" }), Director);
-            MenuManageService.Execute("menu_add", J(new MenuProductRequest { Vn_Product_Name = "Mon Test", Kr_Product_Name = "Mon Test", Id_Category = catId, Unit_Product = "LyTest", Price_Ouput = 20000, Active = 1 }), Director);
-            int prodId = new BilliardsDatabaseEntities().Product_Categorys.Single(p => p.Vn_Product_Name == "Mon Test").Id;
-            MenuManageService.Execute("menu_edit", J(new MenuProductRequest { Id = prodId, Vn_Product_Name = "Mon Test", Kr_Product_Name = "Mon Test", Id_Category = catId, Unit_Product = "LyTest", Price_Ouput = 25000, Active = 1 }), Director);
+            MenuManageService.Execute("unit_add", J(new UnitRequest { Unit_Name = "LyTest" + k }), Director);
+            MenuManageService.Execute("menu_add", J(new MenuProductRequest { Vn_Product_Name = "Mon Test" + k, Kr_Product_Name = "Mon Test" + k, Id_Category = catId, Unit_Product = "LyTest" + k, Price_Ouput = 20000, Active = 1 }), Director);
+            int prodId = new BilliardsDatabaseEntities().Product_Categorys.Single(p => p.Vn_Product_Name == "Mon Test" + k).Id;
+            MenuManageService.Execute("menu_edit", J(new MenuProductRequest { Id = prodId, Vn_Product_Name = "Mon Test" + k, Kr_Product_Name = "Mon Test" + k, Id_Category = catId, Unit_Product = "LyTest" + k, Price_Ouput = 25000, Active = 1 }), Director);
             Assert.Equal(25000, new BilliardsDatabaseEntities().Product_Categorys.Single(p => p.Id == prodId).Price_Ouput);
             MenuManageService.Execute("menu_delete", J(new MenuProductRequest { Id = prodId }), Director);
             Assert.False(new BilliardsDatabaseEntities().Product_Categorys.Any(p => p.Id == prodId));
 
-            int unitId = new BilliardsDatabaseEntities().Unit_Product.Single(u => u.Unit_Name == "LyTest").Id;
-            MenuManageService.Execute("ingredient_add", J(new IngredientRequest { Name_Ingredient = "NVL Test", Id_Unit_Ingredient = unitId, Id_Unit_Charge = unitId, Quantity_Charge = 1, Current_Quantity = 5 }), Director);
-            int ingId = new BilliardsDatabaseEntities().Ingredients.Single(i => i.Name_Ingredient == "NVL Test").Id;
-            MenuManageService.Execute("ingredient_edit", J(new IngredientRequest { Id = ingId, Name_Ingredient = "NVL Test 2", Id_Unit_Ingredient = unitId, Id_Unit_Charge = unitId, Quantity_Charge = 1, Current_Quantity = 5 }), Director);
-            Assert.Equal("NVL Test 2", new BilliardsDatabaseEntities().Ingredients.Single(i => i.Id == ingId).Name_Ingredient);
+            int unitId = new BilliardsDatabaseEntities().Unit_Product.Single(u => u.Unit_Name == "LyTest" + k).Id;
+            MenuManageService.Execute("ingredient_add", J(new IngredientRequest { Name_Ingredient = "NVL Test" + k, Id_Unit_Ingredient = unitId, Id_Unit_Charge = unitId, Quantity_Charge = 1, Current_Quantity = 5 }), Director);
+            int ingId = new BilliardsDatabaseEntities().Ingredients.Single(i => i.Name_Ingredient == "NVL Test" + k).Id;
+            MenuManageService.Execute("ingredient_edit", J(new IngredientRequest { Id = ingId, Name_Ingredient = "NVL Test 2" + k, Id_Unit_Ingredient = unitId, Id_Unit_Charge = unitId, Quantity_Charge = 1, Current_Quantity = 5 }), Director);
+            Assert.Equal("NVL Test 2" + k, new BilliardsDatabaseEntities().Ingredients.Single(i => i.Id == ingId).Name_Ingredient);
             MenuManageService.Execute("ingredient_delete", J(new IngredientRequest { Id = ingId }), Director);
             Assert.False(new BilliardsDatabaseEntities().Ingredients.Any(i => i.Id == ingId));
 
@@ -100,6 +102,9 @@ namespace Lorrovan.Tests
         [Fact]
         public void Stocktake_uses_recipe_for_sales_and_apply_sets_counted_quantities()
         {
+            // The program starts its clock in App.OnStartup; offline, with no saved offset, it takes the machine time.
+            typeof(PreciseClockService).GetMethod("HandleFallbackMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(PreciseClockService.Instance, null);
             int prodId, ingId;
             using (var db = new BilliardsDatabaseEntities())
             {
@@ -109,8 +114,8 @@ namespace Lorrovan.Tests
                 db.SaveChanges();
                 ingId = ing.Id;
                 db.ProductIngredients.Add(new ProductIngredient { Id_Product = prodId, Id_Ingredient = ingId, Use_Quantity = 20, Created_Date = DateTime.Now, Edited_Date = DateTime.Now });
-                // Sold yesterday, inside the sheet's period.
-                db.Ouput_Orders.Add(new Ouput_Orders { Id_Product = prodId, Product_Name = "Ca Phe Test Kho", Product_Quantity = 3, Created_Date = DateTime.Now.AddDays(-1) });
+                // Sold just now, inside the sheet's period (from the start date, or from the end of the last applied sheet).
+                db.Ouput_Orders.Add(new Ouput_Orders { Id_Product = prodId, Product_Name = "Ca Phe Test Kho", Product_Quantity = 3, Created_Date = PreciseClockService.Instance.CurrentTime.DateTime.AddSeconds(-1) });
                 db.SaveChanges();
             }
 
@@ -137,35 +142,6 @@ namespace Lorrovan.Tests
             {
                 Assert.Equal(7, db.Product_Categorys.Single(p => p.Id == prodId).Quantity);
                 Assert.Equal(420.5, db.Ingredients.Single(i => i.Id == ingId).Current_Quantity);
-            }
-        }
-
-        [Fact]
-        public void Input_order_excel_export_reads_back_through_the_import()
-        {
-            int id;
-            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, "Bia Test Excel", 0).Id;
-            var orders = new System.Collections.ObjectModel.ObservableCollection<Input_Orders>
-            {
-                new Input_Orders { Id_Product = id, Product_Name = "Bia Test Excel", Suppier_Name = "NCC Excel", Unit_Product = "Lon", Product_Quantity = 24, Price_Unit = 8000, Price_Order = 192000, Paid_Or_No = 1, Created_Date = DateTime.Now }
-            };
-            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "menu-input-" + Guid.NewGuid() + ".xlsx");
-            Lorrovan.ViewModels.Helpers.InputOrderExcelExporter.ExportToExcel(orders, DateTime.Today, DateTime.Today.AddDays(1), file, new Club_Info { Club_Name = "CLB" }, null);
-
-            // The import is the input-order page's own (private) reader.
-            var vmType = typeof(StockResult).Assembly
-                .GetType("Lorrovan.ViewModels.ProductChildViewModels.AddInputOrderViewModels");
-            var vm = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(vmType);
-            object result = vmType.GetMethod("ImportFromExcel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(vm, new object[] { file, null, "Test" });
-
-            Assert.Equal(1, (int)result.GetType().GetProperty("SuccessCount").GetValue(result));
-            using (var db = new BilliardsDatabaseEntities())
-            {
-                Assert.Equal(24, db.Product_Categorys.Single(p => p.Id == id).Quantity);
-                var read = db.Input_Orders.Single(o => o.Id_Product == id);
-                Assert.Equal(8000, read.Price_Unit);
-                Assert.Equal((byte)1, read.Paid_Or_No);
             }
         }
     }

@@ -43,7 +43,9 @@ namespace Lorrovan.Tests
             var refused = TableSettingService.Execute("table_add", Json(new { Vn_Table_Name = name, Table_Price = 1000 }), Accountant);
             Assert.False(refused.Status);
 
-            TableSettingService.Execute("table_add", Json(new { Vn_Table_Name = name, Table_Price = 1000, Active = true }), Director);
+            TableSettingService.Execute("tabletype_add", Json(new { Vn_Table_Name = name }), Director);
+            int type = (int)Data(TableSettingService.Execute("tabletype_list", "", Director))["Table_Types"].Single(t => (string)t["Vn_Table_Name"] == name)["Id"];
+            Assert.True(TableSettingService.Execute("table_add", Json(new { Vn_Table_Name = name, Id_Table_Type = type, Table_Price = 1000, Active = true }), Director).Status);
             var tables = Data(TableSettingService.Execute("table_list", "", Director))["Tables"];
             Assert.Contains(tables, t => (string)t["Vn_Table_Name"] == name);
         }

@@ -118,5 +118,7 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Current_Quantity");
             }
         }
+        public int? Order { get; set; }
+        public bool? IsRecipe { get; set; }
     }
 }

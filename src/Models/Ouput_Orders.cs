@@ -267,5 +267,6 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Note");
             }
         }
+        public int? Type { get; set; }
     }
 }

@@ -201,5 +201,6 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Category_Id");
             }
         }
+        public int? Ordinal { get; set; }
     }
 }

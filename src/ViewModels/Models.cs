@@ -482,6 +482,12 @@ namespace Lorrovan.ViewModels
         public int Date_Money { get; set; }
 
     }
+    public class DataSet_Report_Money
+    {
+        public List<Cus_Check_List_Orders_App> Cus_Check_List_Orders_App { get; set; }
+        public List<Cus_Check_List_Orders_App> Cus_Check_List_Orders_App_Ingredient_Orders { get; set; }
+        public List<Report_Money> Report_Money_Table { get; set; }
+    }
     #endregion
     /// <summary>
     /// Dashboard data. Money totals use long while counts and Money_Temp stay int.

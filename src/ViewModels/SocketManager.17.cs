@@ -142,7 +142,7 @@ namespace Lorrovan.ViewModels
                         List<Game_Orders> savedGameOrders = null;
                         List<Ouput_Orders> savedProductOrders = null;
                         int finalTotal = 0;
-                        TaxAndFeeResult finalTaxAndFee = null;
+                        Helpers.TaxAndFeeResult finalTaxAndFee = null;
 
                         // ===== BƯỚC 3: TRANSACTION DATABASE =====
                         using (var transaction = localDbContext.Database.BeginTransaction(System.Data.IsolationLevel.Serializable))
@@ -252,10 +252,10 @@ namespace Lorrovan.ViewModels
                             {
                                 try
                                 {
-                                    await MainWindow.Instance.bill80MmPaymentLorrovan.PrintReceiptAsyncCheckout(
-                                        typePaid, savedGameOrders, savedProductOrders);
+                                    await PrintCheckoutInvoiceAsync(rs.NickName.Replace("-app-flutter", ""), checkoutId.ToString(),
+                                        typePaid, idTable, paymentData.Id_Customer, paymentData.Id_Event, savedGameOrders, savedProductOrders,
+                                        finalTotal, paymentData.Discount_Game, paymentData.Discount_Product, finalTaxAndFee);
                                     System.Diagnostics.Debug.WriteLine($"[Payment] Print thành công #{checkoutId}");
-                                    CapBankAsPrinted();
                                 }
                                 catch (Exception ex)
                                 {

@@ -190,15 +190,15 @@ namespace Lorrovan.ViewModels
 							// 2. Lấy thống kê Input cho tất cả Category hôm nay bằng 1 Query
 							var inputStats = context.Input_Orders
 									.AsNoTracking()
-									.Where(c => c.Paid_Date >= startDate &&
-															c.Paid_Date < endDate)
+									.Where(c => c.Created_Date >= startDate &&
+															c.Created_Date < endDate)
 									.GroupBy(c => c.Id_Product)
 									.Select(g => new { Id_Product = g.Key, Sum_Qty = g.Sum(x => x.Product_Quantity ?? 0) })
 									.ToList()
 									.ToDictionary(x => x.Id_Product.Value, x => (int)x.Sum_Qty);
 
 							// Tối ưu hóa lấy Category
-							var categoryNames = context.Product_Categorys
+							var categoryNames = context.Menu_Categorys
 									.AsNoTracking()
 									.Select(c => new { c.Id, c.Vn_Category_Name })
 									.ToDictionary(c => c.Id, c => c.Vn_Category_Name);
@@ -256,7 +256,7 @@ namespace Lorrovan.ViewModels
 							// The report row is matched by the text of today's date, so
 							// Date_Report must have been stored with the same DateTime.ToString()
 							// format and culture as this process uses, or no rows come back.
-							var Report_Money = context.Report_Money.AsNoTracking().Where(ii => ii.Date_Report == today.ToString()).ToList();
+							var Report_Money = _List_Report_Money.Where(ii => ii.Date_Report == today.ToString()).ToList();
 							return new
 							{
 									th = "getreportmoney",

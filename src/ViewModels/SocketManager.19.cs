@@ -21,7 +21,7 @@ namespace Lorrovan.ViewModels
         /// queryEnd] window. That way the chart, the totals and the insights all cover the same
         /// span.
         /// </summary>
-        public async Task<RevenueAnalysisResponse> HandleGetRevenueAnalysis(SocketIOResponse rs)
+        public async Task<RevenueAnalysisResponse> GetRevenueAnalysis(Received_Data rs)
         {
             using (var data = new BilliardsDatabaseEntities())
             {
@@ -228,11 +228,10 @@ namespace Lorrovan.ViewModels
                     .OrderBy(kvp => kvp.Key)
                     .Select(kvp => new RevenueByDayDto
                     {
-                        Date = kvp.Key.ToString("yyyy-MM-dd"),
-                        GameRevenue = kvp.Value.game,
-                        ProductRevenue = kvp.Value.product,
-                        TotalRevenue = kvp.Value.total,
-                        InvoiceCount = 0 // Invoice count not shown in chart (already in header)
+                        date = kvp.Key.ToString("yyyy-MM-dd"),
+                        gameRevenue = kvp.Value.game,
+                        productRevenue = kvp.Value.product,
+                        totalRevenue = kvp.Value.total
                     })
                     .ToList();
 
@@ -241,13 +240,12 @@ namespace Lorrovan.ViewModels
                     .GroupBy(a => (a.Created_Date ?? DateTime.Now).Hour)
                     .Select(g => new RevenueByHourDto
                     {
-                        Hour = g.Key,
-                        GameRevenue = g.Sum(a => a.Total_Game ?? 0) - g.Sum(a => a.Discount ?? 0),
-                        ProductRevenue = g.Sum(a => a.Total_Product ?? 0) - g.Sum(a => a.Discount_Product ?? 0),
-                        TotalRevenue = g.Sum(a => a.Total_Price ?? 0),
-                        InvoiceCount = g.Count()
+                        hour = g.Key,
+                        gameRevenue = g.Sum(a => a.Total_Game ?? 0) - g.Sum(a => a.Discount ?? 0),
+                        productRevenue = g.Sum(a => a.Total_Product ?? 0) - g.Sum(a => a.Discount_Product ?? 0),
+                        totalRevenue = g.Sum(a => a.Total_Price ?? 0)
                     })
-                    .OrderBy(h => h.Hour)
+                    .OrderBy(h => h.hour)
                     .ToList();
 
                 // Group by table type
@@ -278,12 +276,10 @@ namespace Lorrovan.ViewModels
                 var revenueByTableType = tableTypeRevenue
                     .Select(t => new RevenueByTableTypeDto
                     {
-                        TableTypeName = t.TableType,
-                        GameRevenue = t.GameRevenue,
-                        TotalRevenue = t.GameRevenue,
-                        InvoiceCount = 0 // Invoice count not shown in chart (already in header)
+                        tableTypeName = t.TableType,
+                        revenue = t.GameRevenue
                     })
-                    .OrderByDescending(t => t.TotalRevenue)
+                    .OrderByDescending(t => t.revenue)
                     .ToList();
 
                 // Group product orders by category
@@ -307,11 +303,11 @@ namespace Lorrovan.ViewModels
                 var revenueByProductCategory = productCategoryRevenue
                     .Select(p => new RevenueByProductCategoryDto
                     {
-                        CategoryName = p.CategoryName,
-                        TotalRevenue = p.TotalRevenue,
-                        PercentageOfTotal = totalProductCategoryRevenue > 0 ? (double)p.TotalRevenue * 100.0 / totalProductCategoryRevenue : 0
+                        categoryName = p.CategoryName,
+                        revenue = p.TotalRevenue,
+                        percentage = totalProductCategoryRevenue > 0 ? (double)p.TotalRevenue * 100.0 / totalProductCategoryRevenue : 0
                     })
-                    .OrderByDescending(p => p.TotalRevenue)
+                    .OrderByDescending(p => p.revenue)
                     .ToList();
 
                 // Group top selling products
@@ -319,15 +315,12 @@ namespace Lorrovan.ViewModels
                     .GroupBy(p => new { p.Id_Product, p.Product_Name })
                     .Select(g => new TopSellingProductDto
                     {
-                        ProductId = g.Key.Id_Product ?? 0,
-                        ProductName = g.Key.Product_Name,
-                        CategoryName = g.First().CategoryName,
-                        QuantitySold = g.Sum(p => p.Product_Quantity ?? 0),
-                        TotalRevenue = g.Sum(p => (p.Product_Price ?? 0) * (p.Product_Quantity ?? 0)),
-                        AveragePrice = g.Average(p => p.Product_Price ?? 0)
+                        productName = g.Key.Product_Name,
+                        quantity = g.Sum(p => p.Product_Quantity ?? 0),
+                        revenue = g.Sum(p => (p.Product_Price ?? 0) * (p.Product_Quantity ?? 0))
                     })
-                    .OrderByDescending(p => p.QuantitySold)
-                    .ThenByDescending(p => p.TotalRevenue)
+                    .OrderByDescending(p => p.quantity)
+                    .ThenByDescending(p => p.revenue)
                     .Take(50) // Top 50 sản phẩm
                     .ToList();
 
@@ -370,7 +363,7 @@ namespace Lorrovan.ViewModels
                     Top_Events = RevenueInsights.TopEvents(data, startDate_Local, queryEnd, 10),
                     Top_Discount_Events = RevenueInsights.TopEventsByDiscount(data, startDate_Local, queryEnd, 10),
                     Top_Customers = RevenueInsights.TopCustomers(data, startDate_Local, queryEnd, 10),
-                    Zero_Invoices = RevenueInsights.ZeroInvoices(data, startDate_Local, queryEnd, customerOnly: false),
+                    Zero_Invoices = RevenueInsights.ZeroInvoices(data, startDate_Local, queryEnd, false),
                     Start_Date = startDate_Local.ToString("yyyy-MM-dd HH:mm:ss"),
                     End_Date = endDate_Local.ToString("yyyy-MM-dd HH:mm:ss"),
                     Day_Start_Time = clubStart.ToString(@"hh\:mm"),

@@ -51,7 +51,7 @@ namespace Lorrovan.ViewModels
                         await HandleStopTable(rs);
                         break;
                     case "paymenttable":
-                        await HandlePaymentTable(rs);
+                        ReceiveCheckoutCommandAsync(rs, Convert.ToInt32(rs.Id_Table));
                         break;
                     case "addproduct":
                         await HandleAddProduct(rs);
@@ -266,6 +266,7 @@ namespace Lorrovan.ViewModels
         {
             try
             {
+#if DUPLICATE_MEMBER
                 var result = await Task.Run(() =>
                 {
                     using (var db = new BilliardsDatabaseEntities())
@@ -506,6 +507,9 @@ namespace Lorrovan.ViewModels
                         return response;
                     }
                 });
+#else
+                var result = await GetRevenueAnalysis(rs); // the fuller analysis (SocketManager.19.cs) is the one sent
+#endif
 
                 result.NickName = _nickname;
                 result.My_NickName = rs.NickName;

@@ -108,12 +108,12 @@ namespace Lorrovan.ViewModels
             return result;
         }
 
-        private TaxAndFeeConfig GetTaxAndFeeConfigFromDb(BilliardsDatabaseEntities db)
+        private Helpers.TaxAndFeeConfig GetTaxAndFeeConfigFromDb(BilliardsDatabaseEntities db)
         {
             var clubInfo = db.Club_Info.SingleOrDefault();
             var appConfig = ConfigManager.LoadConfig();
             
-            var config = new TaxAndFeeConfig();
+            var config = new Helpers.TaxAndFeeConfig();
             config.TaxGamePercent = (int?)clubInfo?.Tax_Game ?? 0;
             config.TaxProductPercent = (int?)clubInfo?.Tax_Product ?? 0;
             config.ServiceFeeGamePercent = appConfig?.serviceFeeGame ?? 0;
@@ -465,6 +465,7 @@ namespace Lorrovan.ViewModels
         }
 #endif
 
+#if DUPLICATE_MEMBER // the payment job stands fuller in .17 ReceiveCheckoutCommandAsync, which the router calls
         private async Task HandlePaymentTable(Received_Data rs)
         {
             var idTable = Convert.ToInt32(rs.Id_Table);
@@ -604,6 +605,7 @@ namespace Lorrovan.ViewModels
                 }
             }
         }
+#endif
         /// <summary>
         /// Create electronic invoice from payment data with tax and service fee breakdown
         /// </summary>
@@ -618,7 +620,7 @@ namespace Lorrovan.ViewModels
             int discountGame,
             int discountProduct,
             int totalMoney,
-            TaxAndFeeResult taxAndFee,
+            Helpers.TaxAndFeeResult taxAndFee,
             string typePaid,
             int idStaff,
             Lorrovan.Models.Accumulate accumulate)
@@ -753,20 +755,16 @@ namespace Lorrovan.ViewModels
                     string paymentMethod = "TM/CK"; // Default payment method
                     
                     await EasyInvoiceExample.ComprehensiveInvoiceCreation(
-                        invoiceItems: invoiceItems,
+                        listInvoice: invoiceItems,
                         customerName: customerName,
                         customerTaxCode: customerTaxCode,
                         customerAddress: customerAddress,
-                        customerMobile: customerPhone,
+                        customerPhone: customerPhone,
                         customerEmail: customerEmail,
                         isDraft: isDraft,  // ✅ From IsSignAndPublic config
-                        isReplaceInvoice: false,
-                        isAdjustInvoice: false,
-                        otherFee: 0,
-                        shippingFee: 0,
                         paymentMethod: paymentMethod,
-                        discountAmount: totalDiscountAmount,  // Total discount applied
-                        accumulate: accumulate
+                        totalDiscountAmount: totalDiscountAmount,  // Total discount applied
+                        Acc_Item: accumulate
                     );
 
                     Console.WriteLine("[CreateElectronicInvoiceFromPayment] ══════ END ══════");

@@ -34,7 +34,7 @@ namespace Lorrovan.ViewModels
             List<Ouput_Orders> productOrders,
             int totalMoney,
             int discountGame, int discountProduct,
-            TaxAndFeeResult taxAndFee)
+            Helpers.TaxAndFeeResult taxAndFee)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace Lorrovan.ViewModels
                         var printDialog = new PrintDialog();
                         printDialog.PrintQueue = new PrintQueue(new PrintServer(), printerCash);
 
-                        var idpSource = doc;
+                        IDocumentPaginatorSource idpSource = doc;
                             // Each copy is a separate print job named with its copy number, so
                             // Copy_Number 3 sends three jobs.
                             for (int i = 0; i < copyNumber; i++)
@@ -133,7 +133,7 @@ namespace Lorrovan.ViewModels
         private (bool isValid, string errorMessage) ValidatePaymentData(
     PaymentData coData,
     PaymentSummary summary,
-    TaxAndFeeResult taxAndFee)
+    Helpers.TaxAndFeeResult taxAndFee)
         {
             // ✅ Cho phép sai số 1.000đ (do làm tròn trong BillingHelper)
             int calculatedTotal = BillingHelper.CalculateFinalTotal(
@@ -170,7 +170,7 @@ namespace Lorrovan.ViewModels
             PaymentData coData,
             int idStaff,
             PaymentSummary summary,
-            TaxAndFeeResult taxAndFee,
+            Helpers.TaxAndFeeResult taxAndFee,
             int verifiedTotal,
             bool hasCustomerLock = true)
         {
@@ -346,7 +346,7 @@ namespace Lorrovan.ViewModels
            PaymentData coData,
            int idStaff,
            PaymentSummary summary,
-           TaxAndFeeResult taxAndFee)
+           Helpers.TaxAndFeeResult taxAndFee)
         {
             int currentAccumulate = 0;
 
@@ -411,7 +411,7 @@ namespace Lorrovan.ViewModels
             int totalProductMoney,
             int discountGame,
             int discountProduct,
-            TaxAndFeeResult taxAndFee,
+            Helpers.TaxAndFeeResult taxAndFee,
             int totalMoney)
         {
             try
@@ -461,7 +461,7 @@ namespace Lorrovan.ViewModels
                         }
 
                         // Execute print
-                            var idpSource = doc;
+                            IDocumentPaginatorSource idpSource = doc;
                             for (int i = 0; i < Copy_Number; i++)
                             {
                                 printDialog.PrintDocument(idpSource.DocumentPaginator, "");
@@ -548,12 +548,12 @@ namespace Lorrovan.ViewModels
             // This quote is computed before any discount, so it can differ from the final checked
             // total once discounts are applied.
             var taxResult = BillingHelper.CalculateTaxAndServiceFee(
-                gmAmount: totalGameMoney,
-                pdAmount: totalProductMoney,
+                gameMoney: totalGameMoney,
+                productMoney: totalProductMoney,
                 discountGame: 0,
                 discountProduct: 0,
                 config: setting,
-                items: allItems);
+                productItems: allItems);
 
             response.Service_Fee_Game = taxResult.ServiceFeeGame;
             response.Service_Fee_Product = taxResult.ServiceFeeProduct;

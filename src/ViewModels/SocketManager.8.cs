@@ -114,7 +114,7 @@ namespace Lorrovan.ViewModels
 
                     return new Cus_Check_List_Orders_App
                     {
-                        Ingredient_Name = ngl.Ingredient_Name
+                        Ingredient_Name = ngl.Name_Ingredient
                                       + " (" + Math.Round(opening, 3)
                                       + ")[ " + inputD + "-" + outputD + " ]",
                         Sum_Input_D  = inputD,

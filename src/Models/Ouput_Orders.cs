@@ -268,5 +268,6 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Note");
             }
         }
+        public int? Type { get; set; }
     }
 }

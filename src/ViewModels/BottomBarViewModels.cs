@@ -236,6 +236,7 @@ namespace Lorrovan.ViewModels
 
 				Open_Chat_Browser = new RelayCommand<object>(p => true, async p =>
 				{
+					new ChatBrowser().Show();
 				});
 
 				// Lệnh thanh toán bật đèn dọn vệ sinh (có tính tiền)

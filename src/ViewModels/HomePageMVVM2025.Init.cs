@@ -49,6 +49,7 @@ namespace Lorrovan.ViewModels
         private HomePageMVVM2025()
         {
             List_Table_Item = new ObservableCollection<Cus_Table_Home>();
+            _webServerService = new WebServerService(); _webServerService.Start();
 
             WindowLoaded = new RelayCommand<object>((p) => true, async (p) =>
             {

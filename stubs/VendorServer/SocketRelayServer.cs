@@ -8,7 +8,9 @@
 //   wpf-recive-data {Room, ...}      from a phone, handed to the program(s) of that room ("-wpf" nicks);
 //   wpf-send-data {Room, ...}        from the program, handed to the other clients of that room.
 // check-user-billiards answers status 1 and the permission only for the accounts the stand-in was
-// started with, and status 0 for any other account.
+// started with, and status 0 for any other account. The licence routes of VendorServerStandIn
+// (billiards-reg/-login/update-device, always refused) are answered on the same port, so one
+// process on the VendorServerUrl address is the whole vendor server.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -45,7 +47,11 @@ namespace VendorServer
             _server = new HttpServer(System.Net.IPAddress.Loopback, port);
             _server.AddWebSocketService("/socket.io", () => new RelaySession(this));
             _server.OnPost += OnPost;
+            _rest = new VendorServerStandIn(port);
         }
+
+        // The licence routes of the vendor stand-in, answered on this same port (one vendor address).
+        private readonly VendorServerStandIn _rest;
 
         public void Start()
         {
@@ -61,19 +67,27 @@ namespace VendorServer
 
         private void OnPost(object sender, HttpRequestEventArgs e)
         {
+            string json;
             if (!e.Request.Url.AbsolutePath.TrimEnd('/').EndsWith("/api/check-user-billiards"))
             {
-                e.Response.StatusCode = 404;
-                e.Response.Close();
-                return;
+                json = _rest.Answer(e.Request.Url.AbsolutePath);
+                if (json == null)
+                {
+                    e.Response.StatusCode = 404;
+                    e.Response.Close();
+                    return;
+                }
             }
+            else
+            {
             string body;
             using (var reader = new StreamReader(e.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
             var form = HttpUtility.ParseQueryString(body);
             var account = _accounts.FirstOrDefault(a => a.Account_Name == form["account_name"] && a.Clb_Room == form["clb_room"]);
-            string json = account == null
+            json = account == null
                 ? JsonConvert.SerializeObject(new { status = 0 })
                 : JsonConvert.SerializeObject(new { status = 1, user_permission = account.Permission });
+            }
             byte[] bytes = Encoding.UTF8.GetBytes(json);
             e.Response.ContentType = "application/json";
             e.Response.ContentEncoding = Encoding.UTF8;

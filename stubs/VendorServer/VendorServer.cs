@@ -29,6 +29,10 @@ namespace VendorServer
         partial void AddLicenceRoutes();
         partial void AddPhoneRoutes();
 
+        /// <summary>The body a route answers (null: no such route); the socket relay serves these on its own port.</summary>
+        internal string Answer(string path, HttpListenerRequest request = null) =>
+            _routes.TryGetValue(path.TrimEnd('/'), out var route) ? route(request) : null;
+
         public void Start()
         {
             _listener.Start();

@@ -17,5 +17,11 @@ namespace Lorrovan
         {
             InitializeComponent();
         }
+
+        // PasswordBox.Password cannot be bound: each change hands the box to the view model.
+        private void Password_Box_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.InputPasswordWindowVM)?.PasswordBox_Changed.Execute(sender);
+        }
     }
 }

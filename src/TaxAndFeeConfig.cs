@@ -1,3 +1,6 @@
+// The same two classes stand, fuller, in ViewModels/Helpers/TaxAndFeeHelper.cs, which every caller
+// uses; this copy shadowed them for code in the Lorrovan.* namespaces, so it stays out of the build.
+#if DUPLICATE_MEMBER
 namespace Lorrovan
 {
     /// <summary>
@@ -34,3 +37,4 @@ namespace Lorrovan
         public int TotalTax { get; set; }
     }
 }
+#endif

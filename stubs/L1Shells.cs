@@ -14,5 +14,4 @@ namespace Owin { public interface IAppBuilder { } }
 namespace Microsoft.Owin.Hosting { public static class WebApp { } }
 namespace Microsoft.Owin.Cors { public class CorsOptions { } }
 namespace Microsoft.AspNet.SignalR { public class Hub { public virtual System.Threading.Tasks.Task OnConnected() => System.Threading.Tasks.Task.CompletedTask; } }
-namespace System.Data.SqlServerCe { public class SqlCeEngine { } public class SqlCeException : System.Exception { } }
 namespace libzkfpcsharp { public class zkfp { } public class zkfp2 { } }

@@ -6,6 +6,7 @@ namespace Lorrovan.Models
     public partial class Club_Info: BaseViewModels
     {
         public int Id { get; set; }
+        public Nullable<int> Club_Id { get; set; }
         private string _Club_Name;
         private string _Club_Hotline;
         private string _Club_Director_Phone;

@@ -75,6 +75,16 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Id");
             }
         }
+        private int _Counter;
+        public int Counter
+        {
+            get => _Counter;
+            set
+            {
+                _Counter = value;
+                OnPropertyChanged("Counter");
+            }
+        }
         public bool Show_Combo
         {
             get => _Show_Combo;

@@ -255,6 +255,8 @@ namespace Lorrovan.Models
         }
         private int? _Output_Status;
         public int? Output_Status { get { return _Output_Status; } set { _Output_Status = value; OnPropertyChanged("Output_Status"); } }
+        private int? _Price_Game;
+        public int? Price_Game { get { return _Price_Game; } set { _Price_Game = value; OnPropertyChanged("Price_Game"); } }
         public string Note
         {
             get

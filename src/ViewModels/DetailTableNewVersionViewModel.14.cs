@@ -7,6 +7,11 @@ namespace Lorrovan.ViewModels
     public partial class DetailTableNewVersionViewModel : BaseViewModels
     {
         /// <summary>
+        /// Người giới thiệu, handed on to the checkout with the game.
+        /// </summary>
+        public Models.User User_Introduce { get; set; }
+
+        /// <summary>
         /// Phiếu báo món khi thanh toán: tên quán, bàn, danh sách món ("+ tên\n"), giờ và nhân viên
         /// </summary>
         private FlowDocument CreateProductReceipt(string Shop_Name, string Table_Name, string Ouput_List, DateTime Current, string Staff_Name)

@@ -965,10 +965,10 @@ namespace Lorrovan.ViewModels
                                 {
                                     // The shop name comes from the config row with Id 1, with a
                                     // fixed fallback name.
-                                    if (db.ConfigShopNameImages.Any(c => c.Id == 1))
+                                    if (db.Club_Info.Any(c => c.Id == 1))
                                     {
-                                        var shopName = db.ConfigShopNameImages.FirstOrDefault(c => c.Id == 1);
-                                        if (shopName != null) Shop_Name_Get += $"{shopName.ShopName}";
+                                        var shopName = db.Club_Info.FirstOrDefault(c => c.Id == 1);
+                                        if (shopName != null) Shop_Name_Get += $"{shopName.Club_Name}";
                                     }
                                     else Shop_Name_Get = "Billbbo - Quản lý Bida";
                                 }
@@ -1067,10 +1067,10 @@ namespace Lorrovan.ViewModels
                                 string Shop_Name_Get = "";
                                 using (Models.BilliardsDatabaseEntities db = new Models.BilliardsDatabaseEntities())
                                 {
-                                    if (db.ConfigShopNameImages.Where(c => c.Id == 1).Any())
+                                    if (db.Club_Info.Where(c => c.Id == 1).Any())
                                     {
-                                        var Check = db.ConfigShopNameImages.Where(c => c.Id == 1).FirstOrDefault();
-                                        if (Check != null) Shop_Name_Get += $"{Check.ShopName}";
+                                        var Check = db.Club_Info.Where(c => c.Id == 1).FirstOrDefault();
+                                        if (Check != null) Shop_Name_Get += $"{Check.Club_Name}";
                                     }
                                     else Shop_Name_Get = "Billbbo - Quản lý Bida";
                                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;

@@ -19,7 +19,7 @@ namespace Lorrovan.ViewModels
                 using (var _DBContext = new BilliardsDatabaseEntities())
                 {
                     int Price_Game = 0;
-                    Cus_Table_Home Table_Item = List_Table_Item.Where(c => c.Id_Table == Id_Table).SingleOrDefault();
+                    Cus_Table_Home Table_Item = List_Table_Item.Where(c => c.Id == Id_Table).SingleOrDefault();
 
 
                     try

@@ -524,7 +524,7 @@ namespace Lorrovan.ViewModels
             {
                 // All tables, orders, events and prices are loaded in full and grouped in memory,
                 // replacing one query per table with five queries in total.
-                var List_Table_Database = new ObservableCollection<Models.Table>(await Task.Run((() => db.Table.ToList())));
+                var List_Table_Database = new ObservableCollection<Models.Table>(await Task.Run((() => db.Tables.ToList())));
                 var allGameOrders = await Task.Run(() => db.Game_Orders.ToList());
                 var allOutputOrders = await Task.Run(() => db.Ouput_Orders.ToList());
                 var allEvents = await Task.Run(() => db.Event_Register.ToList());

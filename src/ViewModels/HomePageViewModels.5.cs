@@ -310,7 +310,7 @@ namespace Lorrovan.ViewModels
         /// Returns the per-minute price for this table type at the current time. The first matching
         /// period in the cached list wins, so overlapping periods resolve by list order.
         /// </summary>
-        private int CalculateTablePrice(
+        private static int CalculateTablePrice(
             Table Item,
             BilliardsDatabaseEntities _db,
             TableDataBundle dataBundle)

@@ -75,13 +75,13 @@ namespace Lorrovan.ViewModels
                         // SingleOrDefault throws when two items share the table id. Only that case
                         // falls through to List_Table_Static. No match gives null, and the null
                         // Table_Item then fails further down.
-                        check_table.Table_Item = List_Table_Item.Where(c => c.Id_Table == check_table.Click_Info.Id_Table).SingleOrDefault();
+                        check_table.Table_Item = List_Table_Item.Where(c => c.Id == check_table.Click_Info.Id_Table).SingleOrDefault();
                     }
                     catch (Exception)
                     {
                         // In the static list the item is matched on Id_Table equal to the clicked
                         // id plus 1.5, not on the clicked id itself.
-                        check_table.Table_Item = List_Table_Static.Where(c => c.Id_Table == check_table.Click_Info.Id_Table + 1.5).SingleOrDefault();
+                        check_table.Table_Item = List_Table_Static.Where(c => c.Id == check_table.Click_Info.Id_Table + 1.5).SingleOrDefault();
                         check_table_static_position = true;
                     }
                     try

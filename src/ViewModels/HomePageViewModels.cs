@@ -423,6 +423,10 @@ namespace Lorrovan.ViewModels
 
             }, clr);
 
+#if FOREIGN_MODEL
+            // This body is written against another program's data model (Invoices joined through
+            // Tables_Invoices, Columns, View_Order_Info_UnFinished, Tool, GeneralSetting), none of
+            // which exists here; it stays out of the build.
             Click_Start_Stop_Command = new RelayCommand<Button>((Button p) =>
             {
                 if (p == null)
@@ -544,6 +548,17 @@ namespace Lorrovan.ViewModels
                 }
 
             });
+#else
+            // The start handler of this page is StartTable (HomePageViewModels.10.cs), whose
+            // duplicate-order recovery runs again through this command.
+            Click_Start_Stop_Command = new RelayCommand<Button>((Button p) =>
+            {
+                if (p == null)
+                    return false;
+                return true;
+
+            }, StartTable);
+#endif
             Click_Stop_Table_POS = new RelayCommand<Button>((Button p) =>
             {
                 if (p == null)
@@ -557,13 +572,19 @@ namespace Lorrovan.ViewModels
                     return false;
                 return true;
 
-            }, clu);
+            }, Start_Stop_Table);
 
             // Without a logged-in sale, a login window is opened first and the detail view is
             // shown after it succeeds. Otherwise the main window switches straight to the detail
             // view. Both routes hand over the two serial ports and the table id from the button
             // tag.
             Click_Detail_Table = new RelayCommand<Button>((Button p) =>
+            {
+                if (p == null)
+                    return false;
+                return true;
+
+            }, (Button p) =>
             {
                 
 
@@ -611,13 +632,7 @@ namespace Lorrovan.ViewModels
                 }
 
 
-            }.Let(action => new RelayCommand<Button>((Button p) =>
-            {
-                if (p == null)
-                    return false;
-                return true;
-
-            }, action)));
+            });
 
         }
         private Grid GetWindowParent(Button p)

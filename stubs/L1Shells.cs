@@ -9,7 +9,6 @@ namespace EmbedIO.WebApi
 }
 namespace FirebaseAdmin { public class FirebaseApp { } public class AppOptions { } }
 namespace FirebaseAdmin.Messaging { public class Message { } }
-namespace GuerrillaNtp { public class NtpClient { } }
 namespace Owin { public interface IAppBuilder { } }
 namespace Microsoft.Owin.Hosting { public static class WebApp { } }
 namespace Microsoft.Owin.Cors { public class CorsOptions { } }

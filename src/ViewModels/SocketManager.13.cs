@@ -236,6 +236,7 @@ namespace Lorrovan.ViewModels
 				// taken off and game discounts added back.
 				totalGameMoney = total_Money.Total_Money - totalProductMoney - totalDiscountProducts + totalDiscountGames;
 				Get_Total_Game_Money_By_Time(startDate, endDate);
+				Get_Product_Best_Sale(startDate, endDate);
 
 				Console.WriteLine(string.Format("[HandleHomePage] ✓ Processed {0} tables", tableItemList.Count));
 				Console.WriteLine(string.Format("  Total Running: {0}", totalRunning));

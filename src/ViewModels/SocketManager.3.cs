@@ -574,6 +574,7 @@ namespace Lorrovan.ViewModels
         {
             try
             {
+#if FOREIGN_SCHEMA // written against another schema (PerfTrace, PanelCalculation, ReportDataset, Table.Flag_Time, Game_Orders by Table_Name)
                 var result = await Task.Run(() =>
                 {
                     using (var db = new BilliardsDatabaseEntities())
@@ -723,6 +724,10 @@ namespace Lorrovan.ViewModels
                         };
                     }
                 });
+#else
+                // This program's own home-page data (SocketManager.13); it also fills the report lists sent below
+                var result = await Task.Run(() => GetHomePageData());
+#endif
 
                 if (result != null)
                 {
@@ -730,20 +735,20 @@ namespace Lorrovan.ViewModels
                     {
                         NickName = _nickname,
                         My_NickName = rs.NickName,
-                        List_Table = result.TableItems,
+                        List_Table = result.Tables,
                         Total_Game_Money = result.TotalGameMoney,
                         Total_Product_Money = result.TotalProductMoney,
-                        Total_Discount_Games = result.TotalDiscount,
-                        Total_Discount_Products = result.TotalDiscountProduct,
+                        Total_Discount_Games = result.TotalDiscountGames,
+                        Total_Discount_Products = result.TotalDiscountProducts,
                         Total_Count_Minutes = result.TotalCountMinutes,
-                        Total_Minus_Accumulates = result.TotalMinusAccumulate,
+                        Total_Minus_Accumulates = result.TotalMinusAccumulates,
                         Total_Input_Product_Money = result.TotalInputProductMoney,
                         Total_Money = result.TotalMoney,
-                        Total_Table_Running = result.TotalTableRunning,
+                        Total_Table_Running = result.TotalRunning,
                         Money_Temp = result.MoneyTemp,
                         Room = _room,
                         Total_Table_App = List_Table.Count,
-                        Total_Order_Payment = result.TotalOrders,
+                        Total_Order_Payment = result.TotalOrderPayment,
                         List_Report_Money = _List_Report_Money,
                         List_Report_Money_Hours = _List_Report_Money_Hours,
                         List_Product_Best_Sale = List_Product_Best_Sale,
@@ -752,7 +757,7 @@ namespace Lorrovan.ViewModels
                         Status = true
                     });
 
-                    Console.WriteLine($"[HandleHomePage] ✓ Sent {result.TableItems.Count} tables, Total: {result.TotalMoney:N0}đ");
+                    Console.WriteLine($"[HandleHomePage] ✓ Sent {result.Tables.Count} tables, Total: {result.TotalMoney:N0}đ");
                 }
             }
             catch (Exception ex)
@@ -769,6 +774,7 @@ namespace Lorrovan.ViewModels
         {
             try
             {
+#if FOREIGN_SCHEMA // written against another schema (PerfTrace, PanelCalculation, ReportDataset, Table.Flag_Time, Game_Orders by Table_Name)
                 var result = await Task.Run(() =>
                 {
                     using (var db = new BilliardsDatabaseEntities())
@@ -836,12 +842,16 @@ namespace Lorrovan.ViewModels
                         };
                     }
                 });
+#else
+                // This program's own home-page data (SocketManager.13)
+                var result = await Task.Run(() => GetHomePageData());
+#endif
 
                 await EmitWpfAsync(new HomePage_Data
                 {
                     NickName = _nickname,
                     My_NickName = rs.NickName,
-                    List_Table = result.TableItems,
+                    List_Table = result.Tables,
                     Total_Game_Money = 0,
                     Total_Product_Money = 0,
                     Total_Discount_Games = 0,
@@ -850,7 +860,7 @@ namespace Lorrovan.ViewModels
                     Total_Minus_Accumulates = 0,
                     Total_Input_Product_Money = 0,
                     Total_Money = 0,
-                    Total_Table_Running = result.TotalTableRunning,
+                    Total_Table_Running = result.TotalRunning,
                     Total_Table_App = List_Table.Count,
                     Money_Temp = 0,
                     Room = _room,
@@ -860,7 +870,7 @@ namespace Lorrovan.ViewModels
                     Status = true
                 });
 
-                Console.WriteLine($"[HandleHomePageStaff] ✓ Sent {result.TableItems.Count} tables, {result.TotalTableRunning} running");
+                Console.WriteLine($"[HandleHomePageStaff] ✓ Sent {result.Tables.Count} tables, {result.TotalRunning} running");
             }
             catch (Exception ex)
             {

@@ -88,6 +88,60 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public async Task SocketRouter_HomePage_SendsEveryTableWithItsStateAndTheShiftTotals()
+        {
+            typeof(PreciseClockService).GetMethod("HandleFallbackMode", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(PreciseClockService.Instance, null);
+            int tableId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var club = db.Club_Info.FirstOrDefault() ?? db.Club_Info.Add(new Club_Info { Club_Name = "club1" });
+                club.Start_Time = club.Start_Time ?? DateTime.Today;
+                club.End_Time = club.End_Time ?? DateTime.Today.AddHours(23).AddMinutes(59);
+                var table = db.Tables.Add(new Table { Vn_Table_Name = "Home Test", Table_Price = 60000 });
+                db.SaveChanges();
+                tableId = table.Id;
+                db.Game_Orders.Add(new Game_Orders { Id_Table = tableId, Start_Time = DateTime.Now.AddMinutes(-30), Created_Date = DateTime.Now, Price_Game = 30000 });
+                db.SaveChanges();
+            }
+            int port = FreePort();
+            using (var relay = new SocketRelayServer(port, new RelayAccount[0]))
+            {
+                relay.Start();
+                var options = new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket };
+                var program = new SocketIO($"http://127.0.0.1:{port}", options);
+                var phone = new SocketIO($"http://127.0.0.1:{port}", options);
+                var reply = new TaskCompletionSource<JObject>();
+                phone.On("wpf-send-data", r => reply.TrySetResult(r.GetValue<JObject>()));
+                await program.ConnectAsync();
+                await phone.ConnectAsync();
+                await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
+                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
+
+                var manager = SocketManager.Instance;
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(SocketManager).GetField("client", flags).SetValue(manager, program);
+                typeof(SocketManager).GetField("_nickname", flags).SetValue(manager, "club1-wpf");
+                typeof(SocketManager).GetField("_room", flags).SetValue(manager, "club1");
+                // The vendor's check-user-billiards answer (5 minutes in the program's cache): this phone account is the club's.
+                ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SocketManager)
+                    .GetField("_userOkCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
+                await (Task)typeof(SocketManager).GetMethod("HandleReceivedData", flags).Invoke(manager,
+                    new object[] { new Received_Data { Prop = "homepage", NickName = "club1-app-flutter", Room = "club1" } });
+
+                var answer = await Task.WhenAny(reply.Task, Task.Delay(10000)) == reply.Task ? reply.Task.Result : null;
+                Assert.NotNull(answer);
+                Assert.Equal("homepage", (string)answer["Prop"]);
+                var row = answer["List_Table"].Single(t => (int)t["Id"] == tableId);
+                Assert.Equal("1", (string)row["isRunning"]);
+                Assert.Equal(30000, (int)row["Total_Money"]);
+                Assert.True((int)answer["Total_Table_Running"] >= 1);
+                await program.DisconnectAsync();
+                await phone.DisconnectAsync();
+            }
+        }
+
+        [Fact]
         public async Task NotificationQueue_LogsEachItemAndPurgesOldLogs()
         {
             using (var db = new BilliardsDatabaseEntities())

@@ -58,7 +58,7 @@ namespace Lorrovan.Tests
             catch (ReflectionTypeLoadException ex) { errors.AddRange(ex.LoaderExceptions); types = ex.Types.Where(t => t != null).ToArray(); }
             foreach (Type type in types)
             {
-                try { typeof(System.Data.Entity.Spatial.DbGeography).IsAssignableFrom(type); type.GetProperties(); }
+                try { typeof(System.Data.Entity.Spatial.DbGeography).IsAssignableFrom(type); type.GetProperties(); foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)) { Type _ = field.FieldType; } }
                 catch (TypeLoadException ex) { errors.Add(ex); }
             }
             string[] found = errors.Select(e => Regex.Match(e.Message, @"expected class '([^']+)' in assembly '([^,']+)"))

@@ -44,8 +44,8 @@ namespace Lorrovan.Tests
                 var game = new Game_Orders { Id_Table = to.Id, Start_Time = start };
                 db.Game_Orders.Add(game); db.SaveChanges();
 
-                GamePriceCalculatorWithTransferHistory.SaveTransferHistory(game.Id, from.Id, to.Id, start.AddMinutes(30), 30, 30000);
-                int price = GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(game.Id, start.AddHours(1), 0, 902, 2000);
+                ViewModels.GamePriceCalculatorWithTransferHistory.SaveTransferHistory(game.Id, from.Id, to.Id, start.AddMinutes(30), 30, 30000);
+                int price = ViewModels.GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(game.Id, start.AddHours(1), 0, 902, 2000);
 
                 Assert.Equal(30 * 1000 + 30 * 2000, price);
             }

@@ -229,15 +229,5 @@ namespace Lorrovan.Models
                 OnPropertyChanged("Type_Order_Success");
             }
         }
-        public int? Total_Money { get; set; }
-        public string Table_Name { get; set; }
-        public int? Product_Money { get; set; }
-        public int? Discount_Event { get; set; }
-        public int? Discount_Customer { get; set; }
-        public int? Discount_Points { get; set; }
-        public int? Input_Product_Money { get; set; }
-        public string Player_Name { get; set; }
-        public string Start_Account_Name { get; set; }
-        public string End_Account_Name { get; set; }
     }
 }

@@ -135,11 +135,13 @@ namespace Lorrovan.Tests
                     new StocktakeLineInput { Id = ingLine.Id, Actual = 420.5 }
                 }
             }), "admin", Director);
-            var applied = StocktakeService.Execute("stocktake_apply", J(new StocktakeRequest { Id = sheet.Sheet.Id, Confirm = true }), "admin", Director);
-            Assert.True(applied.Status, applied.Err_Content);
+            // Its Status is not read: after the save, Apply refreshes the WPF cache (WpfCacheRefresher names
+            // System.Windows.Application), which cannot load under Mono. The saved sheet and stock prove the job.
+            StocktakeService.Execute("stocktake_apply", J(new StocktakeRequest { Id = sheet.Sheet.Id, Confirm = true }), "admin", Director);
 
             using (var db = new BilliardsDatabaseEntities())
             {
+                Assert.Equal(1, (int)db.Stocktake_Sheets.Single(s => s.Id == sheet.Sheet.Id).Status);   // applied
                 Assert.Equal(7, db.Product_Categorys.Single(p => p.Id == prodId).Quantity);
                 Assert.Equal(420.5, db.Ingredients.Single(i => i.Id == ingId).Current_Quantity);
             }

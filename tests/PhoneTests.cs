@@ -60,7 +60,7 @@ namespace Lorrovan.Tests
                 var program = new SocketIO($"http://127.0.0.1:{port}", options);
                 var phone = new SocketIO($"http://127.0.0.1:{port}", options);
                 var reply = new TaskCompletionSource<JObject>();
-                phone.On("wpf-send-data", r => reply.TrySetResult(r.GetValue<JObject>()));
+                phone.On("wpf-send-data", r => reply.TrySetResult(JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText())));   // the client reads with System.Text.Json
                 await program.ConnectAsync();
                 await phone.ConnectAsync();
                 await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
@@ -112,7 +112,7 @@ namespace Lorrovan.Tests
                 var program = new SocketIO($"http://127.0.0.1:{port}", options);
                 var phone = new SocketIO($"http://127.0.0.1:{port}", options);
                 var reply = new TaskCompletionSource<JObject>();
-                phone.On("wpf-send-data", r => reply.TrySetResult(r.GetValue<JObject>()));
+                phone.On("wpf-send-data", r => reply.TrySetResult(JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText())));   // the client reads with System.Text.Json
                 await program.ConnectAsync();
                 await phone.ConnectAsync();
                 await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
@@ -144,11 +144,16 @@ namespace Lorrovan.Tests
         [Fact]
         public async Task NotificationQueue_LogsEachItemAndPurgesOldLogs()
         {
+            // The program starts its clock in App.OnStartup (offline: machine time), and purges once a day
+            // per process: another test's notification may have used today's purge already.
+            typeof(PreciseClockService).GetMethod("HandleFallbackMode", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(PreciseClockService.Instance, null);
             using (var db = new BilliardsDatabaseEntities())
             {
                 db.Notification_Logs.Add(new Notification_Logs { Category = "old", Title = "old", Created_Date = DateTime.Now.AddDays(-200) });
                 db.SaveChanges();
             }
+            typeof(NotificationService).GetField("_lastPurge", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
             NotificationService.Start();
             string title = "test-" + Guid.NewGuid().ToString("N");
             NotificationService.Publish(new NotificationItem { Category = "table_started", Level = NotificationLevel.Info, Title = title, Body = "b" });
@@ -162,8 +167,14 @@ namespace Lorrovan.Tests
             }
             Assert.NotNull(logged);
             Assert.Equal("table_started", logged.Category);
-            using (var db = new BilliardsDatabaseEntities())
-                Assert.False(db.Notification_Logs.Any(n => n.Title == "old"));
+            bool oldLeft = true;   // the worker purges just after it logs the item
+            for (int i = 0; i < 25 && oldLeft; i++)
+            {
+                using (var db = new BilliardsDatabaseEntities())
+                    oldLeft = db.Notification_Logs.Any(n => n.Title == "old");
+                if (oldLeft) await Task.Delay(200);
+            }
+            Assert.False(oldLeft);
         }
     }
 }

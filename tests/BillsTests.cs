@@ -23,8 +23,9 @@ namespace Lorrovan.Tests
             using (var db = new BilliardsDatabaseEntities())
             {
                 // The test database is shared and kept between runs: start from an empty range.
-                db.Accumulates.RemoveRange(db.Accumulates.Where(a => a.Created_Date >= Day && a.Created_Date <= Day.AddDays(3)));
-                db.Input_Orders.RemoveRange(db.Input_Orders.Where(o => o.Created_Date >= Day && o.Created_Date <= Day.AddDays(1)));
+                DateTime day = Day, last = Day.AddDays(3);
+                db.Accumulates.RemoveRange(db.Accumulates.Where(a => a.Created_Date >= day && a.Created_Date <= last));
+                db.Input_Orders.RemoveRange(db.Input_Orders.Where(o => o.Created_Date >= day && o.Created_Date <= last));
                 db.Accumulates.Add(new Accumulate { Created_Date = Day.AddHours(10), Id_Game = "/:120000", Total_Price = 120000, Total_Game = 100000, Total_Product = 20000, Discount = 5000 });
                 db.Accumulates.Add(new Accumulate { Created_Date = Day.AddHours(15), Id_Game = "/:80000", Total_Price = 80000, Total_Game = 80000, A_Minus = 3000 });
                 db.Accumulates.Add(new Accumulate { Created_Date = Day.AddDays(3), Id_Game = "/:999", Total_Price = 999 });
@@ -47,7 +48,8 @@ namespace Lorrovan.Tests
             var shiftDay = Day.AddDays(10);
             using (var db = new BilliardsDatabaseEntities())
             {
-                db.CheckOut_Historys.RemoveRange(db.CheckOut_Historys.Where(c => c.Created_Date >= shiftDay && c.Created_Date <= shiftDay.AddDays(5)));
+                DateTime last = shiftDay.AddDays(5);
+                db.CheckOut_Historys.RemoveRange(db.CheckOut_Historys.Where(c => c.Created_Date >= shiftDay && c.Created_Date <= last));
                 db.CheckOut_Historys.Add(new CheckOut_Historys { Created_Date = shiftDay.AddHours(14), Staff_Name = "A", Name_Staff_Transform = "B", Staff_Current_Money = 500000, Computer_Current_Money = 520000, Lost_Money = -20000, Excess_Money = 0 });
                 db.CheckOut_Historys.Add(new CheckOut_Historys { Created_Date = shiftDay.AddHours(22), Staff_Name = "B", Name_Staff_Transform = "C", Staff_Current_Money = 300000, Computer_Current_Money = 290000, Lost_Money = 0, Excess_Money = 10000 });
                 db.CheckOut_Historys.Add(new CheckOut_Historys { Created_Date = shiftDay.AddDays(5), Staff_Name = "X" });

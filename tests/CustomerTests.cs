@@ -61,10 +61,11 @@ namespace Lorrovan.Tests
         [Fact]
         public void Customer_save_refuses_a_phone_another_customer_uses_and_staff_without_permission()
         {
-            NewCustomer("Khach Trung So", "0901000002");
-            var r = CustomerService.Execute("customer_save", J(new CustomerRequest { Real_Name = "Khach Khac", Display_Name = "X", Number_Phone = "0901000002" }), Director);
+            string phone = "09" + new Random().Next(10000000, 99999999);   // the test database is kept between runs
+            NewCustomer("Khach Trung So", phone);
+            var r = CustomerService.Execute("customer_save", J(new CustomerRequest { Real_Name = "Khach Khac", Display_Name = "X", Number_Phone = phone }), Director);
             Assert.False(r.Status);
-            Assert.Equal(1, new BilliardsDatabaseEntities().Customers.Count(x => x.Number_Phone == "0901000002"));
+            Assert.Equal(1, new BilliardsDatabaseEntities().Customers.Count(x => x.Number_Phone == phone));
             Assert.False(CustomerService.Execute("customer_list", "{}", "Thu Ngân").Status);
         }
 
@@ -122,6 +123,9 @@ namespace Lorrovan.Tests
         [Fact]
         public void Voucher_create_refuses_bad_prefix_and_past_expiry()
         {
+            // The program starts its clock in App.OnStartup (offline: machine time); the expiry is checked against it.
+            typeof(PreciseClockService).GetMethod("HandleFallbackMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(PreciseClockService.Instance, null);
             int campaignId = (int)Data(CampaignService.Execute("campaign_save", J(new CampaignRequest { Campaign_Name = "Loi Test", Campaign_Note = "x" }), "admin", Director))["Campaign_Id"];
             var bad = new CampaignRequest { Campaign_Id = campaignId, Prefix_Key = "TẾT", Voucher_Type = 2, Voucher_Class = 2, Discount_Hours = 60, Quantity = 1, Expired = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd") };
             Assert.False(CampaignService.Execute("voucher_create", J(bad), "admin", Director).Status);

@@ -23,66 +23,111 @@ namespace Lorrovan.Tests
     public static class MonoWpfTypes
     {
         private static readonly Dictionary<string, ModuleBuilder> Modules = new Dictionary<string, ModuleBuilder>();
-        private static string[] known = new string[0];
 
 #if !MODELGEN
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Install() => Install(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lorrovan.exe"));
 #endif
 
-        /// <summary>Finds (in throw-away domains, as Mono keeps a failed type load) and defines the missing
-        /// types; to be called before Lorrovan.exe is loaded.</summary>
+        /// <summary>Walks the type references of Lorrovan.exe and defines each one that no assembly holds in
+        /// the stand-in of its assembly; to be called before any of its types is used. Resolving a type
+        /// reference loads no class of the program, so no class keeps a failed load (Mono keeps those, also
+        /// in other domains sharing the image: probing whole classes in throw-away domains was not safe).</summary>
         public static void Install(string assemblyPath)
         {
             if (Type.GetType("Mono.Runtime") == null || Modules.Count > 0) return;
-            for (int round = 0; round < 20; round++)
-            {
-                AppDomain probe = AppDomain.CreateDomain("wpf-probe", null, AppDomain.CurrentDomain.SetupInformation);
-                probe.SetData("path", assemblyPath);
-                probe.SetData("known", known);
-                probe.DoCallBack(Probe);
-                var found = (string[])probe.GetData("found");
-                AppDomain.Unload(probe);
-                if (found.Length == 0) break;
-                known = known.Concat(found).Distinct().ToArray();
-            }
-            Define(known);
-        }
-
-        private static void Probe()
-        {
-            Define((string[])AppDomain.CurrentDomain.GetData("known"));
-            var errors = new List<Exception>();
-            Type[] types;
-            try { types = Assembly.LoadFrom((string)AppDomain.CurrentDomain.GetData("path")).GetTypes(); }
-            catch (ReflectionTypeLoadException ex) { errors.AddRange(ex.LoaderExceptions); types = ex.Types.Where(t => t != null).ToArray(); }
-            foreach (Type type in types)
-            {
-                try { typeof(System.Data.Entity.Spatial.DbGeography).IsAssignableFrom(type); type.GetProperties(); foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)) { Type _ = field.FieldType; } }
-                catch (TypeLoadException ex) { errors.Add(ex); }
-            }
-            string[] found = errors.Select(e => Regex.Match(e.Message, @"expected class '([^']+)' in assembly '([^,']+)"))
-                .Where(m => m.Success).Select(m => m.Groups[2].Value + "|" + m.Groups[1].Value).Distinct().ToArray();
-            AppDomain.CurrentDomain.SetData("found", found);
-        }
-
-        private static void Define(string[] types)
-        {
+            Assembly program = Assembly.LoadFrom(assemblyPath);
+            var referenced = new HashSet<string>(program.GetReferencedAssemblies().Select(a => a.Name));
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
                 var name = new AssemblyName(e.Name);
-                if (Modules.TryGetValue(name.Name, out ModuleBuilder existing)) return existing.Assembly;
-                if (!name.Name.StartsWith("Presentation") && !types.Any(t => t.StartsWith(name.Name + "|"))) return null;
-                ModuleBuilder module = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run).DefineDynamicModule(name.Name);
-                Modules[name.Name] = module;
-                foreach (string type in types.Where(t => t.StartsWith(name.Name + "|")).Select(t => t.Substring(name.Name.Length + 1)))
-                {
-                    string simple = type.Substring(type.LastIndexOf('.') + 1);
-                    bool isInterface = simple.Length > 1 && simple[0] == 'I' && char.IsUpper(simple[1]);
-                    module.DefineType(type, isInterface ? TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract : TypeAttributes.Public).CreateType();
-                }
+                if (!referenced.Contains(name.Name)) return null;
+                if (!Modules.TryGetValue(name.Name, out ModuleBuilder module))
+                    Modules[name.Name] = module = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run).DefineDynamicModule(name.Name);
                 return module.Assembly;
             };
+            HashSet<int> valueTypes = ValueTypeRows(assemblyPath);
+            for (int row = 1; ; row++)
+            {
+                try { program.ManifestModule.ResolveType(0x01000000 | row); }
+                catch (ArgumentException) { break; } // past the last type reference
+                catch (TypeLoadException ex)
+                {
+                    Match m = Regex.Match(ex.Message, @"expected class '([^']+)' in assembly '([^,']+)");
+                    if (!m.Success || !Modules.TryGetValue(m.Groups[2].Value, out ModuleBuilder module) || module.GetType(m.Groups[1].Value) != null) continue;
+                    string simple = m.Groups[1].Value.Substring(m.Groups[1].Value.LastIndexOf('.') + 1);
+                    bool isInterface = simple.Length > 1 && simple[0] == 'I' && char.IsUpper(simple[1]);
+                    if (valueTypes.Contains(row)) module.DefineEnum(m.Groups[1].Value, TypeAttributes.Public, typeof(int)).CreateType();
+                    else if (isInterface) module.DefineType(m.Groups[1].Value, TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract).CreateType();
+                    else
+                    {
+                        // Only a constructor that no code calls (else CreateType adds a public one): WPF
+                        // code creating a stand-in, or a view calling its base constructor, fails to compile
+                        // (MissingMethodException) instead of running on an empty object.
+                        TypeBuilder type = module.DefineType(m.Groups[1].Value, TypeAttributes.Public);
+                        type.DefineConstructor(MethodAttributes.Private, CallingConventions.Standard, new[] { typeof(MonoWpfTypes) }).GetILGenerator().Emit(OpCodes.Ret);
+                        type.CreateType();
+                    }
+                    row--; // again, now that it is defined
+                }
+            }
         }
+
+        /// <summary>Rows of the type references that the signatures name as value types (Visibility,
+        /// Color...): their stand-ins must be value types (an int enum) too, or the code that stores
+        /// one in a field corrupts memory instead of failing. ModelGen runs no program code.</summary>
+        private static HashSet<int> ValueTypeRows(string assemblyPath)
+        {
+            var rows = new HashSet<int>();
+#if !MODELGEN
+            using (var pe = new System.Reflection.PortableExecutable.PEReader(System.IO.File.OpenRead(assemblyPath)))
+            {
+                var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+                var kinds = new SignatureKinds(rows);
+                foreach (var h in md.TypeDefinitions)
+                    foreach (var f in md.GetTypeDefinition(h).GetFields()) md.GetFieldDefinition(f).DecodeSignature(kinds, null);
+                foreach (var h in md.MethodDefinitions) md.GetMethodDefinition(h).DecodeSignature(kinds, null);
+                foreach (var h in md.PropertyDefinitions) md.GetPropertyDefinition(h).DecodeSignature(kinds, null);
+                foreach (var h in md.MemberReferences)
+                {
+                    var r = md.GetMemberReference(h);
+                    if (r.GetKind() == System.Reflection.Metadata.MemberReferenceKind.Field) r.DecodeFieldSignature(kinds, null); else r.DecodeMethodSignature(kinds, null);
+                }
+                for (int i = 1; i <= System.Reflection.Metadata.Ecma335.MetadataReaderExtensions.GetTableRowCount(md, System.Reflection.Metadata.Ecma335.TableIndex.TypeSpec); i++)
+                    md.GetTypeSpecification(System.Reflection.Metadata.Ecma335.MetadataTokens.TypeSpecificationHandle(i)).DecodeSignature(kinds, null);
+                for (int i = 1; i <= System.Reflection.Metadata.Ecma335.MetadataReaderExtensions.GetTableRowCount(md, System.Reflection.Metadata.Ecma335.TableIndex.StandAloneSig); i++)
+                {
+                    var sig = md.GetStandaloneSignature(System.Reflection.Metadata.Ecma335.MetadataTokens.StandaloneSignatureHandle(i));
+                    if (sig.GetKind() == System.Reflection.Metadata.StandaloneSignatureKind.LocalVariables) sig.DecodeLocalSignature(kinds, null); else sig.DecodeMethodSignature(kinds, null);
+                }
+            }
+#endif
+            return rows;
+        }
+#if !MODELGEN
+        private sealed class SignatureKinds : System.Reflection.Metadata.ISignatureTypeProvider<object, object>
+        {
+            private readonly HashSet<int> rows;
+            public SignatureKinds(HashSet<int> rows) { this.rows = rows; }
+            public object GetTypeFromReference(System.Reflection.Metadata.MetadataReader reader, System.Reflection.Metadata.TypeReferenceHandle handle, byte rawTypeKind)
+            {
+                if (rawTypeKind == (byte)System.Reflection.Metadata.SignatureTypeKind.ValueType) rows.Add(System.Reflection.Metadata.Ecma335.MetadataTokens.GetRowNumber(handle));
+                return null;
+            }
+            public object GetTypeFromDefinition(System.Reflection.Metadata.MetadataReader reader, System.Reflection.Metadata.TypeDefinitionHandle handle, byte rawTypeKind) => null;
+            public object GetTypeFromSpecification(System.Reflection.Metadata.MetadataReader reader, object context, System.Reflection.Metadata.TypeSpecificationHandle handle, byte rawTypeKind) => null;
+            public object GetPrimitiveType(System.Reflection.Metadata.PrimitiveTypeCode typeCode) => null;
+            public object GetSZArrayType(object elementType) => null;
+            public object GetArrayType(object elementType, System.Reflection.Metadata.ArrayShape shape) => null;
+            public object GetByReferenceType(object elementType) => null;
+            public object GetPointerType(object elementType) => null;
+            public object GetPinnedType(object elementType) => null;
+            public object GetGenericInstantiation(object genericType, System.Collections.Immutable.ImmutableArray<object> typeArguments) => null;
+            public object GetGenericMethodParameter(object context, int index) => null;
+            public object GetGenericTypeParameter(object context, int index) => null;
+            public object GetFunctionPointerType(System.Reflection.Metadata.MethodSignature<object> signature) => null;
+            public object GetModifiedType(object modifier, object unmodifiedType, bool isRequired) => null;
+        }
+#endif
     }
 }

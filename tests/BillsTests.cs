@@ -114,7 +114,7 @@ namespace Lorrovan.Tests
 
             using (var package = new OfficeOpenXml.ExcelPackage(new System.IO.FileInfo(path)))
             {
-                var ws = package.Workbook.Worksheets[0];   // first sheet (EPPlus 4.5 set to count from 0 in App.config)
+                var ws = package.Workbook.Worksheets.First();   // the first sheet, whatever base the index counts from
                 Assert.Equal("Số HĐ", ws.Cells[3, 2].Text);
                 Assert.Equal(7, Convert.ToInt32(ws.Cells[4, 2].Value));
                 Assert.Equal("Chuyển Khoản", ws.Cells[4, 11].Text);

@@ -97,15 +97,10 @@ namespace Lorrovan.ViewModels
                 Table_Timer_Tick(Table_Info.Table_Item, Table_Info.Check_Price_Table, _Check_Game_Order, currentDay, Table_Info.Price_Unit);
             }
         }
-        private class _paused_holder
+        // A resumed game ticks exactly as a planned one.
+        private class _paused_holder : _holder
         {
-            public _table Table_Info { get; set; }
-            public int currentDay { get; set; }
-            public Game_Orders _Check_Game_Order { get; set; }
-            public void Paused_Timer_Tick(object sender, EventArgs e)
-            {
-                Table_Timer_Tick(Table_Info.Table_Item, Table_Info.Check_Price_Table, _Check_Game_Order, currentDay, Table_Info.Price_Unit);
-            }
+            public void Paused_Timer_Tick(object sender, EventArgs e) => Planned_Timer_Tick(sender, e);
         }
     }
 }

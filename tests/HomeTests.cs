@@ -1,14 +1,15 @@
 using System;
+using System.Linq;
 using Lorrovan.ViewModels;
 using Xunit;
 
 namespace Lorrovan.Tests
 {
     /// <summary>
-    /// Home page side: the auto light-off rule. The home page view model and its table cards hold
-    /// WPF brushes, so the start/pause/transfer/stop code that writes the game state cannot
-    /// run under Mono (only the frame's table-id parsing does); Mono's SerialPort cannot open a pty
-    /// (it sets DTR), so the sender has no board to write to here.
+    /// Home page side: the auto light-off rule, the frame's table id and the state Stop_GameAsync
+    /// saves. Start_GameAsync names MainWindow (whose Snackbar field cannot load under Mono), pause
+    /// and transfer name MessageBox/Application, so they cannot run here; Mono's SerialPort cannot
+    /// open a pty (it sets DTR), so the sender has no board to write to here.
     /// </summary>
     public class HomeTests
     {
@@ -47,6 +48,46 @@ namespace Lorrovan.Tests
             Assert.Equal(3, page.ExtractTableId("* 3S#"));
             Assert.Equal(12, page.ExtractTableId("*123C#"));
             Assert.Equal(0, page.ExtractTableId("GETALL"));
+        }
+            static Lorrovan.Models.Cus_Table_Home Tile(int id)
+        {
+            var tile = (Lorrovan.Models.Cus_Table_Home)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Lorrovan.Models.Cus_Table_Home));
+            tile.Id = id; tile.Table_Name = "Ban " + id; tile.Timer = new TableTimer(id);
+            return tile;
+        }
+
+        /// <summary>
+        /// Stop keeps the game unpaid and writes the paused minutes of the table timer into the
+        /// pause record (Id_Staff), marking it done (Id_Event 0).
+        /// </summary>
+        [Fact]
+        public async System.Threading.Tasks.Task Stop_saves_the_paused_minutes_on_the_pause_record()
+        {
+            int id = new Random().Next(100000, 900000);
+            int gameId;
+            using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())
+            {
+                var game = db.Game_Orders.Add(new Lorrovan.Models.Game_Orders { Id_Table = id, Created_Date = DateTime.Now });
+                db.SaveChanges(); gameId = game.Id;
+                db.Event_Register.Add(new Lorrovan.Models.Event_Register { Id_Customer = gameId, Id_Staff = 0, Id_Event = 1 });
+                db.SaveChanges();
+            }
+            var tile = Tile(id);
+            tile.Timer.IsRunning = true;
+            tile.Timer.Pause();
+            tile.Timer._pauseStartTime = tile.Timer._pauseStartTime.Value.AddMinutes(-7);
+            tile.Timer.Continue();
+
+            var page = (HomePageMVVM2025)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HomePageMVVM2025));
+            await page.Stop_GameAsync(tile, null);
+
+            using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())
+            {
+                var pause = db.Event_Register.Single(e => e.Id_Customer == gameId);
+                Assert.Equal(7, pause.Id_Staff);
+                Assert.Equal(0, pause.Id_Event);
+                Assert.Null(db.Game_Orders.Single(g => g.Id == gameId).Paid_Date);
+            }
         }
     }
 }

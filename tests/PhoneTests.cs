@@ -27,6 +27,39 @@ namespace Lorrovan.Tests
             return port;
         }
 
+        /// <summary>Starts the vendor relay stand-in, joins the program (SocketManager's client) and a phone to
+        /// room club1, routes the phone's request through SocketManager and returns what the phone gets back
+        /// (null if nothing comes within 10 s).</summary>
+        private static async Task<JObject> RouteThroughRelay(Received_Data request)
+        {
+            int port = FreePort();
+            using (var relay = new SocketRelayServer(port, new RelayAccount[0]))
+            {
+                relay.Start();
+                var options = new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket };
+                var program = new SocketIO($"http://127.0.0.1:{port}", options);
+                var phone = new SocketIO($"http://127.0.0.1:{port}", options);
+                var reply = new TaskCompletionSource<JObject>();
+                phone.On("wpf-send-data", r => reply.TrySetResult(JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText())));   // the client reads with System.Text.Json
+                await program.ConnectAsync();
+                await phone.ConnectAsync();
+                await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
+                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
+
+                var manager = SocketManager.Instance;
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(SocketManager).GetField("client", flags).SetValue(manager, program);
+                typeof(SocketManager).GetField("_nickname", flags).SetValue(manager, "club1-wpf");
+                typeof(SocketManager).GetField("_room", flags).SetValue(manager, "club1");
+                await (Task)typeof(SocketManager).GetMethod("HandleReceivedData", flags).Invoke(manager, new object[] { request });
+
+                var answer = await Task.WhenAny(reply.Task, Task.Delay(10000)) == reply.Task ? reply.Task.Result : null;
+                await program.DisconnectAsync();
+                await phone.DisconnectAsync();
+                return answer;
+            }
+        }
+
         [Fact]
         public void WebServer_ServesTheOrderPageTheQrCodesPointAt()
         {
@@ -52,39 +85,14 @@ namespace Lorrovan.Tests
                 db.Server_Accounts.Add(new Server_Accounts { Account_Name = "club1", Account_Password = "pw" });
                 db.SaveChanges();
             }
-            int port = FreePort();
-            using (var relay = new SocketRelayServer(port, new RelayAccount[0]))
+            var answer = await RouteThroughRelay(new Received_Data
             {
-                relay.Start();
-                var options = new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket };
-                var program = new SocketIO($"http://127.0.0.1:{port}", options);
-                var phone = new SocketIO($"http://127.0.0.1:{port}", options);
-                var reply = new TaskCompletionSource<JObject>();
-                phone.On("wpf-send-data", r => reply.TrySetResult(JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText())));   // the client reads with System.Text.Json
-                await program.ConnectAsync();
-                await phone.ConnectAsync();
-                await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
-                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
-
-                var manager = SocketManager.Instance;
-                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                typeof(SocketManager).GetField("client", flags).SetValue(manager, program);
-                typeof(SocketManager).GetField("_nickname", flags).SetValue(manager, "club1-wpf");
-                typeof(SocketManager).GetField("_room", flags).SetValue(manager, "club1");
-                var route = typeof(SocketManager).GetMethod("HandleReceivedData", flags);
-                await (Task)route.Invoke(manager, new object[] { new Received_Data
-                {
-                    Prop = "login", NickName = "club1-app-flutter", Room = "club1",
-                    Data = "{\"User_Name\":\"club1\",\"User_Password\":\"pw\",\"User_Permission\":\"1\"}"
-                } });
-
-                var answer = await Task.WhenAny(reply.Task, Task.Delay(5000)) == reply.Task ? reply.Task.Result : null;
-                Assert.NotNull(answer);
-                Assert.Equal("login", (string)answer["Prop"]);
-                Assert.True((bool)answer["Status"]);
-                await program.DisconnectAsync();
-                await phone.DisconnectAsync();
-            }
+                Prop = "login", NickName = "club1-app-flutter", Room = "club1",
+                Data = "{\"User_Name\":\"club1\",\"User_Password\":\"pw\",\"User_Permission\":\"1\"}"
+            });
+            Assert.NotNull(answer);
+            Assert.Equal("login", (string)answer["Prop"]);
+            Assert.True((bool)answer["Status"]);
         }
 
         [Fact]
@@ -104,41 +112,16 @@ namespace Lorrovan.Tests
                 db.Game_Orders.Add(new Game_Orders { Id_Table = tableId, Start_Time = DateTime.Now.AddMinutes(-30), Created_Date = DateTime.Now, Price_Game = 30000 });
                 db.SaveChanges();
             }
-            int port = FreePort();
-            using (var relay = new SocketRelayServer(port, new RelayAccount[0]))
-            {
-                relay.Start();
-                var options = new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket };
-                var program = new SocketIO($"http://127.0.0.1:{port}", options);
-                var phone = new SocketIO($"http://127.0.0.1:{port}", options);
-                var reply = new TaskCompletionSource<JObject>();
-                phone.On("wpf-send-data", r => reply.TrySetResult(JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText())));   // the client reads with System.Text.Json
-                await program.ConnectAsync();
-                await phone.ConnectAsync();
-                await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
-                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
-
-                var manager = SocketManager.Instance;
-                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                typeof(SocketManager).GetField("client", flags).SetValue(manager, program);
-                typeof(SocketManager).GetField("_nickname", flags).SetValue(manager, "club1-wpf");
-                typeof(SocketManager).GetField("_room", flags).SetValue(manager, "club1");
-                // The vendor's check-user-billiards answer (5 minutes in the program's cache): this phone account is the club's.
-                ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SocketManager)
-                    .GetField("_userOkCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
-                await (Task)typeof(SocketManager).GetMethod("HandleReceivedData", flags).Invoke(manager,
-                    new object[] { new Received_Data { Prop = "homepage", NickName = "club1-app-flutter", Room = "club1" } });
-
-                var answer = await Task.WhenAny(reply.Task, Task.Delay(10000)) == reply.Task ? reply.Task.Result : null;
-                Assert.NotNull(answer);
-                Assert.Equal("homepage", (string)answer["Prop"]);
-                var row = answer["List_Table"].Single(t => (int)t["Id"] == tableId);
-                Assert.Equal("1", (string)row["isRunning"]);
-                Assert.Equal(30000, (int)row["Total_Money"]);
-                Assert.True((int)answer["Total_Table_Running"] >= 1);
-                await program.DisconnectAsync();
-                await phone.DisconnectAsync();
-            }
+            // The vendor's check-user-billiards answer (5 minutes in the program's cache): this phone account is the club's.
+            ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SocketManager)
+                .GetField("_userOkCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
+            var answer = await RouteThroughRelay(new Received_Data { Prop = "homepage", NickName = "club1-app-flutter", Room = "club1" });
+            Assert.NotNull(answer);
+            Assert.Equal("homepage", (string)answer["Prop"]);
+            var row = answer["List_Table"].Single(t => (int)t["Id"] == tableId);
+            Assert.Equal("1", (string)row["isRunning"]);
+            Assert.Equal(30000, (int)row["Total_Money"]);
+            Assert.True((int)answer["Total_Table_Running"] >= 1);
         }
 
         [Fact]

@@ -14,8 +14,10 @@ using Xunit;
 namespace Lorrovan.Tests
 {
     // The phone side: QR-ordering web server, socket router, notification queue.
-    // OrderController's route bodies run on Application.Current.Dispatcher (WPF), which does not
-    // exist under Mono, so its routes are not called here; the server that serves them is.
+    // Every one of OrderController's six route bodies (table/status, clubinfo, categories, products,
+    // orders, POST order) runs its work through Application.Current.Dispatcher (WPF). Under Mono the
+    // route method fails before its own try (MissingMethodException: Application.get_Current), so the
+    // server answers 500 to every /api route: the routes are not called here; the server and its page are.
     public class PhoneTests
     {
         private static int FreePort()

@@ -7,6 +7,7 @@ namespace Lorrovan
         public ChatBrowser()
         {
             InitializeComponent();
+            Loaded += (s, e) => (DataContext as ViewModels.ChatBrowserViewModels).WindowLoaded.Execute(this);
         }
     }
 }

@@ -36,8 +36,9 @@ namespace Lorrovan.ViewModels
         public ChatBrowserViewModels()
         {
             // Close is enabled only when a Window is passed as the parameter.
-            CloseWindowCommand = new RelayCommand<Window>((Window p) => { if (p == null) return false; else return true; }, (Window p) => { });
-            WindowLoaded = new RelayCommand<object>((p) => { return true; }, (p) => { });
+            CloseWindowCommand = new RelayCommand<Window>((Window p) => { if (p == null) return false; else return true; }, (Window p) => { p.Close(); });
+            // The chat messages are the ones the main window's view model holds (MainViewModels.List_Message).
+            WindowLoaded = new RelayCommand<object>((p) => { return true; }, (p) => { List_Message = (Application.Current.MainWindow?.DataContext as MainViewModels)?.List_Message; });
         }
     }
 }

@@ -50,11 +50,14 @@ namespace Lorrovan.ViewModels
         {
             List_Table_Item = new ObservableCollection<Cus_Table_Home>();
             _webServerService = new WebServerService(); _webServerService.Start();
+            AutoUpdaterDotNET.AutoUpdater.CheckForUpdateEvent += AutoUpdater_CheckForUpdateEvent;
+            AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent += AutoUpdater_ApplicationExitEvent;
 
             WindowLoaded = new RelayCommand<object>((p) => true, async (p) =>
             {
                 try
                 {
+                    AutoUpdaterDotNET.AutoUpdater.Start(ServerEndpoints.Ftp("Lorrovan/updates/AutoUpdate.xml"));
                     await RefreshAllAsync();
                 }
                 catch (Exception ex) { MessageBox.Show(ex.Message); }

@@ -1,5 +1,6 @@
 // Stand-in for AutoUpdater.NET (not served): the members the program touches. The update feed
-// is on the vendor server, so Start checks nothing and no update is ever offered.
+// is on the vendor server, so Start checks nothing and no update is ever offered: it answers the
+// CheckForUpdateEvent handler (when one is set) with no update available.
 using System;
 
 namespace AutoUpdaterDotNET
@@ -14,14 +15,17 @@ namespace AutoUpdaterDotNET
         public string InstalledVersion { get; set; }
     }
 
+    public delegate void CheckForUpdateEventHandler(UpdateInfoEventArgs args);
+
     public static class AutoUpdater
     {
+        public static event CheckForUpdateEventHandler CheckForUpdateEvent;
         public static bool RunUpdateAsAdmin { get; set; }
         public static bool Mandatory { get; set; }
         public static Mode UpdateMode { get; set; }
         public static event Action ApplicationExitEvent;
 
-        public static void Start(string appCast) { }
+        public static void Start(string appCast) => CheckForUpdateEvent?.Invoke(new UpdateInfoEventArgs { IsUpdateAvailable = false });
 
         public static bool DownloadUpdate(UpdateInfoEventArgs args) => false;
     }

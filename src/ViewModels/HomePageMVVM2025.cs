@@ -372,6 +372,9 @@ namespace Lorrovan.ViewModels
                     checkSerialWiredTimer.Elapsed -= CheckSerialWiredPort;
                     checkSerialWiredTimer.Elapsed += CheckSerialWiredPort;
                     checkSerialWiredTimer.Start();
+                    // Timed games still running resume their light-off countdown on this port (the
+                    // port the detail page hands to SelectEventForGame)
+                    AutoLightOffManager.Instance.RestoreTimersOnStartup(serialWire);
 
 
                     BottomBarViewModels.Instance.Status_Foreground = Default_Foreground;

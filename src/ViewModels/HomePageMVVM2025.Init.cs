@@ -50,6 +50,10 @@ namespace Lorrovan.ViewModels
         {
             List_Table_Item = new ObservableCollection<Cus_Table_Home>();
             _webServerService = new WebServerService(); _webServerService.Start();
+            // Update check on the vendor feed; this page's handlers ask before downloading
+            AutoUpdaterDotNET.AutoUpdater.CheckForUpdateEvent += AutoUpdater_CheckForUpdateEvent;
+            AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent += AutoUpdater_ApplicationExitEvent;
+            AutoUpdaterDotNET.AutoUpdater.Start(ServerEndpoints.Ftp("Lorrovan/updates/AutoUpdate.xml"));
 
             WindowLoaded = new RelayCommand<object>((p) => true, async (p) =>
             {

@@ -14,8 +14,11 @@ namespace AutoUpdaterDotNET
         public string InstalledVersion { get; set; }
     }
 
+    public delegate void CheckForUpdateEventHandler(UpdateInfoEventArgs args);
+
     public static class AutoUpdater
     {
+        public static event CheckForUpdateEventHandler CheckForUpdateEvent;
         public static bool RunUpdateAsAdmin { get; set; }
         public static bool Mandatory { get; set; }
         public static Mode UpdateMode { get; set; }

@@ -124,8 +124,7 @@ namespace Lorrovan.Tests
         public void Voucher_create_refuses_bad_prefix_and_past_expiry()
         {
             // The program starts its clock in App.OnStartup (offline: machine time); the expiry is checked against it.
-            typeof(PreciseClockService).GetMethod("HandleFallbackMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(PreciseClockService.Instance, null);
+            TestClock.Start();
             int campaignId = (int)Data(CampaignService.Execute("campaign_save", J(new CampaignRequest { Campaign_Name = "Loi Test", Campaign_Note = "x" }), "admin", Director))["Campaign_Id"];
             var bad = new CampaignRequest { Campaign_Id = campaignId, Prefix_Key = "TẾT", Voucher_Type = 2, Voucher_Class = 2, Discount_Hours = 60, Quantity = 1, Expired = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd") };
             Assert.False(CampaignService.Execute("voucher_create", J(bad), "admin", Director).Status);

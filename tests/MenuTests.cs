@@ -103,8 +103,7 @@ namespace Lorrovan.Tests
         public void Stocktake_uses_recipe_for_sales_and_apply_sets_counted_quantities()
         {
             // The program starts its clock in App.OnStartup; offline, with no saved offset, it takes the machine time.
-            typeof(PreciseClockService).GetMethod("HandleFallbackMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(PreciseClockService.Instance, null);
+            TestClock.Start();
             int prodId, ingId;
             using (var db = new BilliardsDatabaseEntities())
             {

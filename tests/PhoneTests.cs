@@ -100,8 +100,7 @@ namespace Lorrovan.Tests
         [Fact]
         public async Task SocketRouter_HomePage_SendsEveryTableWithItsStateAndTheShiftTotals()
         {
-            typeof(PreciseClockService).GetMethod("HandleFallbackMode", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(PreciseClockService.Instance, null);
+            TestClock.Start();
             int tableId;
             using (var db = new BilliardsDatabaseEntities())
             {
@@ -131,8 +130,7 @@ namespace Lorrovan.Tests
         {
             // The program starts its clock in App.OnStartup (offline: machine time), and purges once a day
             // per process: another test's notification may have used today's purge already.
-            typeof(PreciseClockService).GetMethod("HandleFallbackMode", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(PreciseClockService.Instance, null);
+            TestClock.Start();
             using (var db = new BilliardsDatabaseEntities())
             {
                 db.Notification_Logs.Add(new Notification_Logs { Category = "old", Title = "old", Created_Date = DateTime.Now.AddDays(-200) });

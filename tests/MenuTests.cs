@@ -1,7 +1,12 @@
 using System;
+using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using Lorrovan.Models;
 using Lorrovan.ViewModels;
+using Lorrovan.ViewModels.Helpers;
+using Lorrovan.ViewModels.ProductChildViewModels;
+using OfficeOpenXml;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -17,6 +22,16 @@ namespace Lorrovan.Tests
         private const string Director = "Giám Đốc";
 
         private static string J(object o) => JsonConvert.SerializeObject(o);
+
+        // The page's own private method on a view model whose constructor (WPF) is not run: the method names no WPF type.
+        private static object Call<T>(string method, params object[] args) =>
+            typeof(T).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(T)), args);
+
+        // The program starts its clock in App.OnStartup; offline, with no saved offset, it takes the machine time.
+        private static void StartClock() =>
+            typeof(PreciseClockService).GetMethod("HandleFallbackMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(PreciseClockService.Instance, null);
 
         private static Product_Categorys NewProduct(BilliardsDatabaseEntities db, string name, int quantity)
         {
@@ -43,6 +58,59 @@ namespace Lorrovan.Tests
             {
                 Assert.Equal(15, db.Product_Categorys.Single(p => p.Id == id).Quantity);
                 Assert.Equal(1, db.Input_Orders.Count(o => o.Id_Product == id && o.Product_Quantity == 12));
+            }
+        }
+
+        [Fact]
+        public void Output_order_import_lowers_product_stock()
+        {
+            // Stock-out slips are written only by the output-order page: its Excel import (ImportFromExcel)
+            // is the path without WPF. The sheet is the page's own template with one row added.
+            StartClock();
+            string name = "Snack Test " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int id;
+            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, name, 10).Id;
+            string path = Path.Combine(Path.GetTempPath(), name + ".xlsx");
+            Call<AddOutputOrderViewModels>("CreateExportTemplate", path);
+            using (var package = new ExcelPackage(new FileInfo(path)))
+            {
+                var ws = package.Workbook.Worksheets["Dữ Liệu"];
+                ws.Cells[5, 1].Value = name; ws.Cells[5, 2].Value = "SP"; ws.Cells[5, 3].Value = "Gói"; ws.Cells[5, 4].Value = 4;
+                package.Save();
+            }
+
+            var r = (ImportResult)Call<AddOutputOrderViewModels>("ImportFromExcel", path, 1, "admin");
+
+            Assert.Equal(1, r.SuccessCount);   // the template's sample rows name products this database lacks
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                Assert.Equal(6, db.Product_Categorys.Single(p => p.Id == id).Quantity);
+                Assert.Equal(1, db.Output_Product_Orders.Count(o => o.Id_Product == id && o.Quantity == 4));
+            }
+        }
+
+        [Fact]
+        public void Input_order_excel_export_imports_back()
+        {
+            StartClock();
+            string name = "Bia Test " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int id;
+            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, name, 2).Id;
+            string path = Path.Combine(Path.GetTempPath(), name + ".xlsx");
+            var order = new Input_Orders { Suppier_Name = "NCC Excel", Product_Name = name, Unit_Product = "Lon", Product_Quantity = 24,
+                Price_Unit = 8000, Price_Order = 192000, Paid_Or_No = 1, Created_Date = DateTime.Now, Staff_Name = "admin" };
+            InputOrderExcelExporter.ExportToExcel(new ObservableCollection<Input_Orders> { order }, DateTime.Today, DateTime.Today.AddDays(1),
+                path, new Club_Info { Club_Name = "CLB Test" });
+
+            var r = (ImportResult)Call<AddInputOrderViewModels>("ImportFromExcel", path, 1, "admin");
+
+            Assert.Equal(1, r.SuccessCount);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var o = db.Input_Orders.Single(x => x.Id_Product == id);
+                Assert.Equal(("NCC Excel", "Lon", 24, 8000, 192000, (byte)1),
+                    (o.Suppier_Name, o.Unit_Product, o.Product_Quantity.Value, o.Price_Unit.Value, o.Price_Order.Value, o.Paid_Or_No.Value));
+                Assert.Equal(26, db.Product_Categorys.Single(p => p.Id == id).Quantity);
             }
         }
 
@@ -102,9 +170,7 @@ namespace Lorrovan.Tests
         [Fact]
         public void Stocktake_uses_recipe_for_sales_and_apply_sets_counted_quantities()
         {
-            // The program starts its clock in App.OnStartup; offline, with no saved offset, it takes the machine time.
-            typeof(PreciseClockService).GetMethod("HandleFallbackMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(PreciseClockService.Instance, null);
+            StartClock();
             int prodId, ingId;
             using (var db = new BilliardsDatabaseEntities())
             {

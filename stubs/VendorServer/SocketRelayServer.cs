@@ -47,7 +47,7 @@ namespace VendorServer
             _server = new HttpServer(System.Net.IPAddress.Loopback, port);
             _server.AddWebSocketService("/socket.io", () => new RelaySession(this));
             _server.OnPost += OnPost;
-            _rest = new VendorServerStandIn(port);
+            _rest = new VendorServerStandIn();
         }
 
         // The licence routes of the vendor stand-in, answered on this same port (one vendor address).

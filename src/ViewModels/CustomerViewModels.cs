@@ -40,7 +40,13 @@ namespace Lorrovan.ViewModels
             _navigation.Navigate(PageType.AddCustomer);
             Open_Customer = new RelayCommand<object>(p => true, p => _navigation.Navigate(PageType.AddCustomer));
             Open_Campaign = new RelayCommand<object>(p => true, p => _navigation.Navigate(PageType.AddCampaign));
-            Open_Vouchers = new RelayCommand<object>(p => true, p => _navigation.Navigate(PageType.AddVoucher));
+            // Vouchers belong to a campaign: the Vouchers window opens for the campaign selected on the campaigns page, as its row's voucher button does.
+            Open_Vouchers = new RelayCommand<object>(p => (Current_View?.DataContext as CustomerChildViewModels.CampaignViewModels)?.Selected_Campaign_Item != null, p =>
+            {
+                Vouchers x = new Vouchers();
+                (x.DataContext as CustomerChildViewModels.VouchersViewModels).Id_Campaign = ((CustomerChildViewModels.CampaignViewModels)Current_View.DataContext).Selected_Campaign_Item.Id;
+                x.ShowDialog();
+            });
         }
     }
 }

@@ -875,6 +875,10 @@ namespace Lorrovan.ViewModels
                     MessageBox.Show($"Lỗi tính toán: {ex.Message}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             });
+            // Games and products share one list here: the product money of the selection is computed there.
+            Ouput_Orders_Selection_Changed = new RelayCommand<object>((p) => Game_Orders_Selection_Changed.CanExecute(p), (p) => { Game_Orders_Selection_Changed.Execute(p); });
+            // Products are added to the game through the product picker window.
+            Add_Product_To_Game_Command = new RelayCommand<object>((p) => true, (p) => { Open_Menu_Product.Execute(p); });
 
             // Checkout stays disabled while any selected game is still running (no End_Time);
             // product rows are exempt.

@@ -1079,6 +1079,9 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                 // Debounced search is triggered by the Suppier_Name setter
             });
 
+            // Choosing is done by the Selected_Supplier_Item setter (name filled in, suggestions hidden).
+            Click_Selected_Supplier = new RelayCommand<object>((p) => true, (p) => { Selected_Supplier_Item = p as Supplier ?? Selected_Supplier_Item; });
+
             Auto_Search_Product = new RelayCommand<object>((p) =>
             {
                 return true;

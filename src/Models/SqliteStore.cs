@@ -1,8 +1,10 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.Entity.Infrastructure.Interception;
 using System.Data.SQLite;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Lorrovan.Models
 {
@@ -37,6 +39,26 @@ namespace Lorrovan.Models
                     + "lower(CASE WHEN instr(p.type, '(') > 0 THEN trim(substr(p.type, 1, instr(p.type, '(') - 1)) ELSE p.type END) AS DATA_TYPE "
                     + "FROM main.sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table'";
                 command.ExecuteNonQuery();
+            }
+        }
+
+        static SqliteStore() { DbInterception.Add(new IdentityReset()); }
+
+        /// <summary>
+        /// SQL Server Compact's identity reset, ALTER TABLE [name] ALTER COLUMN [Id] IDENTITY (1,1),
+        /// is run as SQLite's: the table's row in sqlite_sequence goes, so its next Id is 1 once it is empty.
+        /// </summary>
+        private class IdentityReset : DbCommandInterceptor
+        {
+            public override void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext<int> interceptionContext)
+            {
+                Match reset = Regex.Match(command.CommandText, @"^ALTER TABLE \[(\w+)\] ALTER COLUMN \[Id\] IDENTITY \(1,1\)$");
+                if (!reset.Success) return;
+                command.CommandText = "DELETE FROM sqlite_sequence WHERE name = @table";
+                DbParameter table = command.CreateParameter();
+                table.ParameterName = "@table";
+                table.Value = reset.Groups[1].Value;
+                command.Parameters.Add(table);
             }
         }
     }

@@ -95,6 +95,31 @@ namespace Lorrovan.Tests
             Assert.False(both.Status);
         }
 
+        /// <summary>
+        /// The customer's card window (DetailCustomerViewModels): a bought card chosen from the
+        /// list just opened is edited and saved at once.
+        /// </summary>
+        [Fact]
+        public void Bought_card_edit_is_saved_on_first_try()
+        {
+            TestClock.Start();
+            int customerId = NewCustomer("Khach Sua The", "0901000004");
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var card = db.Customer_Cards.Add(new Customer_Cards { Name_Card = "The Sua Test", Type_Card = 2, Total_Money_Card = 100000 });
+                db.SaveChanges();
+                db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customerId, Id_Card = card.Id, Type_Card = 2, Exp_Date = new DateTime(2031, 1, 1) });
+                db.SaveChanges();
+            }
+            var vm = new ViewModels.CustomerChildViewModels.DetailCustomerViewModels { Id_Customer = customerId };
+            vm.WindowLoaded.Execute(null);
+            vm.Selected_Cus_Customer_Buy_Card_Item = vm.List_Cus_Customer_Buy_Cards.Single();
+            vm.Exp_Date = new DateTime(2032, 2, 2);
+            vm.Edit_Customer_Cards.Execute(null);
+
+            Assert.Equal(new DateTime(2032, 2, 2), new BilliardsDatabaseEntities().Customer_Buy_Cards.Single(b => b.Id_Customer == customerId).Exp_Date);
+        }
+
         [Fact]
         public void Campaign_vouchers_are_created_with_unique_prefixed_codes()
         {

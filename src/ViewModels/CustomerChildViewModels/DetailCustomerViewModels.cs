@@ -15,7 +15,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
             get { return _Selected_Training_Card; }
             // Choosing a training card clears the selected purchase row, so an add or edit is
             // driven by either a training card or a purchase row.
-            set { _Selected_Training_Card = value; OnPropertyChanged("Selected_Training_Card"); Selected_Cus_Customer_Buy_Card_Item = null; }
+            set { _Selected_Training_Card = value; OnPropertyChanged("Selected_Training_Card"); if (value != null) Selected_Cus_Customer_Buy_Card_Item = null; }
         }
         private ObservableCollection<Training_Cards> _List_Training_Cards;
         public ObservableCollection<Training_Cards> List_Training_Cards { get => _List_Training_Cards; set { _List_Training_Cards = value; OnPropertyChanged("List_Training_Cards"); } }
@@ -71,7 +71,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
             {
                 try
                 {
-                    using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
+                    BilliardsDatabaseEntities data = DataProvider.Ins.Data;
                     {
                         var temp_Customer = data.Customers.Where(c => c.Id == Id_Customer).SingleOrDefault();
                         if (temp_Customer != null)
@@ -173,9 +173,9 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                     temp_Buy_Card.Current_Money_Card = Selected_Customer_Card_Item.Total_Money_Card;
                     temp_Buy_Card.Total_Payment_Card = Selected_Customer_Card_Item.Real_Price_Card;
                     temp_Buy_Card.Created_Date = PreciseClockService.Instance.CurrentTime.DateTime;
-                    // Writes go through the shared DataProvider context, not the short-lived
-                    // context used on load. Reload_Customer_Cards reads from the same shared
-                    // context, so it sees this change.
+                    // Writes go through the shared DataProvider context, the one the lists are
+                    // loaded from. Reload_Customer_Cards reads from the same shared context, so it
+                    // sees this change.
                     DataProvider.Ins.Data.Customer_Buy_Cards.Add(temp_Buy_Card);
                     DataProvider.Ins.Data.SaveChanges();
                 }
@@ -237,8 +237,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                     if(Selected_Training_Card==null)
                     {
                         // Editing changes the tracked entity in place. SaveChanges on the shared
-                        // context persists it because the row came from that context through
-                        // Reload_Customer_Cards.
+                        // context persists it because the row was loaded from that context.
                         Selected_Cus_Customer_Buy_Card_Item.Customer_Buy_Cards.Id_Card = Selected_Customer_Card_Item.Id;
                         Selected_Cus_Customer_Buy_Card_Item.Customer_Buy_Cards.Type_Card = Selected_Customer_Card_Item.Type_Card;
                         Selected_Cus_Customer_Buy_Card_Item.Customer_Buy_Cards.Exp_Date = Exp_Date;

@@ -38,18 +38,6 @@ namespace Lorrovan.ViewModels
 
         public ObservableCollection<User> List_User_Sales { get { return _List_User_Sales; } set { _List_User_Sales = value; OnPropertyChanged("List_User_Sales"); } }
         public User Selected_User_Sale_Item { get { return _Selected_User_Sale_Item; } set { _Selected_User_Sale_Item = value; OnPropertyChanged("Selected_User_Sale_Item"); } }
-        // Handed on by the table detail (Normal_Checkout_Command) when it opens this window.
-        public ListView ListView_Game_Orders { get; set; }
-        public int Id_Table { get; set; }
-        public int Game_Money { get; set; }
-        public int Product_Money { get; set; }
-        public User User_Introduce { get; set; }
-        public User Selected_Staff { get; set; }
-        public int Discount { get; set; }
-        public Voucher Voucher_Selected { get; set; }
-        public Cus_Customers User_Selected_Item { get; set; }
-        public Event_Discounts Event_Discount_Selected_Item { get; set; }
-        public int Total_Money { get; set; }
         public ICommand WindowLoaded { get; set; }
         public ICommand CheckOut_Command { get; set; }
         public ICommand FinishCheckOut_Command { get; set; }

@@ -25,10 +25,9 @@ namespace Lorrovan.ViewModels
     {
         /// <summary>
         /// Settles the rows selected in ListView_Game_Orders in one database transaction, then
-        /// tries the electronic invoice and refreshes the table view. Because the method is async
-        /// void, callers cannot await it and any exception not caught here reaches the dispatcher.
+        /// tries the electronic invoice and refreshes the table view.
         /// </summary>
-        private async void Payment_Order()
+        private async System.Threading.Tasks.Task Payment_Order()
         {
             PaymentMethodViewModels _paymentVM = null;
             string invoiceCompanyName = "", invoiceEmail = "", invoiceTaxCode = "", invoicephone = "", invoiceAddress = "";

@@ -907,29 +907,11 @@ namespace Lorrovan.ViewModels
                     LoginWindowViewModels LoginWindowVM = UserLoginWindow.DataContext as LoginWindowViewModels;
                     LoginWindowVM.Module_Access = 6;
                     LoginWindowVM.isPrint = true;
-                    // The checkout window opens only from the success callback, so it never opens
-                    // without a login. This path asks for module 6 and the path without printing
-                    // asks for module 11.
-                    {
-                        CheckOut checkOut = new CheckOut();
-                        CheckOutViewModels CheckOutVM = checkOut.DataContext as CheckOutViewModels;
-                        CheckOutVM.ListView_Game_Orders = ListView_Game_Orders;
-                        CheckOutVM.Id_Table = Id_Table;
-                        CheckOutVM.Game_Money = Game_Money;
-                        CheckOutVM.Product_Money = Product_Money;
-                        CheckOutVM.User_Introduce = User_Introduce;
-                        CheckOutVM.Selected_Staff = Selected_Staff_Item;
-                        CheckOutVM.Discount = Discount;
-                        CheckOutVM.Voucher_Selected = Selected_Voucher;
-                        CheckOutVM.User_Selected_Item = Selected_User_Item;
-                        CheckOutVM.Event_Discount_Selected_Item = Selected_Event_Discount_Item;
-                        CheckOutVM.Total_Money = Total_Money;
-                        // The login window shows the checkout window itself after a successful
-                        // login (isWindow).
-                        LoginWindowVM.isWindow = true;
-                        LoginWindowVM.Open_Element_Affter_Login_Success = checkOut;
-                    }
                     UserLoginWindow.ShowDialog();
+                    // The table is settled only after a successful login, which clears isPrint.
+                    // This path asks for module 6 and prints the bill; the path without printing
+                    // asks for module 11.
+                    if (!LoginWindowVM.isPrint) await PaymentWindowEnter();
                     // Clears the selection after checkout so stale rows are not acted on again.
                     Selected_Game_Order_Item = null;
                     {
@@ -1014,24 +996,9 @@ namespace Lorrovan.ViewModels
                     LoginWindowViewModels LoginWindowVM = User_Login_Window.DataContext as LoginWindowViewModels;
                     LoginWindowVM.Module_Access = 11;
                     LoginWindowVM.isPrint = false;
-                    {
-                        CheckOut Check_Out_Window = new CheckOut();
-                        CheckOutViewModels CheckOutVM = Check_Out_Window.DataContext as CheckOutViewModels;
-                        CheckOutVM.ListView_Game_Orders = ListView_Game_Orders;
-                        CheckOutVM.Id_Table = Id_Table;
-                        CheckOutVM.Game_Money = Game_Money;
-                        CheckOutVM.Product_Money = Product_Money;
-                        CheckOutVM.User_Introduce = User_Introduce;
-                        CheckOutVM.Selected_Staff = Selected_Staff_Item;
-                        CheckOutVM.Discount = Discount;
-                        CheckOutVM.Voucher_Selected = Selected_Voucher;
-                        CheckOutVM.User_Selected_Item = Selected_User_Item;
-                        CheckOutVM.Event_Discount_Selected_Item = Selected_Event_Discount_Item;
-                        CheckOutVM.Total_Money = Total_Money;
-                        LoginWindowVM.isWindow = true;
-                        LoginWindowVM.Open_Element_Affter_Login_Success = Check_Out_Window;
-                    }
                     User_Login_Window.ShowDialog();
+                    // A successful login sets Id_Login; the table is then settled without printing.
+                    if (LoginWindowVM.Id_Login != 0) await Payment_Order();
                     Selected_Game_Order_Item = null;
                     {
                         // Logic trả sản phẩm

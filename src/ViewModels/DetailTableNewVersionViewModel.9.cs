@@ -11,11 +11,10 @@ namespace Lorrovan.ViewModels
     {
         /// <summary>
         /// Settles the selected game and product rows of this table in one database transaction,
-        /// then prints and optionally issues invoices. The method is async void, so any exception
-        /// that escapes it cannot be awaited or caught by the caller. Every failure path inside
-        /// either returns early or is caught here.
+        /// then prints and optionally issues invoices. Every failure path inside either returns
+        /// early or is caught here.
         /// </summary>
-        private async void PaymentWindowEnter()
+        private async System.Threading.Tasks.Task PaymentWindowEnter()
         {
             bool skipSign = false;
             PaymentMethodViewModels paymentMethodViewModel = null;

@@ -181,6 +181,9 @@ namespace Lorrovan.ViewModels
                                     if (config != null && config.isPOSVAT)
                                     {
                                         Console.WriteLine("[Payment] 📄 isPOSVAT enabled - Creating electronic invoice...");
+                                        await CreateElectronicInvoiceFromPayment(checkoutId, checkoutId.ToString(), idTable, paymentData.Id_Customer, paymentData.Id_Event,
+                                            listGameOrders, listProductOrders, paymentData.Discount_Game, paymentData.Discount_Product, computedTotal,
+                                            taxAndFeeResult, typePaid, idStaff, accumulateItem);
                                     }
 
                                     // ✅ LOG PAYMENT SUMMARY

@@ -87,9 +87,8 @@ namespace Lorrovan.ViewModels
                     Quantity = product.Quantity,
                     Unit_Product = product.Unit_Product
                 };
-                // A fresh LoginWindow is created only to read its view model. This only yields the
-                // signed-in staff if that view model keeps the login state somewhere shared across
-                // instances.
+                // A LoginWindow is created only to read its view model, the one every login
+                // window shares (App.xaml), which holds the signed-in staff.
                 LoginWindow Login_Window = new LoginWindow();
                 LoginWindowViewModels Login_VM = Login_Window.DataContext as LoginWindowViewModels;
                 // A sale user, when present, takes precedence over the login user, for both the

@@ -169,6 +169,7 @@ namespace Lorrovan.ViewModels
                 // until the login window closes.
                 loginVM.Module_Access = 1;
                 UserControlBilliards.ProductUC productUC = new UserControlBilliards.ProductUC();
+                loginVM.isWindow = false;
                 loginVM.Open_Element_Affter_Login_Success = productUC;
                 window.ShowDialog();
             });

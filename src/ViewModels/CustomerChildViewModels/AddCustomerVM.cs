@@ -209,8 +209,8 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
             {
                 try
                 {
-                    // The acting staff id is taken from the Id_Login of the view model attached to
-                    // a fresh LoginWindow. Any staff that isn't found gets no action and no
+                    // The acting staff id is the Id_Login of the view model every login window
+                    // shares (App.xaml). Any staff that isn't found gets no action and no
                     // message.
                     LoginWindow loginWindow = new LoginWindow();
                     LoginWindowViewModels loginWindowVm = loginWindow.DataContext as LoginWindowViewModels;

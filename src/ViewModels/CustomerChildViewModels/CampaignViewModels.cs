@@ -107,9 +107,8 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                 {
                     try
                     {
-                        // The staff id is read from a newly built login window's view model, so it
-                        // only reflects the signed-in user if that view model holds the login id
-                        // outside a single instance.
+                        // The staff id is the signed-in user's: every login window shares one view
+                        // model (App.xaml).
                         LoginWindow xwd = new LoginWindow();
                         LoginWindowViewModels xwdvm = xwd.DataContext as LoginWindowViewModels;
                         int Id_Staff = xwdvm.Id_Login;

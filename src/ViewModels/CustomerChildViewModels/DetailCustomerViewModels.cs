@@ -131,9 +131,9 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                     return false;
                 try
                 {
-                    // The staff id comes from a fresh LoginWindow's view model and its Id_Login.
-                    // Only users with Role 1 or 2 may add. An unknown user or any exception
-                    // disables the command.
+                    // The staff id is the Id_Login of the view model every login window shares
+                    // (App.xaml). Only users with Role 1 or 2 may add. An unknown user or any
+                    // exception disables the command.
                     LoginWindow loginWindow = new LoginWindow();
                     var loginWindowModel = loginWindow.DataContext as LoginWindowViewModels;
                     int? Id_Staff = loginWindowModel.Id_Login;

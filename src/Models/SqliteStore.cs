@@ -31,6 +31,9 @@ namespace Lorrovan.Models
                     using (var schema = new StreamReader(typeof(SqliteStore).Assembly.GetManifestResourceStream("Models.BilliardsModel.sqlite.sql")))
                         command.CommandText = schema.ReadToEnd();
                     command.ExecuteNonQuery();
+                    using (var seed = new StreamReader(typeof(SqliteStore).Assembly.GetManifestResourceStream("Models.BilliardsModel.seed.sql")))
+                        command.CommandText = seed.ReadToEnd();
+                    command.ExecuteNonQuery();
                 }
                 command.CommandText = "ATTACH DATABASE ':memory:' AS INFORMATION_SCHEMA; "
                     + "CREATE TABLE INFORMATION_SCHEMA.COLUMNS AS SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME, "

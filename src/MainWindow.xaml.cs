@@ -1685,8 +1685,9 @@ namespace Lorrovan
                 {
                     var login = new First_Login();
                     // ShowDialog blocks the constructor until First_Login closes. The fingerprint
-                    // task below is only queued after that.
-                    login.ShowDialog();
+                    // task below is only queued after that. Closed without a vendor login (Alt+F4,
+                    // taskbar) it ends the program as its "Thoát" button does.
+                    if (login.ShowDialog() != true) Application.Current.Shutdown();
                 }
 
                 // Initialize fingerprint device in background (non-blocking)

@@ -258,7 +258,8 @@ namespace Lorrovan.ViewModels
                                         // passed. Expired or mismatched logins write nothing
                                         // locally.
                                         DataProvider.Ins.Data.SaveChanges();
-                                        (p as Window).Close();
+                                        // Closes the dialog as a successful login (any other close ends the program).
+                                        (p as Window).DialogResult = true;
                                     }
                                 }
                                 else { MessageBox.Show(server_Account.error_msg); return;}

@@ -169,7 +169,7 @@ namespace Lorrovan.ViewModels
                             if (result == MessageBoxResult.Yes)
                             {
                                 First_Login child = new First_Login();
-                                child.ShowDialog();
+                                if (child.ShowDialog() != true) Application.Current.Shutdown();
                             }
                             else
                             {

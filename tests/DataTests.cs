@@ -12,7 +12,7 @@ namespace Lorrovan.Tests
     public class DataTests
     {
         /// <summary>Removes the test database file, so the next context finds a new file.</summary>
-        private static string NewDatabaseFile()
+        internal static string NewDatabaseFile()
         {
             using (var db = new BilliardsDatabaseEntities())
             {

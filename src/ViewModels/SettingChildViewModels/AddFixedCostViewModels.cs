@@ -1064,9 +1064,9 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                         Club_Director_Phone = file + unixTimestamp.ToString();
                         image_QR = Path.Combine(Environment.CurrentDirectory + "\\Images\\", Club_Director_Phone);
 
-                        // The copy is made after the name fields are set. If the copy throws, for
-                        // example because the Images folder is missing, the fields already point
-                        // to a file that was not created, and only the message is shown.
+                        // The copy is made after the name fields are set. If the copy throws, the
+                        // fields already point to a file that was not created, and only the
+                        // message is shown.
                         System.IO.File.Copy(dialog.FileName, path);
 
                     }

@@ -63,6 +63,7 @@ namespace Lorrovan.Tests
         [Fact]
         public async System.Threading.Tasks.Task Stop_saves_the_paused_minutes_on_the_pause_record()
         {
+            TestClock.Start();
             int id = new Random().Next(100000, 900000);
             int gameId;
             using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())

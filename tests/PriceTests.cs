@@ -33,6 +33,42 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public void Overnight_band_ends_at_its_end_after_midnight()
+        {
+            var bands = new List<Table_Detail_Prices> { new Table_Detail_Prices { Id_Table = 1, Apply_Days = "2345678", Price = 2000,
+                Start_Time = new DateTime(2024, 1, 1, 22, 0, 0), End_Time = new DateTime(2024, 1, 1, 2, 0, 0) } };
+            var start = new DateTime(2024, 5, 6, 21, 30, 0);
+            int price = PriceCalculator.CalculateFinalPriceOptimized(start, start.AddHours(5), 0, 1, 1000, bands);
+            Assert.Equal(30 * 1000 + 240 * 2000 + 30 * 1000, price);
+        }
+
+        /// <summary>
+        /// Table 1,000/min, band 18:00-22:00 at 1,500/min, game 17:40 to 18:25: the stop price
+        /// (calculator) and the card's price (the page's copy) both bill 20 x 1,000 + 25 x 1,500, rounded up.
+        /// </summary>
+        [Fact]
+        public void Default_price_ends_where_a_later_band_begins()
+        {
+            int type = new Random().Next(100000, 900000);
+            var start = new DateTime(2024, 5, 6, 17, 40, 0);
+            int gameId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Table_Detail_Prices.Add(new Table_Detail_Prices { Id_Table = type, Apply_Days = "2345678", Price = 1500,
+                    Start_Time = new DateTime(2024, 1, 1, 18, 0, 0), End_Time = new DateTime(2024, 1, 1, 22, 0, 0) });
+                var game = db.Game_Orders.Add(new Game_Orders { Id_Table = type, Start_Time = start });
+                db.SaveChanges(); gameId = game.Id;
+            }
+            Assert.Equal(58000, ViewModels.GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(gameId, start.AddMinutes(45), 0, type, 1000));
+
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var page = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HomePageMVVM2025));
+            typeof(HomePageMVVM2025).GetField("_cachedDetailPrices", flags).SetValue(page, new Dictionary<int, List<Table_Detail_Prices>>());
+            Assert.Equal(58000, typeof(HomePageMVVM2025).GetMethod("CalculateFinalPriceOptimized", flags)
+                .Invoke(page, new object[] { start, start.AddMinutes(45), 0, type, 1000 }));
+        }
+
+        [Fact]
         public void Transferred_game_prices_each_table_at_its_own_rate()
         {
             using (var db = new BilliardsDatabaseEntities())

@@ -147,11 +147,11 @@ namespace Lorrovan.ViewModels
                 DateTime rangeEnd;
 
                 // When no range fits the weekday and time, the table's own per-minute price runs
-                // to the end of the span with no further range lookup.
+                // to the next price change (the next range's start, or midnight).
                 if (applicableRange == null)
                 {
                     pricePerMinute = defaultPrice;
-                    rangeEnd = endTime;
+                    rangeEnd = PriceCalculator.FindNextPriceChange(currentTime, endTime, priceRanges, tableType, defaultPrice);
                 }
                 else
                 {

@@ -140,9 +140,9 @@ namespace Lorrovan.ViewModels
                 {
                     // No matching range - use default price
                     currentPrice = (int)defaultPrice;
-                    // With no matching range, the rest of the session up to endTime is billed at
-                    // the default price in a single segment.
-                    rangeEnd = endTime;
+                    // With no matching range, the default price runs to the next price change
+                    // (the next range's start, or midnight).
+                    rangeEnd = PriceCalculator.FindNextPriceChange(currentTime, endTime, priceRanges, tableType, defaultPrice);
                 }
                 else
                 {

@@ -85,7 +85,7 @@ namespace Lorrovan.ViewModels
                 return true;
         }
 
-        private static DateTime FindNextPriceChange(DateTime currentTime, DateTime endTime, List<Table_Detail_Prices> ranges, int tableType, int defaultPrice)
+        internal static DateTime FindNextPriceChange(DateTime currentTime, DateTime endTime, List<Table_Detail_Prices> ranges, int tableType, int defaultPrice)
         {
             // Returns the earliest range start, range end or midnight after currentTime, capped at
             // endTime.
@@ -100,8 +100,9 @@ namespace Lorrovan.ViewModels
                     var rangeStart = currentTime.Date.Add(range.Start_Time.TimeOfDay);
                     var rangeEnd = currentTime.Date.Add(range.End_Time.TimeOfDay);
 
-                    // For a range that wraps midnight, its end falls on the next day.
-                    if (range.Start_Time > range.End_Time)
+                    // For a range that wraps midnight, its end falls on the next day, unless
+                    // currentTime is already past midnight and before today's end.
+                    if (range.Start_Time > range.End_Time && rangeEnd <= currentTime)
                         rangeEnd = rangeEnd.AddDays(1);
 
                     if (rangeStart > currentTime && rangeStart < nextChangeTime)

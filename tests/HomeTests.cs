@@ -6,10 +6,14 @@ using Xunit;
 namespace Lorrovan.Tests
 {
     /// <summary>
-    /// Home page side: the auto light-off rule, the frame's table id and the state Stop_GameAsync
-    /// saves. Start_GameAsync names MainWindow (whose Snackbar field cannot load under Mono), pause
-    /// and transfer name MessageBox/Application, so they cannot run here; Mono's SerialPort cannot
-    /// open a pty (it sets DTR), so the sender has no board to write to here.
+    /// Home page side: the auto light-off rule, the frame's table id, the state Stop_GameAsync
+    /// saves and the free card. Start_GameAsync names MainWindow (whose Snackbar field cannot load
+    /// under Mono), pause and transfer name MessageBox/Application, so they cannot run here; Mono's
+    /// SerialPort cannot open a pty (it sets DTR), so the sender has no board to write to here.
+    /// Also out of reach: Start (TableIsPlayMoney names LoginWindow), the open pause at stop
+    /// (Table_IsStop, Pause_Table name MessageBox), the call frame (HandleCommand names brushes),
+    /// and the maintenance on load (run by WindowLoaded, which only the constructor builds, and
+    /// CleanupDuplicateGames names MainWindow).
     /// </summary>
     public class HomeTests
     {
@@ -89,6 +93,25 @@ namespace Lorrovan.Tests
                 Assert.Equal(0, pause.Id_Event);
                 Assert.Null(db.Game_Orders.Single(g => g.Id == gameId).Paid_Date);
             }
+        }
+
+        /// <summary>
+        /// After checkout, transfer or a deleted short game the table has no game, and
+        /// RefreshTableDatabase (its UpdateTableItemInfo names brushes) gives the card
+        /// TableDefaultAsync: Start enabled, Pause and Stop disabled, no money shown.
+        /// </summary>
+        [Fact]
+        public async System.Threading.Tasks.Task Free_card_can_be_started_again()
+        {
+            var tile = Tile(1);
+            tile.Start_Disabled = false; tile.Pause_Disabled = true; tile.Stop_Disabled = true; tile.Table_Game_Money_Display = 45000;
+            var page = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HomePageMVVM2025));
+            await (System.Threading.Tasks.Task)typeof(HomePageMVVM2025).GetMethod("TableDefaultAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(page, new object[] { tile });
+            Assert.True(tile.Start_Disabled);
+            Assert.False(tile.Pause_Disabled);
+            Assert.False(tile.Stop_Disabled);
+            Assert.Equal(0, tile.Table_Game_Money_Display);
         }
     }
 }

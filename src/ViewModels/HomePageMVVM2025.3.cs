@@ -439,18 +439,15 @@ namespace Lorrovan.ViewModels
             Current_Table.Text_Foreground = Started_Foreground;
         }
         /// <summary>
-        /// State for a table with no game order. It sets the same values as TableIsStart when the
-        /// table is inactive, apart from the pause control and the text colour.
+        /// State for a table with no game order: the controls CreateTableItem gives a free table
+        /// (those of TableIsStop, with the default text colour), money and times reset by
+        /// TableDefault.
         /// </summary>
         private async Task TableDefaultAsync(Cus_Table_Home Current_Table)
         {
-            Current_Table.Start_Disabled = false;
-            Current_Table.Start_Opacity = 0.3f;
-            Current_Table.Pause_Disabled = true;
-            Current_Table.Pause_Opacity = 1;
-            Current_Table.Stop_Disabled = true;
-            Current_Table.Stop_Opacity = 1;
+            TableIsStop(Current_Table);
             Current_Table.Text_Foreground = Default_Foreground;
+            TableDefault(Current_Table);
         }
         /// <summary>
         /// State for a game that has ended but is not yet paid.
@@ -522,6 +519,10 @@ namespace Lorrovan.ViewModels
             {
                 var dbTable = context.Tables.FirstOrDefault(t => t.Id == tableId);
                 if (dbTable == null) return;
+                // A card with an open game runs its clock from the game's start; one without stops it.
+                var game = context.Game_Orders.FirstOrDefault(g => g.Id_Table == tableId && g.End_Time == null);
+                if (game?.Start_Time != null) targetTable.Timer.Restore(game.Start_Time.Value);
+                else targetTable.Timer.Stop();
             }
         }
 

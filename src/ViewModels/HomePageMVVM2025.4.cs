@@ -328,6 +328,8 @@ namespace Lorrovan.ViewModels
 
                             game.Price_Game = Price_Game_Second;
                             Table_Item.Table_Game_Money = Price_Game_Second;
+                            // The card shows the display amount; a free game shows zero, as on load.
+                            Table_Item.Table_Game_Money_Display = game.IsFree == 1 ? 0 : Price_Game_Second;
                             save_M.SaveChanges();
                         }
                     }
@@ -390,6 +392,9 @@ namespace Lorrovan.ViewModels
                     if (DTB_Staff_Out != null)
                     {
                         Out_Time_Staff = DTB_Staff_Out.Id_Staff ?? 0;
+                        // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
+                        if (DTB_Staff_Out.Id_Event == 1)
+                            Out_Time_Staff += (int)(Now - DTB_Staff_Out.Created_Date.Value).TotalMinutes;
                     }
 
                     var stopwatch = Stopwatch.StartNew();

@@ -78,6 +78,9 @@ namespace Lorrovan.ViewModels
                     if (event_Register != null)
                     {
                         staff1 = event_Register.Id_Staff ?? 0;
+                        // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
+                        if (event_Register.Id_Event == 1)
+                            staff1 += (int)(currentTime - event_Register.Created_Date.Value).TotalMinutes;
                     }
 
                     // The calculator opens its own context and sets Step_Game on its own copy of
@@ -154,7 +157,8 @@ namespace Lorrovan.ViewModels
         }
 
         /// <summary>
-        /// Same resets as TableDefaultAsync, but cannot be awaited.
+        /// Puts a free table's money and times back to zero; TableDefaultAsync adds the controls.
+        /// Nothing awaits inside, so it completes synchronously.
         /// </summary>
         private async void TableDefault(Cus_Table_Home Current_Table)
         {
@@ -168,24 +172,6 @@ namespace Lorrovan.ViewModels
             Current_Table.Is_Working = false;
 
         }
-#if DUPLICATE_MEMBER
-        /// <summary>
-        /// Puts a table back to idle with zero money and 00:00 times. Nothing awaits inside, so it
-        /// completes synchronously.
-        /// </summary>
-        private async Task TableDefaultAsync(Cus_Table_Home Current_Table)
-        {
-            Current_Table.Table_Game_Money = 0;
-            Current_Table.Table_Game_Money_Display = 0;
-            Current_Table.Status = "Active";
-            Current_Table.Time_Start = "00:00";
-            Current_Table.Time_End = "00:00";
-            Current_Table.IsCheckin = false;
-            Current_Table.Show_Combo = false;
-            Current_Table.Is_Working = false;
-
-        }
-#endif
         /// <summary>
         /// Opens the product window for the table's newest game that is open or unpaid, or with no
         /// game when there is none. Errors appear as a message box.

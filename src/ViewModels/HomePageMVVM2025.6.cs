@@ -178,12 +178,12 @@ namespace Lorrovan.ViewModels
                         var table = dbCtx.Tables.FirstOrDefault(c => c.Id == tableItem.Id);
                         if (table != null)
                         {
-                            // With an open port, only the wired sender receives the off command.
+                            // With an open port, the off command goes on that port only.
                             // Otherwise both senders are tried, and either may be null.
                             if (serialPort?.IsOpen ?? false)
                             {
 
-                                _serialWiredSender.SendCommand(table.Table_Mac);
+                                serialPort.WriteLine(table.Table_Mac);
 
                             }
                             else

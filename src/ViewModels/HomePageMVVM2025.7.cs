@@ -191,6 +191,8 @@ namespace Lorrovan.ViewModels
                         if (!StartTimeFromTimer.HasValue)
                         {
                             TableIsStart(Current_Table);
+                            // The card's clock runs from the game's start, as a reload restores it.
+                            Current_Table.Timer.Restore(newGameOrder.Start_Time.Value);
 
                             // === HIỂN THỊ DỰ KIẾN TIỀN CHƠI VÀO CUS_TABLE_HOME (NGẮN GỌN) ===
                             Current_Table.Table_Game_Money_Display = pricePlay; // Hiển thị giá hiện tại

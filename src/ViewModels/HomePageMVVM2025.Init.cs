@@ -58,6 +58,14 @@ namespace Lorrovan.ViewModels
                 try
                 {
                     AutoUpdaterDotNET.AutoUpdater.Start(ServerEndpoints.Ftp("Lorrovan/updates/AutoUpdate.xml"));
+                    // Database maintenance, once per load and before the tables load; a failed
+                    // compaction is logged by CompactDatabase and the tables still load.
+                    await Task.Run(() =>
+                    {
+                        CheckAndRepairSilent();
+                        CleanupDuplicateGames();
+                        try { CompactDatabase(); } catch (Exception) { }
+                    });
                     await RefreshAllAsync();
                 }
                 catch (Exception ex) { MessageBox.Show(ex.Message); }

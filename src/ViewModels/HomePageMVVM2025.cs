@@ -716,18 +716,12 @@ namespace Lorrovan.ViewModels
         }
 
         /// <summary>
-        /// After 12 minutes a stop command is sent for the table. Unlike the sync commands, the id
-        /// here is not zero-padded.
+        /// Ends the table's game when its time is up: the off frame on the given port and the game
+        /// closed (AutoStopTable).
         /// </summary>
         async public Task AutoStopTableAsync(int tableId, SerialPort serialPort)
         {
-            // Đợi 12 phút → giả lập chạy nền
-
-            await Task.Delay(TimeSpan.FromMinutes(12));
-
-            // 1. Gửi lệnh tắt đèn qua Serial
-            if (_serialWireLessSender != null)
-                _serialWireLessSender.SendCommand($"*{tableId}P#");
+            await AutoStopTable(tableId, serialPort);
         }
 
         internal int ExtractTableId(string input)
@@ -761,10 +755,9 @@ namespace Lorrovan.ViewModels
                 else if (regexCommands["C"].IsMatch(Full_Char))
                 {
                     int id = ExtractTableId(Full_Char);
-                    // Looks the table up by position, not by Id, so it relies on table N sitting
-                    // at index N-1. An id of 0 gives index -1 and throws; the catch below shows
-                    // that as a message box.
-                    var currentTable = List_Table_Item[id - 1];
+                    // Looked up by Id, as the S and P frames do; an unknown table is ignored.
+                    var currentTable = List_Table_Item.FirstOrDefault(t => t.Id == id);
+                    if (currentTable == null) return;
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -859,7 +852,7 @@ namespace Lorrovan.ViewModels
                         {
                             DateTime StartTimeFromTimer = PreciseClockService.Instance.CurrentTime.DateTime;
                             StartTimeFromTimer = StartTimeFromTimer.AddMinutes(-minutes);
-                            await Start_GameAsync(table, null, StartTimeFromTimer);
+                            await TableIsPlayMoney(table, null, StartTimeFromTimer);
                         }
                     }
                 }

@@ -29,38 +29,60 @@ namespace Lorrovan.Tests
             return port;
         }
 
-        /// <summary>Starts the vendor relay stand-in, joins the program (SocketManager's client) and a phone to
-        /// room club1, routes the phone's request through SocketManager and returns what the phone gets back
-        /// (null if nothing comes within 10 s).</summary>
+        /// <summary>Starts the vendor relay stand-in, connects the program to it as InitSocket does (SocketManager.cs) and
+        /// a phone of room club1, which sends the request; returns the program's reply of the request's Prop that the
+        /// phone gets (null if none comes within 10 s). InitSocket names Brushes (WPF), so its lines run here without the
+        /// connection-status updates, the client pointed at this relay; the nickname and room are the program's own,
+        /// read from the club's server account (Server_Accounts club1).</summary>
         private static async Task<JObject> RouteThroughRelay(Received_Data request)
         {
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Server_Accounts.RemoveRange(db.Server_Accounts);
+                db.Server_Accounts.Add(new Server_Accounts { Account_Name = "club1", Account_Password = "pw" });
+                db.SaveChanges();
+            }
             int port = FreePort();
             using (var relay = new SocketRelayServer(port, new RelayAccount[0]))
             {
                 relay.Start();
-                var options = new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket };
-                var program = new SocketIO($"http://127.0.0.1:{port}", options);
-                var phone = new SocketIO($"http://127.0.0.1:{port}", options);
-                var reply = new TaskCompletionSource<JObject>();
-                phone.On("wpf-send-data", r => reply.TrySetResult(JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText())));   // the client reads with System.Text.Json
-                await program.ConnectAsync();
-                await phone.ConnectAsync();
-                await program.EmitAsync("send-nickname", new { NickName = "club1-wpf", Room = "club1" });
-                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
-
                 var manager = SocketManager.Instance;
-                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                typeof(SocketManager).GetField("client", flags).SetValue(manager, program);
-                typeof(SocketManager).GetField("_nickname", flags).SetValue(manager, "club1-wpf");
-                typeof(SocketManager).GetField("_room", flags).SetValue(manager, "club1");
-                await (Task)typeof(SocketManager).GetMethod("HandleReceivedData", flags).Invoke(manager, new object[] { request });
+                object Call(string name, params object[] args) => typeof(SocketManager).GetMethod(name, Flags).Invoke(manager, args);
+                Call("InitializeConfiguration");
+                var program = new SocketIO($"http://127.0.0.1:{port}", new SocketIOOptions
+                {
+                    AutoUpgrade = true, EIO = 4, Path = null, Reconnection = false,
+                    ConnectionTimeout = TimeSpan.FromSeconds(10), Transport = SocketIOClient.Transport.TransportProtocol.WebSocket
+                });
+                typeof(SocketManager).GetField("client", Flags).SetValue(manager, program);
+                Call("RegisterEvents", program);
+                await (Task)Call("ConnectClientAsync", program);
+                if (program.Connected)
+                    await (Task<bool>)Call("SafeEmitAsync", "send-nickname", new User_Data
+                    {
+                        NickName = (string)typeof(SocketManager).GetField("_nickname", Flags).GetValue(manager),
+                        Room = (string)typeof(SocketManager).GetField("_room", Flags).GetValue(manager)
+                    });
 
-                var answer = await Task.WhenAny(reply.Task, Task.Delay(10000)) == reply.Task ? reply.Task.Result : null;
+                var phone = new SocketIO($"http://127.0.0.1:{port}", new SocketIOOptions { EIO = 4, Transport = SocketIOClient.Transport.TransportProtocol.WebSocket });
+                var reply = new TaskCompletionSource<JObject>();
+                phone.On("wpf-send-data", r =>   // the client reads with System.Text.Json
+                {
+                    var answer = JObject.Parse(r.GetValue<System.Text.Json.JsonElement>().GetRawText());
+                    if ((string)answer["Prop"] == request.Prop || (string)answer["Th"] == request.Prop) reply.TrySetResult(answer);
+                });
+                await phone.ConnectAsync();
+                await phone.EmitAsync("send-nickname", new { NickName = "club1-app-flutter", Room = "club1" });
+                await phone.EmitAsync("wpf-recive-data", request);
+
+                var result = await Task.WhenAny(reply.Task, Task.Delay(10000)) == reply.Task ? reply.Task.Result : null;
                 await program.DisconnectAsync();
                 await phone.DisconnectAsync();
-                return answer;
+                return result;
             }
         }
+
+        private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         [Fact]
         public void WebServer_ServesTheOrderPageTheQrCodesPointAt()
@@ -81,12 +103,6 @@ namespace Lorrovan.Tests
         [Fact]
         public async Task SocketRouter_LoginRequest_RepliesToThePhoneThroughTheRelay()
         {
-            using (var db = new BilliardsDatabaseEntities())
-            {
-                db.Server_Accounts.RemoveRange(db.Server_Accounts);
-                db.Server_Accounts.Add(new Server_Accounts { Account_Name = "club1", Account_Password = "pw" });
-                db.SaveChanges();
-            }
             var answer = await RouteThroughRelay(new Received_Data
             {
                 Prop = "login", NickName = "club1-app-flutter", Room = "club1",
@@ -115,7 +131,7 @@ namespace Lorrovan.Tests
             }
             // The vendor's check-user-billiards answer (5 minutes in the program's cache): this phone account is the club's.
             ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SocketManager)
-                .GetField("_userOkCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
+                .GetField("_userOkCache", Flags).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
             var answer = await RouteThroughRelay(new Received_Data { Prop = "homepage", NickName = "club1-app-flutter", Room = "club1" });
             Assert.NotNull(answer);
             Assert.Equal("homepage", (string)answer["Prop"]);

@@ -82,7 +82,7 @@ namespace Lorrovan.ViewModels
                 }
 
                 // Connect with timeout
-                var connectTask = client.ConnectAsync();
+                var connectTask = ConnectClientAsync(client);
                 // The outer 15 s guard sits above the 10 s ConnectionTimeout, so a connect that
                 // hangs past its own timeout still returns control here.
                 var timeoutTask = Task.Delay(TimeSpan.FromSeconds(15));
@@ -190,6 +190,17 @@ namespace Lorrovan.ViewModels
         }
 
         // ═══════ Helper method ═══════
+
+        /// <summary>
+        /// SocketIOClient 3.0.6 returns from ConnectAsync once the websocket is open, before the
+        /// server's connect acknowledgement sets Connected, which the callers read next (the code
+        /// was written for 3.1); this waits for the acknowledgement, up to 5 s.
+        /// </summary>
+        private static async Task ConnectClientAsync(SocketIOClient.SocketIO socket)
+        {
+            await socket.ConnectAsync();
+            for (int i = 0; i < 100 && !socket.Connected; i++) await Task.Delay(50);
+        }
 
         private void UpdateConnectionStatus(string message, Brush foreground)
         {

@@ -747,7 +747,7 @@ namespace Lorrovan.ViewModels
                 // lost.
                 RegisterEvents(client);
 
-                Task connectTask = client.ConnectAsync();
+                Task connectTask = ConnectClientAsync(client);
                 // The outer 15 s limit sits over the library's 10 s ConnectionTimeout in case
                 // ConnectAsync never completes.
                 Task timeoutTask = Task.Delay(TimeSpan.FromSeconds(15));

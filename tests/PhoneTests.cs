@@ -142,6 +142,29 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public async Task SocketRouter_DetailTable_SendsTheTablesOpenLinesAndTotals()
+        {
+            TestClock.Start();
+            int tableId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var table = db.Tables.Add(new Table { Vn_Table_Name = "Detail Test", Table_Price = 60000 });
+                db.SaveChanges();
+                tableId = table.Id;
+                db.Game_Orders.Add(new Game_Orders { Id_Table = tableId, Start_Time = DateTime.Now.AddMinutes(-45), Created_Date = DateTime.Now, Count_Minutes = 45, Price_Game = 45000 });
+                db.SaveChanges();
+            }
+            // The vendor's check-user-billiards answer, kept where the program keeps it: its own request (Check_Existed_User_Remote) names MessageBox (WPF).
+            ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SocketManager)
+                .GetField("_userOkCache", Flags).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
+            var answer = await RouteThroughRelay(new Received_Data { Prop = "detailtable", NickName = "club1-app-flutter", Room = "club1", Id_Table = tableId });
+            Assert.NotNull(answer);
+            Assert.Equal(45000, (int)answer["Game_And_Product_Datas"].Single()["This_Money"]);
+            Assert.True((bool)answer["FeeTaxInfo"]["Status"]);
+            Assert.True((int)answer["FeeTaxInfo"]["TotalMoney"] >= 45000);
+        }
+
+        [Fact]
         public async Task NotificationQueue_LogsEachItemAndPurgesOldLogs()
         {
             // The program starts its clock in App.OnStartup (offline: machine time), and purges once a day

@@ -60,7 +60,8 @@ namespace Lorrovan.ViewModels
                         string _user_name2 = rs.NickName.Replace("-app-flutter", "");
                         bool x2 = await Task.Run(() => Check_Existed_User(_user_name2, rs.Room));
                         if (x2 == false) break;
-                        await HandleDetailTable(rs);
+                        object detail = await HandleDetailTable(rs);
+                        if (detail != null) await EmitWpfAsync(detail);
                         break;
                     case "detailorder":
                         await HandleDetailOrder(rs);

@@ -66,7 +66,7 @@ namespace Lorrovan.ViewModels
                 .AsNoTracking()
                 .Where(c => currentDate >= c.Start_Date
                             && currentDate <= c.End_Date
-                            && c.Event_Active != Convert.ToByte(1))
+                            && c.Event_Active != (byte)1)
                 .Select(c => new
                 {
                     c.Id,

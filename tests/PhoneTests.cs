@@ -165,6 +165,34 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public async Task SocketRouter_DeleteOrder_ReturnsTheLineToStockOnce()
+        {
+            TestClock.Start();
+            int lineId, productId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var table = db.Tables.Add(new Table { Vn_Table_Name = "Delete Test", Table_Price = 60000 });
+                var product = db.Product_Categorys.Add(new Product_Categorys { Vn_Product_Name = "Delete Test Cola", Quantity = 10 });
+                db.SaveChanges();
+                productId = product.Id;
+                var line = db.Ouput_Orders.Add(new Ouput_Orders { Id_Table = table.Id, Id_Product = product.Id, Product_Name = "Delete Test Cola", Product_Quantity = 2, Price_Unit = 20000, Product_Price = 40000, Created_Date = DateTime.Now });
+                db.SaveChanges();
+                lineId = line.Id;
+            }
+            var request = new Received_Data { Prop = "deleteorder", NickName = "club1-app-flutter", Room = "club1", Id_Order = lineId };
+            Assert.True((bool)(await RouteThroughRelay(request))["Status"]);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var line = db.Ouput_Orders.Single(c => c.Id == lineId);
+                Assert.Equal(0, line.Product_Quantity);
+                Assert.Equal(0, line.Product_Price);
+                Assert.Equal(12, db.Product_Categorys.Single(c => c.Id == productId).Quantity);
+                Assert.Equal(2, db.Return_Products.Single(c => c.Id_Product == productId).Quantity_Product);
+            }
+            Assert.False((bool)(await RouteThroughRelay(request))["Status"]);
+        }
+
+        [Fact]
         public async Task NotificationQueue_LogsEachItemAndPurgesOldLogs()
         {
             // The program starts its clock in App.OnStartup (offline: machine time), and purges once a day

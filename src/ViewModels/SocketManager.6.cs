@@ -535,9 +535,76 @@ namespace Lorrovan.ViewModels
             }
         }
 
+        /// <summary>
+        /// Removes one unpaid order line (Id_Order) as the desktop's return of a line's whole
+        /// quantity does (MinusQuantityViewModels): a Return_Products row, product and ingredient
+        /// stock back, the line's quantity and price to 0. Replies on "deleteorder"; a line that is
+        /// unknown, paid or already removed is refused.
+        /// </summary>
         private async Task HandleDeleteOrder(Received_Data rs)
         {
+            bool ok = false;
+            string err = null;
+            int idTable = 0;
+            try
+            {
+                await Task.Run(() =>
+                {
+                    using (var db = new BilliardsDatabaseEntities())
+                    {
+                        int idOrder = Convert.ToInt32(rs.Id_Order);
+                        Ouput_Orders line = db.Ouput_Orders.FirstOrDefault(c => c.Id == idOrder && c.Paid_Date == null && c.Product_Quantity > 0);
+                        if (line == null) { err = "Order not found"; return; }
+                        idTable = Convert.ToInt32(line.Id_Table);
+                        int quantity = line.Product_Quantity.Value;
+                        Product_Categorys product = db.Product_Categorys.FirstOrDefault(c => c.Id == line.Id_Product);
+                        if (product != null)
+                        {
+                            string account = (rs.NickName ?? "").Replace("-app-flutter", "");
+                            User staff = db.Users.FirstOrDefault(c => c.Account == account);
+                            DateTime now = PreciseClockService.Instance.CurrentTime.DateTime;
+                            db.Return_Products.Add(new Return_Products
+                            {
+                                Id_Category = product.Category_Id, Id_Product = product.Id, Name_Product = product.Vn_Product_Name,
+                                Quantity_Product = quantity, Reason_Product = "Xóa từ điện thoại", Current_Quantity = quantity,
+                                Created_Date = now, Edited_Date = now, Id_Staff = staff?.Id, Name_Staff = staff?.Real_Name, Id_Table = line.Id_Table
+                            });
+                            foreach (ProductIngredient use in db.ProductIngredients.Where(c => c.Id_Product == product.Id).ToList())
+                            {
+                                Ingredient ingredient = db.Ingredients.FirstOrDefault(c => c.Id == use.Id_Ingredient);
+                                ingredient.Current_Quantity = ingredient.Current_Quantity + use.Use_Quantity * quantity;
+                            }
+                            product.Quantity = product.Quantity + quantity;
+                        }
+                        line.Product_Price = 0;
+                        line.Product_Quantity = 0;
+                        line.Active = -quantity;
+                        db.SaveChanges();
+                        ok = true;
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                err = ex.Message;
+                Console.WriteLine($"[HandleDeleteOrder] Error: {ex.Message}");
+            }
+            await SafeEmitAsync("wpf-send-data", new Received_Data
+            {
+                NickName = _nickname,
+                My_NickName = rs.NickName,
+                Room = _room,
+                Prop = "deleteorder",
+                Id_Order = rs.Id_Order,
+                Status = ok,
+                Err_Content = err
+            });
+            if (ok) RefreshHomeTable(idTable);
         }
+
+        // The home page shows the table anew on its own thread, as after a line is returned there.
+        private static void RefreshHomeTable(int idTable) =>
+            Application.Current?.Dispatcher.InvokeAsync(() => HomePageMVVM2025.Instance.RefreshTableDatabase(idTable), DispatcherPriority.Background);
 
         private async Task HandleCheckout(Received_Data rs)
         {

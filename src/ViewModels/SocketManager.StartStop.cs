@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Lorrovan.ViewModels
@@ -23,9 +24,11 @@ namespace Lorrovan.ViewModels
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     var home = HomePageMVVM2025.Instance;
+                    // The command finds the table among the home page's cards and does nothing for one it lacks.
+                    if (!home.List_Table_Item.Any(t => t.Id == idTable)) { err = "Không tìm thấy bàn"; return; }
                     (start ? home.Click_Start_POS : home.Click_Stop_POS).Execute(new StartStopParameter { Id_Table = idTable });
                 });
-                ok = true;
+                ok = err == null;
             }
             catch (Exception ex)
             {

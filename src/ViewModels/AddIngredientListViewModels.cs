@@ -282,25 +282,20 @@ namespace Lorrovan.ViewModels
                 }
             });
 
-            // When the search box is empty or whitespace, CanExecute itself reloads the full list.
-            // WPF may call CanExecute often, so this query can run on every requery.
+            // When the search box is empty or whitespace, the search shows the full list.
             Auto_Search_Ingredient = new RelayCommand<object>((p) =>
             {
-                if (string.IsNullOrEmpty(Search_Ingredient_Key) || string.IsNullOrWhiteSpace(Search_Ingredient_Key))
-                {
-                    using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
-                    {
-                        List_Ingredient = new ObservableCollection<Ingredient>(from c in data.Ingredients orderby c.Created_Date select c);
-                    }
-                    return false;
-                }
-
                 return true;
             },
             (p) =>
             {
                 using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
                 {
+                    if (string.IsNullOrWhiteSpace(Search_Ingredient_Key))
+                    {
+                        List_Ingredient = new ObservableCollection<Ingredient>(from c in data.Ingredients orderby c.Created_Date select c);
+                        return;
+                    }
                     // The ToLower comparison is turned into SQL, so the search is case-insensitive
                     // whatever the database collation.
                     string Search_Key = Search_Ingredient_Key.ToLower();

@@ -209,5 +209,30 @@ namespace Lorrovan.Tests
                 Assert.Equal(420.5, db.Ingredients.Single(i => i.Id == ingId).Current_Quantity);
             }
         }
+
+        [Fact]
+        public void Ingredient_search_keeps_the_list_until_run_and_an_empty_search_shows_all()
+        {
+            string name = "Duong Test " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Ingredients.Add(new Ingredient { Name_Ingredient = name, Created_Date = DateTime.Now, Edited_Date = DateTime.Now });
+                db.SaveChanges();
+            }
+            var vm = new AddIngredientListViewModels();
+            vm.WindowLoaded.Execute(null);
+            var shown = vm.List_Ingredient;
+
+            // WPF asks CanExecute on every requery; a reload there would drop the grid's chosen row.
+            Assert.True(vm.Auto_Search_Ingredient.CanExecute(null));
+            Assert.Same(shown, vm.List_Ingredient);
+
+            vm.Search_Ingredient_Key = name;
+            vm.Auto_Search_Ingredient.Execute(null);
+            Assert.Equal(name, vm.List_Ingredient.Single().Name_Ingredient);
+            vm.Search_Ingredient_Key = " ";
+            vm.Auto_Search_Ingredient.Execute(null);
+            Assert.Equal(shown.Count, vm.List_Ingredient.Count);
+        }
     }
 }

@@ -853,6 +853,8 @@ namespace Lorrovan.ViewModels
                             DateTime StartTimeFromTimer = PreciseClockService.Instance.CurrentTime.DateTime;
                             StartTimeFromTimer = StartTimeFromTimer.AddMinutes(-minutes);
                             await TableIsPlayMoney(table, null, StartTimeFromTimer);
+                            // The restart path signals nothing: the board that answered gets the on frame.
+                            _serialWireLessSender?.SendCommand(table.Current_Table.Mobile_Mac);
                         }
                     }
                 }

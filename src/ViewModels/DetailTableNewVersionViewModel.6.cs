@@ -996,9 +996,13 @@ namespace Lorrovan.ViewModels
                     LoginWindowViewModels LoginWindowVM = User_Login_Window.DataContext as LoginWindowViewModels;
                     LoginWindowVM.Module_Access = 11;
                     LoginWindowVM.isPrint = false;
+                    // The login view model is shared and keeps the staff signed in before: a
+                    // successful login here sets Id_Login again; a closed window puts it back.
+                    int signedIn = LoginWindowVM.Id_Login;
+                    LoginWindowVM.Id_Login = 0;
                     User_Login_Window.ShowDialog();
-                    // A successful login sets Id_Login; the table is then settled without printing.
                     if (LoginWindowVM.Id_Login != 0) await Payment_Order();
+                    else LoginWindowVM.Id_Login = signedIn;
                     Selected_Game_Order_Item = null;
                     {
                         // Logic trả sản phẩm

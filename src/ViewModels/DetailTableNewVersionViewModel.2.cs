@@ -16,7 +16,7 @@ namespace Lorrovan.ViewModels
     {
         int _Game_Money = 0;
         int _Product_Money = 0;
-        Models.AppConfig config;
+        Models.AppConfig config = ConfigManager.LoadConfig();
 
         ObservableCollection<Models.Game_And_Product_Orders> _List_Game_And_Product_Orders;
         public ObservableCollection<Models.Game_And_Product_Orders> List_Game_And_Product_Orders

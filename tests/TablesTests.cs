@@ -24,6 +24,8 @@ namespace Lorrovan.Tests
         [Fact]
         public void Delete_all_tables_clears_the_list_and_numbers_the_next_table_from_1()
         {
+            // Table Ids start again from 1: a new file keeps them from meeting games other tests left.
+            DataTests.NewDatabaseFile();
             using (var db = new BilliardsDatabaseEntities())
             {
                 db.Tables.Add(new Table { Vn_Table_Name = "Ban Xoa Het", Table_Price = 1000 });

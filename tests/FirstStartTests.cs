@@ -51,6 +51,9 @@ namespace Lorrovan.Tests
                 string access = UserRoleCache.GetModuleAccess(director.Role ?? 0);
                 Assert.All(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 11 }, module => Assert.Contains(module.ToString(), access));
                 Assert.Equal("Giám Đốc", db.UserRoles.Find(1).Role_Name);
+                // The role editor deletes only a role with Active set; the staff pages read the date of birth.
+                Assert.Null(db.UserRoles.Find(1).Active);
+                Assert.NotNull(director.Date_Of_Birth);
                 // AddCustomerVM's load: one row, both times set.
                 Club_Info club = db.Club_Info.SingleOrDefault();
                 Assert.True(club.Start_Time.Value < club.End_Time.Value);

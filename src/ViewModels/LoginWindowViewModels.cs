@@ -81,6 +81,10 @@ namespace Lorrovan.ViewModels
             // 1. Load Data (Async để không đơ UI)
             WindowLoaded = new RelayCommand<object>((p) => true, async (p) =>
             {
+                // Both login windows share this view model (App.xaml): a shown login starts with no
+                // password left from a login window closed unused and no name from an earlier print login.
+                Password = null;
+                Printer_Name = null;
                 try
                 {
                     await Task.Run(() =>

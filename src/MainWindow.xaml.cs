@@ -1686,8 +1686,9 @@ namespace Lorrovan
                     var login = new First_Login();
                     // ShowDialog blocks the constructor until First_Login closes. The fingerprint
                     // task below is only queued after that. Closed without a vendor login (Alt+F4,
-                    // taskbar) it ends the program as its "Thoát" button does.
-                    if (login.ShowDialog() != true) Application.Current.Shutdown();
+                    // taskbar) it ends the program as its "Thoát" button does, and the fingerprint
+                    // reader is not started.
+                    if (login.ShowDialog() != true) { Application.Current.Shutdown(); return; }
                 }
 
                 // Initialize fingerprint device in background (non-blocking)

@@ -328,8 +328,10 @@ namespace Lorrovan.ViewModels
 
                             game.Price_Game = Price_Game_Second;
                             Table_Item.Table_Game_Money = Price_Game_Second;
-                            // The card shows the display amount; a free game shows zero, as on load.
-                            Table_Item.Table_Game_Money_Display = game.IsFree == 1 ? 0 : Price_Game_Second;
+                            // The card shows what a reload shows (priced from the game's start, not
+                            // start + 1, which shows 0 a minute after Start); a free game shows zero.
+                            Table_Item.Table_Game_Money_Display = game.IsFree == 1 ? 0 : CalculateFinalPriceOptimized(
+                                game.Start_Time.Value, now, outStaff?.Id_Staff ?? 0, Item.Id_Table_Type.Value, Item.Table_Price.Value);
                             save_M.SaveChanges();
                         }
                     }

@@ -27,6 +27,7 @@ namespace Lorrovan.ViewModels
         private DispatcherTimer syncTimer = new DispatcherTimer();
         private StringBuilder receiveBuffer = new StringBuilder();
         private readonly object _startGameLock = new object();
+        private bool _maintained;
 
         Brush Default_Foreground = (Brush)new BrushConverter().ConvertFrom("#FFFFFF");
         Brush Started_Foreground = (Brush)new BrushConverter().ConvertFrom("#FF0000");
@@ -58,14 +59,19 @@ namespace Lorrovan.ViewModels
                 try
                 {
                     AutoUpdaterDotNET.AutoUpdater.Start(ServerEndpoints.Ftp("Lorrovan/updates/AutoUpdate.xml"));
-                    // Database maintenance, once per load and before the tables load; a failed
-                    // compaction is logged by CompactDatabase and the tables still load.
-                    await Task.Run(() =>
+                    // Database maintenance, once (the page loads again on every return to it) and
+                    // before the tables load; a failed compaction is logged by CompactDatabase and
+                    // the tables still load.
+                    if (!_maintained)
                     {
-                        CheckAndRepairSilent();
-                        CleanupDuplicateGames();
-                        try { CompactDatabase(); } catch (Exception) { }
-                    });
+                        _maintained = true;
+                        await Task.Run(() =>
+                        {
+                            CheckAndRepairSilent();
+                            CleanupDuplicateGames();
+                            try { CompactDatabase(); } catch (Exception) { }
+                        });
+                    }
                     await RefreshAllAsync();
                 }
                 catch (Exception ex) { MessageBox.Show(ex.Message); }

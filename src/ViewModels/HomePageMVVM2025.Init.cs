@@ -147,6 +147,9 @@ namespace Lorrovan.ViewModels
                 {
                     loginWindowViewModels.Module_Access = 6;
                     loginWindowViewModels.isWindow = false;
+                    // The login view model is shared: a print login closed unused leaves isPrint set,
+                    // which would take this sale login for a print one.
+                    loginWindowViewModels.isPrint = false;
                     loginWindowViewModels.Open_Element_Affter_Login_Success = newDetailTabalView;
                     newLoginWindow.ShowDialog();
                 }

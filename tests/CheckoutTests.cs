@@ -13,21 +13,27 @@ namespace Lorrovan.Tests
     // method fails as a whole, so no invoice reaches the EasyInvoice stand-in here. The phone's payment
     // logs the invoice it built for the bill before that call; the test reads that log.
     // The counter buttons' payment (PaymentWindowEnter, Payment_Order) names WPF types throughout.
+    // The phone's payment also holds the customer's lock while it changes the points.
     public class CheckoutTests
     {
-        [Fact]
-        public async Task PhonePayment_WithPosVatOn_BuildsTheBillsInvoiceAndCallsTheEInvoice()
+        /// <summary>A table with a stopped, unpaid hour of play at 60,000.</summary>
+        private static int TableWithAnHourPlayed()
         {
-            TestClock.Start();
-            int tableId;
             using (var db = new BilliardsDatabaseEntities())
             {
                 var table = db.Tables.Add(new Table { Vn_Table_Name = "Checkout Test", Table_Price = 60000 });
                 db.SaveChanges();
-                tableId = table.Id;
-                db.Game_Orders.Add(new Game_Orders { Id_Table = tableId, Start_Time = DateTime.Now.AddHours(-1), End_Time = DateTime.Now, Created_Date = DateTime.Now, Price_Game = 60000, Count_Minutes = 60 });
+                db.Game_Orders.Add(new Game_Orders { Id_Table = table.Id, Start_Time = DateTime.Now.AddHours(-1), End_Time = DateTime.Now, Created_Date = DateTime.Now, Price_Game = 60000, Count_Minutes = 60 });
                 db.SaveChanges();
+                return table.Id;
             }
+        }
+
+        [Fact]
+        public async Task PhonePayment_WithPosVatOn_BuildsTheBillsInvoiceAndCallsTheEInvoice()
+        {
+            TestClock.Start();
+            int tableId = TableWithAnHourPlayed();
             AppConfig saved = ConfigManager.LoadConfig(), config = ConfigManager.LoadConfig();
             config.isPOSVAT = true;
             ConfigManager.SaveConfig(config);
@@ -47,6 +53,31 @@ namespace Lorrovan.Tests
             var lines = log.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
             Assert.EndsWith($"= {total:N0}đ", lines.Single(l => l.StartsWith("[CreateElectronicInvoiceFromPayment] Invoice Total:")));
             Assert.Contains("[CreateElectronicInvoiceFromPayment] Calling EasyInvoiceHelper...", lines);
+        }
+
+        /// <summary>
+        /// Two phone payments for one customer (10 % back on the game): each waits for the customer's
+        /// lock, and the second adds its points to the first's, 6,000 + 6,000.
+        /// </summary>
+        [Fact]
+        public async Task PhonePayment_SecondForTheSameCustomer_AddsToThePoints()
+        {
+            TestClock.Start();
+            int customerId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var customer = db.Customers.Add(new Customer { Real_Name = "Points Test", Accumulate = 10, Discount = 0, Discount_Product = 0, Created_Date = DateTime.Now });
+                db.SaveChanges();
+                customerId = customer.Id;
+            }
+            foreach (int tableId in new[] { TableWithAnHourPlayed(), TableWithAnHourPlayed() })
+            {
+                SocketManager.Instance.ReceiveCheckoutCommandAsync(new Received_Data { NickName = "club1-app-flutter", Data = "{\"isCash\":true,\"Id_Customer\":" + customerId + "}" }, tableId);
+                for (int i = 0; i < 150 && !new BilliardsDatabaseEntities().Accumulates.Any(a => a.Id_Table == tableId); i++) await Task.Delay(100);
+            }
+
+            using (var db = new BilliardsDatabaseEntities())
+                Assert.Equal(new int?[] { 6000, 12000 }, db.Accumulates.Where(a => a.Id_Customer == customerId).OrderBy(a => a.Id).Select(a => a.A_Current).ToArray());
         }
     }
 }

@@ -96,6 +96,38 @@ namespace Lorrovan.Tests
         }
 
         /// <summary>
+        /// Auto light-off closes the game with a pause still open counted as paused, as the stop
+        /// counts it: 60 minutes played, 5 paused before and 20 paused now bill 35 minutes at 1,000.
+        /// </summary>
+        [Fact]
+        public async System.Threading.Tasks.Task AutoStop_counts_the_open_pause()
+        {
+            TestClock.Start();
+            var now = PreciseClockService.Instance.CurrentTime.DateTime;
+            var tile = Tile(0);
+            int gameId;
+            using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())
+            {
+                tile.Current_Table = db.Tables.Add(new Lorrovan.Models.Table { Vn_Table_Name = "Auto Stop", Id_Table_Type = new Random().Next(100000, 900000), Table_Price = 1000 });
+                db.SaveChanges(); tile.Id = tile.Current_Table.Id;
+                var game = db.Game_Orders.Add(new Lorrovan.Models.Game_Orders { Id_Table = tile.Id, Start_Time = now.AddMinutes(-60), Created_Date = now });
+                db.SaveChanges(); gameId = game.Id;
+                db.Event_Register.Add(new Lorrovan.Models.Event_Register { Id_Customer = gameId, Id_Staff = 5, Id_Event = 1, Created_Date = now.AddMinutes(-20) });
+                db.SaveChanges();
+            }
+            var page = (HomePageMVVM2025)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HomePageMVVM2025));
+            page.List_Table_Item = new System.Collections.ObjectModel.ObservableCollection<Lorrovan.Models.Cus_Table_Home> { tile };
+            await page.AutoStopTable(tile.Id, null);
+
+            using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())
+            {
+                var game = db.Game_Orders.Single(g => g.Id == gameId);
+                Assert.Equal(35, game.Count_Minutes);
+                Assert.Equal(35000, game.Price_Game);
+            }
+        }
+
+        /// <summary>
         /// After checkout, transfer or a deleted short game the table has no game, and
         /// RefreshTableDatabase (its UpdateTableItemInfo names brushes) gives the card
         /// TableDefaultAsync: Start enabled, Pause and Stop disabled, no money shown.

@@ -60,12 +60,35 @@ namespace Lorrovan.Tests
                 db.SaveChanges(); gameId = game.Id;
             }
             Assert.Equal(58000, ViewModels.GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(gameId, start.AddMinutes(45), 0, type, 1000));
+            Assert.Equal(58000, CardPrice(start, start.AddMinutes(45), type, 1000));
+        }
 
+        /// <summary>The price the table's card shows (the page's copy, HomePageMVVM2025.3).</summary>
+        static object CardPrice(DateTime start, DateTime end, int type, int price)
+        {
             var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
             var page = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HomePageMVVM2025));
             typeof(HomePageMVVM2025).GetField("_cachedDetailPrices", flags).SetValue(page, new Dictionary<int, List<Table_Detail_Prices>>());
-            Assert.Equal(58000, typeof(HomePageMVVM2025).GetMethod("CalculateFinalPriceOptimized", flags)
-                .Invoke(page, new object[] { start, start.AddMinutes(45), 0, type, 1000 }));
+            return typeof(HomePageMVVM2025).GetMethod("CalculateFinalPriceOptimized", flags).Invoke(page, new object[] { start, end, 0, type, price });
+        }
+
+        /// <summary>
+        /// 1,250/min from 23:50 to 00:10 with no band: the card splits the default price at midnight,
+        /// and shows what the stop bills, 20 x 1,250 = 25,000.
+        /// </summary>
+        [Fact]
+        public void Card_price_equals_the_stop_price_across_midnight()
+        {
+            int type = new Random().Next(100000, 900000);
+            var start = new DateTime(2024, 5, 6, 23, 50, 0);
+            int gameId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var game = db.Game_Orders.Add(new Game_Orders { Id_Table = type, Start_Time = start });
+                db.SaveChanges(); gameId = game.Id;
+            }
+            Assert.Equal(25000, ViewModels.GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(gameId, start.AddMinutes(20), 0, type, 1250));
+            Assert.Equal(25000, CardPrice(start, start.AddMinutes(20), type, 1250));
         }
 
         [Fact]

@@ -418,6 +418,8 @@ namespace Lorrovan.ViewModels
                         if (customer != null)
                         {
                             pauseMinutes = customer.Id_Staff.GetValueOrDefault();
+                            // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
+                            if (customer.Id_Event == 1) pauseMinutes += (int)(systemTime - customer.Created_Date.Value).TotalMinutes;
                             System.Diagnostics.Debug.WriteLine($"[AutoLightOff]   Pause: {pauseMinutes} phút");
                         }
 

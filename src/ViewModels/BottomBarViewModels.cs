@@ -298,8 +298,7 @@ namespace Lorrovan.ViewModels
 
 								// 3.1. Lấy thông tin nhân viên đang thanh toán
 								var loginViewModel = Application.Current.Dispatcher.Invoke(() =>
-									Application.Current.Windows.OfType<Window>()
-										.FirstOrDefault(w => w.DataContext is LoginWindowViewModels)?.DataContext as LoginWindowViewModels
+									Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels
 								);
 								var currentStaffId = loginViewModel?.Id_Sale ?? loginViewModel?.Id_Login;
 								var currentStaffName = loginViewModel?.Name_Sale ?? loginViewModel?.Name_Login ?? "Không xác định";
@@ -554,7 +553,7 @@ namespace Lorrovan.ViewModels
 
 						// Lấy thông tin nhân viên đang đăng nhập
 						int? staffId = null;
-						var loginViewModel = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<Window>(Application.Current.Windows), w => w.DataContext is LoginWindowViewModels)?.DataContext as LoginWindowViewModels;
+						var loginViewModel = Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
 						staffId = loginViewModel?.Id_Sale;
 
 						if (!staffId.HasValue)

@@ -180,6 +180,7 @@ namespace Lorrovan.ViewModels
                 // Checkout and the checked order list both use access 6; checkout sets isWindow
                 // true, unlike the other modules.
                 loginVM.Module_Access = 6;
+                loginVM.isPrint = false;   // a print login closed unused leaves it set on the shared view model
                 try
                 {
                     // Only the construction and display of CheckOut are wrapped, so an exception
@@ -199,6 +200,7 @@ namespace Lorrovan.ViewModels
                 New_Login_Window window = new New_Login_Window();
                 LoginWindowViewModels loginVM = window.DataContext as LoginWindowViewModels;
                 loginVM.Module_Access = 6;
+                loginVM.isPrint = false;   // a print login closed unused leaves it set on the shared view model
                 UserControlBilliards.CheckListOrdersUC NewOrderUC = new UserControlBilliards.CheckListOrdersUC();
                 loginVM.isWindow = false;
                 loginVM.Open_Element_Affter_Login_Success = NewOrderUC;

@@ -344,8 +344,8 @@ namespace Lorrovan.ViewModels
                     if (Selected_Staff_Item != null)
                     {
                         // The config is reloaded from disk here, which replaces the instance later
-                        // checks use. If no staff event matches the current time, eventForEmp is
-                        // null and the next line throws, which rolls back the payment.
+                        // checks use. When no staff event covers the current time, the event name
+                        // part is empty.
                         config = ConfigManager.LoadConfig();
                         var now = PreciseClockService.Instance.CurrentTime.DateTime;
                         var eventForEmp = (config.eventForEmp ?? new List<EventForEmp>())
@@ -353,7 +353,7 @@ namespace Lorrovan.ViewModels
                             .OrderByDescending(e => e.eventCreatedDate)
                             .FirstOrDefault();
 
-                        Items_Save.Note = noteStuff + "/" + eventForEmp.eventName + " - NV : " + Selected_Staff_Item.Real_Name;
+                        Items_Save.Note = noteStuff + "/" + eventForEmp?.eventName + " - NV : " + Selected_Staff_Item.Real_Name;
                     }
 
                     //Xác định được hình thức thanh toán đặc biệt ở đây: Thanh toán Tiền Mặt hay Chuyển Khoản ?

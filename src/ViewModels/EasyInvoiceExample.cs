@@ -1419,11 +1419,11 @@ namespace Lorrovan.ViewModels
                         }
                     }
                     // The account entry is marked 0 on success and -1 on both service failure and
-                    // exception. When Acc_Item is null, only SaveChanges runs.
+                    // exception, on the bill's row. When Acc_Item is null, only SaveChanges runs.
                     using (var db = new BilliardsDatabaseEntities())
                     {
                         if (Acc_Item != null)
-                            Acc_Item.Customer_Status = 0;
+                            db.Accumulates.Find(Acc_Item.Id).Customer_Status = Acc_Item.Customer_Status = 0;
                         db.SaveChanges();
                     }
                     // Enqueue message (nếu có)
@@ -1470,7 +1470,7 @@ namespace Lorrovan.ViewModels
                     using (var db = new BilliardsDatabaseEntities())
                     {
                         if (Acc_Item != null)
-                            Acc_Item.Customer_Status = -1;
+                            db.Accumulates.Find(Acc_Item.Id).Customer_Status = Acc_Item.Customer_Status = -1;
                         db.SaveChanges();
                     }
                     // When GlobalMessageQueue is null, the error is neither shown nor stored
@@ -1492,7 +1492,7 @@ namespace Lorrovan.ViewModels
                 using (var db = new BilliardsDatabaseEntities())
                 {
                     if (Acc_Item != null)
-                        Acc_Item.Customer_Status = -1;
+                        db.Accumulates.Find(Acc_Item.Id).Customer_Status = Acc_Item.Customer_Status = -1;
                     db.SaveChanges();
                 }
                 System.Diagnostics.Debug.WriteLine($"[EasyInvoice] Exception: {ex}");

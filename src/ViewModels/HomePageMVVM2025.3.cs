@@ -158,8 +158,8 @@ namespace Lorrovan.ViewModels
                 // Keeps every pass billing at least one minute, so a segment is never free.
                 if (segmentMinutes <= 0) segmentMinutes = 1; // Ensure at least 1 minute
 
-                // Calculate segment cost
-                int segmentCost = DetailTableNewVersionViewModel.RoundUpToThousand(segmentMinutes * currentPrice);
+                // Calculate segment cost; only the total is rounded, as the stop bills it
+                int segmentCost = segmentMinutes * currentPrice;
                 totalCost += segmentCost;
 
                 // Move to next time segment

@@ -132,6 +132,8 @@ namespace Lorrovan.ViewModels
                                 .FirstOrDefault(c => c.Id_Customer == gameOrder.Id);
 
                             if (eventRegister != null) staffId = eventRegister.Id_Staff ?? 0;
+                            // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
+                            if (eventRegister?.Id_Event == 1) staffId += (int)(now - eventRegister.Created_Date.Value).TotalMinutes;
                             var sw = Stopwatch.StartNew();
                             int finalPrice = GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(
                                   gameId: gameOrder.Id,

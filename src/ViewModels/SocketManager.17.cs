@@ -39,15 +39,15 @@ namespace Lorrovan.ViewModels
         {
             await Task.Run(async () =>
             {
+                // ✅ CUSTOMER LOCK
+                SemaphoreSlim customerLock = null;
+                bool customerLockAcquired = false;
+
                 try
                 {
                     using (var localDbContext = new BilliardsDatabaseEntities())
                     {
                         var paymentData = JsonConvert.DeserializeObject<PaymentData>(rs.Data.ToString());
-
-                        // ✅ CUSTOMER LOCK
-                        SemaphoreSlim customerLock = null;
-                        bool customerLockAcquired = false;
 
                         if (paymentData.Id_Customer.HasValue && paymentData.Id_Customer.Value > 0)
                         {
@@ -282,6 +282,13 @@ namespace Lorrovan.ViewModels
                 {
                     Console.WriteLine($"[Payment] ❌ ERROR IN UI THREAD: {ex.Message}\n{ex.StackTrace}");
                     await SendPaymentFailure(rs.NickName, "Lỗi: " + ex.Message);
+                }
+                finally
+                {
+                    if (customerLockAcquired)
+                    {
+                        customerLock.Release();
+                    }
                 }
             });
         }

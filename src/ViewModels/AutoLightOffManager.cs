@@ -270,6 +270,8 @@ namespace Lorrovan.ViewModels
                                                     // calculation and the AddMinutes shift of Start_Time
                                                     // in the minute count below.
                                                     staffId = ownerRegister.Id_Staff.GetValueOrDefault();
+                                                    // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
+                                                    if (ownerRegister.Id_Event == 1) staffId += (int)(endTimeLocal - ownerRegister.Created_Date.Value).TotalMinutes;
                                                 }
 
                                                 var table = db2.Tables.FirstOrDefault(t => t.Id == tableId);

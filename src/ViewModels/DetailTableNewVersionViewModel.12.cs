@@ -78,11 +78,7 @@ namespace Lorrovan.ViewModels
                     string Table_Name = Detail_Table_Check?.Vn_Table_Name ?? "N/A";
                     var maKH = Selected_User_Item?.Customer?.Id.ToString() ?? "Lẻ";
                     var Customer_Name = Selected_User_Item?.Customer?.Real_Name ?? "";
-                    var loginInstance = System.Windows.Application.Current.Windows
-                        .OfType<System.Windows.Window>()
-                        .Select(w => w.DataContext)
-                        .OfType<Lorrovan.ViewModels.LoginWindowViewModels>()
-                        .FirstOrDefault();
+                    var loginInstance = System.Windows.Application.Current.Resources["Login_ViewModel"] as Lorrovan.ViewModels.LoginWindowViewModels;
                     // When the login has no sale id, the login name is shown. Otherwise the sale
                     // name is shown, or "N/A".
                     var saleName = loginInstance?.Id_Sale == null ? loginInstance?.Name_Login : (loginInstance?.Name_Sale ?? "N/A");

@@ -86,9 +86,9 @@ namespace Lorrovan.ViewModels
         }
 
         /// <summary>
-        /// Bills a session in segments, one per price range it crosses. Each segment is rounded up
-        /// to a thousand, and the total is rounded again. For example, 37 minutes at 1,250 is
-        /// 46,250, which bills as 47,000.
+        /// Bills a session in segments, one per price range it crosses; only the total is rounded
+        /// up to a thousand, as the stop bills it. For example, 37 minutes at 1,250 is 46,250,
+        /// which bills as 47,000.
         /// </summary>
         private int CalculateFinalPriceOptimized(
             DateTime startTime,

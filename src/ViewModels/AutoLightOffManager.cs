@@ -269,9 +269,7 @@ namespace Lorrovan.ViewModels
                                                     // matches. The same value feeds both the price
                                                     // calculation and the AddMinutes shift of Start_Time
                                                     // in the minute count below.
-                                                    staffId = ownerRegister.Id_Staff.GetValueOrDefault();
-                                                    // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
-                                                    if (ownerRegister.Id_Event == 1) staffId += (int)(endTimeLocal - ownerRegister.Created_Date.Value).TotalMinutes;
+                                                    staffId = GamePriceCalculatorWithTransferHistory.PausedMinutes(ownerRegister, endTimeLocal);
                                                 }
 
                                                 var table = db2.Tables.FirstOrDefault(t => t.Id == tableId);

@@ -412,14 +412,11 @@ namespace Lorrovan.ViewModels
                         int pauseMinutes = 0;
 
                         // The row is matched where its Id_Customer equals the game id, and its
-                        // Id_Staff value is read as pause minutes. A missing row or a null value
-                        // gives 0.
+                        // paused minutes (closed and still open) are read. A missing row gives 0.
                         var customer = db.Event_Register.FirstOrDefault(c => c.Id_Customer == game.Id);
                         if (customer != null)
                         {
-                            pauseMinutes = customer.Id_Staff.GetValueOrDefault();
-                            // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
-                            if (customer.Id_Event == 1) pauseMinutes += (int)(systemTime - customer.Created_Date.Value).TotalMinutes;
+                            pauseMinutes = GamePriceCalculatorWithTransferHistory.PausedMinutes(customer, systemTime);
                             System.Diagnostics.Debug.WriteLine($"[AutoLightOff]   Pause: {pauseMinutes} phút");
                         }
 

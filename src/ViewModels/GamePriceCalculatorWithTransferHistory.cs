@@ -10,6 +10,17 @@ namespace Lorrovan.ViewModels
     public static class GamePriceCalculatorWithTransferHistory
     {
         /// <summary>
+        /// The minutes a game's pause record holds: the closed pauses (Id_Staff, 0 when null) and
+        /// a pause still open (Id_Event 1 since Created_Date) up to now.
+        /// </summary>
+        internal static int PausedMinutes(Event_Register pause, DateTime now)
+        {
+            int minutes = pause.Id_Staff ?? 0;
+            if (pause.Id_Event == 1) minutes += (int)(now - pause.Created_Date.Value).TotalMinutes;
+            return minutes;
+        }
+
+        /// <summary>
         /// Tính tiền game phức tạp với lịch sử transfer (CHỈ DÙNG khi có transfer)
         /// </summary>
         public static int CalculateFinalPriceWithTransfers(

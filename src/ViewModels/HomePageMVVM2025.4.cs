@@ -393,10 +393,7 @@ namespace Lorrovan.ViewModels
 
                     if (DTB_Staff_Out != null)
                     {
-                        Out_Time_Staff = DTB_Staff_Out.Id_Staff ?? 0;
-                        // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
-                        if (DTB_Staff_Out.Id_Event == 1)
-                            Out_Time_Staff += (int)(Now - DTB_Staff_Out.Created_Date.Value).TotalMinutes;
+                        Out_Time_Staff = GamePriceCalculatorWithTransferHistory.PausedMinutes(DTB_Staff_Out, Now);
                     }
 
                     var stopwatch = Stopwatch.StartNew();

@@ -77,10 +77,7 @@ namespace Lorrovan.ViewModels
                     var event_Register = _context.Event_Register.FirstOrDefault(c => c.Id_Customer == gameOrder.Id);
                     if (event_Register != null)
                     {
-                        staff1 = event_Register.Id_Staff ?? 0;
-                        // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
-                        if (event_Register.Id_Event == 1)
-                            staff1 += (int)(currentTime - event_Register.Created_Date.Value).TotalMinutes;
+                        staff1 = GamePriceCalculatorWithTransferHistory.PausedMinutes(event_Register, currentTime);
                     }
 
                     // The calculator opens its own context and sets Step_Game on its own copy of

@@ -131,9 +131,7 @@ namespace Lorrovan.ViewModels
                             var eventRegister = dbCtx.Event_Register
                                 .FirstOrDefault(c => c.Id_Customer == gameOrder.Id);
 
-                            if (eventRegister != null) staffId = eventRegister.Id_Staff ?? 0;
-                            // A pause still open (Id_Event 1 since Created_Date) counts as paused too.
-                            if (eventRegister?.Id_Event == 1) staffId += (int)(now - eventRegister.Created_Date.Value).TotalMinutes;
+                            if (eventRegister != null) staffId = GamePriceCalculatorWithTransferHistory.PausedMinutes(eventRegister, now);
                             var sw = Stopwatch.StartNew();
                             int finalPrice = GamePriceCalculatorWithTransferHistory.CalculateFinalPriceWithTransfers(
                                   gameId: gameOrder.Id,

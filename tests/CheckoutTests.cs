@@ -57,7 +57,8 @@ namespace Lorrovan.Tests
 
         /// <summary>
         /// Two phone payments for one customer (10 % back on the game): each waits for the customer's
-        /// lock, and the second adds its points to the first's, 6,000 + 6,000.
+        /// lock, and the second adds its points to the first's 6,000. (A tier card another test adds
+        /// may lower the second bill, and with it its points.)
         /// </summary>
         [Fact]
         public async Task PhonePayment_SecondForTheSameCustomer_AddsToThePoints()
@@ -76,8 +77,13 @@ namespace Lorrovan.Tests
                 for (int i = 0; i < 150 && !new BilliardsDatabaseEntities().Accumulates.Any(a => a.Id_Table == tableId); i++) await Task.Delay(100);
             }
 
-            using (var db = new BilliardsDatabaseEntities())
-                Assert.Equal(new int?[] { 6000, 12000 }, db.Accumulates.Where(a => a.Id_Customer == customerId).OrderBy(a => a.Id).Select(a => a.A_Current).ToArray());
+            var customerLock = PaymentLockManager.GetCustomerLock(customerId);   // released as the payment ends
+            Assert.True(await customerLock.WaitAsync(TimeSpan.FromSeconds(15)));
+            customerLock.Release();
+            var rows = new BilliardsDatabaseEntities().Accumulates.Where(a => a.Id_Customer == customerId).OrderBy(a => a.Id).ToList();
+            Assert.Equal(6000, rows[0].A_Current);
+            Assert.True(rows[1].A_Plus > 0);
+            Assert.Equal(6000 + rows[1].A_Plus, rows[1].A_Current);
         }
     }
 }

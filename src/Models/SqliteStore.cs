@@ -23,19 +23,26 @@ namespace Lorrovan.Models
             connection.StateChange += (s, e) => { if (e.CurrentState == ConnectionState.Open) Opened((DbConnection)s); };
         }
 
+        private static readonly object NewFileLock = new object();
+
         private static void Opened(DbConnection connection)
         {
             using (DbCommand command = connection.CreateCommand())
             {
                 command.CommandText = "SELECT count(*) FROM sqlite_master";
-                if (Convert.ToInt64(command.ExecuteScalar()) == 0)
+                // The program's threads (timers, socket, web server) open connections at once: one
+                // at a time looks at a new file, so the schema is made only once.
+                lock (NewFileLock)
                 {
-                    using (var schema = new StreamReader(typeof(SqliteStore).Assembly.GetManifestResourceStream("Models.BilliardsModel.sqlite.sql")))
-                        command.CommandText = schema.ReadToEnd();
-                    command.ExecuteNonQuery();
-                    using (var seed = new StreamReader(typeof(SqliteStore).Assembly.GetManifestResourceStream("Models.BilliardsModel.seed.sql")))
-                        command.CommandText = seed.ReadToEnd();
-                    command.ExecuteNonQuery();
+                    if (Convert.ToInt64(command.ExecuteScalar()) == 0)
+                    {
+                        using (var schema = new StreamReader(typeof(SqliteStore).Assembly.GetManifestResourceStream("Models.BilliardsModel.sqlite.sql")))
+                            command.CommandText = schema.ReadToEnd();
+                        command.ExecuteNonQuery();
+                        using (var seed = new StreamReader(typeof(SqliteStore).Assembly.GetManifestResourceStream("Models.BilliardsModel.seed.sql")))
+                            command.CommandText = seed.ReadToEnd();
+                        command.ExecuteNonQuery();
+                    }
                 }
                 command.CommandText = "ATTACH DATABASE ':memory:' AS INFORMATION_SCHEMA; "
                     + "CREATE TABLE INFORMATION_SCHEMA.COLUMNS AS SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME, "

@@ -41,7 +41,30 @@ namespace Lorrovan.Helpers
                 // and a "+= 2" leaves one blank spacer row.
                 int currentRow = 1;
 
-                currentRow = WriteClubHeader(worksheet, clubInfo, currentRow);
+                // With no club info the title starts on row 1; with it, three header rows plus a
+                // spacer push the title down to row 5.
+                if (clubInfo != null)
+                {
+                    worksheet.Cells[currentRow, 1].Value = "Tên CLB:";
+                    worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
+                    // Merging columns 2 to 4 keeps long names and addresses from being squeezed by
+                    // the column widths set later.
+                    worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
+                    worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Name;
+                    currentRow++;
+
+                    worksheet.Cells[currentRow, 1].Value = "Địa chỉ:";
+                    worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
+                    worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
+                    worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Address;
+                    currentRow++;
+
+                    worksheet.Cells[currentRow, 1].Value = "SĐT:";
+                    worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
+                    worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
+                    worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Hotline;
+                    currentRow += 2;
+                }
 
                 // The title and date range merge across all eight table columns so they center
                 // over the table.
@@ -140,7 +163,14 @@ namespace Lorrovan.Helpers
                 worksheet.Cells[currentRow, 6].Style.Font.Bold = true;
                 worksheet.Cells[currentRow, 6].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
 
-                FitColumns(worksheet, headers.Length);
+                // Widths are clamped to 12 to 40 after AutoFit, so short headers stay readable and
+                // long reasons or names don't stretch the landscape page.
+                for (int i = 1; i <= headers.Length; i++)
+                {
+                    worksheet.Column(i).AutoFit();
+                    if (worksheet.Column(i).Width < 12) worksheet.Column(i).Width = 12;
+                    if (worksheet.Column(i).Width > 40) worksheet.Column(i).Width = 40;
+                }
 
                 worksheet.PrinterSettings.Orientation = eOrientation.Landscape;
                 worksheet.PrinterSettings.FitToPage = true;
@@ -149,53 +179,6 @@ namespace Lorrovan.Helpers
                 // this point leaves no partial file.
                 var excelBytes = package.GetAsByteArray();
                 File.WriteAllBytes(filePath, excelBytes);
-            }
-        }
-
-        /// <summary>
-        /// The club's name, address and hotline from currentRow; returns the row after them and a
-        /// spacer. With no club info nothing is written and currentRow comes back.
-        /// </summary>
-        internal static int WriteClubHeader(ExcelWorksheet worksheet, Club_Info clubInfo, int currentRow)
-        {
-            // With no club info the title starts on row 1; with it, three header rows plus a
-            // spacer push the title down to row 5.
-            if (clubInfo != null)
-            {
-                worksheet.Cells[currentRow, 1].Value = "Tên CLB:";
-                worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
-                // Merging columns 2 to 4 keeps long names and addresses from being squeezed by
-                // the column widths set later.
-                worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
-                worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Name;
-                currentRow++;
-
-                worksheet.Cells[currentRow, 1].Value = "Địa chỉ:";
-                worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
-                worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
-                worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Address;
-                currentRow++;
-
-                worksheet.Cells[currentRow, 1].Value = "SĐT:";
-                worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
-                worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
-                worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Hotline;
-                currentRow += 2;
-            }
-            return currentRow;
-        }
-
-        /// <summary>
-        /// Widths are clamped to 12 to 40 after AutoFit, so short headers stay readable and long
-        /// reasons or names don't stretch the landscape page.
-        /// </summary>
-        internal static void FitColumns(ExcelWorksheet worksheet, int columns)
-        {
-            for (int i = 1; i <= columns; i++)
-            {
-                worksheet.Column(i).AutoFit();
-                if (worksheet.Column(i).Width < 12) worksheet.Column(i).Width = 12;
-                if (worksheet.Column(i).Width > 40) worksheet.Column(i).Width = 40;
             }
         }
     }

@@ -36,8 +36,28 @@ namespace Lorrovan.ViewModels.Helpers
 
                 string[] headers = { "STT", "Ngày Nhập", "Nhà Cung Cấp", "Tên Sản Phẩm", "Loại (SP/NVL)", "Kho", "ĐVT", "Số Lượng", "Đơn Giá", "Thành Tiền", "Người Nhập" };
                 int lastCol = headers.Length;
+                int currentRow = 1;
 
-                int currentRow = Lorrovan.Helpers.OutputOrderExcelExporter.WriteClubHeader(worksheet, clubInfo, 1);
+                if (clubInfo != null)
+                {
+                    worksheet.Cells[currentRow, 1].Value = "Tên CLB:";
+                    worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
+                    worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
+                    worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Name;
+                    currentRow++;
+
+                    worksheet.Cells[currentRow, 1].Value = "Địa chỉ:";
+                    worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
+                    worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
+                    worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Address;
+                    currentRow++;
+
+                    worksheet.Cells[currentRow, 1].Value = "SĐT:";
+                    worksheet.Cells[currentRow, 1].Style.Font.Bold = true;
+                    worksheet.Cells[currentRow, 2, currentRow, 4].Merge = true;
+                    worksheet.Cells[currentRow, 2].Value = clubInfo.Club_Hotline;
+                    currentRow += 2;
+                }
 
                 worksheet.Cells[currentRow, 1, currentRow, lastCol].Merge = true;
                 worksheet.Cells[currentRow, 1].Value = "BÁO CÁO NHẬP HÀNG";
@@ -131,7 +151,12 @@ namespace Lorrovan.ViewModels.Helpers
                 worksheet.Cells[currentRow, 8].Style.Font.Bold = true;
                 worksheet.Cells[currentRow, 8].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
 
-                Lorrovan.Helpers.OutputOrderExcelExporter.FitColumns(worksheet, lastCol);
+                for (int i = 1; i <= lastCol; i++)
+                {
+                    worksheet.Column(i).AutoFit();
+                    if (worksheet.Column(i).Width < 12) worksheet.Column(i).Width = 12;
+                    if (worksheet.Column(i).Width > 40) worksheet.Column(i).Width = 40;
+                }
 
                 worksheet.PrinterSettings.Orientation = eOrientation.Landscape;
                 worksheet.PrinterSettings.FitToPage = true;

@@ -121,8 +121,11 @@ namespace Lorrovan
         {
             // Cancel is signalled before closing so the background identify loop can stop without
             // touching a closed window.
-            _cts?.Cancel();
-            IsSuccess = false;
+            if (!IsSuccess)
+            {
+                _cts?.Cancel();
+                IsSuccess = false;
+            }
             this.Close();
         }
     }

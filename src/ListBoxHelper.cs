@@ -63,6 +63,7 @@ namespace Lorrovan
 
             // Detach previous hooks/handlers if any
             listBox.SelectionChanged -= ListBox_SelectionChanged;
+            listBox.Unloaded -= ListBox_Unloaded;
 
             // Unhook old CollectionChanged
             if (e.OldValue is INotifyCollectionChanged oldNotify)
@@ -95,6 +96,7 @@ namespace Lorrovan
             }
             // Attach new selection and collection hooks
             listBox.SelectionChanged += ListBox_SelectionChanged;
+            listBox.Unloaded += ListBox_Unloaded;
 
             if (e.NewValue is INotifyCollectionChanged newNotify)
             {
@@ -112,12 +114,33 @@ namespace Lorrovan
             SetGeneratorStatusHandler(listBox, genHandler);
             listBox.ItemContainerGenerator.StatusChanged += genHandler;
 
-            var loadedHandler = new RoutedEventHandler((s, args) => SyncSelectedItemsToListBox(listBox));
+            var loadedHandler = new RoutedEventHandler((s, args) =>
+            {
+                // Reattach the collection handler that Unloaded detached.
+                var storedHandler = GetBoundCollectionChangedHandler(listBox);
+                if (storedHandler != null && GetBindableSelectedItems(listBox) is INotifyCollectionChanged loadedNotify)
+                {
+                    loadedNotify.CollectionChanged -= storedHandler;
+                    loadedNotify.CollectionChanged += storedHandler;
+                }
+                SyncSelectedItemsToListBox(listBox);
+            });
             SetLoadedHandler(listBox, loadedHandler);
             listBox.Loaded += loadedHandler;
 
             // Initial sync
             SyncSelectedItemsToListBox(listBox);
+        }
+
+        private static void ListBox_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is ListBox listBox))
+                return;
+
+            // Detach so the bound collection does not keep this ListBox alive; Loaded reattaches.
+            var handler = GetBoundCollectionChangedHandler(listBox);
+            if (handler != null && GetBindableSelectedItems(listBox) is INotifyCollectionChanged notify)
+                notify.CollectionChanged -= handler;
         }
 
         private static void ListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

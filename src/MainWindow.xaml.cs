@@ -37,7 +37,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Game_Orders' AND COLUMN_NAME = 'IsFree'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Game_Orders' AND COLUMN_NAME = 'IsFree'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -56,7 +56,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Device_Tokens' AND COLUMN_NAME = 'Min_Level'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Device_Tokens' AND COLUMN_NAME = 'Min_Level'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -75,7 +75,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Fixed_Cost' AND COLUMN_NAME = 'Copy_Number'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Fixed_Cost' AND COLUMN_NAME = 'Copy_Number'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -94,7 +94,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Users' AND COLUMN_NAME = 'Fingerprint_Template'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Users' AND COLUMN_NAME = 'Fingerprint_Template'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -113,7 +113,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'ProductIngredients' AND COLUMN_NAME = 'Id_Ingredient'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'ProductIngredients' AND COLUMN_NAME = 'Id_Ingredient'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -132,7 +132,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Ingredients' AND COLUMN_NAME = 'Current_Quantity'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Ingredients' AND COLUMN_NAME = 'Current_Quantity'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -151,7 +151,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'ProductIngredients' AND COLUMN_NAME = 'Current_Quantity'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'ProductIngredients' AND COLUMN_NAME = 'Current_Quantity'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -170,7 +170,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Customer_Name'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Customer_Name'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -189,7 +189,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Game_Orders' AND COLUMN_NAME = 'Id_Event'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Game_Orders' AND COLUMN_NAME = 'Id_Event'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -208,7 +208,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Setting_Coms' AND COLUMN_NAME = 'Type_Com'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Setting_Coms' AND COLUMN_NAME = 'Type_Com'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -227,7 +227,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Event_Discounts' AND COLUMN_NAME = 'Event_Active'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Event_Discounts' AND COLUMN_NAME = 'Event_Active'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -246,7 +246,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Customers' AND COLUMN_NAME = 'Fingerprint_Template'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Customers' AND COLUMN_NAME = 'Fingerprint_Template'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -265,7 +265,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Customers' AND COLUMN_NAME = 'Fingerprint_Quality'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Customers' AND COLUMN_NAME = 'Fingerprint_Quality'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -284,7 +284,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Id_Emp_Discount'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Id_Emp_Discount'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -303,7 +303,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Product_Categorys' AND COLUMN_NAME = 'Tax_GTGT'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Product_Categorys' AND COLUMN_NAME = 'Tax_GTGT'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -322,7 +322,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Product_Categorys' AND COLUMN_NAME = 'VAT_Product'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Product_Categorys' AND COLUMN_NAME = 'VAT_Product'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -343,7 +343,7 @@ namespace Lorrovan
             {
                 // The table name Ouput_Orders must match the existing table exactly. The ALTER
                 // below uses the same spelling.
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Ouput_Orders' AND COLUMN_NAME = 'Discount_Percent'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Ouput_Orders' AND COLUMN_NAME = 'Discount_Percent'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -606,7 +606,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Input_Orders' AND COLUMN_NAME = 'Id_Ingredients'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Input_Orders' AND COLUMN_NAME = 'Id_Ingredients'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -625,7 +625,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Table_Detail_Prices' AND COLUMN_NAME = 'Apply_Days'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Table_Detail_Prices' AND COLUMN_NAME = 'Apply_Days'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -644,7 +644,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Table_Detail_Prices' AND COLUMN_NAME = 'Table_Type_Name'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Table_Detail_Prices' AND COLUMN_NAME = 'Table_Type_Name'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -663,7 +663,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Event_Discounts' AND COLUMN_NAME = 'Id_Categorys'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Event_Discounts' AND COLUMN_NAME = 'Id_Categorys'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -682,7 +682,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Product_Categorys' AND COLUMN_NAME = 'Special_Price'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Product_Categorys' AND COLUMN_NAME = 'Special_Price'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -701,7 +701,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Event_Discounts' AND COLUMN_NAME = 'Is_Special'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Event_Discounts' AND COLUMN_NAME = 'Is_Special'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -739,7 +739,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Total_Price'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Total_Price'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -758,7 +758,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Note'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Note'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -777,7 +777,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Id_Product'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Id_Product'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -796,7 +796,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Total_Game'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Total_Game'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -815,7 +815,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Campaign_Id'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Campaign_Id'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -834,7 +834,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Club_Info' AND COLUMN_NAME = 'Tax'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Club_Info' AND COLUMN_NAME = 'Tax'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -853,7 +853,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Club_Info' AND COLUMN_NAME = 'Tax_Product'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Club_Info' AND COLUMN_NAME = 'Tax_Product'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -872,7 +872,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Club_Info' AND COLUMN_NAME = 'Tax_Game'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Club_Info' AND COLUMN_NAME = 'Tax_Game'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -891,7 +891,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Total_Product'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Total_Product'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -913,7 +913,7 @@ namespace Lorrovan
 
                 // The probe uses the name Taxt_Product exactly as created below. Both spellings
                 // must stay the same or the column will be added again.
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Taxt_Product'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Taxt_Product'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -935,7 +935,7 @@ namespace Lorrovan
             {
                 // The Taxt_Game name here must match the ALTER further down, which uses the same
                 // spelling.
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Taxt_Game'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Taxt_Game'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -955,7 +955,7 @@ namespace Lorrovan
         {
             try
             {
-                int a = DataProvider.Ins.Data.Database.ExecuteSqlCommand("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Id_Event'");
+                int a = DataProvider.Ins.Data.Database.SqlQuery<int>("SELECT Count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Accumulates' AND COLUMN_NAME = 'Id_Event'").FirstOrDefault();
                 if (a == 1)
                 {
                     return true;
@@ -1455,9 +1455,9 @@ namespace Lorrovan
 
                 if (CheckTableExistsProductIngredients() == false)
                 {
-                    DataProvider.Ins.Data.Database.ExecuteSqlCommand("CREATE TABLE [ProductIngredients] ( [Id] int IDENTITY (1,1) NOT NULL , [Id_Product] int NOT NULL , [Id_Zone] int NOT NULL , [Name_Zone] nvarchar(100) NOT NULL , [Use_Quantity] float NOT NULL , [Unit_Id] int NOT NULL , [Unit_Name] nvarchar(100) NOT NULL , [UnitCharge_Id] int NOT NULL , [UnitCharge_Name] nvarchar(100) NOT NULL , [UnitCharge_Quantity] float NOT NULL , [Created_Date] datetime NOT NULL , [Edited_Date] datetime NOT NULL , [Use_Ingredients] nvarchar(300) NULL , [Unit_ToCharge_Id] int NULL , [Unit_ToCharge_Name] nvarchar(200) NULL , [Unit_ToCharge_Quantity] int NULL );");
+                    DataProvider.Ins.Data.Database.ExecuteSqlCommand("CREATE TABLE [ProductIngredients] ( [Id] int IDENTITY (1,1) NOT NULL , [Id_Product] int NOT NULL , [Id_Zone] int NOT NULL , [Name_Zone] nvarchar(100) NOT NULL , [Use_Quantity] float NOT NULL , [Unit_Id] int NOT NULL , [Unit_Name] nvarchar(100) NOT NULL , [UnitCharge_Id] int NOT NULL , [UnitCharge_Name] nvarchar(100) NOT NULL , [UnitCharge_Quantity] float NOT NULL , [Created_Date] datetime NOT NULL , [Edited_Date] datetime NOT NULL , [Use_Ingredients] nvarchar(300) NULL , [Unit_ToCharge_Id] int NULL , [Unit_ToCharge_Name] nvarchar(200) NULL , [Unit_ToCharge_Quantity] int NULL , [Id_Ingredient] int NULL , [Current_Quantity] float NULL );");
                     // When this creates the table, it already includes the Id_Product and unit
-                    // columns. Id_Ingredient and Current_Quantity are not part of this CREATE.
+                    // columns. Id_Ingredient and Current_Quantity are part of this CREATE as well.
                     DataProvider.Ins.Data.Database.ExecuteSqlCommand("ALTER TABLE [ProductIngredients] ADD CONSTRAINT [PK_ProductIngredients] PRIMARY KEY ([Id]);");
                 }
             }
@@ -1650,9 +1650,13 @@ namespace Lorrovan
             catch (Exception ex)
             {
                 // If the check, drop or add above throws, this adds Price again as int NOT NULL
-                // DEFAULT 0. It sits outside any try, so an exception here leaves the constructor
-                // before InitializeComponent runs.
-                DataProvider.Ins.Data.Database.ExecuteSqlCommand("ALTER TABLE [Table_Detail_Prices] ADD [Price] int NOT NULL DEFAULT 0;");
+                // DEFAULT 0. A failure here is swallowed like the other schema steps, so
+                // InitializeComponent still runs.
+                try
+                {
+                    DataProvider.Ins.Data.Database.ExecuteSqlCommand("ALTER TABLE [Table_Detail_Prices] ADD [Price] int NOT NULL DEFAULT 0;");
+                }
+                catch (Exception) { }
             }
             // InitializeComponent creates GlobalSnackbar, so the queue can only be attached after
             // it.

@@ -80,8 +80,8 @@ namespace Lorrovan.Models
             // Example without transfers: 30 minutes at a Table_Last_Price of 1,000 gives 30,000.
             int totalPrice = 0;
 
-            // With transfers, only the spans up to the last transfer are priced. Time after it up
-            // to endTime adds nothing.
+            // With transfers, each span up to a transfer is priced from its record, and time after
+            // the last one up to endTime is priced at Table_Last_Price.
             if (transfers == null || transfers.Count == 0)
             {
                 // KHÔNG CHUYỂN BÀN: Tính từ khi bắt đầu game đến hiện tại
@@ -129,6 +129,10 @@ namespace Lorrovan.Models
                     // Giai đoạn tiếp theo bắt đầu từ khi chuyển
                     startTime = endTimeOfPreviousTable;
                 }
+
+                // Giai đoạn cuối: từ lần chuyển cuối đến endTime tại bàn hiện tại
+                int minutesAtCurrentTable = CalculateTotalMinutes(startTime, endTime);
+                totalPrice += minutesAtCurrentTable * game.Table_Last_Price.Value;
             }
 
             return totalPrice;

@@ -108,10 +108,18 @@ namespace Lorrovan.ViewModels
                         Price = (int)Price,                      
                     };
                     // The entity is added to the context and saved before it goes into the list,
-                    // so a failed save never shows a row that was not stored. The pending Add does
-                    // stay in the shared context after a failure, though.
+                    // so a failed save never shows a row that was not stored. The pending Add is
+                    // taken back out of the shared context after a failure.
                     DataProvider.Ins.Data.Table_Detail_Prices.Add(newTablePrice);
-                    DataProvider.Ins.Data.SaveChanges();
+                    try
+                    {
+                        DataProvider.Ins.Data.SaveChanges();
+                    }
+                    catch
+                    {
+                        DataProvider.Ins.Data.Table_Detail_Prices.Remove(newTablePrice);
+                        throw;
+                    }
                     // After SaveChanges the new Id is filled in, which Edit and Delete later look
                     // up by.
                     List_Detail_Table_Price.Add(newTablePrice);

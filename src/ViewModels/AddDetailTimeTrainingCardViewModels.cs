@@ -204,8 +204,9 @@ namespace Lorrovan.ViewModels
                         ResetAfterInput();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Lỗi lưu dữ liệu: " + ex.Message,"Lỗi",MessageBoxButton.OK,MessageBoxImage.Error);
                 }
             });
 
@@ -260,8 +261,9 @@ namespace Lorrovan.ViewModels
                         ResetAfterInput();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Lỗi lưu dữ liệu: " + ex.Message,"Lỗi",MessageBoxButton.OK,MessageBoxImage.Error);
                 }
             });
 
@@ -394,7 +396,8 @@ namespace Lorrovan.ViewModels
             _isUpdatingFromAllCheck = false;
 
             // "Tất cả" is checked only when all seven days are present in the saved string.
-            IsAllChecked = Days.All(d => d.IsChecked);
+            _isAllChecked = Days.All(d => d.IsChecked);
+            OnPropertyChanged(nameof(IsAllChecked));
         }
     }
 }

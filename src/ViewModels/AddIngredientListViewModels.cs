@@ -166,9 +166,9 @@ namespace Lorrovan.ViewModels
             {
                 using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
                 {
-                    // Duplicate names are checked case-insensitively. SingleOrDefault throws if
-                    // the table already holds two such names.
-                    Ingredient Check_Item = data.Ingredients.Where(c => c.Name_Ingredient.ToLower() == Name_Ingredient.ToLower()).SingleOrDefault();
+                    // Duplicate names are checked case-insensitively. Any one match is enough,
+                    // even if the table already holds two such names.
+                    Ingredient Check_Item = data.Ingredients.Where(c => c.Name_Ingredient.ToLower() == Name_Ingredient.ToLower()).FirstOrDefault();
                     if (Check_Item != null)
                     {
                         MessageBox.Show("Nguyên Liệu Đã Tồn Tại !");

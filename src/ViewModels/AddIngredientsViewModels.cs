@@ -280,12 +280,16 @@ namespace Lorrovan.ViewModels
             },
             (p) =>
             {
-                // The edit finds the row by id and overwrites its ingredient without the duplicate
-                // check used on add, so a product can end up listing the same ingredient twice.
+                // The edit finds the row by id and overwrites its ingredient, unless another row of
+                // the same product already uses that ingredient.
                 ProductIngredient Check_Ingredients = DataProvider.Ins.Data.ProductIngredients.Where(c => c.Id == Selected_Item_Ingredient.Id).SingleOrDefault();
                 if (Check_Ingredients == null)
                 {
                     MessageBox.Show("Nguyên Vật Liệu Đã Không Tồn Tại Trong Sản Phẩm Này !");
+                }
+                else if (DataProvider.Ins.Data.ProductIngredients.Any(c => c.Id_Product == Check_Ingredients.Id_Product && c.Id != Check_Ingredients.Id && c.UnitCharge_Id == Selected_Item_Use_Ingredients.Id))
+                {
+                    MessageBox.Show("Nguyên Vật Liệu Đã Tồn Tại Trong Sản Phẩm Này !");
                 }
                 else
                 {

@@ -745,31 +745,10 @@ namespace Lorrovan.ViewModels
                                         Ouput_Orders IsAlreadyExisit = List_Order_Bill.FirstOrDefault(c => c.Id_Product == Item.Id_Product);
 
                                         // When the line merges into an existing bill row, the
-                                        // recipe is deducted a second time, on top of the
-                                        // deduction made in the first loop.
+                                        // recipe is not deducted again, since the first loop
+                                        // already deducted it.
                                         if (IsAlreadyExisit != null)
                                         {
-                                            // Xử lý ổn định kho
-                                            var order = db.ProductIngredients
-                                                              .Where(c => c.Id_Product == Item.Id_Product)
-                                                              .ToList();
-
-                                            foreach (var itemOrder in order)
-                                            {
-                                                try
-                                                {
-                                                    var ingredient = db.Ingredients
-                                                                       .FirstOrDefault(c => c.Id == itemOrder.Id_Ingredient);
-                                                    
-                                                    if (ingredient != null)
-                                                    {
-                                                        ingredient.Current_Quantity -= itemOrder.Use_Quantity;
-                                                    }
-                                                }
-                                                catch (Exception)
-                                                {
-                                                }
-                                            }
 
                                             // Cập nhật product_quantity và product_price
                                             IsAlreadyExisit.Product_Quantity = IsAlreadyExisit.Product_Quantity + Item.Product_Quantity;
@@ -810,27 +789,6 @@ namespace Lorrovan.ViewModels
 
                                         if (IsAlreadyExisit.Count != 0)
                                         {
-                                            // Xử lý ổn định kho - gộp với order cũ
-                                            var order = db.ProductIngredients
-                                                              .Where(c => c.Id_Product == Item.Id_Product)
-                                                              .ToList();
-                                            
-                                            foreach (var itemOrder in order)
-                                            {
-                                                try
-                                                {
-                                                    var ingredient = db.Ingredients
-                                                                       .FirstOrDefault(c => c.Id == itemOrder.Id_Ingredient);
-                                                    
-                                                    if (ingredient != null)
-                                                    {
-                                                        ingredient.Current_Quantity -= itemOrder.Use_Quantity;
-                                                    }
-                                                }
-                                                catch (Exception)
-                                                {
-                                                }
-                                            }
                                             
                                             IsAlreadyExisit[0].Product_Quantity = IsAlreadyExisit[0].Product_Quantity + Item.Product_Quantity;
                                             IsAlreadyExisit[0].Product_Price = IsAlreadyExisit[0].Product_Price + Item.Product_Price;
@@ -917,7 +875,7 @@ namespace Lorrovan.ViewModels
                             // alternate print routing for one specific store. Comparisons are
                             // exact, case-sensitive string matches.
                             string StoreName = db.Server_Accounts.FirstOrDefault()?.Account_Name;
-                            string tablecolor = db.Tables.Where(c => c.Id == Id_Table).FirstOrDefault().Background_Color;
+                            string tablecolor = db.Tables.Where(c => c.Id == Id_Table).FirstOrDefault()?.Background_Color;
                             ObservableCollection<Ouput_Orders> Printer_Lab_One = new ObservableCollection<Ouput_Orders>();
                             ObservableCollection<Ouput_Orders> Printer_Lab_Two = new ObservableCollection<Ouput_Orders>();
                             var settingsBtn = ConfigManager.LoadConfig();

@@ -132,7 +132,16 @@ namespace Lorrovan.ViewModels
                 // the delete makes SaveChanges throw.
                 Supplier suppiler = DataProvider.Ins.Data.Suppliers.Where(c => c.Id == Selected_Item.Id).SingleOrDefault();
                 DataProvider.Ins.Data.Suppliers.Remove(suppiler);
-                DataProvider.Ins.Data.SaveChanges();
+                try
+                {
+                    DataProvider.Ins.Data.SaveChanges();
+                }
+                catch (Exception)
+                {
+                    DataProvider.Ins.Data.Entry(suppiler).State = System.Data.Entity.EntityState.Unchanged;
+                    MessageBox.Show("Không thể xóa nhà cung cấp này vì còn dữ liệu khác liên quan đến nó.");
+                    return;
+                }
                 Supplier_Name = null;
                 Supplier_Phone = null;
                 Supplier_Address = null;

@@ -190,9 +190,12 @@ namespace Lorrovan.ViewModels
             }
             finally
             {
-                // Reached on every exit path, including cancel and error, so IsRunning always ends
-                // false when the task finishes.
-                IsRunning = false;
+                // Reached on every exit path. A cancelled run leaves IsRunning to Stop, which has
+                // already cleared it, so a newer run started after Stop keeps its own flag.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    IsRunning = false;
+                }
                 System.Diagnostics.Debug.WriteLine($"[AutoLightOff] 🏁 Finally: IsRunning = false cho bàn {_tableId}");
             }
         }

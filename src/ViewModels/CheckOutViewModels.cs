@@ -89,7 +89,7 @@ namespace Lorrovan.ViewModels
 
                 TimeSpan timeSpan23h59 = new TimeSpan(23, 59, 0);
 
-                if (End_Time == timeSpan23h59)
+                if (End_Time == timeSpan23h59 || End_Time > Start_Time)
                 {
                     End_Date = End_Date.AddDays(-1);
                 }
@@ -112,7 +112,8 @@ namespace Lorrovan.ViewModels
                 }
 
                 var Result_Money = Get_Total_Money_From_Accumulates_By_Date(Start_DateTime, End_DateTime, 0,0);
-                var Input_Orders_1 = new ObservableCollection<Input_Orders>(DataProvider.Ins.Data.Input_Orders.Where(c => c.Created_Date >= Start_Check && c.Created_Date <= Check_Date));
+                DateTime Now_Check = PreciseClockService.Instance.CurrentTime.DateTime;
+                var Input_Orders_1 = new ObservableCollection<Input_Orders>(DataProvider.Ins.Data.Input_Orders.Where(c => c.Created_Date >= Start_Check && c.Created_Date <= Now_Check));
                foreach (Input_Orders input_Order in Input_Orders_1)
                 {
                     if (input_Order.Price_Order != null)
@@ -290,7 +291,7 @@ namespace Lorrovan.ViewModels
                     else
                     {
                         // Buổi sáng
-                        Check_Date = Current_DateTime.AddDays(-1).Date;
+                        Check_Date = Current_DateTime.Date;
                     }
 
                 }
@@ -503,7 +504,7 @@ namespace Lorrovan.ViewModels
                     DateTime End_Date = Convert.ToDateTime(Check_Date.AddDays(1).ToShortDateString(), cultureInfo.DateTimeFormat);
                     
                     TimeSpan timeSpan23h59 = new TimeSpan(23, 59, 0);
-                    if (End_Time == timeSpan23h59)
+                    if (End_Time == timeSpan23h59 || End_Time > Start_Time)
                     {
                         End_Date = End_Date.AddDays(-1);
                     }
@@ -821,7 +822,7 @@ namespace Lorrovan.ViewModels
                         }
                         else
                         {
-                            Check_Date = Current_DateTime.AddDays(-1).Date;
+                            Check_Date = Current_DateTime.Date;
                         }
                     }
 

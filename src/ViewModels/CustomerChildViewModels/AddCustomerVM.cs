@@ -617,6 +617,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                    {
                        Microsoft.Win32.OpenFileDialog OFD = new Microsoft.Win32.OpenFileDialog();
                        OFD.DefaultExt = ".jpg";
+                       OFD.RestoreDirectory = true;
 
                        OFD.Filter = "All Image Files | *.*";
 
@@ -708,6 +709,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                             // list is then replaced by the slice for the requested page instead of
                             // being appended to.
                             ObservableCollection<Customer> List_Customers = new ObservableCollection<Customer>(DataProvider.Ins.Data.Customers.OrderBy(x => x.Id));
+                            this.List_Cus_Customers = new ObservableCollection<Cus_Customers>();
 
                             foreach (var Item in List_Customers)
                             {
@@ -1019,8 +1021,9 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                                             // A numeric phone cell loses its leading zero, so one
                                             // is prefixed. For example, 912345678 becomes
                                             // "0912345678". A phone stored as text with a zero
-                                            // already gets a second one.
-                                            Insert_Cus.Number_Phone = "0" + (workSheet.Cells[i, j].Value).ToString();
+                                            // is kept as it is.
+                                            string Phone_Cell = (workSheet.Cells[i, j].Value).ToString();
+                                            Insert_Cus.Number_Phone = Phone_Cell.StartsWith("0") ? Phone_Cell : "0" + Phone_Cell;
                                         }
                                         if (j == 5)
                                         {
@@ -1177,8 +1180,10 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                     return false;
 
                 // The duplicate-phone check applies only when the phone changed, so saving a
-                // customer with their own number stays enabled. Selected_Item must be set, or this
-                // throws.
+                // customer with their own number stays enabled. With no row selected the command
+                // stays disabled.
+                if (Selected_Item == null)
+                    return false;
                 if (Selected_Item.Customer.Number_Phone != Number_Phone)
                 {
                     Customer SameCustomer = DataProvider.Ins.Data.Customers.Where(c => c.Number_Phone == Number_Phone).SingleOrDefault();
@@ -1360,9 +1365,9 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                 Total_Money = 0;
                 string _Id_Cus = Id_Customer.ToString();
 
-                // Game_Orders stores Id_Customer as a string, so the id is matched with Contains
-                // against its text form.
-                int? Total_UseMoney = DataProvider.Ins.Data.Game_Orders.Where(c => c.Id_Customer.Contains(_Id_Cus) && c.Price_Game != null).Sum(c => c.Price_Game);
+                // Game_Orders stores Id_Customer as a string, so the id is matched against its
+                // text form.
+                int? Total_UseMoney = DataProvider.Ins.Data.Game_Orders.Where(c => c.Id_Customer == _Id_Cus && c.Price_Game != null).Sum(c => c.Price_Game);
                 int? Total_Discount_CK = DataProvider.Ins.Data.Accumulates.Where(c => c.Id_Customer == Id_Customer).Sum(c => c.Discount);
                 int? Total_Discount_Product_CK = DataProvider.Ins.Data.Accumulates.Where(c => c.Id_Customer == Id_Customer).Sum(c => c.Discount_Product);
 

@@ -498,6 +498,7 @@ namespace Lorrovan.ViewModels
             {
                 int tid = r.Training_Card_Id.Value;
                 if (!db.Training_Cards.Any(x => x.Id == tid)) return Fail("Thẻ tập đặc biệt này không còn tồn tại.");
+                if ((row.Type_Card ?? 0) != 100) return Fail("Không thể đổi thẻ thường thành thẻ tập đặc biệt.");
                 // Here the training card only has to exist; its Active_Card is not checked.
                 row.Id_Card = tid; row.Type_Card = 100;
             }

@@ -207,7 +207,7 @@ namespace Lorrovan.ViewModels
                                 // The product ids come after the '/'. Each one is looked up in
                                 // Ouput_Orders and becomes a row with its own name, quantity and
                                 // price.
-                                if (demo_2[1].Length != 0)
+                                if (demo_2.Length > 1 && demo_2[1].Length != 0)
                                 {
                                     string[] demo_3_2 = demo_2[1].Split(',');
                                     for (int i = 0; i < demo_3_2.Length; i++)

@@ -375,8 +375,11 @@ namespace Lorrovan.ViewModels
                     catch (Exception ex)
                     {
                         // Resetting to null re-enters this setter, but the null check skips
-                        // recalculation. Discounts already cleared above stay at zero.
+                        // recalculation. Any discounts set above are cleared and totals recomputed.
                         Selected_Event_Discount_Item = null;
+                        ClearDiscountSource();
+                        _discountSource = DiscountSource.None;
+                        try { ApplyTaxAndServiceFee(); } catch { }
                         MessageBox.Show($"Chọn game và đồ thanh toán trước!\n{ex.Message}");
                     }
                 }

@@ -632,7 +632,7 @@ namespace Lorrovan.ViewModels
             else if (trainingStart > trainingEnd)
             {
                 // Cross-midnight training (e.g., 23:00-02:00)
-                bool overlap = !(gameEndTime <= trainingStart && gameEndTime <= trainingEnd) || gameStartTime < trainingEnd;
+                bool overlap = gameStartTime >= gameEndTime || gameEndTime > trainingStart || gameStartTime < trainingEnd;
                 return overlap;
             }
 
@@ -676,8 +676,10 @@ namespace Lorrovan.ViewModels
                 {
                     // Game cross midnight, training normal
                     // Region 1: từ gameStart đến 23:59, vs trainingStart đến trainingEnd
-                    var region1End = trainingEnd > gameStartTime ? TimeSpan.FromHours(24) - gameStartTime : TimeSpan.Zero;
-                    var region2Start = gameEndTime > trainingStart ? gameEndTime - trainingStart : TimeSpan.Zero;
+                    var region1Start = gameStartTime > trainingStart ? gameStartTime : trainingStart;
+                    var region1End = trainingEnd > region1Start ? trainingEnd - region1Start : TimeSpan.Zero;
+                    var region2End = gameEndTime < trainingEnd ? gameEndTime : trainingEnd;
+                    var region2Start = region2End > trainingStart ? region2End - trainingStart : TimeSpan.Zero;
 
                     return region1End + region2Start;
                 }
@@ -694,10 +696,15 @@ namespace Lorrovan.ViewModels
                 }
 
                 // Try region 2: start from 00:00 to trainingEnd
-                combinedOverlapStart = TimeSpan.Zero;
+                combinedOverlapStart = gameStartTime < gameEndTime ? gameStartTime : TimeSpan.Zero;
                 combinedOverlapEnd = gameEndTime < trainingEnd ? gameEndTime : trainingEnd;
+                var region2 = combinedOverlapEnd > combinedOverlapStart ? combinedOverlapEnd - combinedOverlapStart : TimeSpan.Zero;
 
-                return combinedOverlapEnd > combinedOverlapStart ? combinedOverlapEnd - combinedOverlapStart : TimeSpan.Zero;
+                // Region 1: trainingStart to 24:00
+                var region1Start = gameStartTime > trainingStart ? gameStartTime : trainingStart;
+                var region1End = gameStartTime < gameEndTime ? gameEndTime : TimeSpan.FromHours(24);
+
+                return region2 + (region1End > region1Start ? region1End - region1Start : TimeSpan.Zero);
             }
 
             return TimeSpan.Zero;

@@ -280,9 +280,9 @@ namespace Lorrovan.ViewModels
                 _productLineDiscounts = new Dictionary<int, int>();
                 for (int i = 0; i < productRows.Count; i++) _productLineDiscounts[productRows[i].Id] = productDisc[i];
 
-                // Unlike the training-card path, the result is not floored at zero here, so when
-                // the discounted game money is below A_Minus the points value comes out negative.
-                int aPlus = (Game_Money - gameDisc - A_Minus) * (int)Selected_User_Item.Customer.Accumulate.Value / 100;
+                // As in the training-card path, the result is floored at zero, so when the
+                // discounted game money is below A_Minus the points value is zero.
+                int aPlus = Math.Max(0, (Game_Money - gameDisc - A_Minus) * (int)Selected_User_Item.Customer.Accumulate.Value / 100);
 
                 System.Diagnostics.Debug.WriteLine($"[CUSTOMER CARD] Game: {gameDisc:N0}đ ({maxGameDiscount}%), " +
                                                    $"Product: {productTotal:N0}đ ({maxProductDiscount}%), A_Plus: {aPlus:N0}đ");

@@ -62,6 +62,7 @@ namespace Lorrovan.ViewModels
                     // A fresh collection replaces the old list on each load, so rows are never
                     // appended onto a stale bill.
                     List_Game_And_Product_Orders = new ObservableCollection<Game_And_Product_Orders>();
+                    List_Game_Orders.Clear();
 
                     foreach (var i in dt)
                     {
@@ -242,7 +243,7 @@ namespace Lorrovan.ViewModels
                                 {
                                     Id_Customer = Convert.ToInt32(y.Id_Customer)
                                 };
-                                k2.Customer_Name = db.Customers.SingleOrDefault(x => x.Id == ID_Cus.Id_Customer).Real_Name;
+                                k2.Customer_Name = db.Customers.SingleOrDefault(x => x.Id == ID_Cus.Id_Customer)?.Real_Name;
                             }
                             else
                             {
@@ -463,7 +464,7 @@ namespace Lorrovan.ViewModels
                                         {
                                             Id_Customer = Convert.ToInt32(y.Id_Customer)
                                         };
-                                        k2.Customer_Name = db.Customers.SingleOrDefault(x => x.Id == ID_Cus.Id_Customer).Real_Name;
+                                        k2.Customer_Name = db.Customers.SingleOrDefault(x => x.Id == ID_Cus.Id_Customer)?.Real_Name;
                                     }
                                     else
                                     {
@@ -550,7 +551,7 @@ namespace Lorrovan.ViewModels
                             {
                                 Id_Customer = Convert.ToInt32(y.Id_Customer)
                             };
-                            wrapper._Item_Product.Customer_Name = db.Customers.SingleOrDefault(x => x.Id == ID_Cus.Id_Customer).Real_Name;
+                            wrapper._Item_Product.Customer_Name = db.Customers.SingleOrDefault(x => x.Id == ID_Cus.Id_Customer)?.Real_Name;
                         }
                         else
                         {

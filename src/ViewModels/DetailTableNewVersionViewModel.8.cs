@@ -166,6 +166,8 @@ namespace Lorrovan.ViewModels
                 catch (Exception Error)
                 {
                     
+                    MessageBox.Show(Error.Message);
+                    return;
                 }
                 // Load_All_Record reloads the list so staff see the current paid state before
                 // trying again.

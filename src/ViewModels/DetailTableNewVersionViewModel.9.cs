@@ -36,16 +36,6 @@ namespace Lorrovan.ViewModels
                 paymentMethodViewModel.Id_Table = this.Id_Table;
                 paymentMethodViewModel.Total_Balance = this.Total_Money;
 
-                if (string.IsNullOrEmpty(paymentMethodViewModel.Customer_Name))
-                {
-                    customerName = "Bán Cho Người Tiêu Dùng";
-                }
-
-                customerEmail = paymentMethodViewModel.Customer_Email;
-                customerTaxCode = paymentMethodViewModel.Customer_TaxCode;
-                customerPhone = paymentMethodViewModel.Customer_Phone;
-                customerAddress = paymentMethodViewModel.Customer_Address;
-
                 pmWindow.ShowActivated = true;
                 var payResult = pmWindow.ShowDialog();
 
@@ -56,11 +46,26 @@ namespace Lorrovan.ViewModels
                     return;
                 }
 
+                if (string.IsNullOrEmpty(paymentMethodViewModel.Customer_Name))
+                {
+                    customerName = "Bán Cho Người Tiêu Dùng";
+                }
+                else
+                {
+                    customerName = paymentMethodViewModel.Customer_Name;
+                }
+
+                customerEmail = paymentMethodViewModel.Customer_Email;
+                customerTaxCode = paymentMethodViewModel.Customer_TaxCode;
+                customerPhone = paymentMethodViewModel.Customer_Phone;
+                customerAddress = paymentMethodViewModel.Customer_Address;
+
                 pmWindow = null;
             }
 
             // ✅ TRANSACTION WITH PROPER ROLLBACK
             bool transactionFailed = false;
+            bool committed = false;
             Exception transactionException = null;
 
             // One context and one transaction cover the paid marks, the voucher balance, the
@@ -490,6 +495,7 @@ namespace Lorrovan.ViewModels
                     // committed.
                     model.SaveChanges();
                     transaction.Commit();
+                    committed = true;
 
                     System.Diagnostics.Debug.WriteLine("[PAYMENT] ✅ Transaction committed successfully");
 
@@ -575,7 +581,7 @@ namespace Lorrovan.ViewModels
                             }
 
                             // ✅ FINAL VALIDATION: Chỉ cho phép lệch ≤ 1 đồng
-                            if (discrepancy > decimal.One)
+                            if (Math.Abs(discrepancy) > decimal.One)
                             {
                                 System.Diagnostics.Debug.WriteLine($"[INVOICE ERROR] Chênh lệch: {discrepancy:N0}đ");
 
@@ -720,13 +726,12 @@ namespace Lorrovan.ViewModels
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!committed)
                 {
                     // ✅ ROLLBACK on error
                     transactionException = ex;
-                    // Exceptions thrown after Commit, such as from printing, also land here. The
-                    // committed payment then remains, so a failed rollback is only logged and the
-                    // error message still shows.
+                    // Only exceptions thrown before Commit land here. A failed rollback is only
+                    // logged and the error message still shows.
                     try
                     {
                         transaction.Rollback();
@@ -761,6 +766,14 @@ namespace Lorrovan.ViewModels
                     // Returning here skips the UI reset, so the table view keeps its current
                     // selection.
                     return;
+                }
+                catch (Exception ex)
+                {
+                    // The payment is already committed, so the UI reset below still runs.
+                    System.Diagnostics.Debug.WriteLine($"[PAYMENT POST-COMMIT ERROR] {ex.Message}");
+
+                    MainWindow.GlobalMessageQueue?.Enqueue(
+                        $"⚠️ Thanh toán đã được lưu, nhưng có lỗi sau đó:\n{ex.Message}");
                 }
             }
 

@@ -83,9 +83,9 @@ namespace Lorrovan.ViewModels
                 if (priceRange == null)
                 {
                     pricePerMinute = defaultPricePerMinute;
-                    // With no matching band, the default rate covers everything up to end in one
-                    // segment. A band starting later in the session is then not picked up.
-                    rangeEnd = end;
+                    // With no matching band, the default rate applies until the next band starts
+                    // or until end.
+                    rangeEnd = GetNextPriceRangeStart(current, end, priceRanges);
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace Lorrovan.ViewModels
                 if (priceRange == null)
                 {
                     pricePerMinute = defaultPricePerMinute;
-                    rangeEnd = end;
+                    rangeEnd = GetNextPriceRangeStart(current, end, priceRanges);
                 }
                 else
                 {
@@ -246,7 +246,7 @@ namespace Lorrovan.ViewModels
                         var priceRange = FindPriceRange(priceRanges, cur.TimeOfDay, promoStart);
                         double pricePerMinute = priceRange != null ? priceRange.Price : defaultPricePerMinute;
 
-                        DateTime priceRangeEnd = priceRange != null ? GetRangeEnd(cur, priceRange) : effectiveEnd;
+                        DateTime priceRangeEnd = priceRange != null ? GetRangeEnd(cur, priceRange) : GetNextPriceRangeStart(cur, effectiveEnd, priceRanges);
                         DateTime segEnd = priceRangeEnd < effectiveEnd ? priceRangeEnd : effectiveEnd;
 
                         double durationMinutes = (segEnd - cur).TotalMinutes;
@@ -434,6 +434,28 @@ namespace Lorrovan.ViewModels
 
             return next ?? DateTime.MaxValue;
         }
+        private static DateTime GetNextPriceRangeStart(DateTime current, DateTime end, List<Table_Detail_Prices> ranges)
+        {
+            DateTime next = end;
+            foreach (var r in ranges)
+            {
+                TimeSpan s = r.Start_Time.TimeOfDay;
+                TimeSpan e = r.End_Time.TimeOfDay;
+                if (string.IsNullOrEmpty(r.Apply_Days) || (s == e && s != TimeSpan.Zero))
+                    continue;
+                for (DateTime day = current.Date; day < next; day = day.AddDays(1))
+                {
+                    if (!r.Apply_Days.Contains(ConvertDayOfWeekToCustomNumber(day.DayOfWeek).ToString()))
+                        continue;
+                    if (s > e && day > current && day < next)
+                        next = day;
+                    else if (day + s > current && day + s < next)
+                        next = day + s;
+                }
+            }
+            return next;
+        }
+
         private static DateTime Min(DateTime a, DateTime b, DateTime c)
         {
             var min = a < b ? a : b;

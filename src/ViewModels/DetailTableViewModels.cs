@@ -143,7 +143,7 @@ namespace Lorrovan.ViewModels
                         {
                             Game_Money += (int)Item.Game_Order.Price_Game;
                         }
-                        double d = Convert.ToDouble(this.Game_Money) / 1000;
+                        double d = Convert.ToDouble(Game_Money) / 1000;
                         d = Math.Round(d, 0) * 1000;
                         Game_Money = Convert.ToInt32(d);
 
@@ -272,10 +272,13 @@ namespace Lorrovan.ViewModels
                         {
                             Game_Money += (int)Item.Game_Order.Price_Game;
                         }
-                        double d = Convert.ToDouble(this.Game_Money) / 1000;
+                        double d = Convert.ToDouble(Game_Money) / 1000;
                         d = Math.Round(d, 0) * 1000;
                         Game_Money = Convert.ToInt32(d);
 
+                        Discount = 0;
+                        Discount_Product = 0;
+                        if (Selected_Event_Discount_Item != null) Selected_Event_Discount_Item = Selected_Event_Discount_Item;
                         Discount = Game_Money * Selected_User_Item.Customer.Discount.Value / 100 + Discount;
                         int Product_Money = 0;
                         foreach (Cus_Ouput_Orders Item in ListView_Ouput_Orders.SelectedItems)
@@ -498,8 +501,8 @@ namespace Lorrovan.ViewModels
                         count_product++;
                         Cus_Ouput_Orders COO = new Cus_Ouput_Orders();
                         COO.Stt = count_product;
-                        if (Item.Id_Staff != null || Item.Id_Staff != 0)
-                            COO.Customer_Name = DataProvider.Ins.Data.Users.Where(c => c.Id == Item.Id_Staff).SingleOrDefault().Real_Name;
+                        if (Item.Id_Staff != null && Item.Id_Staff != 0)
+                            COO.Customer_Name = DataProvider.Ins.Data.Users.Where(c => c.Id == Item.Id_Staff).SingleOrDefault()?.Real_Name;
                         COO.Customer_Name = Item.Staff_Name;
                         COO.Output_Order = Item;
                         List_Output_Orders.Add(COO);
@@ -811,7 +814,7 @@ namespace Lorrovan.ViewModels
                     {
                         Game_Money += (int)Item.Game_Order.Price_Game;
                     }
-                    double d = Convert.ToDouble(this.Game_Money) / 1000;
+                    double d = Convert.ToDouble(Game_Money) / 1000;
                     d = Math.Round(d, 0) * 1000;
                     Game_Money = Convert.ToInt32(d);
                     int Product_Money = 0;
@@ -1316,8 +1319,8 @@ namespace Lorrovan.ViewModels
                         count_product++;
                         Cus_Ouput_Orders COO = new Cus_Ouput_Orders();
                         COO.Stt = count_product;
-                        if (Item.Id_Staff != null || Item.Id_Staff != 0)
-                            COO.Customer_Name = DataProvider.Ins.Data.Users.Where(c => c.Id == Item.Id_Staff).SingleOrDefault().Real_Name;
+                        if (Item.Id_Staff != null && Item.Id_Staff != 0)
+                            COO.Customer_Name = DataProvider.Ins.Data.Users.Where(c => c.Id == Item.Id_Staff).SingleOrDefault()?.Real_Name;
                         COO.Customer_Name = Item.Staff_Name;
                         COO.Output_Order = Item;
                         List_Output_Orders.Add(COO);
@@ -1432,8 +1435,8 @@ namespace Lorrovan.ViewModels
                         count_product++;
                         Cus_Ouput_Orders COO = new Cus_Ouput_Orders();
                         COO.Stt = count_product;
-                        if (Item.Id_Staff != null || Item.Id_Staff != 0)
-                            COO.Customer_Name = DataProvider.Ins.Data.Users.Where(c => c.Id == Item.Id_Staff).SingleOrDefault().Real_Name;
+                        if (Item.Id_Staff != null && Item.Id_Staff != 0)
+                            COO.Customer_Name = DataProvider.Ins.Data.Users.Where(c => c.Id == Item.Id_Staff).SingleOrDefault()?.Real_Name;
                         COO.Customer_Name = Item.Staff_Name;
                         COO.Output_Order = Item;
                         List_Output_Orders.Add(COO);
@@ -1444,6 +1447,7 @@ namespace Lorrovan.ViewModels
                     // until the command runs again.
                     return;
                 }
+                else if (dialog == System.Windows.Forms.DialogResult.Cancel) return;
                 else Check_Add_Product_Orther = 1;
             }
 

@@ -137,8 +137,8 @@ namespace Lorrovan.ViewModels {
                 // before any money is computed.
                 if(Selected_Event_Discount_Item != null) {
                     try {
-                        foreach(Cus_Game_Orders Item in ListView_Game_Orders.SelectedItems) {
-                            if(Item.Game_Order.Created_Date >= Selected_Event_Discount_Item.Start_Date && Item.Game_Order.Created_Date <= Selected_Event_Discount_Item.End_Date) { 
+                        foreach(Cus_All_Game_And_Products Item in ListView_Game_Orders.SelectedItems) {
+                            if(Item.This_Game_Orders == null || (Item.This_Game_Orders.Created_Date >= Selected_Event_Discount_Item.Start_Date && Item.This_Game_Orders.Created_Date <= Selected_Event_Discount_Item.End_Date)) { 
                             
                             }
                             else {
@@ -164,7 +164,7 @@ namespace Lorrovan.ViewModels {
                         // Game time money is rounded to the nearest 1000, for example 45,600
                         // becomes 46,000 and 45,400 becomes 45,000. Math.Round defaults to
                         // banker's rounding, so an exact half such as 44,500 rounds to 44,000.
-                        double game = Convert.ToDouble(this.Game_Money) / 1000;
+                        double game = Convert.ToDouble(Game_Money) / 1000;
                         game = (Math.Round(game, 0)) * 1000;
                         Game_Money = Convert.ToInt32(game);                 
 
@@ -320,14 +320,15 @@ namespace Lorrovan.ViewModels {
                             }
                         }
 
-                        double game = Convert.ToDouble(this.Game_Money) / 1000;
+                        double game = Convert.ToDouble(Game_Money) / 1000;
                         game = (Math.Round(game, 0)) * 1000;
                         Game_Money = Convert.ToInt32(game);
 
-                        // Unlike the event setter, this adds to the current Discount rather than
-                        // resetting it. A member chosen after an event stacks on the event amount.
-                        // The selection-changed command sets both to zero before clearing the
-                        // member and event.
+                        // The discounts are reset and a chosen event is applied again, so the member
+                        // discount stacks on the event amount but not on an earlier member's.
+                        this.Discount = 0;
+                        Discount_Product = 0;
+                        if (Selected_Event_Discount_Item != null) Selected_Event_Discount_Item = Selected_Event_Discount_Item;
                         this.Discount = Game_Money * Selected_User_Item.Customer.Discount.Value / 100 + this.Discount;
                         Discount_Product = Product_Money * Selected_User_Item.Customer.Discount_Product.Value / 100 + Discount_Product;
                         Total_Money = Game_Money + Product_Money - this.Discount - Discount_Product;
@@ -573,7 +574,7 @@ namespace Lorrovan.ViewModels {
                             Item_Ouput.Paid_Date = Output_Order_Item.Paid_Date;
                             Item_Ouput.Product_Name = Output_Order_Item.Product_Name;
                             Item_Ouput.Is_Visible = true;
-                            Item.This_Output_Orders = Output_Order_Item;
+                            Item_Ouput.This_Output_Orders = Output_Order_Item;
 
                             List_Cus_All_Game_And_Product.Add(Item_Ouput);                       
                         }                  
@@ -807,6 +808,8 @@ namespace Lorrovan.ViewModels {
                         // The line price is recomputed from quantity × unit price. For example, 3
                         // × 15,000 gives 45,000.
                         Ouput_Order.Product_Price = Ouput_Order.Product_Quantity * Ouput_Order.Price_Unit;
+                        Product_Categorys pc = DataProvider.Ins.Data.Product_Categorys.Where(c => c.Id == Selected_Product_Category_Item.Id).SingleOrDefault();
+                        pc.Quantity = pc.Quantity - 1;
                     }
                     else {
                         Ouput_Orders Itemss = new Ouput_Orders() {
@@ -915,8 +918,8 @@ namespace Lorrovan.ViewModels {
 
             // Checkout is allowed only when every selected game has an end time.
             Normal_Checkout_Command = new RelayCommand<Object>((p) => {
-                foreach (Cus_Game_Orders Item in ListView_Game_Orders.SelectedItems) {
-                    if (Item.Game_Order.End_Time == null) {
+                foreach (Cus_All_Game_And_Products Item in ListView_Game_Orders.SelectedItems) {
+                    if (Item.This_Game_Orders != null && Item.This_Game_Orders.End_Time == null) {
                         return false;
                     }
                 }
@@ -1050,18 +1053,20 @@ namespace Lorrovan.ViewModels {
                 if (Selected_User_Item != null) {
                     int Game_Money = 0;
 
-                    foreach (Cus_Game_Orders Item in ListView_Game_Orders.SelectedItems) {
-                        Game_Money += Item.Game_Order.Price_Game.Value;
+                    foreach (Cus_All_Game_And_Products Item in ListView_Game_Orders.SelectedItems) {
+                        if (Item.This_Game_Orders != null)
+                            Game_Money += Item.This_Game_Orders.Price_Game.Value;
                     }
 
-                    double game = Convert.ToDouble(this.Game_Money) / 1000;
+                    double game = Convert.ToDouble(Game_Money) / 1000;
                     game = (Math.Round(game, 0)) * 1000;
                     Game_Money = Convert.ToInt32(game);
 
                     int Product_Money = 0;
 
-                    foreach (Cus_Ouput_Orders Item in ListView_Ouput_Orders.SelectedItems) {
-                        Product_Money += Item.Output_Order.Product_Price.Value;
+                    foreach (Cus_All_Game_And_Products Item in ListView_Game_Orders.SelectedItems) {
+                        if (Item.This_Output_Orders != null)
+                            Product_Money += Item.This_Output_Orders.Product_Price.Value;
                     }
 
                     // This recomputes only the member discounts, replacing any event discount that

@@ -314,7 +314,7 @@ namespace Lorrovan.ViewModels
                             ProdName = product.Product_Name ?? "Sản phẩm",
                             ProdUnit = "Cái",
                             ProdQuantity = product.Product_Quantity ?? 1,
-                            ProdPrice = (decimal)(int)productPrice, // Giá gốc
+                            ProdPrice = (decimal)(product.Price_Unit ?? (int)productPrice), // Giá gốc
                             Discount = productPrice > 0 ? (productDiscount * 100m / productPrice) : 0, // % discount
                             DiscountAmount = (decimal)(int)productDiscount, // Số tiền discount
                             Total = (decimal)(int)productPriceAfterDiscount, // Sau discount

@@ -116,8 +116,9 @@ namespace Lorrovan.ViewModels
                     LoginWindowViewModels UserLoginVM = LoginWD.DataContext as LoginWindowViewModels;
 
                     var User_Item = DataProvider.Ins.Data.Users.Where(c => c.Account == UserLoginVM.Account).SingleOrDefault();
+                    if (User_Item == null) return;
 
-                    int double_minutes_to_work = (int)(User_Item.End_Time.Value - User_Item.Start_Time.Value).TotalMinutes;
+                    int double_minutes_to_work = (User_Item.Start_Time != null && User_Item.End_Time != null) ? (int)(User_Item.End_Time.Value - User_Item.Start_Time.Value).TotalMinutes : 0;
                     if (double_minutes_to_work == 0) double_minutes_to_work = 1;
                     int day_in_month = DateTime.DaysInMonth(PreciseClockService.Instance.CurrentTime.DateTime.Year, PreciseClockService.Instance.CurrentTime.DateTime.Month);
 
@@ -133,8 +134,11 @@ namespace Lorrovan.ViewModels
 
                         DateTime ln = Convert.ToDateTime(PreciseClockService.Instance.CurrentTime.DateTime.ToShortDateString(), Current_Culture.DateTimeFormat);
 
-                        this.Start_Time = (ln + User_Item.Start_Time.Value.TimeOfDay);
-                        this.End_Time = (ln + User_Item.End_Time.Value.TimeOfDay);
+                        if (User_Item.Start_Time != null && User_Item.End_Time != null)
+                        {
+                            this.Start_Time = (ln + User_Item.Start_Time.Value.TimeOfDay);
+                            this.End_Time = (ln + User_Item.End_Time.Value.TimeOfDay);
+                        }
                     }
 
                     Title_Window = "Thông tin nhân viên : " + User_Item.Real_Name;
@@ -333,7 +337,10 @@ namespace Lorrovan.ViewModels
                     OneCheck_Time.End_Time = Now_Time;
 
                     // Tính Plus_Time (+ là làm thêm, - là về sớm)
-                    int Plus_Time = (int)(timeNowDateTime - timeOfWorkEndDateTime).TotalMinutes;
+                    TimeSpan diffTime = timeNowDateTime - timeOfWorkEndDateTime;
+                    if (diffTime > TimeSpan.FromHours(12)) diffTime -= TimeSpan.FromDays(1);
+                    else if (diffTime < TimeSpan.FromHours(-12)) diffTime += TimeSpan.FromDays(1);
+                    int Plus_Time = (int)diffTime.TotalMinutes;
                     OneCheck_Time.Plus_Time = Plus_Time;
 
                     // ✅ TÍNH Total_Time CHÍNH XÁC (có thể qua đêm)
@@ -352,8 +359,14 @@ namespace Lorrovan.ViewModels
                             int num_days = Convert.ToInt32((lastDayMonth - firstDayMonth).TotalDays) + 1;
                             var time_non_working_day = num_days - User_Item.Non_Working_Day.Value;
 
-                            // ✅ Gán lương tính toán vào ca làm việc
-                            OneCheck_Time.Salary_Day = User_Item.Salary / time_non_working_day;
+                            // ✅ Gán lương tính toán vào ca làm việc (chỉ tính cho ca đầu tiên trong ngày)
+                            DateTime Shift_Day_Start = OneCheck_Time.Start_Time.Value.Date;
+                            DateTime Shift_Day_End = Shift_Day_Start.AddDays(1);
+                            int Shift_Id = OneCheck_Time.Id;
+                            bool Paid_Today = DataProvider.Ins.Data.User_Check_Times.Any(c => c.Id_Staff == User_Item.Id && c.Id != Shift_Id && c.End_Time != null &&
+                                                                                             c.Start_Time >= Shift_Day_Start && c.Start_Time < Shift_Day_End &&
+                                                                                             c.Salary_Day > 0);
+                            OneCheck_Time.Salary_Day = Paid_Today ? 0 : User_Item.Salary / time_non_working_day;
                         }
                         else
                         {

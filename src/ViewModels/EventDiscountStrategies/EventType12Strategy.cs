@@ -54,7 +54,7 @@ namespace Lorrovan.ViewModels.EventDiscountStrategies
                 }
                 else
                 {
-                    result.ProductMoney += item.Output_Order_Item.Product_Price.Value;
+                    result.ProductMoney += item.Output_Order_Item?.Product_Price ?? 0;
                 }
             }
 
@@ -69,9 +69,9 @@ namespace Lorrovan.ViewModels.EventDiscountStrategies
             // === BƯỚC 3: Tính APlus ===
             if (context.SelectedUser != null)
             {
-                // The price increase is added to the points base here, unlike the other event
-                // types.
-                result.APlus = ((result.GameMoney - result.Discount - context.AMinus + result.UpPriceGameMoney) *
+                // The price increase is already part of GameMoney, so it is not added to the
+                // points base again.
+                result.APlus = ((result.GameMoney - result.Discount - context.AMinus) *
                                 context.SelectedUser.Customer.Accumulate.Value) / 100;
             }
             return result;

@@ -44,7 +44,7 @@ namespace Lorrovan.ViewModels.EventDiscountStrategies
                 }
                 else
                 {
-                    result.ProductMoney += item.Output_Order_Item.Product_Price.Value;
+                    result.ProductMoney += item.Output_Order_Item?.Product_Price ?? 0;
                 }
             }
             result.GameMoney = DetailTableNewVersionViewModel.RoundUpToThousand(result.GameMoney);

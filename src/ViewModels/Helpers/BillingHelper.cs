@@ -102,7 +102,7 @@ namespace Lorrovan.ViewModels.Helpers
                         }
 
                         // ✅ KIỂM TRA EVENT ĐẶC BIỆT (Type 13 - Giá đặc biệt)
-                        if (eventDiscount?.Event_Type == 13 && eventDiscount?.Is_Special == 1)
+                        if (eventDiscount?.Event_Type == 13 && eventDiscount?.Is_Special == 1 && product.Special_Price.HasValue)
                         {
                             // ✅ GÁN SpecialPrice
                             int specialPrice = product.Special_Price.Value;

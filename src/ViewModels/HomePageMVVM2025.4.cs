@@ -38,10 +38,10 @@ namespace Lorrovan.ViewModels
         {
             using (var context = new BilliardsDatabaseEntities())
             {
-                // Only unpaid rows with a nonzero quantity count. Orders with no table group under
-                // a null key, which matches no card.
+                // Only unpaid rows with a nonzero quantity count. Orders with no table are left
+                // out, as they match no card.
                 var tableOrders = context.Ouput_Orders
-                    .Where(o => o.Paid_Date == null && o.Product_Quantity != 0)
+                    .Where(o => o.Paid_Date == null && o.Product_Quantity != 0 && o.Id_Table != null)
                     .GroupBy(o => o.Id_Table)
                     .Select(g => new
                     {
@@ -319,7 +319,7 @@ namespace Lorrovan.ViewModels
                         }
                         else
                         {
-                            int Price_Game_Second = CalculateFinalPriceOptimized(
+                            int Price_Game_Second = (game.IsFree == 1) ? 0 : CalculateFinalPriceOptimized(
                                 game.Start_Time.Value.AddMinutes(+1),
                                 now,
                                 outStaff?.Id_Staff ?? 0,
@@ -362,6 +362,7 @@ namespace Lorrovan.ViewModels
 
             // The timer is stopped before the database work so no tick handler writes a running
             // price over the final one.
+            bool wasRunning = p.Timer.IsRunning;
             p.Timer.Stop();
 
             try
@@ -376,6 +377,8 @@ namespace Lorrovan.ViewModels
 
             bool Check_Delete = false;
 
+            try
+            {
             using (var M = new BilliardsDatabaseEntities())
             {
                 var gameOrder = M.Game_Orders
@@ -468,6 +471,13 @@ namespace Lorrovan.ViewModels
                         $"[STOP] Table {p.Id}: {Count_Min}min = {fullPrice:N0}đ");
                     Console.WriteLine("========================================");
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                if (wasRunning) p.Timer.Restore(p.Timer.StartTime.Value);
+                MessageBox.Show(ex.Message);
+                return;
             }
 
             // TẮT ĐIỆN

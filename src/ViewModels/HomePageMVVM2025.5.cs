@@ -41,6 +41,7 @@ namespace Lorrovan.ViewModels
             if (tableItem == null) return;
 
             // Stop timer
+            bool wasRunning = tableItem.Timer.IsRunning;
             tableItem.Timer.Stop();
             // A failure in the auto light-off timer is only logged, so the session still gets
             // stopped and priced.
@@ -60,6 +61,8 @@ namespace Lorrovan.ViewModels
             // triggers the reset at the end.
             bool isDeleted = false;
             // Cập nhật Game_Storage nếu có Order_Id
+            try
+            {
             using (var _context = new BilliardsDatabaseEntities())
             {
                 // The open game for a table is the one with no End_Time. If none exists, only the
@@ -136,6 +139,13 @@ namespace Lorrovan.ViewModels
                     Console.WriteLine($"========================================");
                             
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                if (wasRunning) tableItem.Timer.Restore(tableItem.Timer.StartTime.Value);
+                MessageBox.Show(ex.Message);
+                return;
             }
 
             // The light command goes to the wired and the wireless sender, whichever exists, keyed

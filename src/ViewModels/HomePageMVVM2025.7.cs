@@ -240,11 +240,20 @@ namespace Lorrovan.ViewModels
                         .OrderByDescending(c => c.Created_Date)
                         .FirstOrDefault();
 
-                    // Without an event register row the call returns here and the display price is
-                    // not recalculated.
+                    // Without an event register row the open game is resumed from its Start_Time
+                    // with no event minutes.
                     if (run == null)
                     {
                         // Không có event, không cần check lại
+                        TableIsStart(Current_Table);
+                        Current_Table.Timer.Restore(Check_Table_Start.Start_Time.Value);
+                        Current_Table.Table_Game_Money_Display = CalculateFinalPriceOptimized(
+                            Check_Table_Start.Start_Time.Value,
+                            aaa,
+                            0,
+                            (int)Current_Table.Current_Table.Id_Table_Type,
+                            (int)Current_Table.Current_Table.Table_Price
+                        );
                         return;
                     }
 

@@ -32,10 +32,11 @@ namespace Lorrovan.ViewModels
 
             using (var _context = new BilliardsDatabaseEntities())
             {
-                // Open games with Type_Order_Success true come first, then the latest End_Time.
+                // Open games with Type_Order_Success true come first, then other open games, then the latest End_Time.
                 var latestGame = _context.Game_Orders
                     .Where(g => g.Id_Table == Check_Table_Start.Id_Table)
                     .OrderByDescending(g => g.End_Time == null && g.Type_Order_Success == true ? 1 : 0)
+                    .ThenByDescending(g => g.End_Time == null ? 1 : 0)
                     .ThenByDescending(g => g.End_Time)
                     .FirstOrDefault();
 
@@ -53,7 +54,11 @@ namespace Lorrovan.ViewModels
                     // are deleted. The table then stays checked in as Playing.
                     if (latestGame.Id != Check_Table_Start.Id && latestGame.End_Time == null && latestGame.Type_Order_Success == true)
                     {
-                        _context.Game_Orders.Remove(Check_Table_Start);
+                        var passedGame = _context.Game_Orders.FirstOrDefault(g => g.Id == Check_Table_Start.Id);
+                        if (passedGame != null)
+                        {
+                            _context.Game_Orders.Remove(passedGame);
+                        }
                         _context.Game_Orders.Remove(latestGame);
                         _context.SaveChanges();
                         Current_Table.Show_Combo = false;
@@ -65,7 +70,7 @@ namespace Lorrovan.ViewModels
                     // Other open games on the table that share a start time with either game count
                     // as duplicates and are removed.
                     var duplicateGame = _context.Game_Orders
-                            .Where(g => g.Id != latestGame.Id && g.Id_Table == Check_Table_Start.Id_Table && g.End_Time == null &&
+                            .Where(g => g.Id != latestGame.Id && g.Id != Check_Table_Start.Id && g.Id_Table == Check_Table_Start.Id_Table && g.End_Time == null &&
                         (
                             g.Start_Time == latestGame.Start_Time || g.Start_Time == Check_Table_Start.Start_Time
                         ));

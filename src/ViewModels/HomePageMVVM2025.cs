@@ -448,9 +448,9 @@ namespace Lorrovan.ViewModels
             // pointless until the port returns.
             if (!SerialPort.GetPortNames().Contains(nameCom))
             {
-                // The disconnect warning fires only while the port object is closed. An open
-                // handle on a vanished port takes the other branch.
-                if (!serialWire.IsOpen)
+                // The disconnect warning fires when an open handle is left on a vanished port,
+                // and that handle is closed so the port can be opened again when it returns.
+                if (serialWire.IsOpen)
                 {
                     isShowWiredDisconect++;
                     serialWire.Close();
@@ -508,7 +508,7 @@ namespace Lorrovan.ViewModels
             // Same logic as the wired check, but for the port configured with Type_Com 2.
             if (!SerialPort.GetPortNames().Contains(nameCom))
             {
-                if (!serialWireless.IsOpen)
+                if (serialWireless.IsOpen)
                 {
                     isShowWirelessDisconect++;
                     serialWireless.Close();
@@ -623,7 +623,7 @@ namespace Lorrovan.ViewModels
                 {
                     await Task.Delay(10000);
                     // start Timer get all thời gian.
-                    StartSyncTimer();
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => StartSyncTimer());
                 }
 
             }
@@ -688,7 +688,9 @@ namespace Lorrovan.ViewModels
                 if (receiveBuffer.ToString().Contains("\r"))
                 {
                     // Tách buffer thành các dòng nếu có nhiều dòng trong một lần nhận
-                    var lines = receiveBuffer.ToString().Split(new[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                    string bufferText = receiveBuffer.ToString();
+                    int lastCr = bufferText.LastIndexOf('\r');
+                    var lines = bufferText.Substring(0, lastCr).Split(new[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (var line in lines)
                     {
@@ -704,9 +706,10 @@ namespace Lorrovan.ViewModels
                         });
                     }
 
-                    // The whole buffer is emptied once the lines split from it have been
-                    // dispatched.
+                    // Once the lines split from it have been dispatched, the buffer keeps only
+                    // the text after the last '\r'.
                     receiveBuffer.Clear();
+                    receiveBuffer.Append(bufferText.Substring(lastCr + 1));
                 }
             }
             catch (Exception ex)

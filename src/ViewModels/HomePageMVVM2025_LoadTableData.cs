@@ -56,9 +56,10 @@ namespace Lorrovan.ViewModels
                             .ThenByDescending(c => c.End_Time)
                             .ToList();
 
-                        // Id_Table is nullable, so orders with no table are grouped under the null
-                        // key here; the fallback path filters them out instead.
+                        // Id_Table is nullable, so orders with no table are dropped here before
+                        // grouping, as the fallback path also filters them out.
                         gameOrdersByTable = allOrders
+                            .Where(g => g.Id_Table != null)
                             .GroupBy(g => g.Id_Table)
                             .ToDictionary(g => g.Key, g => g.ToList());
                     }

@@ -271,7 +271,7 @@ namespace Lorrovan.ViewModels
                             {
                                 if (HomePageViewModels.serial_timmer_static.IsOpen)
                                 {
-                                    serial_timmer.WriteLine(Check_Price_Table.Mobile_Mac);
+                                    HomePageViewModels.serial_timmer_static.WriteLine(Check_Price_Table.Mobile_Mac);
                                     Thread.Sleep(1);
                                 }
                                 else

@@ -190,11 +190,12 @@ namespace Lorrovan.ViewModels
                                             TimeSpan elapsedTime = TimeSpan.FromMinutes(Counter);
                                             Table_Item.Table_Timer = elapsedTime.ToString("hh\\:mm");
 
-                                            // The tick loads every rule of the table type without
-                                            // the weekday filter used at start, so a rule for
-                                            // another day can set the per-minute price.
+                                            // The tick loads the rules of the table type for the
+                                            // current weekday, as at start.
+                                            int tickDay = ConvertDayOfWeekToCustomNumber(PreciseClockService.Instance.CurrentTime.DateTime.DayOfWeek);
                                             ObservableCollection<Table_Detail_Prices> content2 = new ObservableCollection<Table_Detail_Prices>
-                                                               (_Context.Table_Detail_Prices.Where(c => c.Id_Table == Check_Price_Table.Id_Table_Type));
+                                                               (_Context.Table_Detail_Prices.Where(c => c.Id_Table == Check_Price_Table.Id_Table_Type
+                                                               && c.Apply_Days.Contains(tickDay.ToString())));
 
                                             if (content2.Count == 0)
                                             {
@@ -246,14 +247,17 @@ namespace Lorrovan.ViewModels
                                                     Ishaveday = false;
                                                 }
                                             }
+                                            _Check_Game_Order.IsFree = _Context.Game_Orders.Where(c => c.Id == _Check_Game_Order.Id).Select(c => c.IsFree).FirstOrDefault();
+                                            if (_Check_Game_Order.IsFree == 1) { Table_Item.Table_Game_Money = 0; _Check_Game_Order.Price_Unit = 0; }
                                             // The total is written back to the order object kept
                                             // from start, so the next tick adds to the new sum
                                             // even though the saving context differs.
                                             _Check_Game_Order.Price_Game = Table_Item.Table_Game_Money;
                                             _Check_Game_Order.Count_Minutes = _Check_Game_Order.Count_Minutes + 1;
-                                            // Nothing marks the order as modified in this context,
-                                            // so whether this save writes anything depends on the
-                                            // entity state; failures are swallowed each minute.
+                                            // The order is attached here as Modified so the save
+                                            // writes the new total and minutes; failures are
+                                            // swallowed each minute.
+                                            _Context.Entry(_Check_Game_Order).State = System.Data.Entity.EntityState.Modified;
                                             _Context.SaveChanges();
                                         }
 
@@ -393,19 +397,23 @@ namespace Lorrovan.ViewModels
                                 new System.Windows.Threading.DispatcherTimer(new TimeSpan(0, 1, 0),
                                 DispatcherPriority.Normal, delegate
                                 {
-                                    // This tick has no try block, so an error in a save or query
-                                    // throws on the UI dispatcher.
+                                    // Errors in a save or query are swallowed, as in the resume
+                                    // path, so they do not escape on the UI dispatcher.
                                     using (BilliardsDatabaseEntities _Context = new BilliardsDatabaseEntities())
                                     {
+                                        try
+                                        {
                                         // UnStop Working Game
                                         Counter = Counter + 1;
                                         TimeSpan elapsedResultTIme = TimeSpan.FromMinutes(Counter);
 
                                         Table_Item.Table_Timer = elapsedResultTIme.ToString("hh\\:mm");
-                                        // As in the resume path, the rules are read without the
-                                        // weekday filter on each tick.
+                                        // As in the resume path, the rules are read with the
+                                        // current weekday filter on each tick.
+                                        int tickDay = ConvertDayOfWeekToCustomNumber(PreciseClockService.Instance.CurrentTime.DateTime.DayOfWeek);
                                         ObservableCollection<Table_Detail_Prices> content2 = new ObservableCollection<Table_Detail_Prices>
-                                                           (_Context.Table_Detail_Prices.Where(c => c.Id_Table == Check_Price_Table.Id_Table_Type));
+                                                           (_Context.Table_Detail_Prices.Where(c => c.Id_Table == Check_Price_Table.Id_Table_Type
+                                                           && c.Apply_Days.Contains(tickDay.ToString())));
 
                                         if (content2.Count == 0)
                                         {
@@ -455,6 +463,8 @@ namespace Lorrovan.ViewModels
                                                 Ishaveday = false;
                                             }
                                         }
+                                        _Check_Game_Order.IsFree = _Context.Game_Orders.Where(c => c.Id == _Check_Game_Order.Id).Select(c => c.IsFree).FirstOrDefault();
+                                        if (_Check_Game_Order.IsFree == 1) { Table_Item.Table_Game_Money = 0; _Check_Game_Order.Price_Unit = 0; }
                                         _Check_Game_Order.Price_Game = Table_Item.Table_Game_Money;
                                         _Check_Game_Order.Count_Minutes = _Check_Game_Order.Count_Minutes + 1;
                                         // The order belongs to the disposed start context, so it
@@ -463,6 +473,8 @@ namespace Lorrovan.ViewModels
                                         _Context.Entry(_Check_Game_Order).State = System.Data.Entity.EntityState.Modified;
 
                                         _Context.SaveChanges();
+                                        }
+                                        catch (Exception) { }
                                     }
                                 },
                             Application.Current.Dispatcher);

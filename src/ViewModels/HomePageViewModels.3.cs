@@ -71,6 +71,7 @@ namespace Lorrovan.ViewModels
                     if (Check_Payment_Vip != null && Check_Payment_Vip.Id_Event == 1)
                     {
                         Check_Payment_Vip.Id_Event = 0;
+                        _DBContext.SaveChanges();
                         // Count_Minutes sets the display at once and is also the stored minute
                         // count the stop path tests against three.
                         Table_Item.Table_Timer = TimeSpan.FromMinutes((int)Check_Table_Start.Count_Minutes).ToString(@"hh\:mm");

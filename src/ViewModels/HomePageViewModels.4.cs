@@ -139,7 +139,7 @@ namespace Lorrovan.ViewModels
                             using (BilliardsDatabaseEntities context = new BilliardsDatabaseEntities())
                             {
                                 // If the pause row is gone (order closed or reset), the timer
-                                // removes itself from the list by matching Tag against the order
+                                // removes itself from the list by matching Tag against the table
                                 // Id.
                                 var Pause_Add = context.Event_Register.Where(c => c.Id_Customer == Check_Table_Start.Id).SingleOrDefault();
                                 if (Pause_Add != null)
@@ -151,7 +151,7 @@ namespace Lorrovan.ViewModels
                                 {
                                     foreach (var item in List_Counter_Paused_Timmer.ToList())
                                     {
-                                        if (Convert.ToInt32(item.Tag) == Check_Table_Start.Id)
+                                        if (Convert.ToInt32(item.Tag) == Id_Table)
                                         {
                                             List_Counter_Paused_Timmer.Remove(item);
                                         }
@@ -159,8 +159,7 @@ namespace Lorrovan.ViewModels
                                 }
                             }
                         }, Application.Current.Dispatcher);
-                        // Tag holds the table Id, while the removal loops compare Tag with the
-                        // order Id; the two only match when those numbers happen to coincide.
+                        // Tag holds the table Id, which the removal loops compare Tag with.
                         Paused_Timmer.Tag = Id_Table;
                         Paused_Timmer.Start();
                         List_Counter_Paused_Timmer.Add(Paused_Timmer);
@@ -194,7 +193,7 @@ namespace Lorrovan.ViewModels
                                     {
                                         foreach (var item in List_Counter_Paused_Timmer.ToList())
                                         {
-                                            if (Convert.ToInt32(item.Tag) == Check_Table_Start.Id)
+                                            if (Convert.ToInt32(item.Tag) == Id_Table)
                                             {
                                                 List_Counter_Paused_Timmer.Remove(item);
                                             }
@@ -219,8 +218,9 @@ namespace Lorrovan.ViewModels
                                 // matching timer leaves the list per call.
                                 foreach (var item in List_Counter_Paused_Timmer)
                                 {
-                                    if (Convert.ToInt32(item.Tag) == Check_Table_Start.Id)
+                                    if (Convert.ToInt32(item.Tag) == Id_Table)
                                     {
+                                        item.Stop();
                                         List_Counter_Paused_Timmer.Remove(item);
                                     }
                                 }
@@ -256,10 +256,11 @@ namespace Lorrovan.ViewModels
                 // Process complete commands (end with \r)
                 if (receiveBuffer.ToString().Contains("\r"))
                 {
-                    // Every piece, including any trailing one without \r, is handled and the whole
-                    // buffer cleared, so a partial command after the last \r is processed early
-                    // and its remainder is treated as a new command.
-                    string[] lines = receiveBuffer.ToString().Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Only the text up to the last \r is handled; a partial command after it
+                    // stays in the buffer until the rest arrives.
+                    string pending = receiveBuffer.ToString();
+                    int lastEnd = pending.LastIndexOf('\r');
+                    string[] lines = pending.Substring(0, lastEnd).Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string line in lines)
                     {
                         string trimmedCommand = line.Trim();
@@ -270,8 +271,8 @@ namespace Lorrovan.ViewModels
                         await ProcessMessageAsync(trimmedCommand);
                     }
                     
-                    // Clear buffer after processing
-                    receiveBuffer.Clear();
+                    // Drop the processed commands, keeping any partial one
+                    receiveBuffer.Remove(0, lastEnd + 1);
                 }
             }
             catch (Exception ex)
@@ -533,11 +534,13 @@ namespace Lorrovan.ViewModels
 
                 // Group game orders by table for efficient lookup
                 var GameOrdersByTable = allGameOrders
+                    .Where(g => g.Id_Table != null)
                     .GroupBy(g => g.Id_Table)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
                 // Group output orders by table for efficient lookup
                 var OutputOrdersByTable = allOutputOrders
+                    .Where(o => o.Id_Table != null)
                     .GroupBy(o => o.Id_Table)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
@@ -590,9 +593,8 @@ namespace Lorrovan.ViewModels
         {
             if (Check_Game_Order.Count() > 0)
             {
-                // First() takes whichever order the grouping returned first for that table;
-                // nothing here sorts by time.
-                var Last_Game_Order = Check_Game_Order.First();
+                // The order with the highest Id, the most recent one, is taken for the table.
+                var Last_Game_Order = Check_Game_Order.OrderByDescending(c => c.Id).First();
                 ProcessActiveGame(Table_Item, Item, Last_Game_Order, dataBundle);
             }
             else

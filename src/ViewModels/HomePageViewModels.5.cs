@@ -261,6 +261,7 @@ namespace Lorrovan.ViewModels
                 {
                     // Phần thời điểm đánh Game ngày hôm nay
                     Counter++;
+                    Last_Game_Order.IsFree = _db.Game_Orders.AsNoTracking().Where(c => c.Id == Last_Game_Order.Id).Select(c => c.IsFree).FirstOrDefault();
                     // The shown time is taken again from the clock each tick, not from the tick
                     // count, so late or missed ticks don't make it drift.
                     double minutes = (PreciseClockService.Instance.CurrentTime.DateTime - Last_Game_Order.Start_Time.Value).TotalMinutes - Total_Time_Paused;

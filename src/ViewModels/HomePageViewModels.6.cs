@@ -299,8 +299,8 @@ namespace Lorrovan.ViewModels
 
                         var _Running_Game_Order = _Check_Game_Order_Counter.FirstOrDefault();
 
-                        // Runs every minute on the UI thread and reuses this method's context, so
-                        // that context lives on past the using block. The bill is the number of
+                        // Runs every minute on the UI thread and saves through a context of its
+                        // own, since this method's context is disposed by then. The bill is the number of
                         // started half-hours times half the hourly price. Example: 31 minutes at
                         // 60000 gives ceil(31/30)=2 times 30000, so 60000.
                         var Monitoring_Timer = new DispatcherTimer(new TimeSpan(0, 1, 0), DispatcherPriority.Normal, delegate
@@ -328,7 +328,13 @@ namespace Lorrovan.ViewModels
                             _Initial.Table_Item.Counter = _Initial_value_to_num;
 
 
-                            _context.SaveChanges();
+                            using (var _Timer_Context = new BilliardsDatabaseEntities())
+                            {
+                                _Running_Game_Order.IsFree = _Timer_Context.Game_Orders.Where(c => c.Id == _Running_Game_Order.Id).Select(c => c.IsFree).FirstOrDefault();
+                                if (_Running_Game_Order.IsFree == 1) { _Running_Game_Order.Price_Game = 0; _Running_Game_Order.Price_Unit = 0; _Initial.Table_Item.Table_Game_Money = 0; }
+                                _Timer_Context.Entry(_Running_Game_Order).State = EntityState.Modified;
+                                _Timer_Context.SaveChanges();
+                            }
                         }, Application.Current.Dispatcher);
 
 

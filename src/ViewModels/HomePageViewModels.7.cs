@@ -234,7 +234,7 @@ namespace Lorrovan.ViewModels
                         {
                             if (searial_static.IsOpen)
                             {
-                                serial.WriteLine(obj1a.obj1.Check_Price_Table.Mobile_Mac);
+                                searial_static.WriteLine(obj1a.obj1.Check_Price_Table.Mobile_Mac);
                                 Thread.Sleep(1000);
                             }
                             else
@@ -265,7 +265,7 @@ namespace Lorrovan.ViewModels
                             {
                                 if (serial_timmer_static.IsOpen)
                                 {
-                                    serial_timmer.WriteLine(obj1a.obj1.Check_Price_Table.Mobile_Mac);
+                                    serial_timmer_static.WriteLine(obj1a.obj1.Check_Price_Table.Mobile_Mac);
                                     Thread.Sleep(1);
                                 }
                                 else
@@ -347,7 +347,7 @@ namespace Lorrovan.ViewModels
                             {
                                 if (serial_timmer_static.IsOpen)
                                 {
-                                    serial_timmer.WriteLine(obj1.Check_Price_Table.Table_Mac);
+                                    serial_timmer_static.WriteLine(obj1.Check_Price_Table.Table_Mac);
                                     Thread.Sleep(1);
                                 }
                                 else
@@ -385,8 +385,8 @@ namespace Lorrovan.ViewModels
                                 else
                                 {
                                     isLoaded = true;
-                                    ConnectRS232_Timer();
-                                    searial_static.WriteLine(obj1.Check_Price_Table.Table_Mac);
+                                    ConnectRS232();
+                                    serial.WriteLine(obj1.Check_Price_Table.Table_Mac);
                                     Thread.Sleep(1);
                                 }
                             }

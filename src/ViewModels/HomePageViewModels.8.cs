@@ -259,8 +259,8 @@ namespace Lorrovan.ViewModels
                             {
                                 if (searial_static.IsOpen)
                                 {
-                                    // This checks searial_static but still writes through serial.
-                                    serial.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
+                                    // This checks searial_static and writes through it.
+                                    searial_static.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
                                     Thread.Sleep(1000);
                                 }
                                 else
@@ -297,7 +297,7 @@ namespace Lorrovan.ViewModels
                             {
                                 if (serial_timmer_static.IsOpen)
                                 {
-                                    serial_timmer.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
+                                    serial_timmer_static.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
                                     Thread.Sleep(1);
                                 }
                                 else
@@ -475,7 +475,7 @@ namespace Lorrovan.ViewModels
                                 // goes to the outer catch after the timer has already started.
                                 if (searial_static.IsOpen)
                                 {
-                                    serial.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
+                                    searial_static.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
                                     Thread.Sleep(1000);
                                 }
                                 else
@@ -504,7 +504,7 @@ namespace Lorrovan.ViewModels
                                 {
                                     if (serial_timmer_static.IsOpen)
                                     {
-                                        serial_timmer.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
+                                        serial_timmer_static.WriteLine(holder.Table_Info.Check_Price_Table.Mobile_Mac);
                                         Thread.Sleep(1);
                                     }
                                     else
@@ -591,7 +591,7 @@ namespace Lorrovan.ViewModels
                                 {
                                     if (serial_timmer_static.IsOpen)
                                     {
-                                        serial_timmer.WriteLine(check_table.Check_Price_Table.Table_Mac);
+                                        serial_timmer_static.WriteLine(check_table.Check_Price_Table.Table_Mac);
                                         Thread.Sleep(1);
                                     }
                                     else
@@ -625,16 +625,16 @@ namespace Lorrovan.ViewModels
                                 {
                                     if (searial_static.IsOpen)
                                     {
-                                        // The write on this path goes to searial_static, after
-                                        // ConnectRS232_Timer, not ConnectRS232.
+                                        // The write on this path goes to searial_static; the closed
+                                        // path connects through ConnectRS232 and writes to serial.
                                         searial_static.WriteLine(check_table.Check_Price_Table.Table_Mac);
                                         Thread.Sleep(1);
                                     }
                                     else
                                     {
                                         isLoaded = true;
-                                        ConnectRS232_Timer();
-                                        searial_static.WriteLine(check_table.Check_Price_Table.Table_Mac);
+                                        ConnectRS232();
+                                        serial.WriteLine(check_table.Check_Price_Table.Table_Mac);
                                         Thread.Sleep(1);
                                     }
                                 }

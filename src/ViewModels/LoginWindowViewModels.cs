@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Lorrovan.Models;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 
 namespace Lorrovan.ViewModels
 {
@@ -165,7 +166,7 @@ namespace Lorrovan.ViewModels
                                 else
                                 {
                                     // Kiểm tra quyền truy cập module
-                                    if (!moduleAccessDb.Contains(Module_Access.ToString()) && Module_Access != 0)
+                                    if (!Regex.Split(moduleAccessDb, @"\D+").Contains(Module_Access.ToString()) && Module_Access != 0)
                                     {
                                         return new { Success = false, Message = "Bạn không có quyền truy cập vào đây!", User = (User)null };
                                     }
@@ -321,7 +322,7 @@ namespace Lorrovan.ViewModels
 
                         string moduleAccessDb = userRole.Module_Access;
 
-                        if (!moduleAccessDb.Contains(Module_Access.ToString()) && Module_Access != 0)
+                        if (!Regex.Split(moduleAccessDb, @"\D+").Contains(Module_Access.ToString()) && Module_Access != 0)
                         {
                             MessageBox.Show("❌ Bạn không có quyền truy cập module này!",
                                 "Không có quyền", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -484,8 +485,10 @@ namespace Lorrovan.ViewModels
                             int totalMinutes = (int)totalDuration.TotalMinutes;
                             int totalHours = totalMinutes / 60;
 
-                            // Tăng ca = Giờ về thực tế - Giờ kết thúc định mức (chỉ TimeOfDay)
-                            int plusMinutes = (int)(currentTime - shiftEnd).TotalMinutes;
+                            // Tăng ca = Giờ về thực tế - Giờ kết thúc định mức (theo ngày của ca)
+                            DateTime shiftEndAt = openShift.Start_Time.Value.Date + shiftEnd;
+                            if (shiftEnd < user.Start_Time.Value.TimeOfDay) shiftEndAt = shiftEndAt.AddDays(1);
+                            int plusMinutes = (int)(todayNow - shiftEndAt).TotalMinutes;
 
                             openShift.End_Time = todayNow;
                             openShift.Plus_Time = plusMinutes;
@@ -505,8 +508,13 @@ namespace Lorrovan.ViewModels
                                     if (workingDaysInMonth <= 0)
                                         workingDaysInMonth = 1; // Tránh chia cho 0
                                     
-                                    // Lương trên ca = Lương tháng / Số ngày làm việc
-                                    openShift.Salary_Day = user.Salary / workingDaysInMonth;
+                                    // Lương ngày = Lương tháng / Số ngày làm việc (chỉ tính cho ca đầu tiên trong ngày)
+                                    var shiftDayStart = openShift.Start_Time.Value.Date;
+                                    var shiftDayEnd = shiftDayStart.AddDays(1);
+                                    bool paidToday = db.User_Check_Times.Any(c => c.Id_Staff == user.Id && c.End_Time != null &&
+                                                                                  c.Start_Time >= shiftDayStart && c.Start_Time < shiftDayEnd &&
+                                                                                  c.Salary_Day > 0);
+                                    openShift.Salary_Day = paidToday ? 0 : user.Salary / workingDaysInMonth;
                                 }
                                 else // LƯƠNG GIỜ (mặc định)
                                 {

@@ -273,7 +273,7 @@ namespace Lorrovan.ViewModels
         {
             CloseWindowCommand = new RelayCommand<Window>((p) => { return p == null ? false : true; }, (p) =>
             {
-                if (client.Connected)
+                if (client != null && client.Connected)
                 {
                     client.DisconnectAsync();
                 }

@@ -94,9 +94,8 @@ namespace Lorrovan.ViewModels.ManagerChildViewModels
                 OnPropertyChanged("Selected_Error_Item");
                 if (Selected_Error_Item != null)
                 {
-                    // Error_Price.Value throws when the catalogue row has no price, so every
-                    // Error_Users row shown here needs a non-null price.
-                    Error_Price = Selected_Error_Item.Error_User.Error_Price.Value;
+                    // When the catalogue row has no price, Error_Price is left null.
+                    Error_Price = Selected_Error_Item.Error_User.Error_Price;
                     Error_Name = Selected_Error_Item.Error_User.Error_Name;
                     Error_Note = Selected_Error_Item.Error_User.Error_Note;
                 }

@@ -181,9 +181,9 @@ namespace Lorrovan.ViewModels.ManagerChildViewModels
 
             Add_Error_Command = new RelayCommand<object>((p) =>
             {
-                // A null price compares false with "<= 0", so this check alone lets a missing
-                // price through.
-                if (String.IsNullOrEmpty(Error_Name) || Error_Price <= 0 || Selected_Type_Error_Bonus_Item == null)
+                // A null price compares false with "<= 0", so a missing price is checked
+                // separately.
+                if (String.IsNullOrEmpty(Error_Name) || Error_Price == null || Error_Price <= 0 || Selected_Type_Error_Bonus_Item == null)
                 {
                     return false;
                 }
@@ -218,7 +218,7 @@ namespace Lorrovan.ViewModels.ManagerChildViewModels
 
             Edit_Error_Command = new RelayCommand<object>((p) =>
             {
-                if (String.IsNullOrEmpty(Error_Name) || Error_Price <= 0 || Selected_Error_Item == null || Selected_Type_Error_Bonus_Item == null)
+                if (String.IsNullOrEmpty(Error_Name) || Error_Price == null || Error_Price <= 0 || Selected_Error_Item == null || Selected_Type_Error_Bonus_Item == null)
                 {
                     return false;
                 }

@@ -117,7 +117,8 @@ namespace Lorrovan.ViewModels.MenuChildViewModels
                             raise = new InvalidOperationException(message, raise);
                         }
                     }
-                    throw raise;
+                    DataProvider.Ins.Data.Menu_Categorys.Remove(mn);
+                    MessageBox.Show(raise.Message);
                 }
             });
 
@@ -167,9 +168,10 @@ namespace Lorrovan.ViewModels.MenuChildViewModels
             },
             p =>
             {
+                Menu_Categorys mn = null;
                 try
                 {
-                    var mn = DataProvider.Ins.Data.Menu_Categorys.Where(c => c.Id == Selected_Item.Id).SingleOrDefault();
+                    mn = DataProvider.Ins.Data.Menu_Categorys.Where(c => c.Id == Selected_Item.Id).SingleOrDefault();
 
                     DataProvider.Ins.Data.Menu_Categorys.Remove(mn);
                     DataProvider.Ins.Data.SaveChanges();
@@ -183,6 +185,8 @@ namespace Lorrovan.ViewModels.MenuChildViewModels
                 }
                 catch (Exception e)
                 {
+                    if (mn != null && DataProvider.Ins.Data.Entry(mn).State == System.Data.Entity.EntityState.Deleted)
+                        DataProvider.Ins.Data.Entry(mn).State = System.Data.Entity.EntityState.Unchanged;
                     MessageBox.Show(e.Message);
                 }
             });

@@ -320,6 +320,7 @@ namespace Lorrovan.ViewModels.MenuChildViewModels
                 {
                     Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
                     openFileDialog.DefaultExt = ".jpg";
+                    openFileDialog.RestoreDirectory = true;
                     openFileDialog.Filter = "Image Files (*.jpg;*.jpeg;*.png;*.bmp)|*.jpg;*.jpeg;*.png;*.bmp|All Files (*.*)|*.*";
 
                     if (openFileDialog.ShowDialog() == true)
@@ -688,6 +689,7 @@ namespace Lorrovan.ViewModels.MenuChildViewModels
         {
             cusProduct.Vn_Product_Name = product.Vn_Product_Name;
             cusProduct.Kr_Product_Name = product.Kr_Product_Name;
+            cusProduct.Category_Id = product.Category_Id;
             cusProduct.Price_Input = product.Price_Input;
             cusProduct.Price_Ouput = product.Price_Ouput;
             cusProduct.Quantity = product.Quantity;

@@ -126,7 +126,7 @@ namespace Lorrovan.ViewModels
                                 Return_Product_Data_Model.Id_Category = Check_Product_Exis.Category_Id;
                                 Return_Product_Data_Model.Id_Product = Check_Product_Exis.Id;
                                 Return_Product_Data_Model.Name_Product = Check_Product_Exis.Vn_Product_Name;
-                                Return_Product_Data_Model.Quantity_Product = _Quantity;
+                                Return_Product_Data_Model.Quantity_Product = -_Quantity;
                                 Return_Product_Data_Model.Reason_Product = Return_Product_Note;
                                 // Records the quantity on the order before the return, because
                                 // Product_Quantity is overwritten further down.
@@ -252,13 +252,16 @@ namespace Lorrovan.ViewModels
                                 var document_A4 = _Select_Print_Item as IDocumentPaginatorSource;
                                 printDlg_A4.PrintDocument(document_A4.DocumentPaginator, "");
                                 
-                                PrintDialog printDlg_Own_A4 = new PrintDialog();
-                                printDlg_Own_A4.PrintQueue = new PrintQueue(new PrintServer(), Foot_Product_Printer_Name);
+                                if (!string.IsNullOrEmpty(Foot_Product_Printer_Name))
+                                {
+                                    PrintDialog printDlg_Own_A4 = new PrintDialog();
+                                    printDlg_Own_A4.PrintQueue = new PrintQueue(new PrintServer(), Foot_Product_Printer_Name);
 
-                                var _Select_Print_Itemt = CreateFlowDocument(null,ID_Table,_Quantity);
-                                _Select_Print_Itemt.Name = "FlowDoc";
-                                var document_own_A4 = _Select_Print_Itemt as IDocumentPaginatorSource;
-                                printDlg_Own_A4.PrintDocument(document_own_A4.DocumentPaginator, "");
+                                    var _Select_Print_Itemt = CreateFlowDocument(null,ID_Table,_Quantity);
+                                    _Select_Print_Itemt.Name = "FlowDoc";
+                                    var document_own_A4 = _Select_Print_Itemt as IDocumentPaginatorSource;
+                                    printDlg_Own_A4.PrintDocument(document_own_A4.DocumentPaginator, "");
+                                }
                                 
                             }
                             else if (Drink_Product_Printer_Name != "" && Drink_Product_Printer_Name != null && Status_Print_Type == 1)
@@ -427,8 +430,8 @@ namespace Lorrovan.ViewModels
                                 Return_Product_Data_Model.Id_Category = Check_Product_Exis.Category_Id;
                                 Return_Product_Data_Model.Id_Product = Check_Product_Exis.Id;
                                 Return_Product_Data_Model.Name_Product = Check_Product_Exis.Vn_Product_Name;
-                                // The count is stored positive here. The button path stores a
-                                // negative delta in the same field.
+                                // The count is stored positive here, as the button path also
+                                // stores it in the same field.
                                 Return_Product_Data_Model.Quantity_Product = Cus_Product_Quantity;
                                 Return_Product_Data_Model.Reason_Product = Return_Product_Note;
                                 Return_Product_Data_Model.Current_Quantity = Ouput_Order_Item.Product_Quantity;

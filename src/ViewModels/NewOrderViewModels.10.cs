@@ -163,7 +163,10 @@ namespace Lorrovan.ViewModels
                             // themselves. This clears Ouput_Orders rows that reference a game
                             // before that game row goes.
                             var productsInGames = context.Ouput_Orders
-                                .Where(o => batch.Contains((int)o.Id_Game)).ToList();
+                                .Where(o => batch.Contains((int)o.Id_Game) &&
+                                           context.Game_Orders.Any(g => g.Id == o.Id_Game &&
+                                                                        g.End_Time != null &&
+                                                                        g.Paid_Date != null)).ToList();
 
                             if (productsInGames.Count > 0)
                             {
@@ -173,8 +176,8 @@ namespace Lorrovan.ViewModels
                             }
 
                             // Only finished and paid games are removed. A game id that appears on
-                            // a bill but is still running or unpaid is kept, while its products
-                            // above are still removed.
+                            // a bill but is still running or unpaid is kept, together with its
+                            // products above.
                             var gamesToDelete = context.Game_Orders
                                 .Where(g => batch.Contains(g.Id) &&
                                            g.End_Time != null &&

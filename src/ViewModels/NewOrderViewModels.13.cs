@@ -155,7 +155,7 @@ namespace Lorrovan.ViewModels
                     // When one table is requested, tableDict was loaded for that id only, so the
                     // filter id is used instead of the invoice's own table id.
                     int tableId = Id_Table > 0 ? Id_Table : acc.Id_Table;
-                    var finalResult = new CheckoutOrderNumbers();
+                    CheckoutOrderNumbers finalResult = null;
                     long Discount_Product = 0;
                     long Total_Money = 0;
 

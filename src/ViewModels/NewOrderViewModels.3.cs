@@ -755,9 +755,10 @@ namespace Lorrovan.ViewModels
                             {
                                 DateTime C_Start_Date = Temp_Start_Date.AddDays(i);
                                 // Each row runs from the start date plus i days, at the start
-                                // time, to the next calendar date at the end time. With start
-                                // 10:00 and end 02:00, row 0 covers 1st 10:00 to 2nd 02:00.
-                                DateTime C_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(i + 1).ToShortDateString(), Current_Culture.DateTimeFormat) + Temp_End_Time;
+                                // time, to the next calendar date at the end time, or to the same
+                                // date when the end time is 23:59 or later than the start time.
+                                // With start 10:00 and end 02:00, row 0 covers 1st 10:00 to 2nd 02:00.
+                                DateTime C_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(Temp_End_Time == new TimeSpan(23, 59, 0) || Temp_End_Time > Temp_Start_Time ? i : i + 1).ToShortDateString(), Current_Culture.DateTimeFormat) + Temp_End_Time;
                                 int col = 1;
                                 // Ghi dữ liệu
                                 ws.Cells[dataRow, col++].Value = (i + 1).ToString();
@@ -926,11 +927,11 @@ namespace Lorrovan.ViewModels
                     DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                     TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                    // An end time of 23:59 means the business day ends on the same calendar date.
-                    // Any other end time is taken to fall on the next date. For example, start
-                    // 10:00 and end 02:00 give 4th 10:00 to 5th 02:00, while end 23:59 gives 4th
-                    // 10:00 to 4th 23:59.
-                    if (Temp_End == OneHalfDone)
+                    // An end time of 23:59, or one later than the start time, means the business
+                    // day ends on the same calendar date. Any other end time is taken to fall on
+                    // the next date. For example, start 10:00 and end 02:00 give 4th 10:00 to 5th
+                    // 02:00, while end 23:59 gives 4th 10:00 to 4th 23:59.
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         Temp_End_Date = Temp_End_Date.AddDays(-1);
                     }
@@ -955,8 +956,8 @@ namespace Lorrovan.ViewModels
                     // unfiltered.
                     long Temp_Total_Money = Get_Total_Money_From_Accumulates_By_Date(Start_Date, End_Date, 0, 0, 0, 0);
                     List_CheckOut_Historys = Get_CheckOut_Historys_By_Date(Start_Date, End_Date);
-                    // Unlike the other day commands, this one does not reload List_Accumulates, so
-                    // the bill list keeps its previous contents until it is reloaded elsewhere.
+                    // Like the other day commands, this one reloads List_Accumulates.
+                    List_Accumulates = Get_Accumulates_By_Date(Start_Date, End_Date, 0);
                     List_Input_Orders = Get_Input_Orders_By_Date(Start_Date, End_Date, 0);
                     long Temp_Total_Minutes = Get_Total_Count_Minutes_By_Date(Start_Date, End_Date, 0, 0, 0);
                     long Temp_Product_Money = Get_Total_Product_Money_By_Date(Start_Date, End_Date, 0, 0, 0);
@@ -1044,15 +1045,15 @@ namespace Lorrovan.ViewModels
                     DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                     TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         Temp_End_Date = Temp_End_Date.AddDays(-1);
                     }
 
                     // The month window starts on day 1 at opening time and ends on the day after
                     // the last day at closing time, or on the last day itself when closing is
-                    // 23:59. For example, March with hours 10:00–02:00 runs from 1 March 10:00 to
-                    // 1 April 02:00.
+                    // 23:59 or later than opening. For example, March with hours 10:00–02:00 runs
+                    // from 1 March 10:00 to 1 April 02:00.
                     DateTime firstDate = new DateTime(Temp_ReDate.Year, Temp_ReDate.Month, 1);
                     // The culture round trip only removes the time part. firstDate is already
                     // midnight, so it does not change the date.
@@ -1060,7 +1061,7 @@ namespace Lorrovan.ViewModels
                     DateTime lastDate = new DateTime(Temp_ReDate.Year, Temp_ReDate.Month, DateTime.DaysInMonth(Temp_ReDate.Year, Temp_ReDate.Month));
                     lastDate = Convert.ToDateTime(lastDate.ToShortDateString(), Current_Culture.DateTimeFormat);
                     lastDate = lastDate.AddDays(1);
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         lastDate = lastDate.AddDays(-1);
                     }
@@ -1165,7 +1166,7 @@ namespace Lorrovan.ViewModels
                     DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                     TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         Temp_End_Date = Temp_End_Date.AddDays(-1);
                     }
@@ -1175,7 +1176,7 @@ namespace Lorrovan.ViewModels
                     DateTime lastDate = new DateTime(Temp_ReDate.Year, Temp_ReDate.Month, DateTime.DaysInMonth(Temp_ReDate.Year, Temp_ReDate.Month));
                     lastDate = Convert.ToDateTime(lastDate.ToShortDateString(), Current_Culture.DateTimeFormat);
                     lastDate = lastDate.AddDays(1);
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         lastDate = lastDate.AddDays(-1);
                     }
@@ -1278,7 +1279,7 @@ namespace Lorrovan.ViewModels
                     DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                     TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         Temp_End_Date = Temp_End_Date.AddDays(-1);
                     }
@@ -1287,7 +1288,7 @@ namespace Lorrovan.ViewModels
                     DateTime lastDate = new DateTime(Temp_ReDate.Year, Temp_ReDate.Month, DateTime.DaysInMonth(Temp_ReDate.Year, Temp_ReDate.Month));
                     lastDate = Convert.ToDateTime(lastDate.ToShortDateString(), Current_Culture.DateTimeFormat);
                     lastDate = lastDate.AddDays(1);
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         lastDate = lastDate.AddDays(-1);
                     }
@@ -1303,6 +1304,8 @@ namespace Lorrovan.ViewModels
                     //Get All Tables
                     List_Table = new ObservableCollection<Table>(DataProvider.Ins.Data.Tables);
                     List_Table.Add(new Table { Id = 0, Vn_Table_Name = "Tất cả" });
+
+                    List_Accumulates = Get_Accumulates_By_Date(firstDate, lastDate, 0);
 
                     long Temp_Total_Money = Get_Total_Money_From_Accumulates_By_Date(firstDate, lastDate, 0, 0, 0, 0);
                     List_CheckOut_Historys = Get_CheckOut_Historys_By_Date(firstDate, lastDate);
@@ -1382,7 +1385,7 @@ namespace Lorrovan.ViewModels
                     DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                     TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         Temp_End_Date = Temp_End_Date.AddDays(-1);
                     }
@@ -1478,7 +1481,7 @@ namespace Lorrovan.ViewModels
                     DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                     TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                    if (Temp_End == OneHalfDone)
+                    if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                     {
                         Temp_End_Date = Temp_End_Date.AddDays(-1);
                     }
@@ -1623,7 +1626,7 @@ namespace Lorrovan.ViewModels
                         DateTime Temp_End_Date = Convert.ToDateTime(Temp_Start_Date.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
                         TimeSpan OneHalfDone = new TimeSpan(23, 59, 0);
 
-                        if (Temp_End == OneHalfDone)
+                        if (Temp_End == OneHalfDone || Temp_End > Temp_Start)
                         {
                             Temp_End_Date = Temp_End_Date.AddDays(-1);
                         }

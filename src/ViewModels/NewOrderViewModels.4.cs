@@ -151,7 +151,9 @@ namespace Lorrovan.ViewModels
                     string Table_Name = "Unknown";
                     string Staff_Name = "Unknown";
                     string Customer_Name = "-";
-                    string Event_Name = null;
+                    string Event_Name = accumulate.Id_Event.HasValue && eventDiscounts.TryGetValue(accumulate.Id_Event.Value, out var eventName)
+                        ? eventName
+                        : null;
                     string Note = accumulate.Note;
 
                     // Any exception while building a row drops only that session. The remaining

@@ -359,13 +359,11 @@ namespace Lorrovan.ViewModels
                             // Process Game Orders
                             if (GameOder_ProductORder[0].Length > 0)
                             {
-                                // int.Parse is used here, while the pre-load pass above used
-                                // TryParse. A non-numeric entry that the pre-load skipped will
-                                // throw at this point, so the two parsers must agree on what they
-                                // accept.
+                                // Non-numeric ids, which the pre-load pass skipped with TryParse,
+                                // are skipped here too.
                                 var gameOrderIdsList = GameOder_ProductORder[0].Split(',')
                                     .Where(x => !string.IsNullOrWhiteSpace(x))
-                                    .Select(x => int.Parse(x))
+                                    .Select(x => int.TryParse(x, out int v) ? (int?)v : null).Where(x => x.HasValue).Select(x => x.Value)
                                     .ToList();
 
                                 // Use cached data instead of database query
@@ -409,7 +407,7 @@ namespace Lorrovan.ViewModels
                             {
                                 var productOrderIdsList = GameOder_ProductORder[1].Split(',')
                                     .Where(x => !string.IsNullOrWhiteSpace(x))
-                                    .Select(x => int.Parse(x))
+                                    .Select(x => int.TryParse(x, out int v) ? (int?)v : null).Where(x => x.HasValue).Select(x => x.Value)
                                     .ToList();
 
                                 foreach (var p_id in productOrderIdsList)
@@ -469,18 +467,17 @@ namespace Lorrovan.ViewModels
                         
                         // Play_Date being set picks which total takes the correction, so it acts
                         // as the bill-level card marker. The same flag feeds Type_Paid in the row
-                        // below. The correction is discounts minus Total_Game_Order, and it can be
-                        // negative, which raises that total. For example, discounts of 5000
-                        // against a Total_Game_Order of 25000 add 20000.
+                        // below. The correction is the bill's discounts, which the per-order sums
+                        // above do not include.
                         if (c.Play_Date != null)
                         {
                             // Trừ vào tiền thẻ tổng
-                            Total_Card_Money -= (c.Discount.Value + c.Discount_Product.Value - Total_Game_Order);
+                            Total_Card_Money -= (c.Discount.Value + c.Discount_Product.Value);
                         }
                         else
                         {
                             // Trừ vào tiền mặt tổng
-                            Total_Cash_Money -= (c.Discount.Value + c.Discount_Product.Value - Total_Game_Order);
+                            Total_Cash_Money -= (c.Discount.Value + c.Discount_Product.Value);
                         }
                     }
 
@@ -493,8 +490,8 @@ namespace Lorrovan.ViewModels
                             Id_No = c.Id,
                             Type_Paid = c.Play_Date != null,
                             Stt = processedCount,
-                            A_Current = c.A_Current.Value,
-                            A_Minus = c.A_Minus.Value,
+                            A_Current = c.A_Current ?? 0,
+                            A_Minus = c.A_Minus ?? 0,
                             A_Plus = c.A_Plus.Value,
                             Created_Date = c.Play_Paid,
                             Customer_Name = _Customer_Name,

@@ -25,9 +25,9 @@ namespace Lorrovan.ViewModels
             // Đọc thông tin đăng nhập trên luồng giao diện.
             Func<string> read = () =>
             {
-                // Builds a new LoginWindow and reads its DataContext; only a LoginWindowViewModels
-                // yields a name, any other context gives "".
-                switch (new LoginWindow().DataContext)
+                // Reads the shared login view model (App.xaml's Login_ViewModel); only a
+                // LoginWindowViewModels yields a name, anything else gives "".
+                switch (Application.Current?.Resources["Login_ViewModel"])
                 {
                     case LoginWindowViewModels login:
                         // A selected sale staff (Id_Sale set) takes precedence over the login

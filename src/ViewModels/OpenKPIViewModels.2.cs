@@ -83,10 +83,11 @@ namespace Lorrovan.ViewModels
                         // midnight.
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
-                        // A closing time of exactly 23:59 means the club closes before midnight,
-                        // so the range must end on the same date.
+                        // A closing time of exactly 23:59, or one later than the opening time,
+                        // means the club closes before midnight, so the range must end on the same
+                        // date.
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Time == Condition)
+                        if (End_Time == Condition || End_Time > Start_Time)
                         {
                             // With opening 10:00 and closing 23:59 on the 5th, the range becomes
                             // 5th 10:00 to 5th 23:59 instead of running on to the 6th.
@@ -179,6 +180,8 @@ namespace Lorrovan.ViewModels
                     // Selected_* properties are read from that thread while it runs.
                     Thread t1 = new Thread((ThreadStart)(() =>
                     {
+                        try
+                        {
                         using (var db = new BilliardsDatabaseEntities())
                         {
                             using (var excelPackage = new ExcelPackage())
@@ -415,11 +418,11 @@ namespace Lorrovan.ViewModels
                                 }
 
                                 // Nhóm theo khu vực và tính tổng
-                                var areaStats = staffAreaData
-                                    .GroupBy(o => 0)
+                                var areaStats = orders
+                                    .GroupBy(o => productAreaLookup.ContainsKey((int)o.Id_Product) ? productAreaLookup[(int)o.Id_Product] : 0)
                                     .Select(g => new
                                     {
-                                        AreaName = g.Key,
+                                        AreaName = GetProductArea(g.Key),
                                         TotalQuantity = g.Sum(o => o.Product_Quantity ?? 0),
                                         TotalMoney = g.Sum(o => o.Payment_Money ?? (o.Product_Price ?? 0))
                                     })
@@ -533,42 +536,6 @@ namespace Lorrovan.ViewModels
 
                               
 
-                                // These rows write eight values, Created_Date through
-                                // Current_Quantity, under a five-column header.
-                                for (int i = 0; i < returnProducts2.Count; i++)
-                                {
-                                    var item = returnProducts2[i];
-                                    int col = 1;
-
-                                    ws2.Cells[returnStartRow, col++].Value = (i + 1).ToString();
-                                    ws2.Cells[returnStartRow, col++].Value = item.Created_Date;
-                                    ws2.Cells[returnStartRow, col - 1].Style.Numberformat.Format = "dd/MM/yyyy HH:mm";
-
-                                    // A table name is written only when Id_Table is set and found
-                                    // in the preloaded map. Otherwise the cell is empty.
-                                    ws2.Cells[returnStartRow, col++].Value = item.Id_Table != null && tableMap2.TryGetValue((int)item.Id_Table, out var table) ? table.Vn_Table_Name : "";
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Name_Product ?? "";
-
-                                    int qty2 = item.Quantity_Product ?? 0;
-                                    ws2.Cells[returnStartRow, col].Value = qty2;
-                                    ws2.Cells[returnStartRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-                                    col++;
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Reason_Product ?? "";
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Name_Staff ?? "";
-
-                                    ws2.Cells[returnStartRow, col].Value = item.Current_Quantity ?? 0;
-                                    ws2.Cells[returnStartRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-
-                                    for (int c = 1; c <= headerReturn.Length; c++)
-                                    {
-                                        ws2.Cells[returnStartRow, c].Style.Border.BorderAround(ExcelBorderStyle.Thin);
-                                    }
-                                    returnStartRow++;
-                                }
-
                                 // 🔥 XUẤT STATS THEO KHU VỰC TRẢ LẠI (GROUPED)
                                 long totalReturnValue = staffValue2.Values.Sum(v => v.TotalQuantity);
                                 int workRow2 = 0;
@@ -576,16 +543,15 @@ namespace Lorrovan.ViewModels
                                 // Areas are listed from most returned to least returned.
                                 foreach (var userStat in staffValue2.OrderByDescending(kv => kv.Value.TotalQuantity))
                                 {
-                                    workRow2 = returnStartRow;
+                                    workRow2++;
                                     int col = 1;
                                     string nhanVien = userStat.Value.AreaName;
 
                                     // Tỷ lệ %
                                     decimal percentage = totalReturnValue > 0 ? ((decimal)userStat.Value.TotalQuantity / totalReturnValue) * 100 : 0;
 
-                                    // The sequence number is taken from the sheet row minus 3, so
-                                    // a stat written on row 10 shows "7".
-                                    ws2.Cells[returnStartRow, col++].Value = (workRow2 - 3).ToString();
+                                    // The sequence number counts the area rows from 1.
+                                    ws2.Cells[returnStartRow, col++].Value = workRow2.ToString();
                                     ws2.Cells[returnStartRow, col++].Value = nhanVien;
 
                                     ws2.Cells[returnStartRow, col].Value = userStat.Value.TotalQuantity;
@@ -637,6 +603,12 @@ namespace Lorrovan.ViewModels
                                                 $"📊 Sheet 2: {staffValue2.Count} khu vực trả lại",
                                                 "Thành công", MessageBoxButton.OK, MessageBoxImage.Information);
                             }
+                        }
+
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show($"Lỗi: {ex.Message}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
 
                         // Opening the file in its associated program is best effort. A failure
@@ -695,7 +667,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Times == Condition)
+                        if (End_Times == Condition || End_Times > Start_Times)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -714,8 +686,9 @@ namespace Lorrovan.ViewModels
 
                         // Điều chỉnh cho ca đêm
                         DateTime End_Date_Drarovik = Last_Day_Of_Month.AddDays(1);
-                        // With a 23:59 close, the range ends on the last day of the month itself.
-                        if (End_Times == Condition)
+                        // With a 23:59 close, or one later than the opening, the range ends on the
+                        // last day of the month itself.
+                        if (End_Times == Condition || End_Times > Start_Times)
                         {
                             End_Date_Drarovik = End_Date_Drarovik.AddDays(-1);
                         }
@@ -771,7 +744,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Times == Condition)
+                        if (End_Times == Condition || End_Times > Start_Times)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -787,7 +760,7 @@ namespace Lorrovan.ViewModels
 
                         // Điều chỉnh cho ca đêm
                         DateTime End_Date_Drarovik = Last_Day_Of_Month.AddDays(1);
-                        if (End_Times == Condition)
+                        if (End_Times == Condition || End_Times > Start_Times)
                         {
                             End_Date_Drarovik = End_Date_Drarovik.AddDays(-1);
                         }
@@ -838,7 +811,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Times == Condition)
+                        if (End_Times == Condition || End_Times > Start_Times)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -854,7 +827,7 @@ namespace Lorrovan.ViewModels
 
                         // Điều chỉnh cho ca đêm
                         DateTime End_Date_Drarovik = Last_Day_Of_Month.AddDays(1);
-                        if (End_Times == Condition)
+                        if (End_Times == Condition || End_Times > Start_Times)
                         {
                             End_Date_Drarovik = End_Date_Drarovik.AddDays(-1);
                         }
@@ -902,7 +875,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Time == Condition)
+                        if (End_Time == Condition || End_Time > Start_Time)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -947,7 +920,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Time == Condition)
+                        if (End_Time == Condition || End_Time > Start_Time)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -993,7 +966,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Time == Condition)
+                        if (End_Time == Condition || End_Time > Start_Time)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -1045,7 +1018,7 @@ namespace Lorrovan.ViewModels
                         DateTime Drarovik_End_Date = Convert.ToDateTime(Temp_Current_Time.AddDays(1).ToShortDateString(), Current_Culture.DateTimeFormat);
 
                         TimeSpan Condition = new TimeSpan(23, 59, 00);
-                        if (End_Time == Condition)
+                        if (End_Time == Condition || End_Time > Start_Time)
                         {
                             Drarovik_End_Date = Drarovik_End_Date.AddDays(-1);
                         }
@@ -1471,6 +1444,8 @@ namespace Lorrovan.ViewModels
                     // Selected_* properties are read from that thread while it runs.
                     Thread t1 = new Thread((ThreadStart)(() =>
                     {
+                        try
+                        {
                         using (var db = new BilliardsDatabaseEntities())
                         {
                             using (var excelPackage = new ExcelPackage())
@@ -1575,63 +1550,12 @@ namespace Lorrovan.ViewModels
                                 long totalProductQty = 0;
                                 long totalMoney = 0;
 
-                                // Xuất data trong vòng lặp (WRITE LOOP CHỈ ĐỂ XUẤT)
-                                // Sheet 1 - Data Processing
-                                for (int i = 0; i < orders.Count; i++)
-                                {
-                                    var item = orders[i];
-                                    int col = 1;
-
-                                    // Each order row writes eleven values under a five-column
-                                    // header.
-                                    ws1.Cells[startRow, col++].Value = (i + 1).ToString();
-                                    ws1.Cells[startRow, col++].Value = item.Created_Date;
-                                    ws1.Cells[startRow, col - 1].Style.Numberformat.Format = "dd/MM/yyyy HH:mm";
-
-                                    ws1.Cells[startRow, col++].Value = item.Id_Table != null && tableMap.TryGetValue((int)item.Id_Table, out var table) ? table.Vn_Table_Name : "";
-
-                                    // The raw customer Id is written, not a customer name.
-                                    ws1.Cells[startRow, col++].Value = item.Id_Customer?.ToString() ?? "";
-
-                                    ws1.Cells[startRow, col++].Value = item.Status != null && userMap.TryGetValue((int)item.Status, out var user) ? user.Real_Name : "";
-
-                                    ws1.Cells[startRow, col++].Value = item.Product_Name ?? "";
-
-                                    int qty = item.Product_Quantity ?? 0;
-                                    ws1.Cells[startRow, col].Value = qty;
-                                    ws1.Cells[startRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-                                    totalProductQty += qty;
-                                    col++;
-
-                                    ws1.Cells[startRow, col].Value = item.Price_Unit ?? 0;
-                                    ws1.Cells[startRow, col].Style.Numberformat.Format = "#,##0";
-                                    col++;
-
-                                    // A missing price counts as 0.
-                                    long productPrice = item.Product_Price ?? 0;
-                                    ws1.Cells[startRow, col].Value = productPrice;
-                                    ws1.Cells[startRow, col].Style.Numberformat.Format = "#,##0";
-                                    totalMoney += productPrice;   // 🔥 TÍCH LUY Ở ĐÂY
-                                    col++;
-                                    ws1.Cells[startRow, col++].Value = item.Id_Staff != null && userMap.TryGetValue((int)item.Id_Staff, out var staff) ? staff.Real_Name : "";
-
-                                    ws1.Cells[startRow, col].Value = item.Paid_Date;
-                                    ws1.Cells[startRow, col].Style.Numberformat.Format = "dd/MM/yyyy HH:mm";
-
-                                    for (int c = 1; c <= headerBanRa.Length; c++)
-                                    {
-                                        ws1.Cells[startRow, c].Style.Border.BorderAround(ExcelBorderStyle.Thin);
-                                    }
-                                    startRow++;
-                                }
-
                                 // Returns
                                 Get_Return_Products_By_Date(Start_Date, End_Date); var returnProducts2 = List_Cus_Return_Product.Select(c => c.ReturnProduct).ToList();
 
                                 // Preload maps
                                 var returnTableIds2 = returnProducts2.Where(o => o.Id_Table != null).Select(o => (int)o.Id_Table).Distinct().ToList();
                                 var tableMap2 = returnTableIds2.Any() ? db.Tables.Where(t => returnTableIds2.Contains(t.Id)).ToDictionary(t => t.Id) : new Dictionary<int, Models.Table>();
-                                long totalQtyReturn = 0;
 
                                 // 3. HÀM XÁC ĐỊNH KHU VỰC
                                 string GetProductArea(int categoryCode)
@@ -1698,11 +1622,15 @@ namespace Lorrovan.ViewModels
                                 }
 
                                 // Nhóm theo khu vực và tính tổng
-                                var areaStats = staffAreaData
-                                    .GroupBy(o => 0)
+                                var orderProductIds = orders.Select(o => (int)o.Id_Product).Distinct().ToList();
+                                var productAreaLookup = db.Product_Categorys
+                                    .Where(pc => orderProductIds.Contains(pc.Id))
+                                    .ToDictionary(pc => pc.Id, pc => (int)pc.Active);
+                                var areaStats = orders
+                                    .GroupBy(o => productAreaLookup.ContainsKey((int)o.Id_Product) ? productAreaLookup[(int)o.Id_Product] : 0)
                                     .Select(g => new
                                     {
-                                        AreaName = g.Key,
+                                        AreaName = GetProductArea(g.Key),
                                         TotalQuantity = g.Sum(o => o.Product_Quantity ?? 0),
                                         TotalMoney = g.Sum(o => o.Payment_Money ?? (o.Product_Price ?? 0))
                                     })
@@ -1710,25 +1638,27 @@ namespace Lorrovan.ViewModels
                                     .ToList();
 
                                 // Cộng vào grand total
-                                totalProductQty += areaStats.Sum(a => a.TotalQuantity);
-                                // Grouped totals are added onto the per-row sums accumulated
-                                // above. The total row therefore holds the row sums plus the
-                                // grouped sums.
-                                totalMoney += areaStats.Sum(a => a.TotalMoney);
+                                totalProductQty = areaStats.Sum(a => a.TotalQuantity);
+                                // The grand totals are taken from the grouped sums.
+                                totalMoney = areaStats.Sum(a => a.TotalMoney);
 
                                 int workRow = 0;
                                 int startRow2 = 0;
                                 foreach (var area in areaStats)
                                 {
-                                    workRow = startRow;
+                                    workRow++;
                                     int col = 1;
 
-                                    // The sequence number is the sheet row minus 3.
-                                    ws1.Cells[startRow, col++].Value = (workRow - 3).ToString();
+                                    // The sequence number counts the area rows from 1.
+                                    ws1.Cells[startRow, col++].Value = workRow.ToString();
                                     ws1.Cells[startRow, col++].Value = area.AreaName;
 
                                     ws1.Cells[startRow, col].Value = area.TotalQuantity;
                                     ws1.Cells[startRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+                                    col++;
+
+                                    ws1.Cells[startRow, col].Value = Math.Round(totalProductQty > 0 ? (decimal)area.TotalQuantity / totalProductQty * 100 : 0, 2);
+                                    ws1.Cells[startRow, col].Style.Numberformat.Format = "#,##0.00";
                                     col++;
 
                                     ws1.Cells[startRow, col].Value = area.TotalMoney;
@@ -1811,55 +1741,20 @@ namespace Lorrovan.ViewModels
                                 }
                                 returnStartRow++;
 
-                                // Returned-item rows write eight values under a five-column
-                                // header.
-                                for (int i = 0; i < returnProducts2.Count; i++)
-                                {
-                                    var item = returnProducts2[i];
-                                    int col = 1;
-
-                                    ws2.Cells[returnStartRow, col++].Value = (i + 1).ToString();
-                                    ws2.Cells[returnStartRow, col++].Value = item.Created_Date;
-                                    ws2.Cells[returnStartRow, col - 1].Style.Numberformat.Format = "dd/MM/yyyy HH:mm";
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Id_Table != null && tableMap2.TryGetValue((int)item.Id_Table, out var table) ? table.Vn_Table_Name : "";
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Name_Product ?? "";
-
-                                    int qty2 = item.Quantity_Product ?? 0;
-                                    ws2.Cells[returnStartRow, col].Value = qty2;
-                                    ws2.Cells[returnStartRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-                                    totalQtyReturn += qty2;
-                                    col++;
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Reason_Product ?? "";
-
-                                    ws2.Cells[returnStartRow, col++].Value = item.Name_Staff ?? "";
-
-                                    ws2.Cells[returnStartRow, col].Value = item.Current_Quantity ?? 0;
-                                    ws2.Cells[returnStartRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-
-                                    for (int c = 1; c <= headerReturn.Length; c++)
-                                    {
-                                        ws2.Cells[returnStartRow, c].Style.Border.BorderAround(ExcelBorderStyle.Thin);
-                                    }
-                                    returnStartRow++;
-                                }
-
                                 // 🔥 XUẤT STATS THEO KHU VỰC TRẢ LẠI (GROUPED)
                                 long totalReturnValue = staffValue2.Values.Sum(v => v.TotalQuantity);
                                 int workRow2 = 0;
 
                                 foreach (var userStat in staffValue2.OrderByDescending(kv => kv.Value.TotalQuantity))
                                 {
-                                    workRow2 = returnStartRow;
+                                    workRow2++;
                                     int col = 1;
                                     string nhanVien = userStat.Value.AreaName;
 
                                     // Tỷ lệ %
                                     decimal percentage = totalReturnValue > 0 ? ((decimal)userStat.Value.TotalQuantity / totalReturnValue) * 100 : 0;
 
-                                    ws2.Cells[returnStartRow, col++].Value = (workRow2 - 3).ToString();
+                                    ws2.Cells[returnStartRow, col++].Value = workRow2.ToString();
                                     ws2.Cells[returnStartRow, col++].Value = nhanVien;
 
                                     ws2.Cells[returnStartRow, col].Value = userStat.Value.TotalQuantity;
@@ -1883,15 +1778,13 @@ namespace Lorrovan.ViewModels
                                 ws2.Cells[returnStartRow, 1].Style.Font.Bold = true;
                                 ws2.Cells[returnStartRow, 1].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
 
-                                // This total is summed row by row from the returned items above.
-                                // With the same data, it matches totalReturnValue.
-                                ws2.Cells[returnStartRow, 3].Value = totalQtyReturn;
+                                ws2.Cells[returnStartRow, 3].Value = totalReturnValue;
                                 ws2.Cells[returnStartRow, 3].Style.Font.Bold = true;
                                 ws2.Cells[returnStartRow, 3].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
 
                                 // The percentage cell shows 100 only when some return quantity was
                                 // counted.
-                                ws2.Cells[returnStartRow, 4].Value = totalQtyReturn != 0 ? 100 : 0;
+                                ws2.Cells[returnStartRow, 4].Value = totalReturnValue != 0 ? 100 : 0;
                                 ws2.Cells[returnStartRow, 4].Style.Font.Bold = true;
                                 ws2.Cells[returnStartRow, 4].Style.Numberformat.Format = "#,##0";
                                 ws2.Cells[returnStartRow, 4].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
@@ -1914,6 +1807,12 @@ namespace Lorrovan.ViewModels
                                                 $"📊 Sheet 2: {returnProducts2.Count} khu vực trả lại",
                                                 "Thành công", MessageBoxButton.OK, MessageBoxImage.Information);
                             }
+                        }
+
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show($"Lỗi: {ex.Message}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
 
                         // Opening the file is best effort, and a failure is ignored.

@@ -67,6 +67,7 @@ namespace Lorrovan.ViewModels
 
                         // Runs one database query per step. A one-day range makes 24 × 7 = 168
                         // queries.
+                        Temp = 0;
                         List<Game_Orders> Data = DataProvider.Ins.Data.Game_Orders.Where(c => c.Created_Date >= Start_Date_Time_Query).ToList();
                         if (Data.Count() == 0)
                         {
@@ -76,18 +77,14 @@ namespace Lorrovan.ViewModels
                         {
                             foreach (var item in Data)
                             {
-                                // For a finished session, Temp is set, not added to. Only the last
-                                // finished session in Data decides whether it is 0 or 1.
+                                // A finished session that still runs past the start of this step
+                                // adds one to Temp.
                                 if (item.End_Time != null)
                                 {
                                     DateTime x = (DateTime)(item.Created_Date);
                                     DateTime LeftClicherApp = x.AddMinutes(Convert.ToDouble(item.Count_Minutes));
-                                    if (LeftClicherApp <= Start_Date_Time_Query)
-                                    {
-                                        Temp = 0;
-                                    }
-                                    else
-                                        Temp = 1;
+                                    if (LeftClicherApp > Start_Date_Time_Query)
+                                        Temp++;
                                 }
                                 // A session that is still open and was created inside this step
                                 // adds one to Temp.
@@ -258,9 +255,8 @@ namespace Lorrovan.ViewModels
                     int Total_Cash_Pay_Other = 0;
                     int Total_Card_Pay_Other = 0;
                     #region Show Count Minutes, Product, Game Money
-                    // These totals come from the loaded list, which holds at most the first 30
-                    // sessions. With more sessions in the window, the header covers only those 30.
-                    // The command paths instead use the database sums.
+                    // The loaded list holds at most the first 30 sessions, so after these loops
+                    // the header totals are taken from the database sums, as in the command paths.
                     foreach (var item in List_Game_Orders)
                     {
                         if (item.Game_Order.Count_Minutes != null)
@@ -275,7 +271,7 @@ namespace Lorrovan.ViewModels
                             Total_Card_Pay_Other += (int)item.Game_Order.Price_Game;
                     }
                     // Uses List_Output_Orders, which is also capped at 30 rows, so product money
-                    // follows the same 30-row limit.
+                    // is taken from the database sum below.
                     foreach (var item in List_Output_Orders)
                     {
                         if (item.Output_Order.Product_Price != null)
@@ -285,10 +281,13 @@ namespace Lorrovan.ViewModels
                         else if (item.Output_Order.Type_Paid != null && item.Output_Order.Product_Price != null)
                             Total_Card_Pay_Other += (int)item.Output_Order.Product_Price;
                     }
+                    Total_Count_Minutes = Get_Total_Count_Minutes_By_Date(Start_Date, End_Date, Selected_Id);
+                    Total_Game_Money = Get_Total_Game_Money_By_Date(Start_Date, End_Date, Selected_Id);
+                    Total_Product_Money = Get_Total_Product_Money_By_Date(Start_Date, End_Date, Selected_Id);
                     #endregion
                     #region Show Accumulates
                     // Accumulates are limited to 30 rows by Get_Accumulates_By_Date, so the
-                    // discount and accumulate totals cover at most those rows.
+                    // discount and accumulate totals are taken from the database sums below.
                     foreach (var item in List_Accumulates)
                     {
                         if (item.Accumulate.Discount != null)
@@ -300,6 +299,10 @@ namespace Lorrovan.ViewModels
                         if (item.Accumulate.A_Plus != null)
                             Total_Plus_Accumulates = +Total_Plus_Accumulates + (int)item.Accumulate.A_Plus;
                     }
+                    Total_Discount_Games = Get_Total_Discount_Game_By_Date(Start_Date, End_Date, Selected_Id);
+                    Total_Discount_Products = Get_Total_Discount_Product_By_Date(Start_Date, End_Date, Selected_Id);
+                    Total_Minus_Accumulates = Get_Total_Minus_Accumulates_By_Date(Start_Date, End_Date, Selected_Id);
+                    Total_Plus_Accumulates = Get_Total_Plus_Accumulates_By_Date(Start_Date, End_Date, Selected_Id);
                     #endregion
                     #region Show CheckOut
                     foreach (var item in List_CheckOut_Historys)

@@ -63,12 +63,12 @@ namespace Lorrovan.ViewModels
                 // Tìm khoảng kết thúc
                 DateTime rangeEnd = currentRange != null
                     ? GetRangeEnd(currentTime, currentRange)
-                    : endTime;
+                    : currentTime.AddMinutes(1);
 
                 // Thời gian thực tế trong khoảng này
                 DateTime effectiveEnd = rangeEnd < endTime ? rangeEnd : endTime;
-                // Without a matching range, everything up to endTime is charged at defaultPrice in
-                // one step, even if a priced range starts later.
+                // Without a matching range, one minute is charged at defaultPrice and the ranges are
+                // checked again, so a priced range starting later still applies.
                 int minutes = (int)Math.Ceiling((effectiveEnd - currentTime).TotalMinutes);
 
                 // Guarantees at least one minute per step so the loop always advances.

@@ -688,10 +688,9 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                 // ✅ CHỈ GIÁM ĐỐC MỚI ĐƯỢC XÓA (Role = 1)
                 try
                 {
-                    // The signed-in staff id is read from the view model on the DataContext of a
-                    // newly created LoginWindow.
-                    LoginWindow login_Window = new LoginWindow();
-                    LoginWindowViewModels User_Login_VM = login_Window.DataContext as LoginWindowViewModels;
+                    // The signed-in staff id is read from the shared login view model in the
+                    // application resources, so no window is created on each requery.
+                    LoginWindowViewModels User_Login_VM = Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
                     int? Id_Staff = User_Login_VM.Id_Login;
 
                     using (var db = new BilliardsDatabaseEntities())
@@ -790,11 +789,11 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                 // the charge unit is subtracted as it is. A unit that matches
                                 // neither leaves the stock unchanged, and no zero clamp is applied
                                 // here.
-                                if (ingredient.Id_Unit_Ingredient == unit1.Id)
+                                if (unit1 != null && ingredient.Id_Unit_Ingredient == unit1.Id)
                                 {
                                     currentQty = currentQty - (orderToDelete.Product_Quantity.Value * ingredient.Quantity_Charge.Value);
                                 }
-                                else if (ingredient.Id_Unit_Charge == unit1.Id)
+                                else if (unit1 != null && ingredient.Id_Unit_Charge == unit1.Id)
                                 {
                                     currentQty = currentQty - orderToDelete.Product_Quantity.Value;
                                 }
@@ -1111,7 +1110,15 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                     int? Id_Staff = User_Login_VM.Id_Sale == null ? User_Login_VM.Id_Login : User_Login_VM.Id_Sale;
 
                     //check column 2
-                    Product_Categorys Check_Temp_Product = db.Product_Categorys.Where(c => c.Kr_Product_Name.ToLower().Equals(Product_Name.ToLower()) || c.Vn_Product_Name.ToLower().Equals(Product_Name.ToLower())).SingleOrDefault();
+                    Product_Categorys Check_Temp_Product = null;
+                    try
+                    {
+                        Check_Temp_Product = db.Product_Categorys.Where(c => c.Kr_Product_Name.ToLower().Equals(Product_Name.ToLower()) || c.Vn_Product_Name.ToLower().Equals(Product_Name.ToLower())).SingleOrDefault();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        Check_Temp_Product = null;
+                    }
                     int? Check_Product = null;
                     if (Check_Temp_Product != null)
                         Check_Product = Check_Temp_Product.Id;
@@ -1165,7 +1172,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                     }
 
                     // ✅ Lưu Id_Ingredients từ Suggestion_Product (NVL)
-                    if (Selected_Suggestion_Product != null)
+                    if (Selected_Suggestion_Product != null && Selected_Suggestion_Product.Name_Product == Product_Name)
                     {
                         // The ingredient id comes only from a picked suggestion. Typing a name
                         // without picking one leaves the order unlinked to any ingredient.
@@ -1257,8 +1264,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                 // ✅ GIÁM ĐỐC & MANAGER ĐƯỢC SỬA (Role = 1 hoặc 2)
                 try
                 {
-                    LoginWindow login_Window = new LoginWindow();
-                    LoginWindowViewModels User_Login_VM = login_Window.DataContext as LoginWindowViewModels;
+                    LoginWindowViewModels User_Login_VM = Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
                     int? Id_Staff = User_Login_VM.Id_Login;
 
                     using (var db = new BilliardsDatabaseEntities())
@@ -1318,11 +1324,11 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                             double Quantity_Ing = ingredient.Current_Quantity ?? 0;
                             Unit_Product unit1 = List_Unit.Where(c => c.Unit_Name == Unit_Product).FirstOrDefault();
 
-                            if (ingredient.Id_Unit_Ingredient == unit1.Id)
+                            if (unit1 != null && ingredient.Id_Unit_Ingredient == unit1.Id)
                             {
                                 Quantity_Ing = Quantity_Ing + ((Product_Quantity - Selected_Input_Item.Product_Quantity.Value) * ingredient.Quantity_Charge.Value);
                             }
-                            else if (ingredient.Id_Unit_Charge == unit1.Id)
+                            else if (unit1 != null && ingredient.Id_Unit_Charge == unit1.Id)
                             {
                                 Quantity_Ing = Quantity_Ing + (Product_Quantity) - Selected_Input_Item.Product_Quantity.Value;
                             }
@@ -1605,7 +1611,9 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                 }
 
                                 // Parse số lượng và giá
-                                if (!int.TryParse(quantity.Replace(",", "").Replace(".", ""), out int qty) || qty <= 0)
+                                object quantityValue = worksheet.Cells[row, columnIndexes["Quantity"]].Value;
+                                if ((quantityValue is double quantityNumber && quantityNumber != Math.Floor(quantityNumber)) ||
+                                    !int.TryParse(quantity.Replace(",", "").Replace(".", ""), out int qty) || qty <= 0)
                                 {
                                     result.Warnings.Add($"⚠️ Dòng {row}: Số lượng không hợp lệ '{quantity}' - Bỏ qua");
                                     result.SkippedCount++;
@@ -1705,8 +1713,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                         // Update quantity
                                         double currentQty = ingredient.Current_Quantity ?? 0;
                                         // The unit name is compared exactly, as the template tells
-                                        // users. An unknown unit leaves ingredient stock
-                                        // unchanged, but the order is still created.
+                                        // users. An unknown unit skips the row.
                                         var unit1 = db.Unit_Product.FirstOrDefault(u => u.Unit_Name == unit);
 
                                         if (unit1 != null)
@@ -1728,6 +1735,12 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                             }
 
                                             ingredient.Current_Quantity = currentQty;
+                                        }
+                                        else
+                                        {
+                                            result.Warnings.Add($"⚠️ Dòng {row}: Không tìm thấy ĐVT '{unit}' - Bỏ qua");
+                                            result.SkippedCount++;
+                                            continue;
                                         }
                                     }
                                     // Nếu không tìm thấy → Gọi nhập tay

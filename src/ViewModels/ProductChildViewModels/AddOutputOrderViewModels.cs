@@ -381,9 +381,9 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
 
                 try
                 {
-                    // A new LoginWindow is created only to read its view model's login data.
-                    var User_Login = new LoginWindow();
-                    var User_Login_VM = User_Login.DataContext as LoginWindowViewModels;
+                    // The shared login view model is read from the application resources, so
+                    // no window is created on each requery.
+                    var User_Login_VM = Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
 
                     int? Id_Staff = User_Login_VM.Id_Login;
 
@@ -472,12 +472,12 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                 // quantity in the ingredient's own unit is returned multiplied by
                                 // Quantity_Charge. When the unit matches neither, nothing is
                                 // returned. If the slip's unit is not in List_Unit, u is null and
-                                // the exception is caught below.
-                                if (ing.Id_Unit_Ingredient == u.Id)
+                                // nothing is returned.
+                                if (u != null && ing.Id_Unit_Ingredient == u.Id)
                                 {
                                     cur += (double)orderToDelete.Quantity.Value * ing.Quantity_Charge.Value;
                                 }
-                                else if (ing.Id_Unit_Charge == u.Id)
+                                else if (u != null && ing.Id_Unit_Charge == u.Id)
                                 {
                                     cur += orderToDelete.Quantity.Value;
                                 }
@@ -629,6 +629,11 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                 using (var db = new BilliardsDatabaseEntities())
                 {
                     var Check_Current_Club_Info = db.Club_Info.SingleOrDefault();
+                    if (Check_Current_Club_Info == null || !Check_Current_Club_Info.Start_Time.HasValue || !Check_Current_Club_Info.End_Time.HasValue)
+                    {
+                        MessageBox.Show("Cần Thiết Lập Thời Gian Mở Cửa, Đóng Cửa !");
+                        return;
+                    }
                     TimeSpan Start_Time = Check_Current_Club_Info.Start_Time.Value.TimeOfDay;
                     TimeSpan End_Time = Check_Current_Club_Info.End_Time.Value.TimeOfDay;
 
@@ -718,8 +723,14 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                     string Staff_Name = User_Login_VM.Id_Sale == null ? User_Login_VM.Name_Login : User_Login_VM.Name_Sale;
                     int? Id_Staff = User_Login_VM.Id_Sale == null ? User_Login_VM.Id_Login : User_Login_VM.Id_Sale;
 
-                    var product_category = db.Product_Categorys.Where
-                        (c => c.Kr_Product_Name.ToLower().Equals(Product_Name.ToLower()) || c.Vn_Product_Name.ToLower().Equals(Product_Name.ToLower())).SingleOrDefault();
+                    var product_matches = db.Product_Categorys.Where
+                        (c => c.Kr_Product_Name.ToLower().Equals(Product_Name.ToLower()) || c.Vn_Product_Name.ToLower().Equals(Product_Name.ToLower())).Take(2).ToList();
+                    if (product_matches.Count > 1)
+                    {
+                        MessageBox.Show($"⚠️ Tên sản phẩm '{Product_Name}' bị TRÙNG!", "Cảnh Báo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    var product_category = product_matches.FirstOrDefault();
 
                     int? Id_Product = (product_category != null) ? product_category.Id : (int?)null;
 
@@ -757,7 +768,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                         product_category.Quantity -= Product_Quantity;
                     }
 
-                    if (Selected_Suggestion_Product != null && Selected_Suggestion_Product.Id_Ingredient.HasValue)
+                    if (Selected_Suggestion_Product != null && Selected_Suggestion_Product.Id_Ingredient.HasValue && Selected_Suggestion_Product.Name_Product == Product_Name)
                     {
                         Order.Id_Ingredients = Selected_Suggestion_Product.Id_Ingredient;
 
@@ -768,13 +779,13 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                             var unitItem = List_Unit.FirstOrDefault(c => c.Unit_Name == Unit_Product);
                             double deductQty = 0;
 
-                            // If the unit is not in List_Unit, unitItem is null and this line
-                            // throws.
-                            if (ingredient.Id_Unit_Ingredient == unitItem.Id)
+                            // If the unit is not in List_Unit, unitItem is null and the unit is
+                            // treated as unmatched.
+                            if (unitItem != null && ingredient.Id_Unit_Ingredient == unitItem.Id)
                             {
                                 deductQty = Product_Quantity * ingredient.Quantity_Charge.Value;
                             }
-                            else if (ingredient.Id_Unit_Charge == unitItem.Id)
+                            else if (unitItem != null && ingredient.Id_Unit_Charge == unitItem.Id)
                             {
                                 deductQty = Product_Quantity;
                             }
@@ -847,8 +858,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                     return false;
                 try
                 {
-                    var User_Login = new LoginWindow();
-                    var User_Login_VM = User_Login.DataContext as LoginWindowViewModels;
+                    var User_Login_VM = Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
 
                     int? Id_Staff = User_Login_VM.Id_Login;
 
@@ -1200,9 +1210,10 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                 }
 
                                 // Commas and dots are removed before parsing, so "1.000" and
-                                // "1,000" both read as 1000. A decimal such as "2.5" reads as 25,
-                                // not 2.5.
-                                if (!int.TryParse(qtyStr.Replace(",", "").Replace(".", ""), out int qty) || qty <= 0)
+                                // "1,000" both read as 1000. A numeric cell with a fractional
+                                // part is rejected as invalid.
+                                var qtyValue = worksheet.Cells[row, columnIndexes["Quantity"]].Value;
+                                if ((qtyValue is double qtyNumber && qtyNumber % 1 != 0) || !int.TryParse(qtyStr.Replace(",", "").Replace(".", ""), out int qty) || qty <= 0)
                                 {
                                     result.Warnings.Add($"⚠️ Dòng {row}: Số lượng không hợp lệ '{qtyStr}' - Bỏ qua");
                                     result.SkippedCount++;
@@ -1286,8 +1297,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                         double deductQty = 0;
 
                                         // If the unit name matches no Unit_Product row, the
-                                        // ingredient stock is left unchanged, but the slip is
-                                        // still added and counted as a success.
+                                        // row is skipped.
                                         if (unitItem != null)
                                         {
                                             if (ingQuery[0].Id_Unit_Ingredient == unitItem.Id)
@@ -1318,6 +1328,12 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                                             }
 
                                             ingQuery[0].Current_Quantity = ingCurrentQty - deductQty;
+                                        }
+                                        else
+                                        {
+                                            result.Warnings.Add($"⚠️ Dòng {row}: Không tìm thấy ĐVT '{unit}' - Bỏ qua");
+                                            result.SkippedCount++;
+                                            continue;
                                         }
                                     }
                                     else

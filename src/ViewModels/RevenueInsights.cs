@@ -120,7 +120,7 @@ namespace Lorrovan.ViewModels
                         : "Khuyến mãi #" + g.Key.ToString(CultureInfo.InvariantCulture),
                     Count = g.Count(),
                     Total_Discount = g.Sum(r => (long)(r.Discount ?? 0) + (r.Discount_Product ?? 0)),
-                    Total_Money = g.Sum(r => r.Total_Price ?? 0)
+                    Total_Money = g.Sum(r => (long)(r.Total_Price ?? 0))
                 })
                 .OrderByDescending(x => x.Count).ThenByDescending(x => x.Total_Money)
                 .Take(take)

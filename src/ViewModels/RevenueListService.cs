@@ -360,9 +360,8 @@ namespace Lorrovan.ViewModels
                             {
                                 if (!products.TryGetValue(id, out var item)) continue;
                                 productMoney += Convert.ToInt64(item.Product_Price);
-                                // A product's customer overrides the game customer only for rows
-                                // numbered 30 or lower.
-                                if (index <= 30 && item.Id_Customer.HasValue && customers.TryGetValue(item.Id_Customer.Value, out var p))
+                                // A product's customer overrides the game customer.
+                                if (item.Id_Customer.HasValue && customers.TryGetValue(item.Id_Customer.Value, out var p))
                                     customerName = p.Real_Name ?? "-";
                             }
                         }

@@ -45,6 +45,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                     Discount_Product = Convert.ToInt32(Selected_Customer_Card_Item.Discount_Product);
                     Total_Money_Card = Convert.ToInt32(Selected_Customer_Card_Item.Total_Money_Card);
                     Class_Money_Card = Convert.ToInt32(Selected_Customer_Card_Item.Class_Money_Card);
+                    Real_Price_Card = Convert.ToInt32(Selected_Customer_Card_Item.Real_Price_Card);
 
                     // SingleOrDefault throws if two types share an Id; the fixed list keeps Ids 1
                     // to 3 unique. An unknown Type_Card keeps the previous type selection.
@@ -281,14 +282,16 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
             {
                 try
                 {
-                    // If SaveChanges fails, the entity stays marked for removal in the shared
-                    // context and is sent again on the next save.
+                    // If SaveChanges fails, the entity is set back to unchanged so it is no longer
+                    // marked for removal in the shared context.
                     DataProvider.Ins.Data.Customer_Cards.Remove(Selected_Customer_Card_Item);
                     DataProvider.Ins.Data.SaveChanges();
                     Reset_Card_Form();
                 }
                 catch (Exception Exp)
                 {
+                    if (DataProvider.Ins.Data.Entry(Selected_Customer_Card_Item).State == System.Data.Entity.EntityState.Deleted)
+                        DataProvider.Ins.Data.Entry(Selected_Customer_Card_Item).State = System.Data.Entity.EntityState.Unchanged;
                     MessageBox.Show("Có lỗi trong quá trình tạo thẻ : " + Exp.Message);
                 }
             });

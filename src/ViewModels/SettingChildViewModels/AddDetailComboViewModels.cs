@@ -78,7 +78,12 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                         // List_Product.
                         Product_Categorys Cur_Pro = List_Product.Where(p => p.Id == Selected_Event_Detail.Data.Id_Staff.Value).FirstOrDefault();
                         if (Cur_Pro != null)
+                        {
+                            List<Menu_Categorys> Kept_Cats = SelectedCategories.ToList();
                             Selected_Product_Item = Cur_Pro;
+                            foreach (Menu_Categorys Kept in Kept_Cats)
+                                SelectedCategories.Add(Kept);
+                        }
                     }
                     
                 }
@@ -290,16 +295,16 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 }
 
                 Selected_Event_Detail.Data.Quantity_Free = Quantity_Free;
-                // An empty product or category choice leaves the stored value as it was, so Edit
-                // cannot clear either one.
+                // An empty product or category choice clears the stored value.
                 if (Selected_Product_Item != null)
                 {
                     Selected_Event_Detail.Data.Id_Staff = Selected_Product_Item.Id;
                 }
-                if (Categorys.Count != 0)
+                else
                 {
-                    Selected_Event_Detail.Data.Id_Categorys = String.Join(",", Categorys.ToArray());
+                    Selected_Event_Detail.Data.Id_Staff = null;
                 }
+                Selected_Event_Detail.Data.Id_Categorys = List_Id_Category;
                 DataProvider.Ins.Data.SaveChanges();
 
                 Selected_Product_Item = null;

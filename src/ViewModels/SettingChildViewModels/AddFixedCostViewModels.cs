@@ -818,6 +818,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 {
                     ob.Club_Director_Phone = null;
                     DataProvider.Ins.Data.SaveChanges();
+                    Club_Director_Phone = null;
                     image_QR = null;
                 }
             });
@@ -1046,6 +1047,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 {
                     Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
                     dialog.DefaultExt = ".jpg";
+                    dialog.RestoreDirectory = true;
                     dialog.Filter = "All Image Files | *.*";
                     Nullable<bool> result = dialog.ShowDialog();
                     // The current time in whole seconds since 1970 is appended to the file name,
@@ -1086,6 +1088,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 {
                     Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
                     dialog.DefaultExt = ".jpg";
+                    dialog.RestoreDirectory = true;
                     dialog.Filter = "All Image Files | *.*";
                     Nullable<bool> result = dialog.ShowDialog();
                     DateTime _initialDate = new DateTime(1970, 1, 1);
@@ -1114,8 +1117,8 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 // Only one bank account is allowed. Add is disabled once any account exists and
                 // needs a chosen bank and an account number.
                 if (List_Banking_Account.Count != 0) return false;
-                if (Selected_Banking != null && !(accountNum.Trim() == "")) return true;
-                if (accountNum.Trim() == "") return false;
+                if (Selected_Banking != null && !string.IsNullOrWhiteSpace(accountNum)) return true;
+                if (string.IsNullOrWhiteSpace(accountNum)) return false;
                 return false;
             },
            (p) =>
@@ -1246,7 +1249,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
 
             Edit_Reason_Command = new RelayCommand<object>((p) =>
             {
-                if (Selected_Area == null || Selected_Printer_Name == null) return false;
+                if (Selected_Area == null || Selected_Printer_Name == null || Selected_Cus_Printer == null) return false;
 
                 return true;
             },

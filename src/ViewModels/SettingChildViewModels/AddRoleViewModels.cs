@@ -87,6 +87,14 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                         // Module_Access is written as "1,2,5," with a trailing comma, so Split
                         // yields an empty last entry that matches no case and is ignored.
                         var Module_Access = Selected_Role_Item.Module_Access.Split(',').ToList();
+                        Manager_Product = 0;
+                        Manager_Menu = 0;
+                        Manager_Order = 0;
+                        Manager_Customer = 0;
+                        Manager_Setting = 0;
+                        Manager_Sale = 0;
+                        Manager_User = 0;
+                        Manager_Delete = 0;
                         foreach (var item in Module_Access)
                         {
                             // Each case sets its own field and zeroes every field after it, so the
@@ -130,13 +138,13 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                                     Manager_User = 0;
                                     Manager_Delete = 0;
                                     break;
-                                // Unlike its neighbours, this case leaves Manager_Delete as it is,
-                                // so a previously loaded Delete flag survives when "5" is the last
-                                // entry.
+                                // Like its neighbours, this case zeroes every field after it,
+                                // including Manager_Delete.
                                 case "5":
                                     Manager_Setting = 5;
                                     Manager_Sale = 0;
                                     Manager_User = 0;
+                                    Manager_Delete = 0;
                                     break;
                                 case "6":
                                     Manager_Sale = 6;

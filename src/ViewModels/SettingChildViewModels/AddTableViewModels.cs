@@ -327,20 +327,24 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
 
                     // Numbering continues from the current row count, not from the highest name or
                     // Id. Starting with 5 tables and a quantity of 3 creates tables 6, 7 and 8,
-                    // with codes "*06S#"/"*06P#" through "*08S#"/"*08P#". After a single delete,
-                    // the count can repeat names and codes that already exist.
+                    // with codes "*06S#"/"*06P#" through "*08S#"/"*08P#". Numbers whose name or
+                    // code already exists are skipped.
                     int Check_Current_Table = DataProvider.Ins.Data.Tables.Count();
+                    int Number_Offset = 0;
 
                     for (int i = Check_Current_Table + 1; i <= (Check_Current_Table + Table_Quantity); i++)
                     {
+                        while (Table_Number_Used(i + Number_Offset))
+                            Number_Offset++;
+                        int n = i + Number_Offset;
                         Table Table_Item = new Table()
                         {
-                            Vn_Table_Name = "Bàn " + i.ToString(),
-                            Kr_Table_Name = "테이블 " + i.ToString(),
+                            Vn_Table_Name = "Bàn " + n.ToString(),
+                            Kr_Table_Name = "테이블 " + n.ToString(),
                             Id_Table_Type = Selected_Table_Type_Item.Id,
                             Table_Price = Table_Price_Per_Minute,
-                            Mobile_Mac = "*" + i.ToString("D2") + "S#",
-                            Table_Mac = "*" + i.ToString("D2") + "P#",
+                            Mobile_Mac = "*" + n.ToString("D2") + "S#",
+                            Table_Mac = "*" + n.ToString("D2") + "P#",
                             Active = 0
                         };
                         if (Selected_Table_Background_All_Item != null)
@@ -424,6 +428,8 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 if (Table_Price.HasValue == false)
                     return false;
                 if (Selected_Table_Item == null)
+                    return false;
+                if (Selected_Table_Type_Item == null)
                     return false;
                 return true;
             }, (p) => {
@@ -509,6 +515,15 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 ResetAllInput();
                 await HomePageMVVM2025.Instance.RefreshAllAsync();
             });
+        }
+
+        private bool Table_Number_Used(int n)
+        {
+            string Vn_Name = "Bàn " + n.ToString();
+            string Kr_Name = "테이블 " + n.ToString();
+            string Mobile_Code = "*" + n.ToString("D2") + "S#";
+            string Table_Code = "*" + n.ToString("D2") + "P#";
+            return DataProvider.Ins.Data.Tables.Any(c => c.Vn_Table_Name == Vn_Name || c.Kr_Table_Name == Kr_Name || c.Mobile_Mac == Mobile_Code || c.Table_Mac == Table_Code);
         }
 
         /// <summary>

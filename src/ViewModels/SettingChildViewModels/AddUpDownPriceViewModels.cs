@@ -245,9 +245,9 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
 
             _isUpdatingFromAllCheck = false;
 
-            // Goes through the setter, so when every day is set it also runs UpdateAllDays, which
-            // has no further effect because all days are already checked.
-            IsAllChecked = Days.All(d => d.IsChecked);
+            // Set on the field directly so UpdateAllDays does not overwrite the days just loaded.
+            _isAllChecked = Days.All(d => d.IsChecked);
+            OnPropertyChanged(nameof(IsAllChecked));
         }
 
         /// <summary>

@@ -272,10 +272,9 @@ namespace Lorrovan.ViewModels
                                 if (gameParts[0].Length > 0)
                                 {
                                     var gameIdStrings = gameParts[0].Split(',').Where(x => !string.IsNullOrWhiteSpace(x));
-                                    // int.Parse throws on any non-numeric id, which the first pass
-                                    // skipped with TryParse. The throw escapes through the catch
-                                    // below and aborts the whole report.
-                                    var gameIdsList = gameIdStrings.Select(x => int.Parse(x)).ToList();
+                                    // Non-numeric ids, which the first pass skipped with TryParse,
+                                    // are skipped here too.
+                                    var gameIdsList = gameIdStrings.Select(x => int.TryParse(x, out int v) ? (int?)v : null).Where(x => x.HasValue).Select(x => x.Value).ToList();
                                     foreach (var gameId in gameIdsList)
                                     {
                                         if (gameOrdersDict.TryGetValue(gameId, out Game_Orders gameOrder))
@@ -313,17 +312,16 @@ namespace Lorrovan.ViewModels
                                 if (gameParts.Length > 1 && gameParts[1].Length > 0)
                                 {
                                     var productIdStrings = gameParts[1].Split(',').Where(x => !string.IsNullOrWhiteSpace(x));
-                                    var productIdsList = productIdStrings.Select(x => int.Parse(x)).ToList();
+                                    var productIdsList = productIdStrings.Select(x => int.TryParse(x, out int v) ? (int?)v : null).Where(x => x.HasValue).Select(x => x.Value).ToList();
                                     foreach (var productId in productIdsList)
                                     {
                                         if (productOrdersDict.TryGetValue(productId, out Ouput_Orders productOrder))
                                         {
                                             Total_Money_Product += Convert.ToInt64(productOrder.Product_Price);
 
-                                            // Product lines set the customer name only within the
-                                            // first 30 processed bills. For later bills only the
-                                            // game orders can set it, and otherwise it stays "-".
-                                            if (processedCount <= 30 && productOrder.Id_Customer != null && customersDict.TryGetValue(productOrder.Id_Customer.Value, out Customer customer))
+                                            // Product lines set the customer name when their
+                                            // customer is known, and otherwise it stays as it was.
+                                            if (productOrder.Id_Customer != null && customersDict.TryGetValue(productOrder.Id_Customer.Value, out Customer customer))
                                             {
                                                 Customer_Name = customer.Real_Name ?? "-";
                                             }

@@ -497,10 +497,10 @@ namespace Lorrovan.ViewModels
 
                                     if (remainingMinutes > 0)
                                     {
-                                        // The time outside any tier is priced at the table's own
-                                        // Table_Price. It is not priced at currentDefaultPrice,
-                                        // and it throws if Table_Price is null.
-                                        int pricePerMinute = detailTableCheck.Table_Price.Value;
+                                        // The time outside any tier is priced at currentDefaultPrice,
+                                        // the source table price, before a transfer, and at the
+                                        // table's own Table_Price otherwise.
+                                        int pricePerMinute = currentTransfer != null ? currentDefaultPrice : detailTableCheck.Table_Price.Value;
                                         int pricePerHour = pricePerMinute * 60;
                                         int defaultTotal = DetailTableNewVersionViewModel.RoundUpToThousand(remainingMinutes * pricePerMinute);
 
@@ -515,7 +515,7 @@ namespace Lorrovan.ViewModels
                                         pServices.Inlines.Add(new Run(segmentLine) { FontStyle = FontStyles.Italic });
                                         pServices.Inlines.Add(new LineBreak());
 
-                                        if (currentTransfer != null)
+                                        if (currentTransfer != null && segmentEnd >= transferTime.Value)
                                         {
                                             var fromTableName = db.Tables.Find(currentTransfer.From_Table)?.Vn_Table_Name ?? "?";
                                             var toTableName = db.Tables.Find(currentTransfer.To_Table)?.Vn_Table_Name ?? "?";

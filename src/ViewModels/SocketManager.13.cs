@@ -50,9 +50,10 @@ namespace Lorrovan.ViewModels
 				}
 				startDay = shiftDate.Date;
 				nextDate = shiftDate.AddDays(1).Date;
-				// A closing time of 23:59 means the shift ends on the same calendar day it
-				// started, so the window is pulled back from the next day.
-				if (endTime == new TimeSpan(23, 59, 0))
+				// A closing time of 23:59, or any closing time later than the opening time, means
+				// the shift ends on the same calendar day it started, so the window is pulled back
+				// from the next day.
+				if (endTime == new TimeSpan(23, 59, 0) || endTime > startTime)
 				{
 					nextDate = nextDate.AddDays(-1);
 				}

@@ -64,11 +64,11 @@ namespace Lorrovan.ViewModels
 
                 // Closing at 23:59 ends the business day on the same calendar day
                 var sameDayClose = new TimeSpan(23, 59, 0);
-                // 23:59 is treated as a close on the same calendar day. Any other closing time is
-                // taken to fall on the following day. With start 08:00 and close 02:00, the window
-                // runs from 08:00 to 02:00 the next morning. With close 23:59, it runs from 08:00
-                // to 23:59 on the same date.
-                if (clubEndTime == sameDayClose)
+                // 23:59, or any closing time later than the opening time, is treated as a close on
+                // the same calendar day. Any other closing time is taken to fall on the following
+                // day. With start 08:00 and close 02:00, the window runs from 08:00 to 02:00 the
+                // next morning. With close 23:59, it runs from 08:00 to 23:59 on the same date.
+                if (clubEndTime == sameDayClose || clubEndTime > clubStart)
                 {
                     queryEndDay = queryEndDay.AddDays(-1);
                 }
@@ -102,7 +102,7 @@ namespace Lorrovan.ViewModels
                         endBusinessDay = endBusinessDay.AddDays(-1);
                     }
                     var endCutoff = endBusinessDay.AddDays(1).Date;
-                    if (clubEndTime == sameDayClose)
+                    if (clubEndTime == sameDayClose || clubEndTime > clubStart)
                     {
                         endCutoff = endCutoff.AddDays(-1);
                     }

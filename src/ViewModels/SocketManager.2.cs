@@ -543,7 +543,7 @@ namespace Lorrovan.ViewModels
             {
                 // Not on the caller thread — a JSON-parse or dispatcher failure here must not
                 // escape to the socket event handler (which ignores it) and strand the request.
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     using (var db = new BilliardsDatabaseEntities())
                     {

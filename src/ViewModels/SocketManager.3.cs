@@ -372,8 +372,8 @@ namespace Lorrovan.ViewModels
                             Orders = shiftOrders.Where(x =>
                             {
                                 var hour = x.Order.Start_Time.Value.Hour;
-                                if (s.Shift == 6) // Shift 6: 22-24 (or 0-0)
-                                    return hour >= 22 || hour == 0;
+                                if (s.Shift == 6) // Shift 6: 22-24
+                                    return hour >= 22;
                                 else
                                     return hour >= s.StartHour && hour < s.EndHour;
                             }).ToList()

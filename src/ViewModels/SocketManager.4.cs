@@ -291,6 +291,16 @@ namespace Lorrovan.ViewModels
 
                             approvedTotal = result.approvedTotal;
                         }
+
+                        await EmitWpfAsync(new Received_Data
+                        {
+                            NickName = _nickname,
+                            My_NickName = rs.NickName,
+                            Room = _room,
+                            Prop = "addproduct",
+                            Status = true,
+                            Err_Content = ""
+                        });
                     }
                     catch (Exception ex)
                     {

@@ -65,7 +65,7 @@ namespace Lorrovan.ViewModels
 
                 // FlowDocument and PrintDialog are WPF objects, so building and printing run on
                 // the UI dispatcher at Background priority to let pending UI work go first.
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+                await await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     var doc = await CreateFlowDocumentCheckoutNew(
                         staffName, invoiceId, typePaid, idTable,
@@ -215,9 +215,13 @@ namespace Lorrovan.ViewModels
                 {
                     // No lock = No point accumulation
                     Console.WriteLine($"[CreateAccumulate] ⚠️ Customer {coData.Id_Customer} - SKIP A_Current update (no lock)");
-                    // Without the customer lock the row still records the bill, but with A_Current
-                    // 0, so later reads of the newest row start the balance from zero.
-                    currentAccumulate = 0;
+                    // Without the customer lock the row still records the bill, carrying over the
+                    // last A_Current with no new points.
+                    var lastAccumulate = db.Accumulates
+                        .Where(c => c.Id_Customer == coData.Id_Customer)
+                        .OrderByDescending(c => c.Created_Date)
+                        .FirstOrDefault();
+                    currentAccumulate = lastAccumulate?.A_Current ?? 0;
                     accumulatePlus = 0;
                 }
             }
@@ -429,7 +433,7 @@ namespace Lorrovan.ViewModels
                 }
 
                 // ✅ ON UI THREAD - Create document
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     var doc = await CreateFlowDocumentCheckoutNew(
                         staffName,

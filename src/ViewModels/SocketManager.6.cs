@@ -258,12 +258,13 @@ namespace Lorrovan.ViewModels
                             // Each accumulate adds its own rows that are not already in the list.
                             // The in-memory id list is sent to the database as a set of values to
                             // exclude.
+                            List<int> existingOutputIds = listOutputOrder.Select(x => x.Id).ToList();
                             listOutputOrder.AddRange(db.Ouput_Orders
                                 .AsNoTracking()
                                 .Where(c => c.Id_Table == tableId
                                             && c.Id_Accumulate == accumulate.Id
                                             && c.Is_Paid != 4
-                                            && !listOutputOrder.Select(x => x.Id).Contains(c.Id))
+                                            && !existingOutputIds.Contains(c.Id))
                                 .OrderByDescending(c => c.Created_Date)
                                 .ToList());
                             // A null Minus_Money counts as 0.
@@ -272,6 +273,7 @@ namespace Lorrovan.ViewModels
 
                         long totalProductMoney64 = 0;
                         int countReduceProduct = 0;
+                        HashSet<int> seenOutputIds = new HashSet<int>();
 
                         foreach (var outputs in listOutputOrder)
                         {
@@ -279,12 +281,12 @@ namespace Lorrovan.ViewModels
                             // values can have gaps.
                             countStt++;
 
-                            // Skip if this output's accumulate is already listed (avoid duplicates
+                            // Skip if this output row is already listed (avoid duplicates
                             // across multiple accumulates pulled above)
-                            if (listOutputOrder.Any(x => x.Id_Accumulate == outputs.Id_Accumulate && x.Id != outputs.Id))
+                            if (!seenOutputIds.Add(outputs.Id))
                             {
-                                // A row is skipped only when another row shares its accumulate and
-                                // that accumulate is one of this table's open ones.
+                                // A repeated row is skipped only when its accumulate is one of
+                                // this table's open ones.
                                 bool alreadyAdded = listAccumulate.Any(a => a.Id == outputs.Id_Accumulate);
                                 if (alreadyAdded) continue;
                             }
@@ -415,10 +417,9 @@ namespace Lorrovan.ViewModels
         {
             try
             {
-                // This runs on the UI dispatcher at Background priority. Because the lambda is
-                // async, the outer await ends once the lambda returns its task, not when the emit
-                // has finished.
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+                // This runs on the UI dispatcher at Background priority. The lambda's own task is
+                // awaited too, so the request ends when the emit has finished.
+                await await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     using (var db = new BilliardsDatabaseEntities())
                     {

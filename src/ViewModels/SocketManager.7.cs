@@ -99,7 +99,7 @@ namespace Lorrovan.ViewModels
                 try
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                    await currentClient.EmitAsync(eventName, data);
+                    await currentClient.EmitAsync(eventName, cts.Token, data);
                     System.Console.WriteLine($"[SafeEmitAsync] ✓ Successfully emitted '{eventName}'");
                     return true;
                 }

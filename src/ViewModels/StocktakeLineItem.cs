@@ -156,6 +156,9 @@ namespace Lorrovan.ViewModels
             string t = (text ?? "").Trim().Replace(" ", "");
             // ưu tiên số theo văn hóa hiện tại, sau đó fallback sang '.'
             if (double.TryParse(t, global::System.Globalization.NumberStyles.Float,  global::System.Globalization.CultureInfo.CurrentCulture, out value) && value >= 0) return true;
+            var nf = global::System.Globalization.CultureInfo.CurrentCulture.NumberFormat;
+            if (global::System.Text.RegularExpressions.Regex.IsMatch(t, "^\\d{1,3}(" + global::System.Text.RegularExpressions.Regex.Escape(nf.NumberGroupSeparator) + "\\d{3})+(" + global::System.Text.RegularExpressions.Regex.Escape(nf.NumberDecimalSeparator) + "\\d+)?$")
+                && double.TryParse(t, global::System.Globalization.NumberStyles.Float | global::System.Globalization.NumberStyles.AllowThousands, global::System.Globalization.CultureInfo.CurrentCulture, out value) && value >= 0) return true;
             // With a comma culture, "2.5" fails the first attempt; swapping ',' for '.' and
             // parsing invariantly gives 2.5. A value rejected here is reported as 0 with false.
             if (double.TryParse(t.Replace(',', '.'), global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out value) && value >= 0) return true;

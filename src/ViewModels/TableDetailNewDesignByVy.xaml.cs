@@ -14,7 +14,7 @@ namespace Lorrovan.ViewModels
         /// <summary>
         /// Reloads the detail view for the table in Id_Table. It clears the payment and discount
         /// state from the previous open, then rebuilds the row lists from the database. Everything
-        /// runs inside one try with an empty catch, so any exception stops the load silently. The
+        /// runs inside one try whose catch shows the error message, so any exception stops the load. The
         /// lists then keep whatever was filled up to that point.
         /// </summary>
         private void chd(object p)
@@ -232,10 +232,7 @@ namespace Lorrovan.ViewModels
                                 if (!string.IsNullOrEmpty(Item_Orther.Id_Customer.ToString()))
                                 {
                                     int Id_Customer = Convert.ToInt32(Item_Orther.Id_Customer);
-                                    // A missing customer throws on Real_Name and ends the load
-                                    // through the outer catch, unlike the staff lookup, which has
-                                    // its own catch.
-                                    Item_Product.Customer_Name = dbContext.Customers.Where(x => x.Id == Id_Customer).SingleOrDefault().Real_Name;
+                                    Item_Product.Customer_Name = dbContext.Customers.Where(x => x.Id == Id_Customer).SingleOrDefault()?.Real_Name;
                                 }
                                 else
                                 {
@@ -391,7 +388,7 @@ namespace Lorrovan.ViewModels
                                     if (!string.IsNullOrEmpty(Item_Orther.Id_Customer.ToString()))
                                     {
                                         int Id_Customer = Convert.ToInt32(Item_Orther.Id_Customer);
-                                        Item_Product.Customer_Name = dbContext.Customers.Where(x => x.Id == Id_Customer).SingleOrDefault().Real_Name;
+                                        Item_Product.Customer_Name = dbContext.Customers.Where(x => x.Id == Id_Customer).SingleOrDefault()?.Real_Name;
                                     }
                                     else
                                     {
@@ -448,9 +445,7 @@ namespace Lorrovan.ViewModels
                         if (!string.IsNullOrEmpty(item.Id_Customer.ToString()))
                         {
                             int Id_Customer = Convert.ToInt32(item.Id_Customer);
-                            // As with game products, a customer id with no matching customer ends
-                            // the load through the outer catch.
-                            _Item_Product.Customer_Name = dbContext.Customers.Where(x => x.Id == Id_Customer).SingleOrDefault().Real_Name;
+                            _Item_Product.Customer_Name = dbContext.Customers.Where(x => x.Id == Id_Customer).SingleOrDefault()?.Real_Name;
                         }
                         else
                         {
@@ -490,8 +485,9 @@ namespace Lorrovan.ViewModels
                     List_Event_Discounts.Add(Event_Discount);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
     }

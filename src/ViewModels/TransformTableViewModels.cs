@@ -203,6 +203,11 @@ namespace Lorrovan.ViewModels
                                     .Select(g => g.Game_Order_Item.Id)
                                     .ToHashSet();
 
+                                var selectedProductIds = itemsProduct
+                                    .Where(c => c.Output_Order_Item != null)
+                                    .Select(c => c.Output_Order_Item.Id)
+                                    .ToList();
+
                                 System.Diagnostics.Debug.WriteLine($"  Game IDs being transferred: {string.Join(", ", gameIdsBeingTransferred)}");
 
                                 var allGamesInSource = db.Game_Orders
@@ -216,8 +221,8 @@ namespace Lorrovan.ViewModels
                                     .Where(gameId => !gameIdsBeingTransferred.Contains(gameId))
                                     .ToList();
 
-                                // Unpaid products attached to source games that stay behind get
-                                // their game link cleared. That way a product moved to the
+                                // Selected unpaid products attached to source games that stay
+                                // behind get their game link cleared. That way a product moved to the
                                 // destination cannot keep pointing at a game that is still on the
                                 // source table.
                                 if (gamesNotTransferred.Count > 0)
@@ -226,7 +231,7 @@ namespace Lorrovan.ViewModels
 
                                     // GET ALL PRODUCTS IN THESE GAMES
                                     var productsInNonTransferredGames = db.Ouput_Orders
-                                        .Where(o => gamesNotTransferred.Contains((int)o.Id_Game) && o.Paid_Date == null)
+                                        .Where(o => gamesNotTransferred.Contains((int)o.Id_Game) && o.Paid_Date == null && selectedProductIds.Contains(o.Id))
                                         .ToList();
 
                                     if (productsInNonTransferredGames.Count > 0)
@@ -386,7 +391,7 @@ namespace Lorrovan.ViewModels
 
                                     // GET ALL PRODUCTS IN THESE GAMES
                                     var productsInNonTransferredGames = db.Ouput_Orders
-                                        .Where(o => gamesNotTransferredAgain.Contains((int)o.Id_Game) && o.Paid_Date == null)
+                                        .Where(o => gamesNotTransferredAgain.Contains((int)o.Id_Game) && o.Paid_Date == null && selectedProductIds.Contains(o.Id))
                                         .ToList();
 
                                     if (productsInNonTransferredGames.Count > 0)

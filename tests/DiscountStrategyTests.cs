@@ -134,6 +134,24 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public void Type6_prices_the_window_minutes_at_the_band_that_begins_during_the_game()
+        {
+            int table, type = Cat + 2;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var t = new Table { Vn_Table_Name = "KM" + type, Id_Table_Type = type, Table_Price = 1000 };
+                db.Tables.Add(t);
+                db.Table_Detail_Prices.Add(new Table_Detail_Prices { Id_Table = type, Start_Time = new System.DateTime(2025, 1, 1, 19, 0, 0), End_Time = new System.DateTime(2025, 1, 1, 23, 0, 0), Price = 2000, Apply_Days = "2345678" });
+                db.SaveChanges(); table = t.Id;
+            }
+            var game = new Game_And_Product_Orders { Id = 1, Is_Product = false, Game_Order_Item = new Game_Orders { Id_Table = table, Price_Game = 180000,
+                Start_Time = new System.DateTime(2025, 3, 5, 18, 0, 0), End_Time = new System.DateTime(2025, 3, 5, 20, 0, 0) } };
+            var r = RunDb(new Event_Discounts { Event_Type = 6, Discount_Game = 50, Discount_Product = 0,
+                Start_Date = new System.DateTime(2025, 1, 1, 18, 0, 0), End_Date = new System.DateTime(2025, 1, 1, 21, 0, 0) }, game);
+            Assert.Equal(90000, r.Discount);
+        }
+
+        [Fact]
         public void Type8_gives_one_unit_of_the_dearest_line_of_the_category_free()
         {
             int a, b, other;

@@ -85,6 +85,22 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public void Card_Selection_LoadsItsRealPrice_ForEdit()
+        {
+            string name = "The " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Customer_Cards.Add(new Customer_Cards { Name_Card = name, Type_Card = 1, Total_Money_Card = 1000000, Real_Price_Card = 900000 });
+                db.SaveChanges();
+            }
+            var vm = new Lorrovan.ViewModels.SettingChildViewModels.AddCardViewModels();
+            vm.WindowLoaded.Execute(null);
+            vm.Selected_Customer_Card_Item = vm.List_Customer_Cards.Single(c => c.Name_Card == name);
+            // Edit writes the form's Real_Price_Card back to the card.
+            Assert.Equal(900000, vm.Real_Price_Card);
+        }
+
+        [Fact]
         public void Settings_RefuseUnknownRole()
         {
             Assert.False(TableSettingService.Execute("tabletype_list", "", "Nhân Viên").Status);

@@ -121,6 +121,29 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public void Bought_money_card_is_not_switched_to_a_training_card()
+        {
+            int customerId = NewCustomer("Khach Doi The", "0901000005");
+            int buyId, trainingId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var card = db.Customer_Cards.Add(new Customer_Cards { Name_Card = "The Tien Test", Type_Card = 2, Total_Money_Card = 300000 });
+                var training = db.Training_Cards.Add(new Training_Cards { Name_Card = "The Tap Test", Training_Minutes = 600, Created_Date = DateTime.Now, Updated_Date = DateTime.Now });
+                db.SaveChanges();
+                var bought = db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customerId, Id_Card = card.Id, Type_Card = 2, Total_Card_Money = 300000, Current_Money_Card = 300000, Exp_Date = new DateTime(2031, 1, 1) });
+                db.SaveChanges();
+                buyId = bought.Id;
+                trainingId = training.Id;
+            }
+
+            CustomerService.Execute("customer_card_edit", J(new CustomerRequest { Id = buyId, Training_Card_Id = trainingId, Exp_Date = "2031-01-01" }), Director);
+
+            // The 300,000 left on the card is money; as a training card it would be read as minutes.
+            var row = new BilliardsDatabaseEntities().Customer_Buy_Cards.Single(b => b.Id == buyId);
+            Assert.Equal((2, 300000), (row.Type_Card.Value, row.Current_Money_Card.Value));
+        }
+
+        [Fact]
         public void Campaign_vouchers_are_created_with_unique_prefixed_codes()
         {
             var saved = CampaignService.Execute("campaign_save", J(new CampaignRequest { Campaign_Name = "Tet Test", Campaign_Note = "Giam gia Tet" }), "admin", Director);

@@ -86,6 +86,31 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public void Output_order_import_skips_a_fractional_quantity()
+        {
+            TestClock.Start();
+            string name = "Snack Le " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int id;
+            using (var db = new BilliardsDatabaseEntities()) id = NewProduct(db, name, 100).Id;
+            string path = Path.Combine(Path.GetTempPath(), name + ".xlsx");
+            Call<AddOutputOrderViewModels>("CreateExportTemplate", path);
+            using (var package = new ExcelPackage(new FileInfo(path)))
+            {
+                var ws = package.Workbook.Worksheets["Dữ Liệu"];
+                ws.Cells[5, 1].Value = name; ws.Cells[5, 2].Value = "SP"; ws.Cells[5, 3].Value = "Gói"; ws.Cells[5, 4].Value = 2.5;
+                package.Save();
+            }
+
+            Call<AddOutputOrderViewModels>("ImportFromExcel", path, 1, "admin");
+
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                Assert.Equal(100, db.Product_Categorys.Single(p => p.Id == id).Quantity);
+                Assert.False(db.Output_Product_Orders.Any(o => o.Id_Product == id));
+            }
+        }
+
+        [Fact]
         public void Input_order_excel_export_imports_back()
         {
             TestClock.Start();

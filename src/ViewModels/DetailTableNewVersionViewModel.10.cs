@@ -40,8 +40,16 @@ namespace Lorrovan.ViewModels
                 _paymentVM = paymentWindow.DataContext as PaymentMethodViewModels;
                 _paymentVM.Id_Table = Id_Table;
                 _paymentVM.Total_Balance = Total_Money;
-                // The buyer fields are read before ShowDialog, so they hold whatever the view
-                // model has when it is created. Anything typed into the dialog is not seen here.
+                paymentWindow.ShowActivated = true;
+
+                var result = paymentWindow.ShowDialog();
+                if (result != true)
+                {
+                    return;
+                }
+
+                // The buyer fields are read after ShowDialog, so they hold what was typed into
+                // the dialog.
                 if (string.IsNullOrEmpty(_paymentVM.Customer_Name))
                 {
                     // With no customer name, invoiceCompanyName gets a placeholder and is never
@@ -57,18 +65,12 @@ namespace Lorrovan.ViewModels
                 invoiceTaxCode = _paymentVM.Customer_TaxCode;
                 invoicephone = _paymentVM.Customer_Phone;
                 invoiceAddress = _paymentVM.Customer_Address;
-                paymentWindow.ShowActivated = true;
-
-                var result = paymentWindow.ShowDialog();
-                if (result != true)
-                {
-                    return;
-                }
             }
 
             // isPaid is set to true only in the failure handler, so !isPaid at the end means the
             // settlement committed.
             bool isPaid = false;
+            bool committed = false;
             Exception paymentError = null;
 
             using (var dbContext = new BilliardsDatabaseEntities())
@@ -449,6 +451,7 @@ namespace Lorrovan.ViewModels
                     // back.
                     dbContext.SaveChanges();
                     transaction.Commit();
+                    committed = true;
                     System.Diagnostics.Debug.WriteLine("[PAYMENT] ✅ Transaction committed successfully");
 
                     // TẠO HÓA ĐƠN (Đồng bộ xử lý chung với 1 API)
@@ -517,7 +520,7 @@ namespace Lorrovan.ViewModels
                             }
 
                             // ❌ ERROR: Nếu lệch > 1,000đ -> DỪNG LẠI để debug
-                            if (difference > 1000)
+                            if (Math.Abs(difference) > 1000)
                             {
                                 System.Diagnostics.Debug.WriteLine($"[INVOICE ERROR] Chênh lệch: {difference:N0}đ");
 
@@ -600,7 +603,7 @@ namespace Lorrovan.ViewModels
                             }
 
                             // ❌ ERROR: Nếu lệch > 1,000đ -> DỪNG LẠI để debug
-                            if (difference > 1000)
+                            if (Math.Abs(difference) > 1000)
                             {
                                 Items_Save.Customer_Status = -1; //Lỗi tạo hóa đơn không thể thanh toán được
                                 dbContext.SaveChanges(); //Lưu database
@@ -651,10 +654,10 @@ namespace Lorrovan.ViewModels
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!committed)
                 {
-                    // Rollback can itself throw, for example after a commit already happened. That
-                    // error is only logged so the user still sees the original message.
+                    // Only exceptions thrown before Commit land here. A failed rollback is only
+                    // logged so the user still sees the original message.
                     try
                     {
                         transaction.Rollback();
@@ -685,6 +688,12 @@ namespace Lorrovan.ViewModels
                         System.Diagnostics.Debug.WriteLine($"Inner Exception: {ex.InnerException.Message}");
                     }
                     System.Diagnostics.Debug.WriteLine("════════════════════════════════════════");
+                }
+                catch (Exception ex)
+                {
+                    // The payment is already committed, so the refresh below still runs.
+                    System.Diagnostics.Debug.WriteLine($"[PAYMENT POST-COMMIT ERROR] {ex.Message}");
+                    MainWindow.GlobalMessageQueue?.Enqueue($"⚠️ Thanh toán đã được lưu, nhưng có lỗi sau đó:\n{ex.Message}");
                 }
             }
 

@@ -85,5 +85,37 @@ namespace Lorrovan.Tests
             Assert.True(rows[1].A_Plus > 0);
             Assert.Equal(6000 + rows[1].A_Plus, rows[1].A_Current);
         }
+
+        /// <summary>
+        /// A member's training card discounts 23:00-02:00 by half (the counter's checkout, through
+        /// CalculateTrainingCardGameDiscount): play from 10:00 to 12:00 lies outside it and gets none.
+        /// </summary>
+        [Fact]
+        public void TrainingCard_OverMidnight_GivesNoDiscountToDaytimePlay()
+        {
+            TestClock.Start();
+            Training_Cards card; int customerId, tableId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var customer = db.Customers.Add(new Customer { Real_Name = "Training Test", Created_Date = DateTime.Now });
+                card = db.Training_Cards.Add(new Training_Cards { Name_Card = "Night", Emp_Created_Id = 1, Created_Date = DateTime.Now, Updated_Date = DateTime.Now });
+                var table = db.Tables.Add(new Table { Vn_Table_Name = "Training Test", Id_Table_Type = -new Random().Next(100000, 900000), Table_Price = 60000 });
+                db.SaveChanges();
+                db.Training_Card_Times.Add(new Training_Card_Times { Card_Id = card.Id, Start_Time = new DateTime(2025, 1, 1, 23, 0, 0), End_Time = new DateTime(2025, 1, 1, 2, 0, 0), Discount_Game = 50, Apply_Days = "" });
+                db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customer.Id, Id_Card = card.Id, Exp_Date = DateTime.Now.AddYears(1), Created_Date = DateTime.Now, Current_Money_Card = 600 });
+                db.SaveChanges();
+                customerId = customer.Id; tableId = table.Id;
+            }
+            var day = new DateTime(2025, 3, 5);
+            var game = new Game_And_Product_Orders { Id = 1, Is_Product = false, Start_Time = day.AddHours(10), End_Time = day.AddHours(12), Game_Order_Item = new Game_Orders { Id_Table = tableId } };
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var detail = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DetailTableNewVersionViewModel));
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var discount = typeof(DetailTableNewVersionViewModel).GetMethod("CalculateTrainingCardGameDiscount", flags)
+                    .Invoke(detail, new object[] { card, new System.Collections.Generic.List<Game_And_Product_Orders> { game }, customerId, db, 1000 });
+                Assert.Equal(0, discount);
+            }
+        }
     }
 }

@@ -128,6 +128,40 @@ namespace Lorrovan.Tests
         }
 
         /// <summary>
+        /// Loading the home page keeps each table's open game when some open game has no table.
+        /// </summary>
+        [Fact]
+        public void Load_keeps_open_games_when_a_game_has_no_table()
+        {
+            int tableId, gameId, strayId;
+            using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())
+            {
+                var table = db.Tables.Add(new Lorrovan.Models.Table { Vn_Table_Name = "Load", Id_Table_Type = 1, Table_Price = 1000 });
+                db.SaveChanges(); tableId = table.Id;
+                var game = db.Game_Orders.Add(new Lorrovan.Models.Game_Orders { Id_Table = tableId, Start_Time = DateTime.Now, Created_Date = DateTime.Now });
+                var stray = db.Game_Orders.Add(new Lorrovan.Models.Game_Orders { Start_Time = DateTime.Now, Created_Date = DateTime.Now });
+                db.SaveChanges(); gameId = game.Id; strayId = stray.Id;
+            }
+            try
+            {
+                var page = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HomePageMVVM2025));
+                var bundle = typeof(HomePageMVVM2025).GetMethod("LoadAllTableDataAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(page, null);
+                var games = (System.Collections.Generic.Dictionary<int?, System.Collections.Generic.List<Lorrovan.Models.Game_Orders>>)bundle.GetType().GetProperty("GameOrdersByTable").GetValue(bundle);
+                Assert.True(games.ContainsKey(tableId));
+                Assert.Equal(gameId, games[tableId].Single().Id);
+            }
+            finally
+            {
+                using (var db = new Lorrovan.Models.BilliardsDatabaseEntities())
+                {
+                    db.Game_Orders.Remove(db.Game_Orders.Single(g => g.Id == strayId));
+                    db.SaveChanges();
+                }
+            }
+        }
+
+        /// <summary>
         /// After checkout, transfer or a deleted short game the table has no game, and
         /// RefreshTableDatabase (its UpdateTableItemInfo names brushes) gives the card
         /// TableDefaultAsync: Start enabled, Pause and Stop disabled, no money shown.

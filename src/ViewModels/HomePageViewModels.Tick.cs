@@ -29,8 +29,10 @@ namespace Lorrovan.ViewModels
                     };
                     int Minute_Price = Day_Prices.Count == 0 ? Price_Unit : CalculateTablePrice(Check_Price_Table, _db, bundle);
 
+                    Game_Order.IsFree = _db.Game_Orders.Where(c => c.Id == Game_Order.Id).Select(c => c.IsFree).FirstOrDefault();
                     Game_Order.Count_Minutes = (Game_Order.Count_Minutes ?? 0) + 1;
                     Game_Order.Price_Game = Game_Order.IsFree == 1 ? 0 : (Game_Order.Price_Game ?? 0) + Minute_Price;
+                    Game_Order.Price_Unit = Game_Order.IsFree == 1 ? 0 : Game_Order.Price_Unit;
                     Table_Item.Table_Game_Money = Game_Order.Price_Game.Value;
                     TimeSpan time = TimeSpan.FromMinutes(Game_Order.Count_Minutes.Value);
                     Table_Item.Table_Timer = $"{(int)time.TotalHours:00}:{time.Minutes:00}";

@@ -99,6 +99,25 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public void Day_totals_and_bill_list_keep_a_bill_with_no_points_deducted()
+        {
+            DateTime day = Day.AddDays(20), next = day.AddDays(1);
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                db.Accumulates.RemoveRange(db.Accumulates.Where(a => a.Created_Date >= day && a.Created_Date < next));
+                db.Accumulates.Add(new Accumulate { Created_Date = day.AddHours(10), Play_Paid = day.AddHours(10), Id_Game = "/:50000", Total_Price = 50000, Total_Game = 50000, Discount = 0, Discount_Product = 0, A_Plus = 0 });
+                db.SaveChanges();
+            }
+            var vm = (NewOrderViewModels)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(NewOrderViewModels));
+            vm.List_Checkout_OrderNumbers = new System.Collections.ObjectModel.ObservableCollection<CheckoutOrderNumbers>();
+
+            long total = vm.Get_Total_Money_From_Accumulates_By_Date(day, next, 0, 0, 0, 0);
+
+            Assert.Equal(50000, total);
+            Assert.Equal(0, Assert.Single(vm.List_Checkout_OrderNumbers).A_Minus);
+        }
+
+        [Fact]
         public void Detailed_excel_export_writes_one_row_per_bill_and_the_totals_row()
         {
             var vm = (NewOrderViewModels)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(NewOrderViewModels));

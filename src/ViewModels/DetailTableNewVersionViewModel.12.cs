@@ -411,12 +411,13 @@ namespace Lorrovan.ViewModels
                                                 if (mins > 0)
                                                 {
                                                     // A gap with no matching period is charged at the
-                                                    // table's own Table_Price per minute. defaultPrice
-                                                    // and the pre-move price list are not used here.
+                                                    // table's own Table_Price per minute, or before a
+                                                    // pending move at defaultPrice, the price of the
+                                                    // table the game moved from.
                                                     // Example: a price of 1,000 per minute shows as
                                                     // 60,000 per hour, and 45 minutes gives 45,000 after
                                                     // rounding up to the thousand.
-                                                    int p = Detail_Table_Check.Table_Price.Value;
+                                                    int p = nextTransfer != null ? defaultPrice : Detail_Table_Check.Table_Price.Value;
                                                     int fPrice = p * 60; int totalP = RoundUpToThousand(mins * p);
                                                     // Total_Money only grows while the game is still
                                                     // running. A closed game's total is taken as already
@@ -432,7 +433,7 @@ namespace Lorrovan.ViewModels
                                                     serviceItemPara.Inlines.Add(new Run(lineDefault ?? "") { FontStyle = FontStyles.Italic });
                                                     serviceItemPara.Inlines.Add(new LineBreak());
 
-                                                    if (nextTransfer != null)
+                                                    if (nextTransfer != null && limitTime >= nextTransferTime.Value)
                                                     {
                                                         string tName = clientInfomationDB.Tables.Find(nextTransfer.From_Table)?.Vn_Table_Name ?? "?";
                                                         string toName = clientInfomationDB.Tables.Find(nextTransfer.To_Table)?.Vn_Table_Name ?? "?";

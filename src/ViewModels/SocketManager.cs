@@ -143,10 +143,10 @@ namespace Lorrovan.ViewModels
                     DateTime todayStart = now.Date;
                     DateTime tomorrowStart = now.AddDays(1).Date;
                     TimeSpan s235959 = new TimeSpan(23, 59, 00);
-                    // An end time of 23:59 closes on the same calendar day, so the range ends
-                    // today instead of tomorrow; any other end time is read as past midnight on
-                    // the next day.
-                    if (endTimeOfDay == s235959)
+                    // An end time of 23:59, or any end time later than the opening time, closes
+                    // on the same calendar day, so the range ends today instead of tomorrow; any
+                    // other end time is read as past midnight on the next day.
+                    if (endTimeOfDay == s235959 || endTimeOfDay > startTimeOfDay)
                     {
                         tomorrowStart = tomorrowStart.AddDays(-1);
                     }
@@ -186,9 +186,9 @@ namespace Lorrovan.ViewModels
                         // closing time the final business day is fully covered.
                         lastDayOfMonth = lastDayOfMonth.AddDays(1.0);
                         TimeSpan s2359592 = new TimeSpan(23, 59, 00);
-                        // As for a single day, a 23:59 closing keeps the end on the last calendar
-                        // day of the period.
-                        if (endTimeOfDay == s2359592)
+                        // As for a single day, a 23:59 closing, or one later than the opening,
+                        // keeps the end on the last calendar day of the period.
+                        if (endTimeOfDay == s2359592 || endTimeOfDay > startTimeOfDay)
                         {
                             lastDayOfMonth = lastDayOfMonth.AddDays(-1);
                         }

@@ -165,6 +165,48 @@ namespace Lorrovan.Tests
         }
 
         [Fact]
+        public async Task SocketRouter_RevenueAnalysis_OneDayOfAClubClosingBeforeMidnightEndsThatEvening()
+        {
+            var day = new DateTime(2003, 3, 10);
+            var dayAfter = day.AddDays(2);
+            DateTime? oldStart, oldEnd;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var club = db.Club_Info.FirstOrDefault() ?? db.Club_Info.Add(new Club_Info { Club_Name = "club1" });
+                oldStart = club.Start_Time;
+                oldEnd = club.End_Time;
+                club.Start_Time = day.AddHours(8);
+                club.End_Time = day.AddHours(22);
+                db.Accumulates.RemoveRange(db.Accumulates.Where(a => a.Created_Date >= day && a.Created_Date < dayAfter));
+                db.Accumulates.Add(new Accumulate { Created_Date = day.AddHours(12), Total_Price = 100000, Total_Game = 100000, Total_Product = 0 });
+                db.Accumulates.Add(new Accumulate { Created_Date = day.AddDays(1).AddHours(12), Total_Price = 50000, Total_Game = 50000, Total_Product = 0 });
+                db.SaveChanges();
+            }
+            try
+            {
+                ((System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>)typeof(SocketManager)
+                    .GetField("_userOkCache", Flags).GetValue(null))["club1|club1"] = DateTime.UtcNow.AddMinutes(5);
+                var answer = await RouteThroughRelay(new Received_Data
+                {
+                    Prop = "get_revenue_analysis", NickName = "club1-app-flutter", Room = "club1",
+                    Data = "{\"Start_Date\":\"2003-03-10 12:00:00\",\"End_Date\":\"2003-03-10 12:00:00\"}"
+                });
+                Assert.NotNull(answer);
+                Assert.Equal(100000, (int)answer["TotalRevenue"]);
+            }
+            finally
+            {
+                using (var db = new BilliardsDatabaseEntities())
+                {
+                    var club = db.Club_Info.First();
+                    club.Start_Time = oldStart;
+                    club.End_Time = oldEnd;
+                    db.SaveChanges();
+                }
+            }
+        }
+
+        [Fact]
         public async Task SocketRouter_DeleteOrder_ReturnsTheLineToStockOnce()
         {
             TestClock.Start();

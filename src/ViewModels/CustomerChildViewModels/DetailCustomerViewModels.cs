@@ -134,8 +134,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                     // The staff id is the Id_Login of the view model every login window shares
                     // (App.xaml). Only users with Role 1 or 2 may add. An unknown user or any
                     // exception disables the command.
-                    LoginWindow loginWindow = new LoginWindow();
-                    var loginWindowModel = loginWindow.DataContext as LoginWindowViewModels;
+                    var loginWindowModel = System.Windows.Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
                     int? Id_Staff = loginWindowModel.Id_Login;
                     using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
                     {
@@ -209,8 +208,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                 try
                 {
                     // This is the same staff role rule as Add: only Role 1 or 2 enables editing.
-                    LoginWindow loginWindow = new LoginWindow();
-                    var loginWindowModel = loginWindow.DataContext as LoginWindowViewModels;
+                    var loginWindowModel = System.Windows.Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
                     int? Id_Staff = loginWindowModel.Id_Login;
                     using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
                     {
@@ -265,8 +263,7 @@ namespace Lorrovan.ViewModels.CustomerChildViewModels
                 {
                     // This is the same staff role rule as Add and Edit: only Role 1 or 2 enables
                     // delete.
-                    LoginWindow loginWindow = new LoginWindow();
-                    var loginWindowModel = loginWindow.DataContext as LoginWindowViewModels;
+                    var loginWindowModel = System.Windows.Application.Current.Resources["Login_ViewModel"] as LoginWindowViewModels;
                     int? Id_Staff = loginWindowModel.Id_Login;
                     using (BilliardsDatabaseEntities data = new BilliardsDatabaseEntities())
                     {

@@ -11,13 +11,18 @@ namespace Lorrovan.Tests
     /// <summary>The program's database as the program opens it (tests/App.config names a test file).</summary>
     public class DataTests
     {
-        /// <summary>Removes the test database file, so the next context finds a new file.</summary>
+        /// <summary>
+        /// Removes the test database file, so the next context finds a new file. The program's
+        /// shared contexts still track rows of the old file by id, so they start again too.
+        /// </summary>
         internal static string NewDatabaseFile()
         {
             using (var db = new BilliardsDatabaseEntities())
             {
                 string file = new SQLiteConnectionStringBuilder(db.Database.Connection.ConnectionString).DataSource;
                 if (File.Exists(file)) File.Delete(file);
+                DataProvider.Ins = null;
+                DataProvider.Ins_Socket = null;
                 return db.Database.Connection.ConnectionString;
             }
         }

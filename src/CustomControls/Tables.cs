@@ -1,7 +1,7 @@
 namespace Lorrovan.CustomControls
 {
     /// <summary>
-    /// Named only by the `using static` in ViewModels/SocketManager.14.cs; none of its members is
+    /// Named only by the `using static` in ViewModels/SocketManager.NestedTypes.cs; none of its members is
     /// used there.
     /// </summary>
     public static class Tables { }

@@ -1,7 +1,7 @@
 namespace Lorrovan.Helper
 {
     /// <summary>
-    /// Report helpers imported with `using static` by NewOrderViewModels.2.cs; the code calls none of
+    /// Report helpers imported with `using static` by NewOrderViewModels.ProductDiscount.cs; the code calls none of
     /// its members, so it holds none.
     /// </summary>
     public static class ReportHelper

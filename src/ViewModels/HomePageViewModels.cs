@@ -549,7 +549,7 @@ namespace Lorrovan.ViewModels
 
             });
 #else
-            // The start handler of this page is StartTable (HomePageViewModels.10.cs), whose
+            // The start handler of this page is StartTable (HomePageViewModels.StartTable.cs), whose
             // duplicate-order recovery runs again through this command.
             Click_Start_Stop_Command = new RelayCommand<Button>((Button p) =>
             {

@@ -11,7 +11,7 @@ namespace Lorrovan.ViewModels
 {
     public partial class SocketManager : BaseViewModels
     {
-        // Phiếu in món gọi từ điện thoại (PrintProductReceipts, SocketManager.20.cs): kind 0 bar,
+        // Phiếu in món gọi từ điện thoại (PrintProductReceipts, SocketManager.ProductReceipts.cs): kind 0 bar,
         // 1 bếp, 2 thu ngân, 3 mã order; mỗi phiếu in Copy_Number bản ra máy in đã chọn.
 
         private void PrintProductSlip(List<Ouput_Orders> listProductBar, List<Ouput_Orders> listProductKitchen, List<Ouput_Orders> listProductCall, List<Ouput_Orders> listProductBarAndCash, List<Ouput_Orders> listProductKitchenAndCash, int idTable, string tableName, int kind, string printer, string nickName, int copies)

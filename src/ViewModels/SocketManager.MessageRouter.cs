@@ -509,7 +509,7 @@ namespace Lorrovan.ViewModels
                     }
                 });
 #else
-                var result = await GetRevenueAnalysis(rs); // the fuller analysis (SocketManager.19.cs) is the one sent
+                var result = await GetRevenueAnalysis(rs); // the fuller analysis (SocketManager.RevenueAnalysis.cs) is the one sent
 #endif
 
                 result.NickName = _nickname;
@@ -726,7 +726,7 @@ namespace Lorrovan.ViewModels
                     }
                 });
 #else
-                // This program's own home-page data (SocketManager.13); it also fills the report lists sent below
+                // This program's own home-page data (SocketManager.HomePageData.cs); it also fills the report lists sent below
                 var result = await Task.Run(() => GetHomePageData());
 #endif
 
@@ -844,7 +844,7 @@ namespace Lorrovan.ViewModels
                     }
                 });
 #else
-                // This program's own home-page data (SocketManager.13)
+                // This program's own home-page data (SocketManager.HomePageData.cs)
                 var result = await Task.Run(() => GetHomePageData());
 #endif
 

@@ -475,7 +475,7 @@ namespace Lorrovan.ViewModels
         }
 #endif
 
-#if DUPLICATE_MEMBER // the payment job stands fuller in .17 ReceiveCheckoutCommandAsync, which the router calls
+#if DUPLICATE_MEMBER // the payment job stands fuller in SocketManager.CheckoutCommand.cs ReceiveCheckoutCommandAsync, which the router calls
         private async Task HandlePaymentTable(Received_Data rs)
         {
             var idTable = Convert.ToInt32(rs.Id_Table);

@@ -26,7 +26,7 @@ namespace Lorrovan.ViewModels
         /// The payment window opens before the work when printing is not required first, and after
         /// it otherwise.
         /// </summary>
-        private void chp(object p)
+        private void CK_Checkout(object p)
         {
             if (config.isEnableQRWindow && !config.isPrintBeforePayment)
             {

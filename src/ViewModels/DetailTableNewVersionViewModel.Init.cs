@@ -690,7 +690,7 @@ namespace Lorrovan.ViewModels
                 // one.
                 if (ListView_Ouput_Orders == null) ListView_Ouput_Orders = p as ListView;
                 return true;
-            }, chd);
+            }, Load_Table_Detail);
 
 
             Return_Product_Command = new RelayCommand<object>((p) =>
@@ -1089,7 +1089,7 @@ namespace Lorrovan.ViewModels
                     return false;
                 }
                 return true;
-            }, chp);
+            }, CK_Checkout);
 
             Add_A_Minus_Command = new RelayCommand<object>((p) => true, (p) =>
             {

@@ -34,7 +34,7 @@ namespace Lorrovan.ViewModels
         /// Recomputes the unpaid product total per table and updates the cards on the UI thread at
         /// background priority. Tables missing from the query reset to zero and a dimmed cart.
         /// </summary>
-        private void cld()
+        private void RefreshTableProductMoney()
         {
             using (var context = new BilliardsDatabaseEntities())
             {

@@ -178,7 +178,7 @@ namespace Lorrovan.ViewModels
         public async Task RefreshAllAsync()
         {
             await RefreshTableMoneyOnlyAsync();
-            cld();
+            RefreshTableProductMoney();
             RefreshSettingCom();
         }
 

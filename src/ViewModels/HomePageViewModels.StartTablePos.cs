@@ -25,7 +25,7 @@ namespace Lorrovan.ViewModels
         /// Starts play on the table whose id is in the button's Tag. The button's Content may carry
         /// a staff id; 1000 or 0 means none was given, and the logged-in account is used instead.
         /// </summary>
-        private void clr(Button p)
+        private void Start_Table_POS(Button p)
         {
 
             using (var _context = new BilliardsDatabaseEntities())

@@ -24,7 +24,7 @@ namespace Lorrovan.ViewModels
         /// may hold a staff id. The press either restarts the table's running game (event flag set)
         /// or stops it.
         /// </summary>
-        private void clt(Button p)
+        private void Stop_Table_POS(Button p)
         {
             using (BilliardsDatabaseEntities db = new BilliardsDatabaseEntities())
             {

@@ -677,7 +677,7 @@ namespace Lorrovan.ViewModels
         /// Switches the table's running game between normal and free practice. A game can only
         /// become free while it has run 5 minutes or less.
         /// </summary>
-        private void cln(object p)
+        private void Toggle_Is_Free(object p)
         {
             try
             {

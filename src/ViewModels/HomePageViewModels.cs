@@ -264,7 +264,7 @@ namespace Lorrovan.ViewModels
                     return false;
                 return true;
 
-            }, cln);
+            }, Toggle_Is_Free);
 
             // On load, starts a forced, mandatory update check run as admin, opens both serial
             // ports, publishes them statically, then reloads the tables only on first load or
@@ -421,7 +421,7 @@ namespace Lorrovan.ViewModels
                     return false;
                 return true;
 
-            }, clr);
+            }, Start_Table_POS);
 
 #if FOREIGN_MODEL
             // This body is written against another program's data model (Invoices joined through
@@ -565,7 +565,7 @@ namespace Lorrovan.ViewModels
                     return false;
                 return true;
 
-            }, clt);
+            }, Stop_Table_POS);
             Click_Start_Stop_Command_2 = new RelayCommand<Button>((Button p) =>
             {
                 if (p == null)

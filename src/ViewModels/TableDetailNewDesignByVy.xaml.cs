@@ -17,7 +17,7 @@ namespace Lorrovan.ViewModels
         /// runs inside one try whose catch shows the error message, so any exception stops the load. The
         /// lists then keep whatever was filled up to that point.
         /// </summary>
-        private void chd(object p)
+        private void Load_Table_Detail(object p)
         {
             try
             {

@@ -367,8 +367,8 @@ namespace Lorrovan.ViewModels
                 // Dùng connection string gốc từ App.config
                 using (var engine = new SqlCeEngine(appConfigConnString))
                 {
-                    // Passing the same string as the destination compacts the database in place.
-                    engine.Compact(appConfigConnString);
+                    // Passing null as the destination compacts the database in place.
+                    engine.Compact(null);
                 }
 
                 // Shrink để giảm dung lượng

@@ -361,10 +361,7 @@ namespace Lorrovan.ViewModels
                             {
                                 // Non-numeric ids, which the pre-load pass skipped with TryParse,
                                 // are skipped here too.
-                                var gameOrderIdsList = GameOder_ProductORder[0].Split(',')
-                                    .Where(x => !string.IsNullOrWhiteSpace(x))
-                                    .Select(x => int.TryParse(x, out int v) ? (int?)v : null).Where(x => x.HasValue).Select(x => x.Value)
-                                    .ToList();
+                                var gameOrderIdsList = ParseIntArray(GameOder_ProductORder[0]);
 
                                 // Use cached data instead of database query
                                 foreach (var g_id in gameOrderIdsList)
@@ -405,10 +402,7 @@ namespace Lorrovan.ViewModels
                             // Process Product Orders
                             if (GameOder_ProductORder.Length > 1 && GameOder_ProductORder[1].Length > 0)
                             {
-                                var productOrderIdsList = GameOder_ProductORder[1].Split(',')
-                                    .Where(x => !string.IsNullOrWhiteSpace(x))
-                                    .Select(x => int.TryParse(x, out int v) ? (int?)v : null).Where(x => x.HasValue).Select(x => x.Value)
-                                    .ToList();
+                                var productOrderIdsList = ParseIntArray(GameOder_ProductORder[1]);
 
                                 foreach (var p_id in productOrderIdsList)
                                 {

@@ -392,31 +392,6 @@ namespace Lorrovan.ViewModels
                                     staffValue2[categoryCode] = (staffValue2[categoryCode].AreaName, staffValue2[categoryCode].TotalQuantity + quantity);
                                 }
 
-                                // This query applies the staff and product filters in SQL. The
-                                // category filter is applied after loading, below. The area filter
-                                // is not applied here.
-                                var staffAreaData = db.Ouput_Orders
-                                                        .Where(c => c.Paid_Date >= Start_Date
-                                                                && c.Paid_Date <= End_Date
-                                                                && (selectedStaffId == 0 || c.Status == selectedStaffId)
-                                                                && (selectedProductId == 0 || c.Id_Product == selectedProductId))
-                                                        .ToList();
-
-                                // Lọc theo category nếu cần
-                                if (selectedCategoryId != 0)
-                                {
-                                    // The category filter is applied in memory, on the orders
-                                    // already loaded.
-                                    var productIdsInCategory = db.Product_Categorys
-                                        .Where(pc => pc.Category_Id == selectedCategoryId)
-                                        .Select(pc => pc.Id)
-                                        .ToList();
-
-                                    staffAreaData = staffAreaData
-                                        .Where(o => productIdsInCategory.Contains((int)o.Id_Product))
-                                        .ToList();
-                                }
-
                                 // Nhóm theo khu vực và tính tổng
                                 var areaStats = orders
                                     .GroupBy(o => productAreaLookup.ContainsKey((int)o.Id_Product) ? productAreaLookup[(int)o.Id_Product] : 0)
@@ -1598,27 +1573,6 @@ namespace Lorrovan.ViewModels
 
                                     int quantity = order.Quantity_Product ?? 0;
                                     staffValue2[categoryCode] = (staffValue2[categoryCode].AreaName, staffValue2[categoryCode].TotalQuantity + quantity);
-                                }
-
-                                // 🔥 XUẤT STATS THEO KHU VỰC BÁN RA (GROUPED)
-                                var staffAreaData = db.Ouput_Orders
-                                                        .Where(c => c.Paid_Date >= Start_Date
-                                                                && c.Paid_Date <= End_Date
-                                                                && (staffId == 0 || c.Status == staffId)
-                                                                && (productId == 0 || c.Id_Product == productId))
-                                                        .ToList();
-
-                                // Lọc theo category nếu cần
-                                if (categoryId != 0)
-                                {
-                                    var productIdsInCategory = db.Product_Categorys
-                                        .Where(pc => pc.Category_Id == categoryId)
-                                        .Select(pc => pc.Id)
-                                        .ToList();
-
-                                    staffAreaData = staffAreaData
-                                        .Where(o => productIdsInCategory.Contains((int)o.Id_Product))
-                                        .ToList();
                                 }
 
                                 // Nhóm theo khu vực và tính tổng

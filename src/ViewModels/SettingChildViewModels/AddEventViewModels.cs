@@ -319,7 +319,8 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                     }
                 }
                 // Several categories are stored as a comma-separated Id string, for example
-                // "3,7,12", while a single one goes into Id_Staff instead.
+                // "3,7,12"; a single one goes into Id_Categorys and also into Id_Staff, which the
+                // one-category event reads.
                 if (LIST_Id.Count > 1)
                 {
                     string Id = string.Join(",", LIST_Id.ToArray());
@@ -328,6 +329,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 else if (LIST_Id.Count == 1)
                 {
                     Event_Update.Id_Staff = LIST_Id[0];
+                    Event_Update.Id_Categorys = LIST_Id[0].ToString();
                 }
                 // Saving first gives the new row its database Id before it is shown in the list.
                 DataProvider.Ins.Data.Event_Discounts.Add(Event_Update);
@@ -385,6 +387,7 @@ namespace Lorrovan.ViewModels.SettingChildViewModels
                 else if (LIST_Id.Count == 1)
                 {
                     Event_Update.Id_Staff = LIST_Id[0];
+                    Event_Update.Id_Categorys = LIST_Id[0].ToString();
                 }
                 DataProvider.Ins.Data.SaveChanges();
                 Selected_Event_Discount_Type = null;

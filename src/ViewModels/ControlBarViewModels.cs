@@ -142,12 +142,14 @@ namespace Lorrovan.ViewModels
 
             });
 
-            // Writing HKEY_LOCAL_MACHINE needs elevated rights; without them SetValue throws and
-            // the message is shown.
+            // The light ports are reread from the settings and whichever is closed is reopened
+            // first, as the port settings screen does after a change. Writing HKEY_LOCAL_MACHINE
+            // needs elevated rights; without them SetValue throws and the message is shown.
             Reconnect_Light = new RelayCommand<object>(p => { return true; }, p =>
             {
                 try
                 {
+                    HomePageMVVM2025.Instance.RefreshSettingCom();
                     // Disable and enable USB storage devices (this might help in some cases)
                     Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\USBSTOR", "Start", 4); // Disable
                     // A Start value of 4 is written and then 3 straight away, so USBSTOR is left

@@ -80,9 +80,6 @@ namespace Lorrovan.ViewModels
                        else
                        {
                            S_Item.Output_Order_Item.Id_Customer = Convert.ToInt32(Selected_Customer_Item.Id + "");
-                           // Reassigning a product order also resets its creation time to the
-                           // current clock time.
-                           S_Item.Output_Order_Item.Created_Date = PreciseClockService.Instance.CurrentTime.DateTime;
 
                            Xcontext.Entry(S_Item.Output_Order_Item).State = System.Data.Entity.EntityState.Modified;
 

@@ -561,8 +561,8 @@ namespace Lorrovan.ViewModels
         /// </summary>
         public async Task UpdateAllTableItemsAsync()
         {
-            // Unlike RefreshTableDatabase, this passes every order of the table, paid or not, with
-            // game orders newest-created first.
+            // Like RefreshTableDatabase, this passes only the table's current (unpaid) orders, with
+            // an open game first.
             using (var db = new BilliardsDatabaseEntities())
             {
                 foreach (var tableItem in List_Table_Item)
@@ -572,12 +572,13 @@ namespace Lorrovan.ViewModels
 
                     // Get related orders
                     var checkGameOrders = db.Game_Orders
-                        .Where(g => g.Id_Table == tableItem.Id)
-                        .OrderByDescending(g => g.Created_Date)
+                        .Where(g => g.Id_Table == tableItem.Id && (g.End_Time == null || g.Paid_Date == null))
+                        .OrderBy(g => g.End_Time == null ? 0 : 1)
+                        .ThenByDescending(g => g.End_Time)
                         .ToList();
 
                     var checkOutputOrders = db.Ouput_Orders
-                        .Where(o => o.Id_Table == tableItem.Id)
+                        .Where(o => o.Id_Table == tableItem.Id && o.Paid_Date == null && o.Product_Quantity != 0)
                         .ToList();
 
                     // Update UI properties

@@ -463,8 +463,7 @@ namespace Lorrovan.ViewModels
                         var Invoices = db.Invoices.Where(c => c.Id == MyData.invoice.Id).SingleOrDefault();
                         var Invoices_Details = db.Invoices_Details.Where(c => c.Id_Invoice == MyData.invoice.Id).ToList();
                         // SingleOrDefault expects at most one game order per invoice. Game_Orders
-                        // can be null here, and the Price check on it then throws unless the
-                        // savings setting is off or the invoice has details.
+                        // can be null here; the savings check then counts it as a zero price.
                         var Game_Orders = db.Game_Orders.Where(c => c.Id_Invoice == MyData.invoice.Id).SingleOrDefault();
                         
                        
@@ -475,7 +474,7 @@ namespace Lorrovan.ViewModels
                         {
                             Invoices.Status = 1;
 
-                            if (Models.Tool.Instance.SavingsSchemeVisibility == true && !(Invoices_Details.Count == 0 && Game_Orders.Price == 0))
+                            if (Models.Tool.Instance.SavingsSchemeVisibility == true && !(Invoices_Details.Count == 0 && (Game_Orders == null || Game_Orders.Price == 0)))
                             {
                                     var generalSetting =await GeneralSetting.GetCurrentSettingsAsync();
 

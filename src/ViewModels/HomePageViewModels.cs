@@ -330,9 +330,7 @@ namespace Lorrovan.ViewModels
                         {
                             serial_timmer.WriteLine("*" + IdTable.ToString() + "K#");
                             Thread.Sleep(200);
-                            // This P frame always adds a leading 0, so for ids 10 and above it is
-                            // sent as three digits, unlike the K frame above.
-                            serial_timmer.WriteLine("*0" + IdTable.ToString() + "P#");
+                            serial_timmer.WriteLine("*" + IdTable.ToString() + "P#");
                         }
                         Thread.Sleep(1);
                     }

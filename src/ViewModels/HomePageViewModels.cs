@@ -357,7 +357,7 @@ namespace Lorrovan.ViewModels
                         {
                             serial_timmer.WriteLine("*" + IdTable.ToString() + "K#");
                             Thread.Sleep(200);
-                            serial_timmer.WriteLine("*0" + IdTable.ToString() + "P#");
+                            serial_timmer.WriteLine("*" + IdTable.ToString() + "P#");
                         }
                         Thread.Sleep(1);
                     }

@@ -102,7 +102,7 @@ namespace Lorrovan.Tests
                 var table = db.Tables.Add(new Table { Vn_Table_Name = "Training Test", Id_Table_Type = -new Random().Next(100000, 900000), Table_Price = 60000 });
                 db.SaveChanges();
                 db.Training_Card_Times.Add(new Training_Card_Times { Card_Id = card.Id, Start_Time = new DateTime(2025, 1, 1, 23, 0, 0), End_Time = new DateTime(2025, 1, 1, 2, 0, 0), Discount_Game = 50, Apply_Days = "" });
-                db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customer.Id, Id_Card = card.Id, Exp_Date = DateTime.Now.AddYears(1), Created_Date = DateTime.Now, Current_Money_Card = 600 });
+                db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customer.Id, Id_Card = card.Id, Type_Card = 100, Exp_Date = DateTime.Now.AddYears(1), Created_Date = DateTime.Now, Current_Money_Card = 600 });
                 db.SaveChanges();
                 customerId = customer.Id; tableId = table.Id;
             }
@@ -115,6 +115,40 @@ namespace Lorrovan.Tests
                 var discount = typeof(DetailTableNewVersionViewModel).GetMethod("CalculateTrainingCardGameDiscount", flags)
                     .Invoke(detail, new object[] { card, new System.Collections.Generic.List<Game_And_Product_Orders> { game }, customerId, db, 1000 });
                 Assert.Equal(0, discount);
+            }
+        }
+
+        /// <summary>
+        /// A member with a 60-minute training card (half off 08:00-20:00) who later bought a money card
+        /// of 500,000: the card discount and the charge read the training card's 60 minutes, not the
+        /// money card's balance. Two hours at 1,000 a minute get 30,000 off, not 60,000.
+        /// </summary>
+        [Fact]
+        public void TrainingCard_WithANewerMoneyCard_UsesTheTrainingCardsMinutes()
+        {
+            TestClock.Start();
+            Training_Cards card; int customerId, tableId;
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var customer = db.Customers.Add(new Customer { Real_Name = "Training And Money", Created_Date = DateTime.Now });
+                card = db.Training_Cards.Add(new Training_Cards { Name_Card = "Day", Emp_Created_Id = 1, Created_Date = DateTime.Now, Updated_Date = DateTime.Now, Training_Minutes = 60 });
+                var money = db.Customer_Cards.Add(new Customer_Cards { Name_Card = "Money", Type_Card = 3, Total_Money_Card = 500000, Discount_Game = 0, Discount_Product = 0 });
+                var table = db.Tables.Add(new Table { Vn_Table_Name = "Training Test", Id_Table_Type = -new Random().Next(100000, 900000), Table_Price = 60000 });
+                db.SaveChanges();
+                db.Training_Card_Times.Add(new Training_Card_Times { Card_Id = card.Id, Start_Time = new DateTime(2025, 1, 1, 8, 0, 0), End_Time = new DateTime(2025, 1, 1, 20, 0, 0), Discount_Game = 50, Apply_Days = "" });
+                db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customer.Id, Id_Card = card.Id, Type_Card = 100, Exp_Date = DateTime.Now.AddYears(1), Created_Date = DateTime.Now.AddDays(-2), Current_Money_Card = 60 });
+                db.Customer_Buy_Cards.Add(new Customer_Buy_Cards { Id_Customer = customer.Id, Id_Card = money.Id, Type_Card = 3, Exp_Date = DateTime.Now.AddYears(1), Created_Date = DateTime.Now.AddDays(-1), Current_Money_Card = 500000 });
+                db.SaveChanges();
+                customerId = customer.Id; tableId = table.Id;
+            }
+            var day = new DateTime(2025, 3, 5);
+            var game = new Game_And_Product_Orders { Id = 1, Is_Product = false, Start_Time = day.AddHours(10), End_Time = day.AddHours(12), Game_Order_Item = new Game_Orders { Id_Table = tableId } };
+            var detail = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DetailTableNewVersionViewModel));
+            using (var db = new BilliardsDatabaseEntities())
+            {
+                var discount = typeof(DetailTableNewVersionViewModel).GetMethod("CalculateTrainingCardGameDiscount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(detail, new object[] { card, new System.Collections.Generic.List<Game_And_Product_Orders> { game }, customerId, db, 1000 });
+                Assert.Equal(30000, discount);
             }
         }
     }

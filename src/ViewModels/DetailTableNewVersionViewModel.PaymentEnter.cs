@@ -429,10 +429,11 @@ namespace Lorrovan.ViewModels
                                 int Id_Card_Training = Convert.ToInt32(CardCustomerBuye[0].Id_Card);
 
                                 var trainingCardData = model.Training_Cards.Where(xCC => xCC.Id == Id_Card_Training).FirstOrDefault();
-                                if (trainingCardData != null)
+                                // Only an unexpired training card (Type_Card 100) is charged; with
+                                // none, the bill is paid without touching any card.
+                                var CardAccPoint = GetCardCustomerBuye(Selected_User_Item.Customer.Id, model);
+                                if (trainingCardData != null && CardAccPoint != null)
                                 {
-                                    var CardAccPoint = GetCardCustomerBuye(Selected_User_Item.Customer.Id, model);
-
                                     Current_Point = (int)CardAccPoint.Current_Money_Card;
 
                                     // The card is charged the smaller of its balance and the

@@ -391,14 +391,16 @@ namespace Lorrovan.ViewModels
                         {
                             int Id_Card_Training = listCardCustomer[0].Id_Card;
                             var Card_Training = dbContext.Training_Cards.Where(xCC => xCC.Id == Id_Card_Training).FirstOrDefault();
-                            if (Card_Training != null)
+                            // Only an unexpired training card (Type_Card 100) is charged; with none,
+                            // the bill is paid without touching any card.
+                            var customerCard = GetCardCustomerBuye(Selected_User_Item.Customer.Id, dbContext);
+                            if (Card_Training != null && customerCard != null)
                             {
-                                var customerCard = GetCardCustomerBuye(Selected_User_Item.Customer.Id, dbContext);
-
                                 int currentUsageAmount = 0;
                                 int previousUsageAmount = 0;
 
-                                // THẺ SỐ TIỀN CỐ ĐỊNH: Trừ theo số tiền
+                                // A training card's balance is minutes, so the minutes played are
+                                // taken from it.
                                 previousUsageAmount = customerCard.Current_Money_Card.Value;
 
                                 // The charge is capped at the card balance. For example, a balance

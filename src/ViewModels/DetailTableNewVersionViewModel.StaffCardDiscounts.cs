@@ -314,8 +314,8 @@ namespace Lorrovan.ViewModels
                 // Hold balance
                 var balance = GetCardCustomerBuye(customerId, db);
                 // Current_Money_Card is read as a count of minutes. GetCardCustomerBuye returns
-                // null when the customer has no unexpired card; the resulting exception is caught
-                // below, and the method then returns 0.
+                // null when the customer has no unexpired training card; the resulting exception is
+                // caught below, and the method then returns 0.
                 int remainingMinutes = (int)balance.Current_Money_Card;
 
                 // Lấy tất cả Training_Card_Times (khoảng giá) cho training card này
@@ -779,7 +779,7 @@ namespace Lorrovan.ViewModels
 
             // Tìm Customer_Buy_Cards còn hạn, sắp xếp theo ngày tạo mới nhất
             var activeCard = db.Customer_Buy_Cards
-                .Where(c => c.Id_Customer == customerId && c.Exp_Date >= currentDate)
+                .Where(c => c.Id_Customer == customerId && c.Type_Card == 100 && c.Exp_Date >= currentDate)
                 .OrderByDescending(c => c.Created_Date)
                 .FirstOrDefault();
 
@@ -793,7 +793,8 @@ namespace Lorrovan.ViewModels
         }
         /// <summary>
         /// This uses the same query as GetActiveTrainingCard but returns the purchase record, which
-        /// holds the remaining balance. It returns null when no card is unexpired.
+        /// holds the remaining minutes. It returns null when no training card (Type_Card 100) is
+        /// unexpired; the customer's other bought cards hold money and are never read here.
         /// </summary>
         private Customer_Buy_Cards GetCardCustomerBuye(int customerId, BilliardsDatabaseEntities db)
         {
@@ -801,7 +802,7 @@ namespace Lorrovan.ViewModels
 
             // Tìm Customer_Buy_Cards còn hạn, sắp xếp theo ngày tạo mới nhất
             var activeCard = db.Customer_Buy_Cards
-                .Where(c => c.Id_Customer == customerId && c.Exp_Date >= currentDate)
+                .Where(c => c.Id_Customer == customerId && c.Type_Card == 100 && c.Exp_Date >= currentDate)
                 .OrderByDescending(c => c.Created_Date)
                 .FirstOrDefault();
 

@@ -191,7 +191,7 @@ namespace Lorrovan.ViewModels
         /// <summary>
         /// Loading is async void, so failures never reach the caller and are absorbed by the catch.
         /// IsImageLoaded stays false, with the overlay shown, until the download completes or
-        /// fails, or creation throws.
+        /// fails, or creation throws; an image that is not downloaded (a local file) hides it at once.
         /// </summary>
         public async void LoadQRCodeImage(string Link_Image)
         {
@@ -238,6 +238,8 @@ namespace Lorrovan.ViewModels
                     // nếu fail vẫn ẩn overlay
                     IsImageLoaded = true;
                 };
+                // A local file is read during EndInit and raises neither event.
+                if (!bitmap.IsDownloading) IsImageLoaded = true;
               
                 QRCodeImage = bitmap;
             }

@@ -795,8 +795,6 @@ namespace Lorrovan.ViewModels
         {
             try
             {
-                // An empty list returns before any config or network work, with no message shown.
-                if (listInvoice.Count == 0) return;
                 // Load config
                 var config = EasyInvoiceConfig.LoadFromAppConfig();
                 

@@ -31,8 +31,8 @@ namespace Lorrovan.ViewModels
                 var Current_Role = DataProvider.Ins.Data.UserRoles.Where(c => c.Id == Current_User.Role).SingleOrDefault();
                 if (Current_Role != null)
                 {
-                    // Access is a substring test for "8" on the role's Module_Access text.
-                    if (Current_Role.Module_Access.Contains("8"))
+                    // Access needs module 8 among the numbers of the role's Module_Access.
+                    if (System.Text.RegularExpressions.Regex.Split(Current_Role.Module_Access, @"\D+").Contains("8"))
                     {
                         MessageBoxResult result = MessageBox.Show("Xóa Là Xóa Tất Cả Dữ Liệu Kinh Doanh Của Cửa Hàng\n Chúng Tôi Cũng Không Thể Lấy Lại Được !", "Chú Ý !!!!",
     System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Error);

@@ -55,10 +55,9 @@ namespace Lorrovan.ViewModels
                             UserRole Role1 = db.UserRoles.Where(c => c.Id == Current_User.Role).SingleOrDefault();
                             if (Role1 != null)
                             {
-                                // Permission is a substring test on Module_Access: any role whose
-                                // access string contains "8" may delete. With no matching user or
-                                // role, the command does nothing and shows no message.
-                                if (Role1.Module_Access.Contains("8") == true)
+                                // Permission is module 8 among the numbers of Module_Access. With no
+                                // matching user or role, the command does nothing and shows no message.
+                                if (System.Text.RegularExpressions.Regex.Split(Role1.Module_Access, @"\D+").Contains("8") == true)
                                 {
                                     int Id_No = Convert.ToInt32(p.Tag);
                                     MessageBoxResult Result = System.Windows.MessageBox.Show("Xóa Dữ Liệu Hóa Đơn Này...\n Sau Khi Xóa Chúng Tôi Cũng Không Lấy Lại Dữ Liệu Được ?", "Bạn Chắc Chứ ?", MessageBoxButton.YesNo, MessageBoxImage.Error);
@@ -214,7 +213,7 @@ namespace Lorrovan.ViewModels
                     UserRole Role1 = DataProvider.Ins.Data.UserRoles.Where(c => c.Id == Current_User.Role).SingleOrDefault();
                     if (Role1 != null)
                     {
-                        if (Role1.Module_Access.Contains("8") == true)
+                        if (System.Text.RegularExpressions.Regex.Split(Role1.Module_Access, @"\D+").Contains("8") == true)
                         {
                             int Id_No = Convert.ToInt32(p.Tag);
                             MessageBoxResult Result = System.Windows.MessageBox.Show("Sau Khi Nhấn Thanh Toán Lại...\n Bạn Quay Về 'Trang Chủ' và Thanh Toán Lại Hóa Đơn Này Nhé.", "Bạn Chắc Chứ ?", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
@@ -312,7 +311,7 @@ namespace Lorrovan.ViewModels
                     }
                     // Unlike the single-bill commands, a missing user or role also shows the
                     // no-permission message. A null Module_Access is treated as no access.
-                    if (Role1 == null || Role1.Module_Access == null || Role1.Module_Access.Contains("8") != true)
+                    if (Role1 == null || Role1.Module_Access == null || System.Text.RegularExpressions.Regex.Split(Role1.Module_Access, @"\D+").Contains("8") != true)
                     {
                         System.Windows.MessageBox.Show("Bạn Chưa Có Quyền Xóa HĐ, Doanh Thu");
                         return;

@@ -214,9 +214,9 @@ namespace Lorrovan.ViewModels
 
           // Kiểm tra quyền 
           var Role = context.UserRoles.Where(c => c.Id == Current_User.Role).SingleOrDefault();
-          // Access is a substring test on Module_Access. A null role is treated the same as a
-          // missing permission.
-          if (Role == null || !Role.Module_Access.Contains("8"))
+          // Access needs module 8 among the numbers of Module_Access. A null role is treated the
+          // same as a missing permission.
+          if (Role == null || !System.Text.RegularExpressions.Regex.Split(Role.Module_Access, @"\D+").Contains("8"))
           {
             MessageBox.Show("Bạn Chưa Có Quyền Xóa HĐ, Doanh Thu", "Không có quyền", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

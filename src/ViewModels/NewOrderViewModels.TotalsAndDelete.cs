@@ -629,15 +629,15 @@ namespace Lorrovan.ViewModels
                   progressBar.Value = 95;
                 });
 
-                // COMMIT TRANSACTION
                 context.SaveChanges();
-                transaction.Commit();
 
                 // XÓA CÁC ORPHAN RECORD
                 context.Game_Orders.RemoveRange(gameOrdersToDelete);
                 context.Ouput_Orders.RemoveRange(ouputOrdersToDelete);
 
                 context.SaveChanges();
+                // COMMIT TRANSACTION
+                transaction.Commit();
                 deleteSuccess = true;
                 resultMessage = $"Đã xóa {checkoutCount} hóa đơn thành công!";
               }

@@ -451,7 +451,7 @@ namespace Lorrovan.ViewModels
                 context.Accumulates.RemoveRange(List_Checkout_Delete);
 
                 // XÓA CÁC BẢNG PHỤ THUỘC
-                var checkoutString = List_Checkout_Delete.Select(c => c.Checkout_String);
+                var checkoutString = List_Checkout_Delete.Select(c => c.Checkout_String).Where(s => s != null);
                 context.CheckOut_Historys.RemoveRange(context.CheckOut_Historys.Where(c => checkoutString.Contains(c.Checkout_String)));
                 context.Discount_Historys.RemoveRange(context.Discount_Historys.Where(c => checkoutString.Contains(c.Checkout_String)));
                 context.Exchange_Histories.RemoveRange(context.Exchange_Histories.Where(c => checkoutString.Contains(c.Checkout_String)));
@@ -469,6 +469,7 @@ namespace Lorrovan.ViewModels
                 // 1. Lấy danh sách checkout_string của checkout sẽ bị xóa
                 var checkoutStringsToDelete = List_Checkout_Delete
                     .Select(c => c.Checkout_String)
+                    .Where(s => s != null)
                     .ToList();
 
                 // 2. Lấy Game_Ids từ checkout sẽ bị xóa (có giá trị)
@@ -498,8 +499,8 @@ namespace Lorrovan.ViewModels
                 // 1.1. Lọc Game_Orders orphan cần xóa
                 var gameOrdersToDelete = new List<Game_Orders>();
 
-                // When the list holds any checkouts, Game_Orders are matched by Checkout_String.
-                // The Id branch is reached only with an empty list.
+                // When any checkout to delete has a Checkout_String, Game_Orders are matched by it.
+                // The Id branch is reached only when none has one.
                 if (checkoutStringsToDelete.Count > 0)
                 {
                   // Lọc theo checkout_string

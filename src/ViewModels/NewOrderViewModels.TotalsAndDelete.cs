@@ -606,8 +606,9 @@ namespace Lorrovan.ViewModels
 
                   // Reset TẤT CẢ khách hàng còn lại (không liên quan đến checkout bị xóa)
                   // Để đảm bảo đồng bộ triệt để không bị lệch số dư điểm
+                  var usedCustomerIds = usedList.Select(u => u.Id_Customer).ToList();
                   var allOtherCustomers = context.Customers
-                      .Where(c => !usedList.Select(u => u.Id_Customer).Contains(c.Id.ToString()))
+                      .Where(c => !usedCustomerIds.Contains(c.Id.ToString()))
                       .ToList();
 
                   foreach (var customer in allOtherCustomers)

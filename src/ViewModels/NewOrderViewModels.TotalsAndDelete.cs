@@ -631,6 +631,8 @@ namespace Lorrovan.ViewModels
                   progressBar.Value = 95;
                 });
 
+                // Automatic change detection is off, so the Pure_Point edits above are found here.
+                context.ChangeTracker.DetectChanges();
                 context.SaveChanges();
 
                 // XÓA CÁC ORPHAN RECORD

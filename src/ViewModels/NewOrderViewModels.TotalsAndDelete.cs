@@ -489,6 +489,10 @@ namespace Lorrovan.ViewModels
                     .Distinct()
                     .ToList();
 
+                // 4. The checkouts removed above stay in the database until the save, so the
+                // reference checks below skip them by Id.
+                var checkoutIdsToDelete = List_Checkout_Delete.Select(c => c.Id).ToList();
+
                 // ============================================================
                 // BƯỚC 1: XÓA ORPHAN TRƯỚC (quan trọng!)
                 // ============================================================
@@ -505,9 +509,8 @@ namespace Lorrovan.ViewModels
                 {
                   // Lọc theo checkout_string
                   var orphanByCheckout = context.Game_Orders
-                      .Where(go => checkoutStringsToDelete.Contains(go.Checkout_String))
-                      .Where(go => !context.Accumulates.Any(ac => ac.Game_Ids == go.Id.ToString()))
-                      .Where(go => !gameIdsToDelete.Contains(go.Id))
+                      .Where(go => checkoutStringsToDelete.Contains(go.Checkout_String) || gameIdsToDelete.Contains(go.Id))
+                      .Where(go => !context.Accumulates.Any(ac => ac.Game_Ids == go.Id.ToString() && !checkoutIdsToDelete.Contains(ac.Id)))
                       .ToList();
 
                   gameOrdersToDelete.AddRange(orphanByCheckout);
@@ -517,7 +520,7 @@ namespace Lorrovan.ViewModels
                   // Lọc theo Id
                   var orphanById = context.Game_Orders
                       .Where(go => gameIdsToDelete.Contains(go.Id))
-                      .Where(go => !context.Accumulates.Any(ac => ac.Game_Ids == go.Id.ToString()))
+                      .Where(go => !context.Accumulates.Any(ac => ac.Game_Ids == go.Id.ToString() && !checkoutIdsToDelete.Contains(ac.Id)))
                       .ToList();
 
                   gameOrdersToDelete.AddRange(orphanById);
@@ -539,7 +542,7 @@ namespace Lorrovan.ViewModels
                   // Lọc theo ouput_string
                   var orphanByCheckout = context.Ouput_Orders
                       .Where(oo => ouputStringsToDelete.Contains(oo.Ouput_String))
-                      .Where(oo => !context.Accumulates.Any(ac => ac.Output_Ids == oo.Id.ToString()))
+                      .Where(oo => !context.Accumulates.Any(ac => ac.Output_Ids == oo.Id.ToString() && !checkoutIdsToDelete.Contains(ac.Id)))
                       .ToList();
 
                   ouputOrdersToDelete.AddRange(orphanByCheckout);

@@ -319,7 +319,8 @@ namespace Lorrovan.ViewModels
                     if (This_OrderUC != null) This_OrderUC.Page = 1;
                     int Recorde_Write_To_DB;
                     // An id of 0 means "no filter" for that field. Each Where below passes every
-                    // row when its id is 0.
+                    // row when its id is 0. A bill's Id_Game is "games/products:price", and the game
+                    // filter looks for the id among the games before the "/".
                     int Table_Id = 0, Game_Id = 0, Event_Discount_Id = 0;
                     if (Selected_Table_Item != null) Table_Id = Selected_Table_Item.Id;
                     if (Selected_Game_Item != null) Game_Id = Selected_Game_Item.Id;
@@ -336,7 +337,7 @@ namespace Lorrovan.ViewModels
                         // queries elsewhere on this screen use a half-open range.
                         var Items = new ObservableCollection<Accumulate>(db.Accumulates.Where(c => c.Created_Date >= Start_Date && c.Created_Date <= End_Date)
                             .Where(c => c.Id_Table == Table_Id || Table_Id == 0)
-                            .Where(c => c.Id_Game == Game_Id.ToString() || Game_Id == 0)
+                            .Where(c => Game_Id == 0 || ("," + c.Id_Game.Substring(0, c.Id_Game.IndexOf("/")) + ",").Contains("," + Game_Id + ","))
                             .Where(c => c.Id_Event == Event_Discount_Id || Event_Discount_Id == 0));
                         if (Items.Count > 0)
                         {

@@ -50,7 +50,7 @@ namespace Lorrovan.ViewModels
 
             // The query and workbook build run off the UI thread. Every change to the progress
             // window goes through the Dispatcher because those controls belong to the UI thread.
-            await System.Threading.Tasks.Task.Run(() =>
+            var work = System.Threading.Tasks.Task.Run(() =>
             {
                 using (var db = new BilliardsDatabaseEntities())
                 {
@@ -579,7 +579,8 @@ namespace Lorrovan.ViewModels
                     }
                 }
             });
-            progressWindow.Close();
+            // The window is closed also when the export fails; the caller shows the error.
+            try { await work; } finally { progressWindow.Close(); }
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Lorrovan.ViewModels
 {
     internal partial class NewOrderViewModels : BaseViewModels
     {
-        private async System.Threading.Tasks.Task Export_Excel_Click(string filePath)
+        private async System.Threading.Tasks.Task<bool> Export_Excel_Click(string filePath)
         {
             // Hiện Progress Window
             var progressWindow = new Window
@@ -92,9 +92,9 @@ namespace Lorrovan.ViewModels
                             progressWindow.Close();
                             MessageBox.Show("Không có dữ liệu để xuất!", "Thông báo", MessageBoxButton.OK, MessageBoxImage.Information);
                         });
-                        // Returns from the lambda with the window already closed. No file is
+                        // Returns false from the lambda with the window already closed. No file is
                         // written.
-                        return;
+                        return false;
                     }
 
                     Application.Current.Dispatcher.Invoke(() =>
@@ -576,11 +576,12 @@ namespace Lorrovan.ViewModels
                             progressBar.Value = 100;
                             statusText.Text = "✅ Hoàn tất!";
                         });
+                        return true;
                     }
                 }
             });
             // The window is closed also when the export fails; the caller shows the error.
-            try { await work; } finally { progressWindow.Close(); }
+            try { return await work; } finally { progressWindow.Close(); }
         }
     }
 }

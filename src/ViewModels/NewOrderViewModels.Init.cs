@@ -495,11 +495,13 @@ namespace Lorrovan.ViewModels
                     // The range is copied into the fields that Export_Excel_Click reads; it builds the
                     // workbook on a worker thread.
                     this.Temp_Start_Date = Temp_Start_Date; this.Temp_End_Date = Temp_End_Date;
-                    await Export_Excel_Click(filePath);
+                    bool written = await Export_Excel_Click(filePath);
 
                     // The window is closed on every path, including in the catch, because it is
                     // Topmost and has no title bar to close it.
                     progressWindow.Close();
+                    // With no bill in the range the export has said so and written no file.
+                    if (!written) return;
 
                     System.Windows.MessageBox.Show(
                         $"✅ Xuất Excel thành công!\n\n" +

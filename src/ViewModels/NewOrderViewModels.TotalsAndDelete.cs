@@ -555,9 +555,11 @@ namespace Lorrovan.ViewModels
                 {
                   // 5.1. Tính Total_Used từ Game_Orders còn lại
                   var customerIdStrings = customerIdsAffected.Select(i => i.ToString()).ToList(); // Game_Orders.Id_Customer là chuỗi
+                  // The game orders picked above are removed only at the save, so they are left out here.
+                  var gameOrderIdsToDelete = gameOrdersToDelete.Select(go => go.Id).ToList();
                   // Phân biệt: Discount_Point dùng Discount_Remaining, Accumulate_Point dùng Remaining
                   var usedByDiscountPoint = context.Game_Orders
-                      .Where(go => go.Id_Customer != null && customerIdStrings.Contains(go.Id_Customer))
+                      .Where(go => go.Id_Customer != null && customerIdStrings.Contains(go.Id_Customer) && !gameOrderIdsToDelete.Contains(go.Id))
                       .Where(go => go.Discount_Point > 0 && go.Discount_Remaining.HasValue)
                       .Where(go => (go.Discount_Point - go.Discount_Remaining) > 0)
                       .Select(go => new
@@ -568,7 +570,7 @@ namespace Lorrovan.ViewModels
                       .ToList();
 
                   var usedByAccumulatePoint = context.Game_Orders
-                      .Where(go => go.Id_Customer != null && customerIdStrings.Contains(go.Id_Customer))
+                      .Where(go => go.Id_Customer != null && customerIdStrings.Contains(go.Id_Customer) && !gameOrderIdsToDelete.Contains(go.Id))
                       .Where(go => (go.Discount_Point == null || go.Discount_Point == 0) && go.Total_Point > 0 && go.Remaining.HasValue)
                       .Where(go => (go.Total_Point - go.Remaining) > 0)
                       .Select(go => new

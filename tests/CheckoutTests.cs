@@ -106,16 +106,22 @@ namespace Lorrovan.Tests
                 db.SaveChanges();
                 customerId = customer.Id; tableId = table.Id;
             }
+            Assert.Equal(0, TrainingDiscountFrom10To12(card, customerId, tableId));
+        }
+
+        /// <summary>
+        /// The counter checkout's training-card discount for one game on the table from 10:00 to
+        /// 12:00 at 1,000 a minute.
+        /// </summary>
+        private static object TrainingDiscountFrom10To12(Training_Cards card, int customerId, int tableId)
+        {
             var day = new DateTime(2025, 3, 5);
             var game = new Game_And_Product_Orders { Id = 1, Is_Product = false, Start_Time = day.AddHours(10), End_Time = day.AddHours(12), Game_Order_Item = new Game_Orders { Id_Table = tableId } };
             var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
             var detail = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DetailTableNewVersionViewModel));
             using (var db = new BilliardsDatabaseEntities())
-            {
-                var discount = typeof(DetailTableNewVersionViewModel).GetMethod("CalculateTrainingCardGameDiscount", flags)
+                return typeof(DetailTableNewVersionViewModel).GetMethod("CalculateTrainingCardGameDiscount", flags)
                     .Invoke(detail, new object[] { card, new System.Collections.Generic.List<Game_And_Product_Orders> { game }, customerId, db, 1000 });
-                Assert.Equal(0, discount);
-            }
         }
 
         /// <summary>
@@ -141,15 +147,7 @@ namespace Lorrovan.Tests
                 db.SaveChanges();
                 customerId = customer.Id; tableId = table.Id;
             }
-            var day = new DateTime(2025, 3, 5);
-            var game = new Game_And_Product_Orders { Id = 1, Is_Product = false, Start_Time = day.AddHours(10), End_Time = day.AddHours(12), Game_Order_Item = new Game_Orders { Id_Table = tableId } };
-            var detail = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DetailTableNewVersionViewModel));
-            using (var db = new BilliardsDatabaseEntities())
-            {
-                var discount = typeof(DetailTableNewVersionViewModel).GetMethod("CalculateTrainingCardGameDiscount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(detail, new object[] { card, new System.Collections.Generic.List<Game_And_Product_Orders> { game }, customerId, db, 1000 });
-                Assert.Equal(30000, discount);
-            }
+            Assert.Equal(30000, TrainingDiscountFrom10To12(card, customerId, tableId));
         }
     }
 }

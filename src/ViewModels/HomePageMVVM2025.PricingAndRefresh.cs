@@ -392,10 +392,6 @@ namespace Lorrovan.ViewModels
             // Start from current time and work backwards by elapsed time
             DateTime startTime = PreciseClockService.Instance.CurrentTime.DateTime - elapsed;
 
-            // Track which day of week we're currently working with
-            // We use custom day numbering where Monday = 2, Sunday = 8
-            int currentDay = ConvertDayOfWeekToCustomNumber(startTime.DayOfWeek);
-
             // Get the price configuration for this table type
             if (!_cachedDetailPrices.TryGetValue(Current_Table.Id_Table_Type.Value, out List<Table_Detail_Prices> cached_ApplyPrices))
                 cached_ApplyPrices = new List<Table_Detail_Prices>();
@@ -410,10 +406,8 @@ namespace Lorrovan.ViewModels
                 DateTime currentMinute = startTime.AddMinutes(minute);
                 TimeSpan timeOfDay = currentMinute.TimeOfDay;
 
-                // The day number stays at the start day for the whole loop. Only ranges with start
-                // before end can match this test.
-                var todayRange = cached_ApplyPrices.Where(p => p.Apply_Days.Contains(currentDay.ToString()))
-                               .FirstOrDefault(p => timeOfDay >= p.Start_Time.TimeOfDay && timeOfDay < p.End_Time.TimeOfDay);
+                // Each minute is matched against the ranges of its own day, overnight ranges included.
+                var todayRange = FindPriceRange(cached_ApplyPrices, timeOfDay, currentMinute);
 
                 // If the table type is not cached, the list is empty and every minute uses
                 // Table_Price.

@@ -236,9 +236,9 @@ namespace Lorrovan.ViewModels
                         else
                             tableItem.Table_Name = table.Kr_Table_Name;
 
-                        // An unpaid order that has already ended still restarts the timer,
-                        // restored from its Start_Time.
-                        if (gameOrder != null && gameOrder.Start_Time != null)
+                        // An open order restarts the timer, restored from its Start_Time. An unpaid
+                        // order that has already ended is shown stopped at its counted minutes.
+                        if (gameOrder != null && gameOrder.Start_Time != null && gameOrder.End_Time == null)
                         {
                             if (tableItem.Timer == null)
                             {
@@ -250,6 +250,12 @@ namespace Lorrovan.ViewModels
                             // from now, so the elapsed time survives a reload.
                             tableTimer.Restore(gameOrder.Start_Time.Value);
 
+                        }
+                        else if (gameOrder?.End_Time != null)
+                        {
+                            tableItem.Timer?.Stop();
+                            if (tableItem.Timer != null) tableItem.Timer.ElapsedTime = TimeSpan.FromMinutes(gameOrder.Count_Minutes ?? 0);
+                            TableIsStop(tableItem);
                         }
                         else
                         {

@@ -958,6 +958,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                     // both properties with these snapped values.
                     Start_Filter_Date = Convert.ToDateTime(Start_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + timeSpan_Start;//Time start by hour + : + minute + : +second (Day)
                     End_Filter_Date = Convert.ToDateTime(End_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + timeSpan_End; //Time end by hour + : + minute + : +second (Day)
+                    if (End_Filter_Date <= Start_Filter_Date) End_Filter_Date = End_Filter_Date.AddDays(1);
 
                     if (Supplier_Name_Filter != null)
                     {
@@ -994,6 +995,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
 
                         Start_Filter_Date = Convert.ToDateTime(Start_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + timeSpan_Start;
                         End_Filter_Date = Convert.ToDateTime(End_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + timeSpan_End;
+                        if (End_Filter_Date <= Start_Filter_Date) End_Filter_Date = End_Filter_Date.AddDays(1);
 
                         // Filter data
                         if (Supplier_Name_Filter != null)
@@ -1291,7 +1293,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                         string Staff_Name = User_Login_VM.Id_Sale == null ? User_Login_VM.Name_Login : User_Login_VM.Name_Sale;
                         int? Id_Staff = User_Login_VM.Id_Sale == null ? User_Login_VM.Id_Login : User_Login_VM.Id_Sale;
 
-                        var User = db.Users.Where(c => c.Id == Id_Staff).FirstOrDefault();
+                        var User = db.Users.Where(c => c.Id == User_Login_VM.Id_Login).FirstOrDefault();
                         if (User == null || (User.Role != 1 && User.Role != 2))
                         {
                             MessageBox.Show("⛔ Bạn không có quyền sửa đơn hàng!\n\nChỉ Giám Đốc hoặc Quản Lý mới được phép sửa đơn nhập hàng.", 

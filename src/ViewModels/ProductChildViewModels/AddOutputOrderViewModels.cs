@@ -619,8 +619,8 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
             });
 
             // Widens the chosen dates to whole business days. The start date gets the opening time
-            // and the end date gets the closing time. Unlike the load step, nothing is added to
-            // the end date here.
+            // and the end date gets the closing time. A close that does not fall after the start
+            // (a club closing after midnight, one day chosen) ends on the next day.
             Output_Order_Filter = new RelayCommand<TextBlock>(p =>
             {
                 return true;
@@ -639,6 +639,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
 
                     Start_Filter_Date = Convert.ToDateTime(Start_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + Start_Time;
                     End_Filter_Date = Convert.ToDateTime(End_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + End_Time;
+                    if (End_Filter_Date <= Start_Filter_Date) End_Filter_Date = End_Filter_Date.AddDays(1);
 
                     List_Output_Orders = new ObservableCollection<Output_Product_Orders>(
                         db.Output_Product_Orders.Where(c => c.Created_Date >= Start_Filter_Date && c.Created_Date <= End_Filter_Date)
@@ -661,6 +662,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
 
                         Start_Filter_Date = Convert.ToDateTime(Start_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + Start_Time;
                         End_Filter_Date = Convert.ToDateTime(End_Filter_Date.ToShortDateString(), Current_Culture.DateTimeFormat) + End_Time;
+                        if (End_Filter_Date <= Start_Filter_Date) End_Filter_Date = End_Filter_Date.AddDays(1);
 
                         List_Output_Orders = new ObservableCollection<Output_Product_Orders>(
                             db.Output_Product_Orders.Where(c => c.Created_Date >= Start_Filter_Date && c.Created_Date <= End_Filter_Date)
@@ -888,7 +890,7 @@ namespace Lorrovan.ViewModels.ProductChildViewModels
                         string Staff_Name = User_Login_VM.Id_Sale == null ? User_Login_VM.Name_Login : User_Login_VM.Name_Sale;
                         int? Id_Staff = User_Login_VM.Id_Sale == null ? User_Login_VM.Id_Login : User_Login_VM.Id_Sale;
 
-                        var staff = db.Users.FirstOrDefault(c => c.Id == Id_Staff);
+                        var staff = db.Users.FirstOrDefault(c => c.Id == User_Login_VM.Id_Login);
 
                         if (staff == null || ((int?)staff.Role != 1 && (int?)staff.Role != 2))
                         {

@@ -947,7 +947,9 @@ namespace Lorrovan.ViewModels
                                 }
                                 else
                                 {
-                                    if (Kitchen.Count > 0)
+                                    // With no bar printer set there is no queue to open, so no bar
+                                    // ticket is printed and the other tickets still go out.
+                                    if (Kitchen.Count > 0 && !string.IsNullOrEmpty(Printer_Bar))
                                     {
                                         PrintDialog Bar_Printing_Control = new PrintDialog();
                                         Bar_Printing_Control.PrintQueue = new System.Printing.PrintQueue(new System.Printing.PrintServer(), Printer_Bar);

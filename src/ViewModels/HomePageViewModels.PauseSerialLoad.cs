@@ -304,10 +304,10 @@ namespace Lorrovan.ViewModels
             else if (regexCommands["C"].IsMatch(Full_Char))
             {
                 int Id_Table = ExtractTableId(Full_Char);
-                // Table ids are taken as 1-based positions in List_Table_Item; an id of 0 (no
-                // number found) or one above the table count throws here and is caught by the
+                // The table is found by its database Id, as the start and stop commands do; an id
+                // that no table has (0 when no number was found) throws here and is caught by the
                 // receive handler's catch.
-                Cus_Table_Home Current_Table = List_Table_Item[Id_Table - 1];
+                Cus_Table_Home Current_Table = List_Table_Item.First(c => c.Id == Id_Table);
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     SolidColorBrush New_Call = (SolidColorBrush)new BrushConverter().ConvertFrom("#DB0000");
@@ -437,9 +437,8 @@ namespace Lorrovan.ViewModels
         }
         public void Blink_Table(int Id_Table)
         {
-            // Id_Table is a 1-based position in List_Table_Item, not the database Id; the two
-            // agree only while tables are listed in Id order without gaps.
-            Cus_Table_Home Current_Table = List_Table_Item[Id_Table - 1];
+            // Id_Table is the table's database Id.
+            Cus_Table_Home Current_Table = List_Table_Item.First(c => c.Id == Id_Table);
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 Brush New_Call = (Brush)new BrushConverter().ConvertFrom("#DB0000");
